@@ -1,0 +1,83 @@
+using System;
+using System.Data;
+using System.Runtime.InteropServices;
+using System.IO;
+using System.Text;
+using System.Runtime.Serialization.Json;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Xml;
+using System.Xml.Serialization;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+
+using VellevanX.Core;
+using VellevanX.Core.Objects;
+using VellevanX.Core.Utility;
+using VellevanX.Core.Logger;
+using VellevanX.Core.VO;
+using VellevanX.Core.DataAccessServices;
+
+public partial class GetUserProject : System.Web.UI.Page
+{
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        string projectID = Request["projectID"];
+        string userID = Request["userID"];
+
+        string resultingXML = "<ServiceResult><Result>" + ReturnCodes.FAIL.ToString() + "</Result></ServiceResult>";
+
+        if (projectID != null && userID != null )
+        {
+            DALUserProject dalUserProject = new DALUserProject();
+
+            UserProject project = dalUserProject.GetUserProject(new Guid(projectID), new Guid(userID));
+
+            if (project == null)
+            {
+                resultingXML = "<ServiceResult><Result>" + ReturnCodes.FAIL.ToString() + "</Result><Message>Bad or missing inputs</Message></ServiceResult>";
+            }
+            else
+            {
+                XmlSerializer serializer = new XmlSerializer(typeof(UserProject));
+                MemoryStream memoryStream = new MemoryStream();
+                XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
+                xmlTextWriter.Namespaces = true;
+
+                serializer.Serialize(xmlTextWriter, project);
+                xmlTextWriter.Close();
+                memoryStream.Close();
+
+                string tmp = Encoding.UTF8.GetString(memoryStream.GetBuffer());
+
+                tmp = tmp.Substring(tmp.IndexOf(Convert.ToChar(60)));
+                //Strip off last bad chars ...
+                resultingXML = tmp.Substring(0, (tmp.LastIndexOf(Convert.ToChar(62)) + 1));
+            }
+        }
+        else
+        {
+            resultingXML = "<ServiceResult><Result>" + ReturnCodes.FAIL.ToString() + "</Result><Message>Bad or missing inputs</Message></ServiceResult>";
+        }
+
+        Response.Clear();
+        Response.ContentType = "text/xml";
+
+        Response.Write(resultingXML);
+        Response.End();
+    }
+
+    public string ToJSON(UserProject up)
+    {
+       DataContractJsonSerializer dataContractJsonSerializer = new DataContractJsonSerializer(typeof(UserProject));
+       using (MemoryStream stream = new MemoryStream())
+       {
+          dataContractJsonSerializer.WriteObject(stream, up);
+          stream.Flush();
+          byte[] buffer = stream.GetBuffer();
+          return Encoding.UTF8.GetString(buffer).Trim('\0');
+       }
+    }
+}

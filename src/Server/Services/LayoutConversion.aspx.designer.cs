@@ -1,0 +1,7 @@
+namespace Server.Services
+{
+    public partial class LayoutConversion
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Server.Services.Layouts
+{
+
+    public partial class MDSUpdateTypeLayout
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Server.Services.Themes
+{
+    
+    public partial class GetThemeNav
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,80 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+using VellevanX.Core.Utility;
+
+
+
+public class TestEncryption : System.Web.UI.Page
+{
+    protected System.Web.UI.WebControls.Label Info;
+    protected System.Web.UI.HtmlControls.HtmlForm Form1;
+    protected System.Web.UI.WebControls.Label Label1;
+    protected System.Web.UI.WebControls.TextBox Text2Process;
+    protected System.Web.UI.WebControls.Label ClearText;
+    protected System.Web.UI.WebControls.TextBox ModuleNameValue;
+    protected System.Web.UI.WebControls.Label ModuleName;
+    protected System.Web.UI.WebControls.Label ModuleSet;
+    protected System.Web.UI.WebControls.TextBox ModuleSetValue;
+    protected System.Web.UI.HtmlControls.HtmlInputSubmit Submit;
+    protected System.Web.UI.WebControls.TextBox scrambledText;
+    protected System.Web.UI.WebControls.Label Label2;
+    protected System.Web.UI.WebControls.CheckBox Encrypt;
+
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+
+    }
+
+    override protected void OnInit(EventArgs e)
+    {
+
+        //
+        // CODEGEN: This call is required by the ASP.NET Web Form Designer.
+        //
+        InitializeComponent();
+        base.OnInit(e);
+    }
+        
+
+    /// <summary>
+    /// Required method for Designer support - do not modify
+    /// the contents of this method with the code editor.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        this.ID = "TestEncryptionForm";
+
+    }
+
+
+    protected void processForm()
+    {
+        string scrambledStr = VellevanX.Core.VellevanEncryptionModule.processField(ModuleNameValue.Text, ModuleSetValue.Text, Text2Process.Text, (Encrypt.Checked ? VellevanX.Core.VellevanEncryptionModule.Operations.ENCRYPT : VellevanX.Core.VellevanEncryptionModule.Operations.DECRYPT));
+
+        scrambledText.Text = scrambledStr;
+
+    }
+
+    protected void ModuleNameValue_TextChanged(object sender, EventArgs e)
+    {
+
+    }
+
+    protected void Submit_ServerClick(object sender, System.EventArgs e)
+    {
+
+
+    }
+
+
+    protected void scrambledText_TextChanged(object sender, EventArgs e)
+    {
+
+    }
+}

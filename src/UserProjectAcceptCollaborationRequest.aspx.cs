@@ -1,0 +1,195 @@
+using System;
+using System.ComponentModel;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+using System.IO;
+using System.Xml.XPath;
+using System.Security.Cryptography;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+using VellevanX.Core;
+using VellevanX.Core.Logger;
+using VellevanX.Core.Objects;
+using VellevanX.Core.Utility;
+using VellevanX.Core.DataAccessServices;
+using SystemEventLog = VellevanX.Core.Logger.Logger.SystemEventLog;
+
+public class UserProjectAcceptCollaborationRequest : System.Web.UI.Page
+{
+    private Guid _installationID = Guid.Empty;
+    private string resultXML = string.Empty;
+    private AccountToken accountTokenUnEncrypted;
+    private string invitationID;
+    protected System.Web.UI.HtmlControls.HtmlForm form1;
+
+    [DllImport("Kernel32.dll")]
+    public static extern void QueryPerformanceCounter(ref long ticks);
+
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+
+        long ticks0 = 0;
+        long ticks1 = 0;
+
+        Response.ContentType = "text/xml";
+
+        try
+        {
+            QueryPerformanceCounter(ref (ticks0));            
+
+            MonitoringClass monitoring = new MonitoringClass();
+            monitoring.ProjectCollaborationAcceptRequestCall();
+
+            if (!IsValidPostFormat())
+            {
+                try
+                {
+                    SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
+                     "UserProjectCollaborationAcceptRequest.Page_Load: invalid post format: <" + Request.Path + ">",
+                        System.Diagnostics.EventLogEntryType.Warning,
+                        (int)LogEvents.EXECUTION_EVENT,
+                        (short)0
+                        );
+                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UNKNOWN_ERROR);
+                }
+                catch { }
+                return;
+            }
+
+            /*
+             * 
+             * Invocation Event
+             */
+            ReturnCodes returnCode = ReturnCodes.UNKNOWN_ERROR;
+            DALUserProject dalUserProject = new DALUserProject();
+            long projectID = -1;
+            dalUserProject.UserProjectAcceptCollaborationRequest(accountTokenUnEncrypted.token.accountID, 
+                invitationID, 
+                _installationID.ToString("N"), 
+                ref projectID, 
+                ref returnCode);
+            if (returnCode != ReturnCodes.SUCCESS)
+            {
+                resultXML = ReturnCodesHelper.BuildResultXML(returnCode);
+                return;
+            }
+
+            monitoring.ProjectCollaborationAcceptRequestSuccessCall();
+            QueryPerformanceCounter(ref (ticks1));
+            monitoring.ProjectCollaborationAcceptRequestResponseTime(ticks1 - ticks0);
+           
+
+            /*
+             * 
+             * At the this point every thing so far so good let's send the final result back to iPhone
+             */
+            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.SUCCESS, "<projectID>" + projectID.ToString() + "</projectID>");
+            return;
+
+        }
+        catch (Exception ex)
+        {
+            try
+            {
+                SystemEventLog.WriteException("Vellevan Server, Version 0.1.0",
+                    ex,
+                   (int)LogEvents.EXECUTION_EVENT,
+                   (short)0);
+
+                resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UNKNOWN_ERROR);
+            }
+            catch { }
+            return;
+        }
+        finally
+        {
+            Response.Clear();
+            Response.ContentType = "text/xml";
+            Response.Write(resultXML);
+            Response.End();
+        }
+    }
+  
+    private bool IsValidPostFormat()
+    {
+        try
+        {
+
+            string value = string.Empty;
+            value = Request.Params["installationID"];
+            if (value == null || value == string.Empty)
+            {
+                return false;
+
+            }
+            _installationID = new Guid(Request.Params["installationID"]);
+
+
+            if (TokenHelper.CheckToken(Request.Params["token"], _installationID, ref accountTokenUnEncrypted, ref resultXML, true) != ReturnCodes.SUCCESS)
+                return false;
+
+            value = Request.Params["invitationID"];
+            if (value == null || value == string.Empty)
+            {
+                return false;
+
+            }
+            invitationID = value;
+
+            return true;
+        }
+        catch (Exception e)
+        {
+            try
+            {
+                SystemEventLog.WriteException("Vellevan Server, Version 0.1.0",
+                    e,
+                    (int)LogEvents.EXECUTION_EVENT,
+                    (short)0);
+            }
+            catch { }
+            return false;
+        }
+    }
+
+    private string GetUploadFilename(Guid id)
+    {
+        string uploadCache = Pilot.Access["globalCacheDirectory"];
+        string filename = string.Empty;
+        string directoryName = string.Empty;
+        FilesHelper.GetFilePath(uploadCache, id.ToString("N"), FileTypes.NEW_PROJECT_UPLOAD, _installationID, accountTokenUnEncrypted.token.accountID, ref directoryName, ref filename);
+        if (!Directory.Exists(directoryName))
+        {
+            Directory.CreateDirectory(directoryName);
+        }
+
+        return filename;
+
+    }
+
+    #region Web Form Designer generated code
+    override protected void OnInit(EventArgs e)
+    {
+        //
+        // CODEGEN: This call is required by the ASP.NET Web Form Designer.
+        //
+        InitializeComponent();
+        base.OnInit(e);
+    }
+    
+    /// <summary>
+    ///		Required method for Designer support - do not modify
+    ///		the contents of this method with the code editor.
+    /// </summary>
+    private void InitializeComponent()
+    {    
+
+    }
+    #endregion
+}
