@@ -65,7 +65,6 @@ public class KeyGeneration : System.Web.UI.Page
 
     protected void Submit_ServerClick(object sender, System.EventArgs e)
     {
-
-
+        generateKeys();
     }
 }

@@ -68,8 +68,7 @@ public class TestEncryption : System.Web.UI.Page
 
     protected void Submit_ServerClick(object sender, System.EventArgs e)
     {
-
-
+        processForm();
     }
 
 

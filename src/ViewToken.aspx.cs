@@ -58,7 +58,6 @@ public class ViewToken : System.Web.UI.Page
 
     protected void Submit_ServerClick(object sender, System.EventArgs e)
     {
-
-
+        unencryptToken();
     }
 }

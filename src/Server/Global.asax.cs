@@ -5,12 +5,10 @@ using System.Web;
 using System.Web.Security;
 using System.Web.SessionState;
 using VellevanX.Core.Logger;
-using VellevanX.Core.Localization;
 using VellevanX.Core;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Schemas;
 using VellevanX.Core.Utility;
-using System.Database.Utilities;
 
 
 namespace Server
