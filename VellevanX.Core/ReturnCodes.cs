@@ -3,13 +3,12 @@ using System.Text;
 namespace VellevanX.Core
 {
     /// <summary>
-    /// Result codes of the services. Spellings that mean the same share a value; the names some pages
-    /// write to the client with ToString() (SUCCESS, UNDEFINED_ERROR, ReturnCodeUnknown) keep their own.
+    /// Result codes of the services. Spellings that mean the same share a value. Some pages write a name to the
+    /// client with ToString(), which gives one name of a value: the order below makes it SUCCESS for success.
     /// </summary>
     public enum ReturnCodes
     {
-        OK = 0, Success = 0, ReturnCodeSuccess = 0, _SUCCESS = 0,
-        SUCCESS = 1,
+        OK = 0, Success = 0, ReturnCodeSuccess = 0, SUCCESS = 0, _SUCCESS = 0,
         Failed = 2, Fail = 2, FAIL = 2,
         UnknownError = 3, UNKNOWN_ERROR = 3, Unknown = 3, GeneralError = 3, ErrorInternal = 3, INTERNAL_SERVER_ERROR = 3, _UNDEFINED_VALUE = 3,
         UNDEFINED_ERROR = 4,
@@ -73,20 +72,5 @@ namespace VellevanX.Core
             }
             return json.Append('}').ToString();
         }
-    }
-
-    /// <summary>Result codes of the MDS admin services.</summary>
-    public enum ErrorCodes
-    {
-        Success = 0,
-        InvalidAccountToken = 1,
-        UnauthorizedAccess = 2,
-        XMLSyntaxError = 3,
-        OtherError = 4
-    }
-
-    public enum LoggingErrorCodes
-    {
-        WebServiceMessage = 4097
     }
 }

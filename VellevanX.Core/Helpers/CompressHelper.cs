@@ -18,7 +18,7 @@ namespace Core.Helpers
             return !string.IsNullOrEmpty(acceptEncoding) && acceptEncoding.ToLowerInvariant().Contains("gzip");
         }
 
-        public static byte[] GZipDecompress(byte[] data)
+        public static byte[] GZipDecompress(this byte[] data)
         {
             using (GZipStream gzip = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
             using (MemoryStream result = new MemoryStream())

@@ -32,6 +32,11 @@ namespace VellevanX.Core.Logger
             Write(source, message, type, (int)eventID, category);
         }
 
+        public static void WriteException(string source, Exception ex)
+        {
+            Write(source, ex.ToString(), EventLogEntryType.Error, DefaultEventID, 0);
+        }
+
         public static void WriteException(string source, Exception ex, int eventID)
         {
             Write(source, ex.ToString(), EventLogEntryType.Error, eventID, 0);
@@ -101,5 +106,20 @@ namespace VellevanX.Core.Logger
     {
         None = 0,
         Mobile = 1
+    }
+
+    /// <summary>Result codes of the MDS admin services.</summary>
+    public enum ErrorCodes
+    {
+        Success = 0,
+        InvalidAccountToken = 1,
+        UnauthorizedAccess = 2,
+        XMLSyntaxError = 3,
+        OtherError = 4
+    }
+
+    public enum LoggingErrorCodes
+    {
+        WebServiceMessage = 4097
     }
 }

@@ -6,7 +6,6 @@ using System.Xml.Linq;
 
 using VellevanX.Core;
 using VellevanX.Core.DBContext;
-using VellevanX.Core.Extensions;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Utility;
 using VellevanX.Core.DataAccessServices;

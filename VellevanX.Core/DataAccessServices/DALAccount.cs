@@ -1,0 +1,92 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Security;
+using System.Xml.Serialization;
+using VellevanX.Core.Objects;
+
+namespace VellevanX.Core.DataAccessServices
+{
+    /// <summary>Accounts: log in, tokens.</summary>
+    public partial class DALAccount : DALBaseDataAccessService
+    {
+        /// <summary>
+        /// Logs an account in with its email and password, or with a token it holds, for an installation. On success
+        /// resultXML carries the new encrypted token (also in tokenXML) and the account's names; otherwise the
+        /// login error.
+        /// </summary>
+        public bool AccountLogin(string email, string password, Guid installationID, string remoteHost, string token, string clientChallenge,
+            int? brandID, out string resultXML, out Account account, out string tokenXML, bool persist)
+        {
+            account = null;
+            tokenXML = null;
+            using (SqlConnection conn = DBConn())
+            using (SqlCommand command = new SqlCommand("VellevanX.AccountLogin", conn))
+            {
+                command.CommandType = CommandType.StoredProcedure;
+                AccountToken held = Account.GetDecryptedToken(token);
+                if (!string.IsNullOrEmpty(email) && !string.IsNullOrEmpty(password))
+                {
+                    command.Parameters.AddWithValue("@email", email);
+                    command.Parameters.AddWithValue("@password", password);
+                }
+                else if (held != null)
+                {
+                    command.Parameters.AddWithValue("@accountID", held.token.accountID);
+                }
+                else
+                {
+                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ErrorLogin);
+                    return false;
+                }
+                if (brandID.HasValue)
+                {
+                    command.Parameters.AddWithValue("@brandID", brandID.Value);
+                }
+                using (SqlDataReader reader = command.ExecuteReader())
+                {
+                    if (reader.Read())
+                    {
+                        account = new Account
+                        {
+                            AccountID = reader["accountID"].ToString(),
+                            EmailAddress = (string)reader["email"],
+                            FirstName = (string)reader["firstName"],
+                            LastName = (string)reader["lastName"],
+                            SpecialOps = (int)reader["specialOps"]
+                        };
+                    }
+                }
+            }
+            if (account == null)
+            {
+                resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ErrorLogin);
+                return false;
+            }
+            AccountToken accountToken = new AccountToken();
+            accountToken.token.accountID = account.AccountID;
+            accountToken.token.installationID = installationID.ToString();
+            accountToken.token.email = account.EmailAddress;
+            accountToken.token.specialOps = account.SpecialOps;
+            accountToken.token.creationTimestamp = DateTime.Now;
+            accountToken.token.ipAddress = remoteHost;
+            tokenXML = GetEncryptedToken(accountToken);
+            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OK,
+                "<token>" + tokenXML + "</token><accountID>" + account.AccountID + "</accountID>" +
+                "<firstName>" + SecurityElement.Escape(account.FirstName) + "</firstName><lastName>" + SecurityElement.Escape(account.LastName) + "</lastName>" +
+                "<email>" + SecurityElement.Escape(account.EmailAddress) + "</email><specialOps>" + account.SpecialOps + "</specialOps>");
+            return true;
+        }
+
+        /// <summary>The token, encrypted with the VellevanX.Account/Login key, as the clients hold it.</summary>
+        public string GetEncryptedToken(AccountToken accountToken)
+        {
+            using (StringWriter writer = new StringWriter())
+            {
+                new XmlSerializer(typeof(AccountToken)).Serialize(writer, accountToken);
+                return VellevanEncryptionModule.processField("VellevanX.Account", "Login", writer.ToString(), VellevanEncryptionModule.Operations.ENCRYPT);
+            }
+        }
+    }
+}

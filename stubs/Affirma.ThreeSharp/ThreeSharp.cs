@@ -1,0 +1,74 @@
+// Stand-in for the Affirma.ThreeSharp S3 library, which can't be had here: only the members the pages call,
+// handing the work to AWSSDK.S3 at the endpoint of the appSetting S3ServiceURL (the S3 stand-in).
+using System;
+using System.Configuration;
+using Amazon.Runtime;
+using Amazon.S3;
+using Amazon.S3.Model;
+
+namespace Affirma.ThreeSharp
+{
+    public class ThreeSharpException : Exception
+    {
+        public ThreeSharpException(string message, Exception inner) : base(message, inner)
+        {
+        }
+    }
+}
+
+namespace Affirma.ThreeSharp.Wrapper
+{
+    public class ThreeSharpWrapper
+    {
+        private readonly AmazonS3Client client;
+
+        public ThreeSharpWrapper(string awsAccessKeyId, string awsSecretAccessKey)
+        {
+            client = new AmazonS3Client(awsAccessKeyId, awsSecretAccessKey,
+                new AmazonS3Config { ServiceURL = ConfigurationManager.AppSettings["S3ServiceURL"], ForcePathStyle = true });
+        }
+
+        /// <summary>Stores a text as an object.</summary>
+        public void AddStringObject(string bucketName, string keyName, string data, bool isPublic)
+        {
+            Put(new PutObjectRequest { BucketName = bucketName, Key = keyName, ContentBody = data }, isPublic);
+        }
+
+        /// <summary>Stores a file as an object; the MD5 hash, when given, is checked by S3.</summary>
+        public void AddFileObject(string bucketName, string keyName, string localfile, bool isPublic, string md5Hash, int retries)
+        {
+            PutObjectRequest request = new PutObjectRequest { BucketName = bucketName, Key = keyName, FilePath = localfile };
+            if (!string.IsNullOrEmpty(md5Hash))
+            {
+                request.MD5Digest = Convert.ToBase64String(HexToBytes(md5Hash));
+            }
+            Put(request, isPublic);
+        }
+
+        private void Put(PutObjectRequest request, bool isPublic)
+        {
+            if (isPublic)
+            {
+                request.CannedACL = S3CannedACL.PublicRead;
+            }
+            try
+            {
+                client.PutObject(request);
+            }
+            catch (AmazonServiceException ex)
+            {
+                throw new ThreeSharpException(ex.Message, ex);
+            }
+        }
+
+        private static byte[] HexToBytes(string hex)
+        {
+            byte[] bytes = new byte[hex.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
+            {
+                bytes[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
+            }
+            return bytes;
+        }
+    }
+}
