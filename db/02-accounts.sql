@@ -37,6 +37,7 @@ CREATE TABLE accountsettings (
 
 CREATE FUNCTION vellevanx.saveaccountsettings(accountid uuid, settingsname varchar, settingsxml text, OUT rowsaffected int)
 LANGUAGE plpgsql AS $$
+#variable_conflict use_column
 BEGIN
     INSERT INTO accountsettings AS s (accountid, settingsname, settingsxml)
     VALUES (saveaccountsettings.accountid, saveaccountsettings.settingsname, saveaccountsettings.settingsxml)

@@ -18,7 +18,7 @@ namespace VellevanX.Core.DBContext
         [Column(Name = "status")]
         public char status;
 
-        [Column(Name = "layoutXml")]
+        [Column(Name = "layoutXml", UpdateCheck = UpdateCheck.Never)]
         public XElement layoutXml;
     }
 

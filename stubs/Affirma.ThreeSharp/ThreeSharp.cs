@@ -47,6 +47,7 @@ namespace Affirma.ThreeSharp.Wrapper
 
         private void Put(PutObjectRequest request, bool isPublic)
         {
+            request.UseChunkEncoding = false;
             if (isPublic)
             {
                 request.CannedACL = S3CannedACL.PublicRead;

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft SQL Server for this project's tests/runs (not a real SQL Server).
 // It listens for TDS 7.4 on 127.0.0.1 and hands every request to PostgreSQL 15 through Npgsql.
-//   dotnet SqlServerStandIn.dll [port=1433] ["npgsql connection string"]
+//   dotnet SqlServerStandIn.dll [port=1433] ["npgsql connection string"]   (STANDIN_LOG=1: print requests to stderr)
 // Clients: Mono 6.8's System.Data.SqlClient and System.Data.Linq (LINQ to SQL, SqlProvider Sql2008 mode). Connection string:
 //   Data Source=127.0.0.1,1433;Initial Catalog=VellevanX;User ID=sa;Password=standin;MultipleActiveResultSets=True
 // Conventions for db/*.sql:
