@@ -36,6 +36,9 @@ namespace VellevanX.Core
         public void GiftCardPageResponseTime(long ticks) { Add(ticks); }
         public void GiftCardPageSuccessCall() { Add(1); }
         public void ImageUploadCall() { Add(1); }
+        public void ImageUploadCheckCall() { Add(1); }
+        public void ImageUploadCheckResponseTime(long ticks) { Add(ticks); }
+        public void ImageUploadCheckSuccessCall() { Add(1); }
         public void ImageUploadResponseTime(long ticks) { Add(ticks); }
         public void ImageUploadSuccessCall() { Add(1); }
         public void OrderPageCall() { Add(1); }

@@ -29,7 +29,7 @@ namespace VellevanX.Core
         NO_EDIT_ON_PROJECT = 19,
         Locked = 20, PROJECT_ALREADY_CHECKEDOUT_TO_ANOTHER = 20,
         HttpStatus = 21,
-        FileHashMismatch = 22, FileHashMatchError = 22, INVALID_HASH_VALUE = 22,
+        FileHashMismatch = 22, FileHashMatchError = 22, INVALID_HASH_VALUE = 22, ReturnCodeMD5ValidationFailure = 22,
         XMLFileMissing = 23, ErrorWhileUploadingXml = 24,
         UnsupportedProductID = 25,
         SupportImageNotFound = 26, ImageNotFound = 27, ImageOutdated = 28,
@@ -41,7 +41,8 @@ namespace VellevanX.Core
         INVALID_ORDER_NUMBER = 35,
         CaptionNotFound = 36,
         BadCollaborationRequestXML = 37,
-        FILE_EMPTY = 38
+        FILE_EMPTY = 38,
+        HttpStatus400BadRequestAltCode = 400
     }
 
     /// <summary>Builds the result document every service answers.</summary>

@@ -102,7 +102,7 @@ public class DenyAd : System.Web.UI.Page
     {
         try
         {     
-            if (TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), ref accountTokenUnEncrypted, ref resultXML, true) != ReturnCodes.SUCCESS)
+            if (TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), out accountTokenUnEncrypted, out resultXML, true) != ReturnCodes.SUCCESS)
                 return false;
 
             long.TryParse(Request.Params["projectPK"], out projectID);

@@ -195,7 +195,7 @@ private async Task ProcessUploadAsync()
         {
             string acctname = string.Empty;
             if(!userProject.GetUserProjectOwner(_projectID, accountTokenUnEncrypted.token.accountID,
-                out _ownerID, out acctname))
+                ref _ownerID, ref acctname))
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);
                 return;

@@ -10,7 +10,6 @@ using System.Web.UI.HtmlControls;
 using VellevanX.Core;
 using VellevanX.Core.Utility;
 using VellevanX.Core.Objects;
-using VellevanX.Core.Schemas.UserImage;
 using VellevanX.Core.Schemas.UserProject;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Logger;
@@ -42,7 +41,7 @@ public class ViewImages : System.Web.UI.Page
         //Build thumbnail linkbuttons
         VellevanX.Core.DataAccessServices.DALUserProject test = new VellevanX.Core.DataAccessServices.DALUserProject();
         VellevanX.Core.ReturnCodes ret = VellevanX.Core.ReturnCodes._UNDEFINED_VALUE;
-        Project proj = test.GetUserProjectXML(accountTokenUnEncrypted, this._clientID, out ret);
+        Project proj = test.GetUserProjectXML(accountTokenUnEncrypted, this._clientID, ref ret);
         ImageButton[] imgFront = new ImageButton[VellevanX.Core.DataAccessServices.DALUserProject.GetProjectImagesCount(proj.images, false) + proj.pages.page.Length];
         int counter = 0;
 

@@ -1,7 +1,8 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace Core.Helpers
+namespace VellevanX.Core.Utility
 {
     /// <summary>The MD5 hashes the clients send with their files, as upper-case hex.</summary>
     public class HashHelper
@@ -15,13 +16,27 @@ namespace Core.Helpers
         {
             using (MD5 md5 = MD5.Create())
             {
-                StringBuilder hex = new StringBuilder();
-                foreach (byte b in md5.ComputeHash(data))
-                {
-                    hex.Append(b.ToString("X2"));
-                }
-                return hex.ToString();
+                return ConvertMD5ToString(md5.ComputeHash(data));
             }
+        }
+
+        public byte[] GetMD5HashFromFile(string path)
+        {
+            using (MD5 md5 = MD5.Create())
+            using (FileStream file = File.OpenRead(path))
+            {
+                return md5.ComputeHash(file);
+            }
+        }
+
+        public string ConvertMD5ToString(byte[] hash)
+        {
+            StringBuilder hex = new StringBuilder();
+            foreach (byte b in hash)
+            {
+                hex.Append(b.ToString("X2"));
+            }
+            return hex.ToString();
         }
     }
 }

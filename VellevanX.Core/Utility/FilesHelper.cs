@@ -6,14 +6,14 @@ namespace VellevanX.Core.Utility
     /// <summary>The kinds of files the clients upload.</summary>
     public enum FileTypes
     {
-        Unknown,
-        LOG,
         JPEG,
         PNG,
         TIFF,
+        LOG,
         Project,
         ClientProject,
-        NEW_PROJECT_UPLOAD
+        NEW_PROJECT_UPLOAD,
+        Unknown
     }
 
     public static class Constants
@@ -39,11 +39,14 @@ namespace VellevanX.Core.Utility
             }
         }
 
-        /// <summary>The folder {baseDirectory}{kind}/{accountID}/{installationID}/ and the file's path in it.</summary>
+        /// <summary>
+        /// The folder {baseDirectory}{kind}/{accountID}/{installationID}/ and the file's path in it; a name without an
+        /// extension gets the kind's.
+        /// </summary>
         public static void GetFilePath(string baseDirectory, string fileName, FileTypes fileType, Guid installationID, string accountID, out string folderPath, out string filePath)
         {
             folderPath = Path.Combine(baseDirectory, fileType.ToString(), accountID, installationID.ToString("N")) + Path.DirectorySeparatorChar;
-            filePath = folderPath + fileName;
+            filePath = folderPath + fileName + (Path.HasExtension(fileName) || GetFileExtension(fileType) == "" ? "" : "." + GetFileExtension(fileType));
         }
 
         /// <summary>The S3 key {prefix}{kind}/{accountID}/{installationID}/{fileName}.{extension}.</summary>

@@ -162,7 +162,7 @@ namespace Server
 					}
 					else
 					{
-						VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "UserProjectThumbnailUpload: Hash file mismatch. Calculated: <" + cHash + "> Received: <" + this._fileHash + ">", EventLogEntryType.Warning, (int)Events.AttentionRequired, (short)Category.None);
+						VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "UserProjectThumbnailUpload: Hash file mismatch. Calculated: <" + cHash + "> Received: <" + this._fileHash + ">", EventLogEntryType.Warning, (int)VellevanX.Core.Logger.Events.AttentionRequired, (short)Category.None);
 						this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnCodeMD5ValidationFailure);
 					}
 				}
@@ -175,7 +175,7 @@ namespace Server
 			{
 				try
 				{
-					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)Events.AttentionRequired, (short)Category.None);
+					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)VellevanX.Core.Logger.Events.AttentionRequired, (short)Category.None);
 					this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnCodeUnknown);
 				}
 				catch
@@ -301,7 +301,7 @@ namespace Server
 			{
 				try
 				{
-					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)Events.AttentionRequired, (short)Category.None);
+					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)VellevanX.Core.Logger.Events.AttentionRequired, (short)Category.None);
 				}
 				catch
 				{
@@ -326,7 +326,7 @@ namespace Server
 			string globalCacheDirectory = Pilot.Access["globalCacheDirectory"];
 			string fullPath = string.Empty;
 			string filePath = string.Empty;
-			FilesHelper.GetFilePath(globalCacheDirectory, this._clientID.ToString("N"), this._fileType, this._installationID, this._ownerID, ref filePath, ref fullPath);
+			FilesHelper.GetFilePath(globalCacheDirectory, this._clientID.ToString("N"), this._fileType, this._installationID, this._ownerID, out filePath, out fullPath);
 			if (!Directory.Exists(filePath))
 			{
 				Directory.CreateDirectory(filePath);
