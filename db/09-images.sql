@@ -57,6 +57,7 @@ CREATE FUNCTION vellevanx.registernewimage(ownerid varchar, clientid varchar, fi
     thirdpartyuploadprojectpk bigint DEFAULT NULL, userimagepktoupdate bigint DEFAULT NULL, imageexif text DEFAULT NULL,
     OUT userimagepk bigint)
 LANGUAGE plpgsql AS $$
+#variable_conflict use_column
 DECLARE img bigint;
 BEGIN
     INSERT INTO images (clientid) VALUES (registernewimage.clientid) ON CONFLICT (clientid) DO NOTHING;
@@ -138,15 +139,77 @@ CREATE TABLE serverresources (
     UNIQUE (clientid, assettype, producttype)
 );
 
--- The ads that parents buy in a yearbook: the ad's own project and the project it goes in, the parent's
+CREATE FUNCTION vellevanx.saveserverresource(clientid varchar, assettype int, producttype int, ownerid varchar, name varchar, projectid varchar,
+    url varchar, lowres varchar, thumbnail varchar, hash varchar, categories varchar, tags varchar, designer varchar, editor varchar)
+RETURNS void LANGUAGE sql AS $$
+    INSERT INTO serverresources (clientid, assettype, producttype, ownerid, name, projectid, url, lowresurl, thumbnailurl, filehash, categories, tags, designername, editorname)
+    VALUES (clientid, assettype, producttype, ownerid, name, projectid, url, lowres, thumbnail, hash, categories, tags, designer, editor)
+    ON CONFLICT ON CONSTRAINT serverresources_clientid_assettype_producttype_key DO UPDATE SET ownerid = EXCLUDED.ownerid, name = EXCLUDED.name,
+        projectid = EXCLUDED.projectid, url = EXCLUDED.url, lowresurl = EXCLUDED.lowresurl, thumbnailurl = EXCLUDED.thumbnailurl,
+        filehash = EXCLUDED.filehash, categories = EXCLUDED.categories, tags = EXCLUDED.tags, designername = EXCLUDED.designername,
+        editorname = EXCLUDED.editorname, created = LOCALTIMESTAMP
+$$;
+
+-- The images of the latest version of a user's project (not its server resources) that the user's image cache
+-- holds; a row of nulls when it holds none of them, no row when the user has no such project.
+CREATE FUNCTION vellevanx.getuserprojectimages(projectid uuid, userid uuid)
+RETURNS TABLE (clientid varchar, filepath varchar, largepath varchar, previewpath varchar, thumbnailpath varchar, filehash varchar,
+               quality int, filesize int, updated timestamp)
+LANGUAGE plpgsql STABLE AS $$
+#variable_conflict use_column
+DECLARE doc xml;
+BEGIN
+    SELECT v.projectxml INTO doc FROM userprojects p JOIN userprojectversions v ON v.userprojectpk = p.userprojectpk
+    WHERE p.clientid = getuserprojectimages.projectid AND p.userid = getuserprojectimages.userid ORDER BY v.versionnumber DESC LIMIT 1;
+    IF NOT FOUND THEN
+        RETURN;
+    END IF;
+    RETURN QUERY SELECT c.clientid, c.filepath, c.largepath, c.previewpath, c.thumbnailpath, c.filehash, c.quality, c.filesize, c.updated
+        FROM unnest(xpath('/Project/images/image[not(@isServerResource="true")]/@id', doc)) i(id)
+        JOIN userimagecache c ON c.clientid = replace(lower(i.id::text), '-', '') AND c.ownerid = replace(getuserprojectimages.userid::text, '-', '');
+    IF NOT FOUND THEN
+        RETURN NEXT;
+    END IF;
+END
+$$;
+
+-- The thumbnail (bucket/key) of each project, for the editor and for SC uploads.
+CREATE TABLE userprojectthumbnails (
+    userprojectpk bigint NOT NULL,
+    issc boolean NOT NULL,
+    path varchar(600) NOT NULL,
+    updated timestamp NOT NULL DEFAULT LOCALTIMESTAMP,
+    PRIMARY KEY (userprojectpk, issc)
+);
+CREATE FUNCTION vellevanx.updateuserprojectthumbnail(projectid bigint, issc boolean, path varchar) RETURNS void
+LANGUAGE sql AS $$
+    INSERT INTO userprojectthumbnails (userprojectpk, issc, path) VALUES (projectid, issc, path)
+    ON CONFLICT (userprojectpk, issc) DO UPDATE SET path = EXCLUDED.path, updated = LOCALTIMESTAMP
+$$;
+
+-- The ads that parents buy in a yearbook: the ad's own project and the yearbook project it goes in, the parent's
 -- address, its state (S submitted, D denied, E exported) and the reason of a denial.
 CREATE TABLE projectads (
     projectadpk serial PRIMARY KEY,
     projectpk bigint NOT NULL,
-    parentprojectpk bigint NOT NULL,
+    yearbookprojectpk bigint NOT NULL,
     parentemail varchar(200) NOT NULL,
     parentname varchar(200) NOT NULL DEFAULT '',
     status char(1) NOT NULL DEFAULT 'S',
     denyreason text,
     exported timestamp
 );
+
+-- Exports the submitted ads of a yearbook project that the account owns: answers how many, or -1 when it doesn't own it.
+CREATE FUNCTION vellevanx.exportprojectads(projectpk bigint, accountid uuid) RETURNS int
+LANGUAGE plpgsql AS $$
+DECLARE n int;
+BEGIN
+    IF NOT EXISTS (SELECT 1 FROM userprojects p WHERE p.userprojectpk = $1 AND p.userid = $2) THEN
+        RETURN -1;
+    END IF;
+    UPDATE projectads a SET status = 'E', exported = LOCALTIMESTAMP WHERE a.yearbookprojectpk = $1 AND a.status = 'S';
+    GET DIAGNOSTICS n = ROW_COUNT;
+    RETURN n;
+END
+$$;

@@ -60,7 +60,9 @@ for js in "$root"/stubs/*.js; do
   [ -f "$js" ] && start "$(basename "$js" .js)" node "$js"
 done
 
-start fastcgi env MONO_EVENTLOG_TYPE="local:$RUN/eventlog" MONO_IOMAP=all \
+# Magick.NET's native library carries its own GLib: it must be loaded before the system's, which libgdiplus brings
+magick="$root/src/bin/libMagick.Native-Q8-$(uname -m | sed 's/x86_64/x64/; s/aarch64/arm64/').dll.so"
+start fastcgi env MONO_EVENTLOG_TYPE="local:$RUN/eventlog" MONO_IOMAP=all LD_LIBRARY_PATH="$root/src/bin" LD_PRELOAD="$magick" \
   fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000 /printlog=false
 sed -e "s|@RUN@|$RUN|g" -e "s|@SRC@|$root/src|g" "$root/scripts/nginx.conf" >"$RUN/nginx.conf"
 start nginx nginx -c "$RUN/nginx.conf" -g 'daemon off;'

@@ -37,7 +37,7 @@ public partial class FixMissingImage : System.Web.UI.Page
 
     protected void Page_Load(object sender, System.EventArgs e)
     {
-        RegisterAsyncTask(new PageAsyncTask(PageTask));
+        RegisterAsyncTask(AsyncPageTask.Create(PageTask));
     }
 
     async Task PageTask()

@@ -173,7 +173,7 @@ public class UploadImageThumbnail : System.Web.UI.Page
     protected void Page_Load(object sender, EventArgs e)
     {
         // Create async task to process the request.
-        RegisterAsyncTask(new PageAsyncTask(ProcessUploadAsync));
+        RegisterAsyncTask(AsyncPageTask.Create(ProcessUploadAsync));
     }
 private async Task ProcessUploadAsync()
 {

@@ -88,7 +88,7 @@ public class UserImageUpload : System.Web.UI.Page
 
 	protected void Page_Load(object sender, System.EventArgs e)
 	{
-		this.RegisterAsyncTask(new PageAsyncTask(this.ProcessUploadAsync));
+		this.RegisterAsyncTask(AsyncPageTask.Create(this.ProcessUploadAsync));
 	}
 
 	private async Task ProcessUploadAsync()

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -91,12 +92,7 @@ namespace VellevanX.Core.DataAccessServices
             string thumbnailUrl, byte[] md5, string categories, string tags, string designerName, string editorName)
         {
             using (SqlConnection conn = DBConn())
-            using (SqlCommand command = new SqlCommand(
-                "INSERT INTO serverresources (clientid, assettype, producttype, ownerid, name, projectid, url, lowresurl, thumbnailurl, filehash, categories, tags, designername, editorname) " +
-                "VALUES (@clientID, @assetType, @productType, @ownerID, @name, @projectID, @url, @lowres, @thumbnail, @hash, @categories, @tags, @designer, @editor) " +
-                "ON CONFLICT (clientid, assettype, producttype) DO UPDATE SET ownerid = EXCLUDED.ownerid, name = EXCLUDED.name, projectid = EXCLUDED.projectid, url = EXCLUDED.url, " +
-                "lowresurl = EXCLUDED.lowresurl, thumbnailurl = EXCLUDED.thumbnailurl, filehash = EXCLUDED.filehash, categories = EXCLUDED.categories, tags = EXCLUDED.tags, " +
-                "designername = EXCLUDED.designername, editorname = EXCLUDED.editorname, created = LOCALTIMESTAMP", conn))
+            using (SqlCommand command = new SqlCommand("VellevanX.SaveServerResource", conn) { CommandType = CommandType.StoredProcedure })
             {
                 foreach (var p in new (string, object)[] { ("@clientID", clientID), ("@assetType", assetType), ("@productType", productType), ("@ownerID", ownerID),
                     ("@name", name), ("@projectID", projectID), ("@url", url), ("@lowres", lowresUrl), ("@thumbnail", thumbnailUrl),

@@ -45,6 +45,12 @@ namespace Affirma.ThreeSharp.Wrapper
             Put(request, isPublic);
         }
 
+        /// <summary>Stores a file as an object; its MD5 hash, when given, is checked by S3.</summary>
+        public void AddFileObject(string bucketName, string keyName, string localfile, bool isPublic, byte[] md5Hash, int retries)
+        {
+            AddFileObject(bucketName, keyName, localfile, isPublic, md5Hash == null ? null : BitConverter.ToString(md5Hash).Replace("-", ""), retries);
+        }
+
         private void Put(PutObjectRequest request, bool isPublic)
         {
             request.UseChunkEncoding = false;
