@@ -10,8 +10,6 @@ namespace Core.Helpers
     /// <summary>Resizing and saving of uploaded images (System.Drawing).</summary>
     public static class ImageUtil
     {
-        private const int OrientationTag = 0x0112;
-
         /// <summary>Whether a stream holds a TIFF image (its first bytes "II*\0" or "MM\0*"); the stream's position stays.</summary>
         public static bool IsTiff(Stream stream)
         {
@@ -24,8 +22,8 @@ namespace Core.Helpers
                                  || (head[0] == 0x4D && head[1] == 0x4D && head[2] == 0 && head[3] == 0x2A));
         }
 
-        /// <summary>A copy of an image drawn at a size; keepProperties carries its metadata over, but for the orientation.</summary>
-        public static Image ResizeImage(Image image, Size size, bool highQuality, bool keepProperties)
+        /// <summary>A copy of an image drawn at a size; keepResolution keeps its dots per inch (for print).</summary>
+        public static Image ResizeImage(Image image, Size size, bool highQuality, bool keepResolution)
         {
             Bitmap resized = new Bitmap(Math.Max(1, size.Width), Math.Max(1, size.Height), PixelFormat.Format24bppRgb);
             using (Graphics graphics = Graphics.FromImage(resized))
@@ -35,12 +33,9 @@ namespace Core.Helpers
                 graphics.PixelOffsetMode = highQuality ? PixelOffsetMode.HighQuality : PixelOffsetMode.Default;
                 graphics.DrawImage(image, 0, 0, resized.Width, resized.Height);
             }
-            if (keepProperties)
+            if (keepResolution && image.HorizontalResolution > 0 && image.VerticalResolution > 0)
             {
-                foreach (PropertyItem item in image.PropertyItems.Where(p => p.Id != OrientationTag))
-                {
-                    resized.SetPropertyItem(item);
-                }
+                resized.SetResolution(image.HorizontalResolution, image.VerticalResolution);
             }
             return resized;
         }
@@ -57,19 +52,19 @@ namespace Core.Helpers
             return new Size(Math.Max(1, (int)Math.Round(size.Width * scale)), Math.Max(1, (int)Math.Round(size.Height * scale)));
         }
 
-        /// <summary>Saves an image in a format (JPEG at a quality); overwrite false keeps a file that is already there.</summary>
+        /// <summary>Saves an image in a format (a JPEG at a quality); overwrite false keeps a file that is already there.</summary>
         public static bool SaveImage(Image image, string path, ImageFormat format, int quality, bool overwrite)
         {
             if (!overwrite && File.Exists(path))
             {
                 return false;
             }
-            ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().FirstOrDefault(c => c.FormatID == format.Guid);
-            if (codec == null)
+            if (format.Guid != ImageFormat.Jpeg.Guid)
             {
-                image.Save(path, ImageFormat.Png);
+                image.Save(path, format);
                 return true;
             }
+            ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
             using (EncoderParameters parameters = new EncoderParameters(1))
             {
                 parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)quality);

@@ -93,7 +93,11 @@ namespace Aurigma.GraphicsMill
                 IColorProfile profile = Image.GetColorProfile();
                 return profile == null ? null : new ColorProfile(profile);
             }
-            set { Image.SetProfile(value.Profile, ColorTransformMode.HighRes); }
+            set
+            {
+                Image.RemoveProfile("icc");
+                Image.SetProfile(value.Profile);
+            }
         }
 
         public ColorManagement ColorManagement { get; }
