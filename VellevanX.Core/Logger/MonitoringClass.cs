@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-namespace VellevanX.Core
+namespace VellevanX.Core.Logger
 {
     /// <summary>
     /// The services' performance counters: calls, successful calls and the response time (in

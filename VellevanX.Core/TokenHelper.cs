@@ -1,38 +1,8 @@
 using System;
-using System.Xml.Serialization;
+using VellevanX.Core.DataAccessServices;
 
 namespace VellevanX.Core
 {
-    /// <summary>What an account's token says; the token the clients hold is this, encrypted (DALAccount.GetEncryptedToken).</summary>
-    [XmlRoot("AccountToken")]
-    public class AccountToken
-    {
-        public AccountTokenToken token = new AccountTokenToken();
-    }
-
-    public class AccountTokenToken
-    {
-        public string accountID;
-        public string installationID;
-        public string email;
-        public int specialOps;
-        public DateTime creationTimestamp;
-        public string ipAddress;
-        public string password;
-    }
-
-    /// <summary>What an account may do besides editing its own projects.</summary>
-    [Flags]
-    public enum SpecialOpsFlags
-    {
-        None = 0,
-        AllowAltBackgrounds = 1,
-        addlayout = 2,
-        accessMetadataSite = 4,
-        UploadTheme = 8,
-        DownloadVersion = 16
-    }
-
     public static class TokenHelper
     {
         /// <summary>
