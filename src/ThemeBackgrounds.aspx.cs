@@ -6,7 +6,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using VellevanX.Core;
 using VellevanX.Core.DataAccessServices;
-using VellevanX.Core.Objects.MdsItems;
 using Core.Helpers;
 using System.Configuration;
 

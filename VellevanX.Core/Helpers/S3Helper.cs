@@ -63,13 +63,20 @@ namespace VellevanX.Core.Helpers
             });
         }
 
+        /// <summary>Copies a key to another; nothing when the source key is not there (no file to back up yet).</summary>
         public void CopyObject(string sourceBucket, string sourceKey, string destinationBucket, string destinationKey, int retries, double delaySeconds, bool isPublic)
         {
-            Retry(retries, delaySeconds, () => client.CopyObject(new CopyObjectRequest
+            try
             {
-                SourceBucket = sourceBucket, SourceKey = sourceKey, DestinationBucket = destinationBucket, DestinationKey = destinationKey,
-                CannedACL = isPublic ? S3CannedACL.PublicRead : S3CannedACL.Private
-            }));
+                Retry(retries, delaySeconds, () => client.CopyObject(new CopyObjectRequest
+                {
+                    SourceBucket = sourceBucket, SourceKey = sourceKey, DestinationBucket = destinationBucket, DestinationKey = destinationKey,
+                    CannedACL = isPublic ? S3CannedACL.PublicRead : S3CannedACL.Private
+                }));
+            }
+            catch (AmazonS3Exception ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
+            {
+            }
         }
 
         public void DeleteObject(string bucket, string key, int retries, double delaySeconds)
@@ -112,7 +119,7 @@ namespace VellevanX.Core.Helpers
                     action();
                     return;
                 }
-                catch (AmazonS3Exception) when (attempt < retries)
+                catch (AmazonS3Exception ex) when (attempt < retries && ex.StatusCode != System.Net.HttpStatusCode.NotFound)
                 {
                     Thread.Sleep(TimeSpan.FromSeconds(delaySeconds));
                 }

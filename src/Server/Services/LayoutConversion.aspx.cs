@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlClient;
 
 using VellevanX.Core;
-using VellevanX.Core.Extensions;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Utility;
 using VellevanX.Core.Helpers;

@@ -8,7 +8,6 @@ using System.Web;
 using System.Xml.Linq;
 
 using VellevanX.Core;
-using VellevanX.Core.Extensions;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Utility;
 using VellevanX.Core.Helpers;
@@ -53,7 +52,7 @@ namespace Server.Services
                     if (String.IsNullOrEmpty(clientTypeId)) throw new ArgumentException("A required argument is missing.", "clientTypeId");
                     if (String.IsNullOrEmpty(layout)) throw new ArgumentException("A required argument is missing.", "layout");
 
-                    account = Account.GetDecryptedToken(token);
+                    account = VellevanX.Core.Objects.Account.GetDecryptedToken(token);
                     if (account == null || account.token.accountID == null)
                     {
                         throw new InvalidDataException("The submitted account token is invalid.");

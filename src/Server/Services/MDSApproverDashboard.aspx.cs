@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml.Linq;
 
 using VellevanX.Core;
-using VellevanX.Core.Extensions;
 using VellevanX.Core.Helpers;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Utility;

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Xml.Linq;
 
 using VellevanX.Core;
-using VellevanX.Core.Extensions;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Utility;
 using VellevanX.Core.Helpers;

@@ -6,6 +6,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Xml.Linq;
+using VellevanX.Core;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Objects;
@@ -61,7 +62,7 @@ namespace Server.Services.Layouts
                         if (string.IsNullOrEmpty(version))
                             throw new ArgumentException("A required argument is missing.", "version");
 
-                        LayoutHelper.Publish(Request, "UpdateTypeLayoutStatus", type, version);
+                        LayoutHelper.Publish(Request, "UpdateMDSLayoutStatus", type, version);
                     }
 
                     rootElement.Add(new XElement("Result", "0"));

@@ -13,8 +13,8 @@ using VellevanX.Core.Helpers;
 using System.Xml.Serialization;
 
 using VellevanX.Core.DBContext;
+using VellevanX.Core;
 using VellevanX.Core.DataAccessServices;
-using VellevanX.Core.Services;
 using Amazon;
 
 namespace Server.Services.Themes

@@ -1,3 +1,4 @@
+using VellevanX.Core;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.DBContext;
 using VellevanX.Core.Logger;
