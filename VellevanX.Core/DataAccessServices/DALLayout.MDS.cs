@@ -13,7 +13,7 @@ namespace VellevanX.Core.DataAccessServices
 
         /// <summary>
         /// &lt;Layouts&gt; of a client type (type) in a layout category (id), either empty for all: the layouts the editor
-        /// submitted (TypeLayout documents) and the MDS layouts (published ones only when activeOnly).
+        /// submitted (TypeLayout documents; once made MDS layouts, shown as those) and the MDS layouts (published ones only when activeOnly).
         /// </summary>
         public string GetAvailableLayoutsXML(string lang, string type, string id, bool activeOnly)
         {
@@ -22,7 +22,7 @@ namespace VellevanX.Core.DataAccessServices
             XElement layouts = new XElement("Layouts");
             DALDesignQuery.Each("SELECT layoutdocument(l.layoutpk)::text FROM layouts l WHERE (@p0 = -1 OR l.clienttypeid = @p0) " +
                 "AND (@p1 = -1 OR EXISTS (SELECT 1 FROM layoutcategorylayouts c WHERE c.layoutpk = l.layoutpk AND c.layoutcategorypk = @p1)) " +
-                "AND NOT EXISTS (SELECT 1 FROM mdslayouts m WHERE m.id = l.layoutpk) ORDER BY l.created",
+                "AND NOT EXISTS (SELECT 1 FROM mdslayouts m WHERE m.id = l.layoutpk" + (activeOnly ? " AND m.status = 'P'" : "") + ") ORDER BY l.created",
                 r => layouts.Add(XElement.Parse(r.GetString(0))), clientType, category);
             AddMDSLayouts(layouts, "(@p0 = -1 OR clienttypeid = @p0) AND (@p1 = -1 OR @p1 IN (categorypk, subcategorypk))" + (activeOnly ? " AND status = 'P'" : ""),
                 clientType, category);

@@ -1,0 +1,15 @@
+using VellevanX.Core.DataAccessServices;
+
+namespace VellevanX.Core.Objects
+{
+    public partial class UserImage
+    {
+        /// <summary>Loads the stored file of the image with that client id held by the account with that email; false when there is none.</summary>
+        public bool GetUserImageByEmailAddressAndClientID(string emailAddress, string clientID)
+        {
+            FilePath = (string)DALDesignQuery.Scalar("SELECT i.filepath FROM images i JOIN accounts a ON a.accountid = i.accountid " +
+                "WHERE lower(a.email) = lower(@p0) AND i.clientid = @p1", emailAddress, clientID);
+            return FilePath != null;
+        }
+    }
+}
