@@ -9,7 +9,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Xml.Linq;
 using Core.Helpers;
-using VellevanX.Core;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Objects;

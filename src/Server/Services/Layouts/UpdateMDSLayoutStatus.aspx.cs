@@ -6,7 +6,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Xml.Linq;
-using VellevanX.Core;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Objects;

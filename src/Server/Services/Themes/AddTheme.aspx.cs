@@ -13,7 +13,6 @@ using VellevanX.Core.Helpers;
 using System.Xml.Serialization;
 
 using VellevanX.Core.DBContext;
-using VellevanX.Core;
 using VellevanX.Core.DataAccessServices;
 using Amazon;
 

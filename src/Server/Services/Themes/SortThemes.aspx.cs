@@ -1,4 +1,3 @@
-using VellevanX.Core;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.DBContext;
 using VellevanX.Core.Logger;
