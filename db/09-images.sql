@@ -19,10 +19,13 @@ INSERT INTO s3buckets VALUES
     (4, 'vellevan-userimages', 'images/', 'S3RVER', 'S3RVER', 'YB', 0, 3),
     (5, 'vellevan-public-images', '', 'S3RVER', 'S3RVER', 'YB', 1, NULL);
 
--- An image, by its client id (N form), and the accounts that hold it.
+-- An image, by its client id (N form), with the account that first stored it and its main file (bucket/key), and
+-- the accounts that hold it.
 CREATE TABLE images (
     pk bigserial PRIMARY KEY,
-    clientid varchar(32) NOT NULL UNIQUE
+    clientid varchar(32) NOT NULL UNIQUE,
+    accountid uuid,
+    filepath varchar(500)
 );
 CREATE TABLE accountimages (
     pk serial PRIMARY KEY,
@@ -60,8 +63,12 @@ LANGUAGE plpgsql AS $$
 #variable_conflict use_column
 DECLARE img bigint;
 BEGIN
-    INSERT INTO images (clientid) VALUES (registernewimage.clientid) ON CONFLICT (clientid) DO NOTHING;
+    INSERT INTO images (clientid, accountid) VALUES (registernewimage.clientid, registernewimage.ownerid::uuid) ON CONFLICT (clientid) DO NOTHING;
     SELECT i.pk INTO img FROM images i WHERE i.clientid = registernewimage.clientid;
+    IF registernewimage.imagetype = 0 THEN
+        UPDATE images i SET filepath = b.name || '/' || registernewimage.filename FROM s3buckets b
+        WHERE i.pk = img AND b.bucketid = registernewimage.bucketid;
+    END IF;
     IF NOT EXISTS (SELECT 1 FROM accountimages a WHERE a.accountid = registernewimage.ownerid AND a.imagepk = img) THEN
         INSERT INTO accountimages (accountid, imagepk) VALUES (registernewimage.ownerid, img);
     END IF;

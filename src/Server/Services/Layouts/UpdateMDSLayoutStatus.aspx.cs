@@ -61,7 +61,7 @@ namespace Server.Services.Layouts
                         if (string.IsNullOrEmpty(version))
                             throw new ArgumentException("A required argument is missing.", "version");
 
-                        LayoutHelper.Publish(Request, "UpdateTypeLayoutStatus", type, version);
+                        LayoutHelper.Publish(Request, "UpdateMDSLayoutStatus", type, version);
                     }
 
                     rootElement.Add(new XElement("Result", "0"));

@@ -14,7 +14,6 @@ using System.Xml.Serialization;
 
 using VellevanX.Core.DBContext;
 using VellevanX.Core.DataAccessServices;
-using VellevanX.Core.Services;
 using Amazon;
 
 namespace Server.Services.Themes
