@@ -44,6 +44,9 @@ namespace VellevanX.Core
         public void OrderPrintsPageCall() { Add(1); }
         public void OrderPrintsPageResponseTime(long ticks) { Add(ticks); }
         public void OrderPrintsPageSuccessCall() { Add(1); }
+        public void ProjectCheckCall() { Add(1); }
+        public void ProjectCheckResponseTime(long ticks) { Add(ticks); }
+        public void ProjectCheckSuccessCall() { Add(1); }
         public void ProjectCollaborationAcceptRequestCall() { Add(1); }
         public void ProjectCollaborationAcceptRequestResponseTime(long ticks) { Add(ticks); }
         public void ProjectCollaborationAcceptRequestSuccessCall() { Add(1); }
@@ -95,6 +98,14 @@ namespace VellevanX.Core
         public void ProjectUnPublishCall() { Add(1); }
         public void ProjectUnPublishResponseTime(long ticks) { Add(ticks); }
         public void ProjectUnPublishSuccessCall() { Add(1); }
+        public void ProjectUploadCall() { Add(1); }
+        public void ProjectUploadResponseTime(long ticks) { Add(ticks); }
+        public void ProjectUploadSuccessCall() { Add(1); }
         public void ProjectViewCall() { Add(1); }
+
+        private readonly long started = System.Diagnostics.Stopwatch.GetTimestamp();
+
+        /// <summary>The ticks since this counter set was made.</summary>
+        public long ElapsedTicks() { return System.Diagnostics.Stopwatch.GetTimestamp() - started; }
     }
 }

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Core.Helpers;
 
 using VellevanX.Core;
-using VellevanX.Core.Exceptions;
 using VellevanX.Core.Logger;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Utility;
@@ -138,7 +137,7 @@ public class UserProjectUpload : System.Web.UI.Page
 
         var hashHelper = new HashHelper();
         hashHelper.ComputeHashFromString(xmlContent);
-        var project = XMLValidator.FromXML<Project>(xmlContent, false);
+        var project = XMLValidator.FromXML<VellevanX.Core.Schemas.UserProject.Project>(xmlContent, false);
 
         userProject.PurgeCachedProject(projectOwner, project.id);
         userProject.CommitUserProject(project, _accessAnyWhere, _advisorRole, _autoPublish, projectOwner, accountTokenUnEncrypted.token.installationID, out userProjectPK, out returnCode);
@@ -170,7 +169,7 @@ public class UserProjectUpload : System.Web.UI.Page
                 projectID = long.Parse(varValue);
             }
 
-            if (TokenHelper.CheckToken(Request.Params["token"], _installationID, ref accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.Success)
+            if (TokenHelper.CheckToken(Request.Params["token"], _installationID, out accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.Success)
             {
                 return false;
             }

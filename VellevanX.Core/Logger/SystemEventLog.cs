@@ -52,6 +52,11 @@ namespace VellevanX.Core.Logger
             Write(source, ex.ToString(), EventLogEntryType.Error, (int)eventID, category);
         }
 
+        public static void WriteException(string source, string message, Exception ex)
+        {
+            Write(source, message + "\n" + ex, EventLogEntryType.Error, DefaultEventID, 0);
+        }
+
         public static void WriteException(string source, string message, Exception ex, int eventID)
         {
             Write(source, message + "\n" + ex, EventLogEntryType.Error, eventID, 0);

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions; // Required for Regex
 using System.Web.SessionState;
-using VellevanX.Core.ORM.main;
 using System.Security.Cryptography;
 using VellevanX.Core;
 using System.Diagnostics;
@@ -12,7 +11,6 @@ using System.Web;
 using System.Text;
 using VellevanX.Core.Helpers;
 using VellevanX.Core.Utility;
-using VellevanX.Core.WebServices;
 using VellevanX.Core.DataAccessServices;
 
 namespace Server

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions; // Required for Regex
 using System.Web.SessionState;
-using VellevanX.Core.ORM.main;
 using System.Security.Cryptography;
 using VellevanX.Core;
 using System.Web.UI.WebControls;
@@ -10,7 +9,6 @@ using VellevanX.Core.Logger;
 using System.Web;
 using VellevanX.Core.Helpers;
 using VellevanX.Core.Utility;
-using VellevanX.Core.WebServices;
 using VellevanX.Core.DataAccessServices;
 
 namespace Server

@@ -14,8 +14,6 @@ using VellevanX.Core.Utility;
 using VellevanX.Core.Objects;
 using VellevanX.Core.Schemas.RendererJob;
 using VellevanX.Core.DataAccessServices;
-using VellevanX.Core.Schemas.ProjectData;
-using VellevanX.Core.EditorHelpers;
 
 namespace ServerImport
 {
