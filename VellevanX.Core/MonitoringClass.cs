@@ -87,6 +87,9 @@ namespace VellevanX.Core
         public void ProjectSectionCheckoutResponseTime(long ticks) { Add(ticks); }
         public void ProjectSectionCheckoutSuccessCall() { Add(1); }
         public void ProjectShareCall() { Add(1); }
+        public void ProjectShareHistoryCall() { Add(1); }
+        public void ProjectShareHistoryResponseTime(long ticks) { Add(ticks); }
+        public void ProjectShareHistorySuccessCall() { Add(1); }
         public void ProjectShareListCall() { Add(1); }
         public void ProjectShareListResponseTime(long ticks) { Add(ticks); }
         public void ProjectShareListSuccessCall() { Add(1); }

@@ -131,7 +131,7 @@ public class UserProjectAcceptCollaborationRequest : System.Web.UI.Page
             _installationID = new Guid(Request.Params["installationID"]);
 
 
-            if (TokenHelper.CheckToken(Request.Params["token"], _installationID, ref accountTokenUnEncrypted, ref resultXML, true) != ReturnCodes.SUCCESS)
+            if (TokenHelper.CheckToken(Request.Params["token"], _installationID, out accountTokenUnEncrypted, out resultXML, true) != ReturnCodes.SUCCESS)
                 return false;
 
             value = Request.Params["invitationID"];
@@ -163,7 +163,7 @@ public class UserProjectAcceptCollaborationRequest : System.Web.UI.Page
         string uploadCache = Pilot.Access["globalCacheDirectory"];
         string filename = string.Empty;
         string directoryName = string.Empty;
-        FilesHelper.GetFilePath(uploadCache, id.ToString("N"), FileTypes.NEW_PROJECT_UPLOAD, _installationID, accountTokenUnEncrypted.token.accountID, ref directoryName, ref filename);
+        FilesHelper.GetFilePath(uploadCache, id.ToString("N"), FileTypes.NEW_PROJECT_UPLOAD, _installationID, accountTokenUnEncrypted.token.accountID, out directoryName, out filename);
         if (!Directory.Exists(directoryName))
         {
             Directory.CreateDirectory(directoryName);

@@ -138,7 +138,7 @@ public class UserProjectCollaborationTeamEdit : System.Web.UI.Page
             _installationID = new Guid(Request.Params["installationID"]).ToString("N");
 
 
-            if (TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(_installationID), ref accountTokenUnEncrypted, ref resultXML, false) != ReturnCodes.SUCCESS)
+            if (TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(_installationID), out accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.SUCCESS)
                 return false;
 
 

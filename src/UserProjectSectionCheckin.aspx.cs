@@ -136,7 +136,7 @@ public class UserProjectSectionCheckin : System.Web.UI.Page
             _installationID = new Guid(Request.Params["installationID"]).ToString("N");
 
 
-            if (TokenHelper.CheckToken(Request.Params["token"], new Guid(_installationID), ref accountTokenUnEncrypted, ref resultXML, false) != ReturnCodes.SUCCESS)
+            if (TokenHelper.CheckToken(Request.Params["token"], new Guid(_installationID), out accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.SUCCESS)
                 return false;
 
 

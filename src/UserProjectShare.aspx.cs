@@ -6,7 +6,6 @@ using System.Text;
 using Newtonsoft.Json;
 
 using VellevanX.Core;
-using VellevanX.Core.Exceptions;
 using VellevanX.Core.Logger;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Utility;
@@ -123,7 +122,7 @@ public class UserProjectShare : System.Web.UI.Page
         {
             string varValue = string.Empty;
             
-            var caResult = TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), ref accountTokenUnEncrypted, out resultXML, true);
+            var caResult = TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), out accountTokenUnEncrypted, out resultXML, true);
             if (caResult != ReturnCodes.Success)
             {
                 return false;
@@ -150,7 +149,7 @@ public class UserProjectShare : System.Web.UI.Page
                 {
                     var captchaResult = new WebClient().DownloadString(
                         String.Format(
-                            "https://www.google.com/recaptcha/api/siteverify?secret={0}&response={1}",
+                            Pilot.Access["captchaVerifyURL"] + "?secret={0}&response={1}",
                             Pilot.Access["captchaSecret"], Request.Params["response"]));
                     var ret = JsonConvert.DeserializeObject<CaptchaResponse>(captchaResult.ToString());
 

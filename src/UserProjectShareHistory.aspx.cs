@@ -104,7 +104,7 @@ public class UserProjectShareHistory : System.Web.UI.Page
             }
             _installationID = new Guid(Request.Params["installationID"]);
 
-            if (TokenHelper.CheckToken(Request.Params["token"], _installationID, ref accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.Success)
+            if (TokenHelper.CheckToken(Request.Params["token"], _installationID, out accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.Success)
             {
                 return false;
             }

@@ -65,7 +65,7 @@ namespace ServerImport
 				{
 					try
 					{
-						VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)Events.AttentionRequired, (short)Category.None);
+						VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)VellevanX.Core.Logger.Events.AttentionRequired, (short)Category.None);
 						this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnCodeInvalidPostFormat);
 					}
 					catch
@@ -93,7 +93,7 @@ namespace ServerImport
 			{
 				try
 				{
-					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)Events.AttentionRequired, (short)Category.None);
+					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)VellevanX.Core.Logger.Events.AttentionRequired, (short)Category.None);
 					this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnCodeUnknown);
 				}
 				catch
@@ -141,7 +141,7 @@ namespace ServerImport
 				this._installationID = new System.Guid(Request.Params["installationID"]);
 
 				//get the token to identify the account
-				if (TokenHelper.CheckToken(Request.Params["token"], this._installationID, ref this.accountTokenUnEncrypted, ref this.resultXML, false) != ReturnCodes.ReturnCodeSuccess)
+				if (TokenHelper.CheckToken(Request.Params["token"], this._installationID, out this.accountTokenUnEncrypted, out this.resultXML, false) != ReturnCodes.ReturnCodeSuccess)
 				{
 					return false;
 				}
@@ -152,7 +152,7 @@ namespace ServerImport
 			{
 				try
 				{
-					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)Events.AttentionRequired, (short)Category.None);
+					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)VellevanX.Core.Logger.Events.AttentionRequired, (short)Category.None);
 				}
 				catch
 				{

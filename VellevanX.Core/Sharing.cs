@@ -1,0 +1,19 @@
+namespace VellevanX.Core
+{
+    /// <summary>The kinds of proof render a project's owner can ask for.</summary>
+    public enum ProofType
+    {
+        PDF = 0,
+        Pages = 1,
+        Print = 2
+    }
+}
+
+namespace VellevanX.Core.Helpers
+{
+    /// <summary>The answer of reCAPTCHA's siteverify.</summary>
+    public class CaptchaResponse
+    {
+        public bool Success { get; set; }
+    }
+}
