@@ -81,7 +81,7 @@ namespace VellevanX.Core.DataAccessServices
                 return null;
             }
             Project project = XMLValidator.FromXML<Project>((string)share["projectxml"]);
-            ProjectPage[] pages = project.pages == null ? new ProjectPage[0] : project.pages.page;
+            ProjectPagesPage[] pages = project.pages == null ? new ProjectPagesPage[0] : project.pages.page;
             return new UserProjectCollateral
             {
                 numPages = pages.Length, title = project.name, style = project.style.ToString(), subtype = project.type.ToString(), cover = project.cover,

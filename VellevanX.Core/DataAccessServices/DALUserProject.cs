@@ -93,7 +93,7 @@ namespace VellevanX.Core.DataAccessServices
             IEnumerable<string> missing = useNewMethod
                 ? Proc.Rows("VellevanX.GetMissingProjectAssets", "@userID", owner, "@clientID", project.id, "@versionNumber", projectVersion)
                     .Rows.Cast<DataRow>().Select(row => (string)row[0])
-                : (project.images == null ? new ProjectImage[0] : project.images.image)
+                : (project.images == null ? new ProjectImagesImage[0] : project.images.image)
                     .Where(image => !image.isServerResource && !(bool)Proc.Scalar("VellevanX.IsUserImageRegistered", "@clientID", image.id))
                     .Select(image => image.id);
             missingAssetClientIds = new XElement("MissingAssets", missing.Select(id => new XElement("ClientID", id))).ToString(SaveOptions.DisableFormatting);

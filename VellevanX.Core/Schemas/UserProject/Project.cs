@@ -25,10 +25,10 @@ namespace VellevanX.Core.Schemas.UserProject
 
     public class ProjectPages
     {
-        [XmlElement("page")] public ProjectPage[] page = new ProjectPage[0];
+        [XmlElement("page")] public ProjectPagesPage[] page = new ProjectPagesPage[0];
     }
 
-    public class ProjectPage
+    public class ProjectPagesPage
     {
         [XmlAttribute] public string id;
         [XmlAnyElement] public XmlElement[] Any;
@@ -37,11 +37,11 @@ namespace VellevanX.Core.Schemas.UserProject
 
     public class ProjectImages
     {
-        [XmlElement("image")] public ProjectImage[] image = new ProjectImage[0];
+        [XmlElement("image")] public ProjectImagesImage[] image = new ProjectImagesImage[0];
     }
 
     /// <summary>An image the project uses: a user image by its client id, or a server resource (background...).</summary>
-    public class ProjectImage
+    public class ProjectImagesImage
     {
         [XmlAttribute] public string id;
         [XmlAttribute] public bool isServerResource;
