@@ -16,7 +16,7 @@ using SystemEventLog = VellevanX.Core.Logger.Logger.SystemEventLog;
 public class DenyAd : System.Web.UI.Page
 {
     private string resultXML = string.Empty;
-    private AccountToken accountTokenUnEncrypted;
+    private VellevanX.Core.DataAccessServices.AccountToken accountTokenUnEncrypted;
     public string denyReason = "";
     protected System.Web.UI.HtmlControls.HtmlForm form1;
 

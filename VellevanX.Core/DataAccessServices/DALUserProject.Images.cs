@@ -54,7 +54,7 @@ namespace VellevanX.Core.DataAccessServices
         public static int GetProjectImagesCount(ProjectImages images, bool withServerResources)
         {
             int count = 0;
-            foreach (ProjectImage image in images?.image ?? new ProjectImage[0])
+            foreach (ProjectImagesImage image in images?.image ?? new ProjectImagesImage[0])
             {
                 count += withServerResources || !image.isServerResource ? 1 : 0;
             }

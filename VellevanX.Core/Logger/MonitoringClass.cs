@@ -47,6 +47,9 @@ namespace VellevanX.Core.Logger
         public void OrderPrintsPageCall() { Add(1); }
         public void OrderPrintsPageResponseTime(long ticks) { Add(ticks); }
         public void OrderPrintsPageSuccessCall() { Add(1); }
+        public void ProjectCheckCall() { Add(1); }
+        public void ProjectCheckResponseTime(long ticks) { Add(ticks); }
+        public void ProjectCheckSuccessCall() { Add(1); }
         public void ProjectCollaborationAcceptRequestCall() { Add(1); }
         public void ProjectCollaborationAcceptRequestResponseTime(long ticks) { Add(ticks); }
         public void ProjectCollaborationAcceptRequestSuccessCall() { Add(1); }
@@ -87,6 +90,9 @@ namespace VellevanX.Core.Logger
         public void ProjectSectionCheckoutResponseTime(long ticks) { Add(ticks); }
         public void ProjectSectionCheckoutSuccessCall() { Add(1); }
         public void ProjectShareCall() { Add(1); }
+        public void ProjectShareHistoryCall() { Add(1); }
+        public void ProjectShareHistoryResponseTime(long ticks) { Add(ticks); }
+        public void ProjectShareHistorySuccessCall() { Add(1); }
         public void ProjectShareListCall() { Add(1); }
         public void ProjectShareListResponseTime(long ticks) { Add(ticks); }
         public void ProjectShareListSuccessCall() { Add(1); }
@@ -98,6 +104,14 @@ namespace VellevanX.Core.Logger
         public void ProjectUnPublishCall() { Add(1); }
         public void ProjectUnPublishResponseTime(long ticks) { Add(ticks); }
         public void ProjectUnPublishSuccessCall() { Add(1); }
+        public void ProjectUploadCall() { Add(1); }
+        public void ProjectUploadResponseTime(long ticks) { Add(ticks); }
+        public void ProjectUploadSuccessCall() { Add(1); }
         public void ProjectViewCall() { Add(1); }
+
+        private readonly long started = System.Diagnostics.Stopwatch.GetTimestamp();
+
+        /// <summary>The ticks since this counter set was made.</summary>
+        public long ElapsedTicks() { return System.Diagnostics.Stopwatch.GetTimestamp() - started; }
     }
 }
