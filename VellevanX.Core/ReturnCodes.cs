@@ -28,21 +28,20 @@ namespace VellevanX.Core
         ORDERPROCESS_PAYPAL = 18,
         NO_EDIT_ON_PROJECT = 19,
         Locked = 20, PROJECT_ALREADY_CHECKEDOUT_TO_ANOTHER = 20,
-        HttpStatus = 21,
-        FileHashMismatch = 22, FileHashMatchError = 22, INVALID_HASH_VALUE = 22, ReturnCodeMD5ValidationFailure = 22,
+        HttpStatus400BadRequestAltCode = 21,
+        FileHashMismatch = 22, FileHashMatchError = 22, INVALID_HASH_VALUE = 22,
         XMLFileMissing = 23, ErrorWhileUploadingXml = 24,
         UnsupportedProductID = 25,
         SupportImageNotFound = 26, ImageNotFound = 27, ImageOutdated = 28,
         SpecialOpsError = 29, INVALID_SPECIALOPS = 29, LackPermissionRequired = 29,
         ReturnCodeProjectNumberMissing = 30,
-        ReturnCodeMD = 31,
+        ReturnCodeMD5ValidationFailure = 31,
         ReturnCodeInstallationIDMissing = 32, INSTALLATION_NOT_VALID = 33,
         ProjectNotFound = 34,
         INVALID_ORDER_NUMBER = 35,
         CaptionNotFound = 36,
         BadCollaborationRequestXML = 37,
-        FILE_EMPTY = 38,
-        HttpStatus400BadRequestAltCode = 400
+        FILE_EMPTY = 38
     }
 
     /// <summary>Builds the result document every service answers.</summary>

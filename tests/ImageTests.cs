@@ -50,7 +50,7 @@ public class ImageTests
     {
         var files = new List<(int, string)>();
         for (int type = 0; type < 4; type++)
-            if (Db.Scalar("SELECT filepath FROM userimages u JOIN images i ON i.pk = u.imagepk JOIN s3buckets b ON b.bucketid = u.bucketid " +
+            if (Db.Scalar("SELECT f.filepath FROM userimages u JOIN images i ON i.pk = u.imagepk JOIN s3buckets b ON b.bucketid = u.bucketid " +
                           "CROSS JOIN LATERAL (SELECT b.name || '/' || u.s3path AS filepath) f WHERE i.clientid = $1 AND u.imagetype = $2", clientID.Replace("-", ""), type) is string path)
                 files.Add((type, path));
         return files;
@@ -203,6 +203,18 @@ public class ImageTests
         Assert.Contains("src=\"Images/notfound.gif\"", page);
         Assert.Equal((32, 64), JpegSize(await Web.Client.GetByteArrayAsync(src)));
         Assert.DoesNotContain("type=\"image\"", await Web.Get($"ViewImages.aspx?token=bad&installationID={Db.Installation}&clientID={project.id}"));
+    }
+
+    [Fact]
+    public async Task GetUserImageByEmailAndIDAnswersPath()
+    {
+        User user = await NewUser();
+        string id = Guid.NewGuid().ToString("N");
+        await Upload(user.Token, id, "srgb.jpg", ("fileType", "0"));
+        XElement found = XElement.Parse(await Web.Get($"ServerImport/GetUserImageByEmailAndID.aspx?email={user.Email.ToUpper()}&imageID={id}"));
+        Assert.Equal(("0", Files(id)[0].path), (found.Element("Result").Value, found.Element("Path").Value));
+        Assert.Equal("-1000", Web.Result(await Web.Get($"ServerImport/GetUserImageByEmailAndID.aspx?email={(await NewUser()).Email}&imageID={id}")));
+        Assert.Equal("ReturnCodeUnknown", Web.Result(await Web.Get($"ServerImport/GetUserImageByEmailAndID.aspx?imageID={id}")));
     }
 
     [Fact]
