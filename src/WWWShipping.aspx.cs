@@ -5,7 +5,6 @@ using System.Web.UI.WebControls;
 
 using VellevanX.Core;
 using VellevanX.Core.Schemas;
-using VellevanX.Core.Exceptions;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Utility;

@@ -66,7 +66,7 @@ namespace VellevanX.Core.DataAccessServices
             }
             AccountToken accountToken = new AccountToken();
             accountToken.token.accountID = account.AccountID;
-            accountToken.token.installationID = installationID.ToString();
+            accountToken.token.installationID = installationID.ToString("N");
             accountToken.token.email = account.EmailAddress;
             accountToken.token.specialOps = account.SpecialOps;
             accountToken.token.creationTimestamp = DateTime.Now;

@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 
 namespace VellevanX.Core.Objects
 {
-    public class Account
+    public partial class Account
     {
         public string AccountID { get; set; }
         public string EmailAddress { get; set; }

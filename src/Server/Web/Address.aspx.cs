@@ -27,7 +27,7 @@ namespace Server.Web
 		private Guid			_installationID;
         private int _mode;
         private int _first;
-        private AccountToken accountTokenUnEncrypted;
+        private VellevanX.Core.AccountToken accountTokenUnEncrypted;
 		protected System.Web.UI.HtmlControls.HtmlForm AddressForm;
 		protected System.Web.UI.HtmlControls.HtmlGenericControl lblSubHeading;
 		protected System.Web.UI.HtmlControls.HtmlGenericControl lblSubHeadingMessage;

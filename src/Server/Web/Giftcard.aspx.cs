@@ -17,7 +17,7 @@ namespace Server.Web
     public class Giftcard : System.Web.UI.Page
     {
         private Guid			_installationID;
-        private AccountToken accountTokenUnEncrypted;
+        private VellevanX.Core.AccountToken accountTokenUnEncrypted;
         protected System.Web.UI.HtmlControls.HtmlForm form1;
         [DllImport("Kernel32.dll")]
         public static extern void QueryPerformanceCounter(ref long ticks);

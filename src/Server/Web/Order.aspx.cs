@@ -11,7 +11,6 @@ using VellevanX.Core;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Schemas.UserProject;
 using VellevanX.Core.DataAccessServices;
-using VellevanX.Core.Errors;
 using VellevanX.Core.Objects;
 using VellevanX.Core.Utility;
 
@@ -165,7 +164,7 @@ namespace Server.Web
                 UserImage image = null;
                 if (_version < 0)
                 {
-                    image = data.GetImage(accountTokenUnEncrypted, new Guid(pageID), ref code);
+                    image = data.GetImage(accountTokenUnEncrypted, new Guid(pageID), out code);
                 }
                 else
                 {

@@ -9,7 +9,6 @@ using System.Data.SqlClient;
 using System.Text;
 
 using VellevanX.Core.Objects;
-using VellevanX.Core.Util;
 
 namespace Server.Web
 {

@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+
+namespace VellevanX.Core.DataAccessServices
+{
+    /// <summary>
+    /// Parameterized SQL for the shop's data code: args are name/value pairs ("@x", value). Runs on the transaction
+    /// given (its connection), else on a new connection.
+    /// </summary>
+    internal static class ShopSql
+    {
+        public static List<Dictionary<string, object>> Rows(string sql, params object[] args)
+        {
+            return Rows(null, sql, args);
+        }
+
+        public static List<Dictionary<string, object>> Rows(SqlTransaction transaction, string sql, params object[] args)
+        {
+            return Run(transaction, sql, args, command =>
+            {
+                List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
+                using (SqlDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        Dictionary<string, object> row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                        for (int i = 0; i < reader.FieldCount; i++)
+                        {
+                            row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                        }
+                        rows.Add(row);
+                    }
+                }
+                return rows;
+            });
+        }
+
+        /// <summary>The first row, or null.</summary>
+        public static Dictionary<string, object> Row(string sql, params object[] args)
+        {
+            List<Dictionary<string, object>> rows = Rows(null, sql, args);
+            return rows.Count > 0 ? rows[0] : null;
+        }
+
+        public static int Exec(SqlTransaction transaction, string sql, params object[] args)
+        {
+            return Run(transaction, sql, args, command => command.ExecuteNonQuery());
+        }
+
+        public static object Scalar(SqlTransaction transaction, string sql, params object[] args)
+        {
+            return Run(transaction, sql, args, command => command.ExecuteScalar());
+        }
+
+        private static T Run<T>(SqlTransaction transaction, string sql, object[] args, Func<SqlCommand, T> run)
+        {
+            SqlConnection conn = transaction != null ? transaction.Connection : new DALBaseDataAccessService().DBConn();
+            try
+            {
+                using (SqlCommand command = new SqlCommand(sql, conn, transaction))
+                {
+                    for (int i = 0; i < args.Length; i += 2)
+                    {
+                        command.Parameters.AddWithValue((string)args[i], args[i + 1] ?? DBNull.Value);
+                    }
+                    return run(command);
+                }
+            }
+            finally
+            {
+                if (transaction == null)
+                {
+                    conn.Dispose();
+                }
+            }
+        }
+
+        public static string Str(this Dictionary<string, object> row, string column)
+        {
+            return row[column] == null ? null : Convert.ToString(row[column], System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        public static double Num(this Dictionary<string, object> row, string column)
+        {
+            return row[column] == null ? 0 : Convert.ToDouble(row[column]);
+        }
+    }
+}
