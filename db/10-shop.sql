@@ -179,7 +179,7 @@ CREATE TABLE orderitems (
     shiptofirstname varchar(100), shiptolastname varchar(100), shiptoaddress1 varchar(200), shiptoaddress2 varchar(200),
     shiptocity varchar(100), shiptostate varchar(50), shiptozip varchar(20), shiptocountry varchar(2), shiptophone varchar(30),
     shippingmethod varchar(20),
-    projectpk varchar(32), projectaccountid varchar(32), userprojectsharedpk bigint NOT NULL, projecttitle varchar(200),
+    projectpk varchar(40), projectaccountid varchar(40), userprojectsharedpk bigint NOT NULL, projecttitle varchar(200),
     printedpagecount int NOT NULL, productpk varchar(20), productstylepk varchar(20), pageid varchar(40),
     sku varchar(40), description varchar(300), quantity int NOT NULL, layflatpaper boolean NOT NULL,
     unitprice numeric(10,2) NOT NULL, baseprice numeric(10,2) NOT NULL, itemshipping numeric(10,2) NOT NULL,
@@ -211,4 +211,13 @@ CREATE TABLE emailqueue (
     bodytext text, htmlbody boolean NOT NULL,
     created timestamp NOT NULL,
     sent timestamp
+);
+
+-- Shares of user projects: the project XML an owner shared (its client id), by share key
+CREATE TABLE userprojectshared (
+    userprojectsharedpk bigserial PRIMARY KEY,
+    userid uuid NOT NULL REFERENCES accounts,
+    clientid uuid NOT NULL,
+    projectxml xml NOT NULL,
+    created timestamp NOT NULL DEFAULT LOCALTIMESTAMP
 );

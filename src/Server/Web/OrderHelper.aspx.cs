@@ -782,7 +782,7 @@ namespace Server.Web
                 p = userProject.GetUserProjectSharedXML(shareVersion, projectID, ref rc);
                 if (rc == ReturnCodes.SUCCESS)
                 {
-                    VellevanX.Core.Objects.UserProjectShared userProjectShared = userProject.GetUserProjectShared(shareVersion, ref rc);
+                    VellevanX.Core.Objects.UserProjectShared userProjectShared = userProject.GetUserProjectShared(shareVersion, out rc);
                     if (rc == ReturnCodes.SUCCESS)
                     {
                         projectAccountID = userProjectShared.UserID.ToString("N");

@@ -3,8 +3,6 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Web;
 
-using Affirma.ThreeSharp.Model;
-using Affirma.ThreeSharp.Query;
 
 using VellevanX.Core;
 using VellevanX.Core.DataAccessServices;

@@ -14,8 +14,6 @@ using VellevanX.Core.Helpers;
 using Aurigma.GraphicsMill;
 using Aurigma.GraphicsMill.Transforms;
 using System.Runtime.Serialization.Json;
-using Affirma.ThreeSharp.Model;
-using Affirma.ThreeSharp.Query;
 using VellevanX.Core.DataAccessServices;
 
 namespace Server.Web
