@@ -5,7 +5,7 @@ using VellevanX.Core.DataAccessServices;
 
 namespace VellevanX.Core.Objects
 {
-    public class Account
+    public partial class Account
     {
         public string AccountID { get; set; }
         public string EmailAddress { get; set; }
