@@ -212,12 +212,3 @@ CREATE TABLE emailqueue (
     created timestamp NOT NULL,
     sent timestamp
 );
-
--- Shares of user projects: the project XML an owner shared (its client id), by share key
-CREATE TABLE userprojectshared (
-    userprojectsharedpk bigserial PRIMARY KEY,
-    userid uuid NOT NULL REFERENCES accounts,
-    clientid uuid NOT NULL,
-    projectxml xml NOT NULL,
-    created timestamp NOT NULL DEFAULT LOCALTIMESTAMP
-);

@@ -58,7 +58,7 @@ namespace VellevanX.Core.DataAccessServices
                 order = new RendererJobOrder
                 {
                     orderNumber = row["ordernumber"] as string, orderLine = row["orderline"] as int? ?? 0,
-                    images = (project.images == null ? new ProjectImage[0] : project.images.image)
+                    images = (project.images == null ? new ProjectImagesImage[0] : project.images.image)
                         .Select(image => new RendererJobImage { id = image.id, isServerResource = image.isServerResource, path = image.path }).ToArray()
                 },
                 Project = includeProject ? project : null

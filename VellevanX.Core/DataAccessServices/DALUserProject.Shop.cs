@@ -28,17 +28,6 @@ namespace VellevanX.Core.DataAccessServices
             return Read(row == null ? null : row.Str("projectxml"), ref returnCode);
         }
 
-        /// <summary>A share: its project's client id and owner; OK, or ProjectNotFound and null.</summary>
-        public UserProjectShared GetUserProjectShared(long userProjectSharedPK, out ReturnCodes returnCode)
-        {
-            var row = ShopSql.Row("SELECT * FROM userprojectshared WHERE userprojectsharedpk = @pk", "@pk", userProjectSharedPK);
-            returnCode = row == null ? ReturnCodes.ProjectNotFound : ReturnCodes.OK;
-            return row == null ? null : new UserProjectShared
-            {
-                UserProjectSharedPK = userProjectSharedPK, ClientID = (Guid)row["clientid"], UserID = (Guid)row["userid"]
-            };
-        }
-
         private static Project Read(string xml, ref ReturnCodes returnCode)
         {
             returnCode = xml == null ? ReturnCodes.ProjectNotFound : ReturnCodes.OK;
@@ -96,7 +85,7 @@ namespace VellevanX.Core.DataAccessServices
         public static string GetProjectPages(Project project, string accountID, ref string baseURL)
         {
             baseURL = Pilot.Access["s3ServiceURL"] + "/" + Pilot.Access["userImagesBucket"] + "/" + accountID + "/";
-            return new XElement("Pages", (project.pages == null ? new Schemas.UserProject.ProjectPage[0] : project.pages.page).Select(p => new XElement("Page", new XAttribute("id", p.id ?? ""))))
+            return new XElement("Pages", (project.pages == null ? new ProjectPagesPage[0] : project.pages.page).Select(p => new XElement("Page", new XAttribute("id", p.id ?? ""))))
                 .ToString(SaveOptions.DisableFormatting).Replace("'", "&apos;");
         }
     }
