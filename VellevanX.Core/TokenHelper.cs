@@ -7,7 +7,7 @@ namespace VellevanX.Core
     {
         /// <summary>
         /// Checks a client's encrypted token: it must decrypt, name an account and belong to the installation
-        /// (an empty installation id accepts any). resultXML holds the error result when the check fails.
+        /// (an empty installation id accepts any). resultXML holds the error result when the check fails, else nothing.
         /// </summary>
         public static ReturnCodes CheckToken(string token, Guid installationID, out AccountToken accountToken, out string resultXML, bool useTestToken = false)
         {
@@ -22,7 +22,7 @@ namespace VellevanX.Core
             {
                 return ReturnCodes.InvalidToken;
             }
-            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OK);
+            resultXML = string.Empty;
             return ReturnCodes.OK;
         }
     }

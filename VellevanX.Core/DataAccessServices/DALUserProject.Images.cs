@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.IO;
-using System.Xml.Serialization;
 using VellevanX.Core.Schemas.UserProject;
 using VellevanX.Core.VO;
 
@@ -38,16 +36,6 @@ namespace VellevanX.Core.DataAccessServices
                     return true;
                 }
             }
-        }
-
-        /// <summary>The latest version of a project of the token's account, by its client id; ProjectNotFound when there is none.</summary>
-        public Project GetUserProjectXML(AccountToken accountToken, string clientID, ref ReturnCodes returnCode)
-        {
-            string xml = (string)QueryValue("SELECT v.projectxml::text FROM userprojects p JOIN userprojectversions v ON v.userprojectpk = p.userprojectpk " +
-                "WHERE p.userid = CAST(@a AS uuid) AND p.clientid = CAST(@b AS uuid) ORDER BY v.versionnumber DESC LIMIT 1",
-                Guid.Parse(accountToken.token.accountID).ToString(), Guid.Parse(clientID).ToString());
-            returnCode = xml == null ? ReturnCodes.ProjectNotFound : ReturnCodes.OK;
-            return xml == null ? null : (Project)new XmlSerializer(typeof(Project)).Deserialize(new StringReader(xml));
         }
 
         /// <summary>The number of a project's images, without the server resources unless asked.</summary>

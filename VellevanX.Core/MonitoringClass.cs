@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-namespace VellevanX.Core.Logger
+namespace VellevanX.Core
 {
     /// <summary>
     /// The services' performance counters: calls, successful calls and the response time (in
