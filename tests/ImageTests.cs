@@ -158,6 +158,22 @@ public class ImageTests
     }
 
     [Fact]
+    public async Task PortraitUploadWithoutTokenGoesToProjectOwner()
+    {
+        User owner = await NewUser();
+        var project = NewProject(owner);
+        string id = Guid.NewGuid().ToString();
+        (string, string)[] fields = { ("fileType", "0"), ("sendChangesets", "1"), ("projectID", project.pk.ToString()), ("csDateTaken", "d"),
+            ("csDateLastModified", "d"), ("csFilename", "kid.jpg") };
+        Assert.Equal("{\"Result\":10}", await Upload(null, id, "photo.jpg", fields));
+        Assert.Contains("\"Result\":0", await Upload(null, id, "photo.jpg", fields.Append(("portraitID", "person7")).Append(("portraitImageID", id)).ToArray()));
+        Assert.Equal(owner.ID.ToString("N"), Db.Scalar("SELECT ownerid FROM userimages u JOIN images i ON i.pk = u.imagepk WHERE i.clientid = $1", id.Replace("-", "")));
+        using JsonDocument cached = JsonDocument.Parse(await new HttpClient().GetStringAsync($"http://127.0.0.1:9121/projects/{project.pk}"));
+        Assert.Equal(id, cached.RootElement.GetProperty("photos").GetProperty("person7").GetString());
+        Assert.Equal("p", cached.RootElement.GetProperty("images").GetProperty(id).GetProperty("kind").GetString());
+    }
+
+    [Fact]
     public async Task CheckUserImageAnswersOkOrOutdated()
     {
         User user = await NewUser();
