@@ -42,14 +42,6 @@ CREATE TABLE vellevanimages (
     created timestamp NOT NULL DEFAULT LOCALTIMESTAMP
 );
 
--- User images (minimal; the images issue owns this table): an image by its client id, its owner and stored file.
-CREATE TABLE images (
-    pk bigserial PRIMARY KEY,
-    clientid varchar(32) NOT NULL UNIQUE,
-    accountid uuid REFERENCES accounts,
-    filepath varchar(500)
-);
-
 -- Designs: themes made from an editor project, with their pages, wells (embellishments, borders) and captions
 ALTER TABLE themes ADD COLUMN userprojectclientid char(32), ADD COLUMN themecategory varchar(50), ADD COLUMN fontpk varchar(100),
     ADD COLUMN fontsize real, ADD COLUMN fontstyle varchar(20), ADD COLUMN fontcolor int, ADD COLUMN layoutcategorypk int,

@@ -173,7 +173,7 @@ public class UploadImageThumbnail : System.Web.UI.Page
     protected void Page_Load(object sender, EventArgs e)
     {
         // Create async task to process the request.
-        RegisterAsyncTask(new PageAsyncTask(ProcessUploadAsync));
+        RegisterAsyncTask(AsyncPageTask.Create(ProcessUploadAsync));
     }
 private async Task ProcessUploadAsync()
 {
@@ -195,7 +195,7 @@ private async Task ProcessUploadAsync()
         {
             string acctname = string.Empty;
             if(!userProject.GetUserProjectOwner(_projectID, accountTokenUnEncrypted.token.accountID,
-                out _ownerID, out acctname))
+                ref _ownerID, ref acctname))
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);
                 return;
