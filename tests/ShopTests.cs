@@ -127,7 +127,14 @@ public class ShopTests
         Assert.Contains("Add Billing Address", address);
         Assert.Contains("Also make this my billing address", await Web.Get($"Server/Web/Address.aspx?installationID={Db.Installation}&token={token}&mode=0&isFirst=0"));
         Assert.Contains("id=\"form1\"", await Web.Get($"Server/Web/Giftcard.aspx?installationID={Db.Installation}&token={token}"));
-        foreach (string page in new[] { "Address.aspx?mode=0&isFirst=0&", "Giftcard.aspx?" })
+        Assert.Contains("name=\"cardNumber\"", await Web.Get($"Server/Web/PaymentOption.aspx?installationID={Db.Installation}&token={token}&isFirst=1"));
+        Editor editor = await Editor.New();
+        string clientID = Guid.NewGuid().ToString();
+        await editor.Upload(Editor.ProjectXML(clientID, Guid.NewGuid().ToString()));
+        string order = $"Server/Web/Order.aspx?installationID={Db.Installation}&token={Uri.EscapeDataString(editor.Token)}&projectID=";
+        Assert.Contains("var picabucksBalance = 0.00;", await Web.Get(order + clientID));
+        Assert.Contains("ErrorPage.aspx?msg=Couldn", await Web.Get(order + Guid.NewGuid()));
+        foreach (string page in new[] { "Address.aspx?mode=0&isFirst=0&", "Giftcard.aspx?", "PaymentOption.aspx?isFirst=1&" })
         {
             Assert.Contains("ErrorPage.aspx?msg=Invalid", await Web.Get($"Server/Web/{page}installationID={Guid.NewGuid()}&token={token}"));
         }
