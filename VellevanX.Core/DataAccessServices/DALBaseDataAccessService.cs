@@ -1,3 +1,5 @@
+using System;
+using System.Data;
 using System.Data.SqlClient;
 using VellevanX.Core.Utility;
 
@@ -17,6 +19,33 @@ namespace VellevanX.Core.DataAccessServices
             SqlConnection conn = new SqlConnection(ConnectionString);
             conn.Open();
             return conn;
+        }
+
+        /// <summary>
+        /// Runs a command (SQL text or a stored procedure) with its parameters as name/value pairs ("@x", value; null
+        /// goes as NULL), on the transaction given (its connection), else on a new connection.
+        /// </summary>
+        internal static T Run<T>(SqlTransaction transaction, CommandType type, string sql, object[] nameValues, Func<SqlCommand, T> run)
+        {
+            SqlConnection conn = transaction != null ? transaction.Connection : new DALBaseDataAccessService().DBConn();
+            try
+            {
+                using (SqlCommand command = new SqlCommand(sql, conn, transaction) { CommandType = type })
+                {
+                    for (int i = 0; i < nameValues.Length; i += 2)
+                    {
+                        command.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1] ?? DBNull.Value);
+                    }
+                    return run(command);
+                }
+            }
+            finally
+            {
+                if (transaction == null)
+                {
+                    conn.Dispose();
+                }
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
 using System.Xml.Linq;
 
@@ -9,34 +10,28 @@ namespace VellevanX.Core.DataAccessServices
     {
         public static void Each(string sql, Action<SqlDataReader> row, params object[] values)
         {
-            using (SqlConnection conn = new DALBaseDataAccessService().DBConn())
-            using (SqlCommand command = Command(conn, sql, values))
-            using (SqlDataReader reader = command.ExecuteReader())
+            Run(sql, values, command =>
             {
-                while (reader.Read())
+                using (SqlDataReader reader = command.ExecuteReader())
                 {
-                    row(reader);
+                    while (reader.Read())
+                    {
+                        row(reader);
+                    }
                 }
-            }
+                return 0;
+            });
         }
 
         public static object Scalar(string sql, params object[] values)
         {
-            using (SqlConnection conn = new DALBaseDataAccessService().DBConn())
-            using (SqlCommand command = Command(conn, sql, values))
-            {
-                object value = command.ExecuteScalar();
-                return value is DBNull ? null : value;
-            }
+            object value = Run(sql, values, command => command.ExecuteScalar());
+            return value is DBNull ? null : value;
         }
 
         public static int Execute(string sql, params object[] values)
         {
-            using (SqlConnection conn = new DALBaseDataAccessService().DBConn())
-            using (SqlCommand command = Command(conn, sql, values))
-            {
-                return command.ExecuteNonQuery();
-            }
+            return Run(sql, values, command => command.ExecuteNonQuery());
         }
 
         /// <summary>&lt;root&gt; with an &lt;item&gt; a row, its columns (those not null) as the attributes named (comma list).</summary>
@@ -61,14 +56,15 @@ namespace VellevanX.Core.DataAccessServices
             return element;
         }
 
-        private static SqlCommand Command(SqlConnection conn, string sql, object[] values)
+        private static T Run<T>(string sql, object[] values, Func<SqlCommand, T> run)
         {
-            SqlCommand command = new SqlCommand(sql, conn);
+            object[] nameValues = new object[2 * values.Length];
             for (int i = 0; i < values.Length; i++)
             {
-                command.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+                nameValues[2 * i] = "@p" + i;
+                nameValues[2 * i + 1] = values[i];
             }
-            return command;
+            return DALBaseDataAccessService.Run(null, CommandType.Text, sql, nameValues, run);
         }
     }
 }

@@ -316,15 +316,7 @@ namespace VellevanX.Core.DataAccessServices
 
         private static T Run<T>(string procedure, object[] arguments, Func<SqlCommand, T> run)
         {
-            using (SqlConnection conn = new DALBaseDataAccessService().DBConn())
-            using (SqlCommand command = new SqlCommand(procedure, conn) { CommandType = CommandType.StoredProcedure })
-            {
-                for (int i = 0; i < arguments.Length; i += 2)
-                {
-                    command.Parameters.AddWithValue((string)arguments[i], arguments[i + 1] ?? DBNull.Value);
-                }
-                return run(command);
-            }
+            return DALBaseDataAccessService.Run(null, CommandType.StoredProcedure, procedure, arguments, run);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 
 namespace VellevanX.Core.DataAccessServices
@@ -55,25 +56,7 @@ namespace VellevanX.Core.DataAccessServices
 
         private static T Run<T>(SqlTransaction transaction, string sql, object[] args, Func<SqlCommand, T> run)
         {
-            SqlConnection conn = transaction != null ? transaction.Connection : new DALBaseDataAccessService().DBConn();
-            try
-            {
-                using (SqlCommand command = new SqlCommand(sql, conn, transaction))
-                {
-                    for (int i = 0; i < args.Length; i += 2)
-                    {
-                        command.Parameters.AddWithValue((string)args[i], args[i + 1] ?? DBNull.Value);
-                    }
-                    return run(command);
-                }
-            }
-            finally
-            {
-                if (transaction == null)
-                {
-                    conn.Dispose();
-                }
-            }
+            return DALBaseDataAccessService.Run(transaction, CommandType.Text, sql, args, run);
         }
 
         public static string Str(this Dictionary<string, object> row, string column)
