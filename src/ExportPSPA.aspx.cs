@@ -11,6 +11,7 @@ using VellevanX.Core;
 using VellevanX.Core.Objects;
 using VellevanX.Core.Utility;
 using VellevanX.Core.Logger;
+using VellevanX.Core.VO;
 using VellevanX.Core.DataAccessServices;
 
 public partial class ExportPSPA : System.Web.UI.Page

@@ -17,6 +17,7 @@ using VellevanX.Core;
 using VellevanX.Core.Objects;
 using VellevanX.Core.Utility;
 using VellevanX.Core.Logger;
+using VellevanX.Core.VO;
 using VellevanX.Core.DataAccessServices;
 
 public partial class GetUserProject : System.Web.UI.Page

@@ -12,6 +12,7 @@ using System.Web.UI.HtmlControls;
 
 using VellevanX.Core;
 using VellevanX.Core.Objects;
+using VellevanX.Core.VO;
 using VellevanX.Core.Utility;
 using VellevanX.Core.Logger;
 using VellevanX.Core.DataAccessServices;

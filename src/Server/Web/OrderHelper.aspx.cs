@@ -16,6 +16,7 @@ using VellevanX.Core.Utility;
 using VellevanX.Core.Objects;
 using VellevanX.Core.Schemas.UserProject;
 using VellevanX.Core.DataAccessServices;
+using Logger = VellevanX.Core.Logger;
 
 namespace Server.Web
 {
@@ -145,7 +146,7 @@ namespace Server.Web
                         }
                         catch (Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -172,7 +173,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -204,7 +205,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -232,7 +233,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -282,7 +283,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -310,7 +311,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -348,7 +349,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -375,7 +376,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -405,7 +406,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -437,7 +438,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -473,7 +474,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -501,7 +502,7 @@ namespace Server.Web
                         }
                         catch(Exception ex)
                         {
-                            VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
+                            Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                             repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
@@ -541,12 +542,12 @@ namespace Server.Web
             VellevanOrder orderHelper = new VellevanOrder();
             if(!orderHelper.GetOrder(orderNumber))
             {
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage(EventLogSource, "Paypal Payment Processing: Order <" + orderNumber + "> can't be read.", System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);
+                Logger.Logger.SystemEventLog.WriteMessage(EventLogSource, "Paypal Payment Processing: Order <" + orderNumber + "> can't be read.", System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);
                 throw new System.ArgumentException("Error Validating Order");
             }
             if (orderHelper.VerisignResultCode != 10)
             {
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage(EventLogSource, "Paypal Payment Processing: Order <" + orderNumber + "> can't be processed as paypal since status is not 10.", System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);
+                Logger.Logger.SystemEventLog.WriteMessage(EventLogSource, "Paypal Payment Processing: Order <" + orderNumber + "> can't be processed as paypal since status is not 10.", System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);
                 throw new System.ArgumentException("Error Validating Order");          
             }
 
@@ -665,7 +666,7 @@ namespace Server.Web
             // minimum validation of the order items...
             if(porder.OrderItems.Count < 1)
             {
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage(EventLogSource, "Order checkout: Order <" + orderNumber + "> has no items.", System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);
+                Logger.Logger.SystemEventLog.WriteMessage(EventLogSource, "Order checkout: Order <" + orderNumber + "> has no items.", System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);
                 throw new System.ArgumentException("Error Validating Order");
             }
             int productType = (p == null) ? -1 : p.type;
@@ -673,7 +674,7 @@ namespace Server.Web
 
             porder.ValidateOrder(productType, productStyle, ref orderNumber);
             if (orderNumber != String.Empty) {
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage(EventLogSource, "Order checkout: validate order returned " + orderNumber, System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);
+                Logger.Logger.SystemEventLog.WriteMessage(EventLogSource, "Order checkout: validate order returned " + orderNumber, System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);
                 throw new System.ArgumentException("Error Validating Order");
                 
             }
@@ -749,7 +750,7 @@ namespace Server.Web
             }
             catch (Exception e)
             {
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, e, OrderEventID, MainTaskCategory);
+                Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, e, OrderEventID, MainTaskCategory);
                 // no operation, keep processing to try to queue as much as we can even if there is a problem
                 // just log ignoring the problem
             }
@@ -764,7 +765,7 @@ namespace Server.Web
             }
             catch (Exception e)
             {
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, e, OrderEventID, MainTaskCategory);
+                Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, e, OrderEventID, MainTaskCategory);
                 // no operation, keep processing to try to queue as much as we can even if there is a problem
                 // just log ignoring the problem
             }
@@ -800,7 +801,7 @@ namespace Server.Web
 
             if (rc != ReturnCodes.SUCCESS)
             {
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage(EventLogSource, "Order checkout: load project <" + projectID + "> returned " + rc.ToString(), System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);                        
+                Logger.Logger.SystemEventLog.WriteMessage(EventLogSource, "Order checkout: load project <" + projectID + "> returned " + rc.ToString(), System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);                        
                 throw new System.ArgumentException("Invalid Project");
             }
             else
@@ -1105,7 +1106,7 @@ namespace Server.Web
             AccountAddress addressData = new AccountAddress();
             if (!addressData.GetAddressByID(accountID, id, AccountAddress.AddressType.BILLING))
             {
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage(new System.Diagnostics.StackFrame().GetMethod().Name, 
+                Logger.Logger.SystemEventLog.WriteMessage(new System.Diagnostics.StackFrame().GetMethod().Name, 
                     "Couldn't read billing id <" + id.ToString() + "> for account <" + accountID + ">",
                     System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);                        
                 throw new System.ArgumentException("Invalid billingID");            
@@ -1130,7 +1131,7 @@ namespace Server.Web
                 AccountPayment paymentData = new AccountPayment();
                 if (!paymentData.GetAccountPayment(accountID, id))
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage(new System.Diagnostics.StackFrame().GetMethod().Name, 
+                    Logger.Logger.SystemEventLog.WriteMessage(new System.Diagnostics.StackFrame().GetMethod().Name, 
                         "Couldn't read payment id <" + id.ToString() + "> for account <" + accountID + ">",
                         System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);                        
                     porder.CCExpMonth = 0;
@@ -1160,7 +1161,7 @@ namespace Server.Web
             AccountAddress addressData = new AccountAddress();
             if (!addressData.GetAddressByID(accountID, int.Parse(label), AccountAddress.AddressType.SHIPPING))
             {
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage(new System.Diagnostics.StackFrame().GetMethod().Name, 
+                Logger.Logger.SystemEventLog.WriteMessage(new System.Diagnostics.StackFrame().GetMethod().Name, 
                     "Couldn't read shipping label <" + label + "> for account <" + accountID + ">",
                     System.Diagnostics.EventLogEntryType.Warning, OrderEventID, MainTaskCategory);                        
                 throw new System.ArgumentException("Invalid shippingID");            
@@ -1225,7 +1226,7 @@ namespace Server.Web
             {
                 if(ex.GetType() != typeof(System.Threading.ThreadAbortException))
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource,
+                    Logger.Logger.SystemEventLog.WriteException(EventLogSource,
                         new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                 }
                 throw;
@@ -1248,7 +1249,7 @@ namespace Server.Web
             {
                 if(ex.GetType() != typeof(System.Threading.ThreadAbortException))
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException(EventLogSource,
+                    Logger.Logger.SystemEventLog.WriteException(EventLogSource,
                         new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
                 }
                 throw;

@@ -42,7 +42,8 @@ namespace Server.Services.Layouts
             var wresp = wr.GetResponse();
             var respStream = wresp.GetResponseStream();
             var reader = new StreamReader(respStream);
-            var layoutXML = reader.ReadToEnd(); reader.Close();
+            var layoutXML = reader.ReadToEnd();
+            reader.Close();
             var s3Helper = new S3Helper(bucket, false, null, Pilot.Access["awsMDSAccessKeyId"], Pilot.Access["awsMDSSecretAccessKey"]);
             var ms = new MemoryStream();
             var encoder = new UTF8Encoding();

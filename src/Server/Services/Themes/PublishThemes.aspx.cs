@@ -39,7 +39,8 @@ namespace Server.Services.Themes
                     string bucket = Pilot.Access["MDSBucket"];
 
                     StreamReader streamReader = new StreamReader(WebRequest.Create(Request.Url.OriginalString.Replace("PublishThemes", "GetThemeNav")).GetResponse().GetResponseStream());
-                    string result = streamReader.ReadToEnd(); streamReader.Close();
+                    string result = streamReader.ReadToEnd();
+                    streamReader.Close();
 
                     S3Helper s3 = new S3Helper(bucket,false, null, Pilot.Access["awsMDSAccessKeyId"], Pilot.Access["awsMDSSecretAccessKey"]);
 
