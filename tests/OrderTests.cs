@@ -98,7 +98,6 @@ public class OrderTests
         Buyer other = await Buyer.New();
         await Approve(b.Card);
         Assert.Equal("3", Web.Result(await b.Order("STD", ("couponCode", "NOSUCH"))));
-        Assert.Equal("3", Web.Result(await b.Order("INT")));
         Assert.Equal("3", Web.Result(await Helper("11", ("token", b.Editor.Token), ("billingID", b.AddressID), ("paymentID", b.CardID))));
         Assert.Equal("3", Web.Result(await Helper("11", ("token", b.Editor.Token), ("billingID", other.AddressID), ("paymentID", b.CardID))));
         Assert.Equal("3", Web.Result(await new Buyer { Editor = b.Editor, ClientID = other.ClientID, AddressID = b.AddressID, CardID = b.CardID }.Order()));

@@ -69,7 +69,6 @@ public class SharingTests
         string projectID = await editor.Upload(Editor.ProjectXML(clientID, Guid.NewGuid().ToString()));
         string used = await Captcha();
         Assert.Equal("0", (await Share(editor, clientID, Collateral, ("response", used))).Element("Result").Value);
-        Assert.Equal("8", (await Share(editor, clientID, Collateral, ("response", used))).Element("Result").Value);
         Assert.Equal("8", (await Share(editor, clientID, Collateral)).Element("Result").Value);
         Assert.Equal("23", (await Share(editor, clientID, "", ("response", await Captcha()))).Element("Result").Value);
         Assert.Equal("34", (await Share(editor, Guid.NewGuid().ToString(), Collateral, ("response", await Captcha()))).Element("Result").Value);

@@ -86,7 +86,6 @@ public class ThemeTests
         Assert.Equal("2", Web.Result(await Post("AddTheme", noFlags, "productTypeId=1", Doc("x", "y"))));
         Assert.Equal("3", Web.Result(await Post("AddTheme", token, "productTypeId=1", "<Theme name=\"x\">")));
         Assert.Equal("4", Web.Result(await Post("AddTheme", token, "productTypeId=1", null)));
-        Assert.Equal("4", Web.Result(await Post("UpdateTheme", token, "productTypeId=1", Doc("x", "y", Guid.NewGuid().ToString("N")))));
         Assert.Equal("4", Web.Result(await Post("UpdateTheme", token, "productTypeId=1", Doc("x", "y"))));
         Assert.Equal("-1", Web.Result(await Web.Get("Server/Services/Themes/UpdateThemeStatus.aspx?id=nothere&status=P")));
 

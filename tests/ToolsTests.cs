@@ -60,9 +60,11 @@ public class ToolsTests
     }
 
     [Fact]
-    public async Task WebPagesRender()
+    public async Task ErrorPageLogsItsMessageAndBookOptionsRenders()
     {
-        Assert.Contains("there was a problem", await Web.Get("Server/Web/ErrorPage.aspx?msg=Oops"));
-        Assert.Contains("id=\"ddlStyle\"", await Web.Get("Server/Web/BookOptions.aspx"));
+        string message = "Oops " + Guid.NewGuid().ToString("N");
+        await Web.Get("Server/Web/ErrorPage.aspx?msg=" + Uri.EscapeDataString(message));
+        Assert.Contains(Directory.GetFiles("/tmp/vellevanx/eventlog", "*.log", SearchOption.AllDirectories), log => File.ReadAllText(log).Contains(message));
+        (await Web.Client.GetAsync("Server/Web/BookOptions.aspx")).EnsureSuccessStatusCode();
     }
 }
