@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
@@ -129,10 +130,14 @@ public class ShopTests
         Assert.Contains("id=\"form1\"", await Web.Get($"Server/Web/Giftcard.aspx?installationID={Db.Installation}&token={token}"));
         Assert.Contains("name=\"cardNumber\"", await Web.Get($"Server/Web/PaymentOption.aspx?installationID={Db.Installation}&token={token}&isFirst=1"));
         Editor editor = await Editor.New();
-        string clientID = Guid.NewGuid().ToString();
-        await editor.Upload(Editor.ProjectXML(clientID, Guid.NewGuid().ToString()));
+        string clientID = Guid.NewGuid().ToString(), imageID = Guid.NewGuid().ToString();
+        Assert.Equal("0", Web.Result(await ImageTests.Upload(editor.Token, imageID, "srgb.jpg", ("fileType", "0"))));
+        await editor.Upload(Editor.ProjectXML(clientID, Guid.NewGuid().ToString()).Replace("page id=\"p1\"", $"page id=\"{imageID}\""));
         string order = $"Server/Web/Order.aspx?installationID={Db.Installation}&token={Uri.EscapeDataString(editor.Token)}&projectID=";
-        Assert.Contains("var picabucksBalance = 0.00;", await Web.Get(order + clientID));
+        string orderPage = await Web.Get(order + clientID);
+        Assert.Contains("var picabucksBalance = 0.00;", orderPage);
+        string thumbnailURL = Regex.Match(orderPage, "var thumbnailURL = \"([^\"]*)\";").Groups[1].Value;
+        Assert.Equal(ImageTests.Fixture("srgb.jpg"), await new HttpClient().GetByteArrayAsync(thumbnailURL));
         Assert.Contains("ErrorPage.aspx?msg=Couldn", await Web.Get(order + Guid.NewGuid()));
         foreach (string page in new[] { "Address.aspx?mode=0&isFirst=0&", "Giftcard.aspx?", "PaymentOption.aspx?isFirst=1&" })
         {

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using VellevanX.Core.Utility;
 
 namespace Core.Helpers
 {
@@ -9,13 +10,13 @@ namespace Core.Helpers
         {
             private readonly ConcurrentDictionary<string, object> values = new ConcurrentDictionary<string, object>();
 
-            /// <summary>The value kept under a key; null when there is none.</summary>
+            /// <summary>The value kept under a key, else the Pilot setting of that name; null when there is neither.</summary>
             public object this[string key]
             {
                 get
                 {
                     object value;
-                    return values.TryGetValue(key, out value) ? value : null;
+                    return values.TryGetValue(key, out value) ? value : Pilot.Access[key];
                 }
                 set { values[key] = value; }
             }
