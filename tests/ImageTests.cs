@@ -224,11 +224,15 @@ public class ImageTests
     [Fact]
     public async Task GetUserImageByEmailAndIDAnswersPath()
     {
-        User user = await NewUser();
-        string id = Guid.NewGuid().ToString("N");
+        User user = await NewUser(), second = await NewUser();
+        string id = Guid.NewGuid().ToString();
         await Upload(user.Token, id, "srgb.jpg", ("fileType", "0"));
-        XElement found = XElement.Parse(await Web.Get($"ServerImport/GetUserImageByEmailAndID.aspx?email={user.Email.ToUpper()}&imageID={id}"));
-        Assert.Equal(("0", Files(id)[0].path), (found.Element("Result").Value, found.Element("Path").Value));
+        await Upload(second.Token, id, "srgb.jpg", ("fileType", "0"));
+        foreach (var (email, imageID) in new[] { (user.Email.ToUpper(), id), (user.Email, id.Replace("-", "")), (second.Email, id) })
+        {
+            XElement found = XElement.Parse(await Web.Get($"ServerImport/GetUserImageByEmailAndID.aspx?email={email}&imageID={imageID}"));
+            Assert.Equal(("0", Files(id)[0].path), (found.Element("Result").Value, found.Element("Path").Value));
+        }
         Assert.Equal("-1000", Web.Result(await Web.Get($"ServerImport/GetUserImageByEmailAndID.aspx?email={(await NewUser()).Email}&imageID={id}")));
         Assert.Equal("ReturnCodeUnknown", Web.Result(await Web.Get($"ServerImport/GetUserImageByEmailAndID.aspx?imageID={id}")));
     }

@@ -139,6 +139,11 @@ public class ShopTests
         string thumbnailURL = Regex.Match(orderPage, "var thumbnailURL = \"([^\"]*)\";").Groups[1].Value;
         Assert.Equal(ImageTests.Fixture("srgb.jpg"), await new HttpClient().GetByteArrayAsync(thumbnailURL));
         Assert.Contains("ErrorPage.aspx?msg=Couldn", await Web.Get(order + Guid.NewGuid()));
+        string[] art = ["ok.jpg", "back.jpg", "delete.jpg", "continue.jpg", "Vellevan_order_confirmation.png", "yb_email_order_confirm_header_0413.jpg"];
+        foreach (string image in art.Select(name => "Server/Web/images/" + name).Append("Images/notfound.gif"))
+        {
+            Assert.StartsWith("image/", (await Web.Client.GetAsync(image)).Content.Headers.ContentType.MediaType);
+        }
         foreach (string page in new[] { "Address.aspx?mode=0&isFirst=0&", "Giftcard.aspx?", "PaymentOption.aspx?isFirst=1&" })
         {
             Assert.Contains("ErrorPage.aspx?msg=Invalid", await Web.Get($"Server/Web/{page}installationID={Guid.NewGuid()}&token={token}"));
