@@ -8,21 +8,29 @@ using NpgsqlTypes;
 
 namespace SqlServerStandIn;
 
-sealed class Exec : IDisposable
+sealed class PostgresExecutor : IDisposable
 {
-    NpgsqlConnection pg;
-    NpgsqlTransaction tx;
-    long txId;
+    NpgsqlConnection connection;
+    NpgsqlTransaction transaction;
+    long transactionId;
 
-    public void Open(string cs)
+    public void Open(string connectionString)
     {
-        pg = new NpgsqlConnection(cs); pg.Open();
-        try { using var cmd = new NpgsqlCommand(Compat, pg); cmd.ExecuteNonQuery(); }
-        catch (PostgresException e) { Console.Error.WriteLine("stand-in: T-SQL operators not installed: " + e.MessageText); }
+        connection = new NpgsqlConnection(connectionString);
+        connection.Open();
+        try
+        {
+            using var command = new NpgsqlCommand(CompatibilityOperators, connection);
+            command.ExecuteNonQuery();
+        }
+        catch (PostgresException exception)
+        {
+            Console.Error.WriteLine("stand-in: T-SQL operators not installed: " + exception.MessageText);
+        }
     }
 
     /// <summary>Operators T-SQL from LINQ to SQL relies on: bit compared with 1/0, string + string.</summary>
-    const string Compat = """
+    const string CompatibilityOperators = """
         DO $$ BEGIN
           IF NOT EXISTS (SELECT 1 FROM pg_operator WHERE oprname = '=' AND oprleft = 'boolean'::regtype AND oprright = 'integer'::regtype) THEN
             CREATE FUNCTION public.tds_bool_eq_int(boolean, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1 = ($2 <> 0)';
@@ -35,210 +43,367 @@ sealed class Exec : IDisposable
         EXCEPTION WHEN duplicate_function OR duplicate_object OR unique_violation THEN NULL;
         END $$
         """;
-    public void Dispose() { try { pg?.Dispose(); } catch { } }
+
+    public void Dispose()
+    {
+        try
+        {
+            connection?.Dispose();
+        }
+        catch
+        {
+        }
+    }
 
     /// <summary>sp_reset_connection (pooled connection reused): drop any open transaction.</summary>
-    public void Reset() { if (tx != null) { try { tx.Rollback(); } catch { } tx = null; } }
+    public void Reset()
+    {
+        if (transaction != null)
+        {
+            try
+            {
+                transaction.Rollback();
+            }
+            catch
+            {
+            }
+            transaction = null;
+        }
+    }
 
-    sealed class Param { public string Name; public bool ByRef; public object Value; public byte Type; public int Ordinal; }
+    sealed class RpcParameter
+    {
+        public string Name;
+        public bool ByReference;
+        public object Value;
+        public byte TdsType;
+        public int Ordinal;
+    }
 
     // ---- SQL batch ----
-    public void Batch(byte[] msg, Wr w)
+    public void RunBatch(byte[] message, TdsWriter writer)
     {
-        var r = new Rd(msg); r.SkipAllHeaders();
-        string sql = r.Ucs2((msg.Length - r.P) / 2);
-        if (Program.Log) Console.Error.WriteLine("BATCH: " + sql);
-        RunText(sql, new List<Param>(), w, false);
+        var reader = new TdsReader(message);
+        reader.SkipAllHeaders();
+        string sql = reader.ReadUcs2((message.Length - reader.Position) / 2);
+        if (Program.LogRequests)
+        {
+            Console.Error.WriteLine("BATCH: " + sql);
+        }
+        RunText(sql, new List<RpcParameter>(), writer, false);
     }
 
     // ---- RPC: sp_executesql or a stored procedure ----
-    public void Rpc(byte[] msg, Wr w)
+    public void RunRpc(byte[] message, TdsWriter writer)
     {
-        var r = new Rd(msg); r.SkipAllHeaders();
-        int nameLen = r.U16();
-        string proc = nameLen == 0xFFFF ? (r.U16() == 10 ? "sp_executesql" : "?") : r.Ucs2(nameLen);
-        r.U16(); // option flags
-        var ps = new List<Param>();
-        while (!r.End && r.B[r.P] != 0xFF && r.B[r.P] != 0x80 && r.B[r.P] != 0xFE)
+        var reader = new TdsReader(message);
+        reader.SkipAllHeaders();
+        int nameLength = reader.ReadUInt16();
+        string procedureName = nameLength == 0xFFFF ? (reader.ReadUInt16() == 10 ? "sp_executesql" : "?") : reader.ReadUcs2(nameLength);
+        reader.ReadUInt16(); // option flags
+        var parameters = new List<RpcParameter>();
+        while (!reader.End && reader.Buffer[reader.Position] != 0xFF && reader.Buffer[reader.Position] != 0x80 && reader.Buffer[reader.Position] != 0xFE)
         {
-            var p = new Param { Ordinal = ps.Count, Name = r.BVarchar() };
-            p.ByRef = (r.U8() & 1) != 0;
-            p.Value = r.TypeAndValue(out p.Type);
-            ps.Add(p);
+            var parameter = new RpcParameter { Ordinal = parameters.Count, Name = reader.ReadBVarChar() };
+            parameter.ByReference = (reader.ReadUInt8() & 1) != 0;
+            parameter.Value = reader.ReadTypeAndValue(out parameter.TdsType);
+            parameters.Add(parameter);
         }
-        if (Program.Log) Console.Error.WriteLine($"RPC {proc}: " + string.Join(", ", ps.Select(p => $"{p.Name}{(p.ByRef ? " OUT" : "")}=[{p.Type:X2}]{p.Value}")));
-        if (proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || proc.EndsWith(".sp_executesql", StringComparison.OrdinalIgnoreCase))
-            RunText((string)ps[0].Value, ps.Skip(2).ToList(), w, true);
+        if (Program.LogRequests)
+        {
+            Console.Error.WriteLine($"RPC {procedureName}: " + string.Join(", ", parameters.Select(parameter => $"{parameter.Name}{(parameter.ByReference ? " OUT" : "")}=[{parameter.TdsType:X2}]{parameter.Value}")));
+        }
+        if (procedureName.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || procedureName.EndsWith(".sp_executesql", StringComparison.OrdinalIgnoreCase))
+        {
+            RunText((string)parameters[0].Value, parameters.Skip(2).ToList(), writer, true);
+        }
         else
-            RunProc(proc, ps, w);
+        {
+            RunProcedure(procedureName, parameters, writer);
+        }
     }
 
     // ---- transaction manager request ----
-    public void Tm(byte[] msg, Wr w)
+    public void RunTransactionManagerRequest(byte[] message, TdsWriter writer)
     {
-        var r = new Rd(msg); r.SkipAllHeaders();
-        int req = r.U16();
-        var desc = BitConverter.GetBytes(txId);
+        var reader = new TdsReader(message);
+        reader.SkipAllHeaders();
+        int requestType = reader.ReadUInt16();
+        var descriptor = BitConverter.GetBytes(transactionId);
         try
         {
-            switch (req)
+            switch (requestType)
             {
                 case 5: // TM_BEGIN_XACT
-                    tx?.Rollback();
-                    tx = pg.BeginTransaction();
-                    desc = BitConverter.GetBytes(++txId);
-                    w.EnvChangeBytes(8, desc, Array.Empty<byte>());
+                    transaction?.Rollback();
+                    transaction = connection.BeginTransaction();
+                    descriptor = BitConverter.GetBytes(++transactionId);
+                    writer.WriteEnvChangeBytes(8, descriptor, Array.Empty<byte>());
                     break;
                 case 7: // TM_COMMIT_XACT
-                    tx?.Commit(); tx = null;
-                    w.EnvChangeBytes(9, Array.Empty<byte>(), desc);
+                    transaction?.Commit();
+                    transaction = null;
+                    writer.WriteEnvChangeBytes(9, Array.Empty<byte>(), descriptor);
                     break;
                 case 8: // TM_ROLLBACK_XACT (to a savepoint when named)
-                    string name = r.BVarchar();
-                    if (name != "" && tx != null) { tx.Rollback(name); break; }
-                    tx?.Rollback(); tx = null;
-                    w.EnvChangeBytes(10, Array.Empty<byte>(), desc);
+                    string savepointName = reader.ReadBVarChar();
+                    if (savepointName != "" && transaction != null)
+                    {
+                        transaction.Rollback(savepointName);
+                        break;
+                    }
+                    transaction?.Rollback();
+                    transaction = null;
+                    writer.WriteEnvChangeBytes(10, Array.Empty<byte>(), descriptor);
                     break;
                 case 9: // TM_SAVE_XACT
-                    tx?.Save(r.BVarchar());
+                    transaction?.Save(reader.ReadBVarChar());
                     break;
             }
-            if (Program.Log) Console.Error.WriteLine($"TM {req}");
-            w.Done(Wr.DONE, 0, 0, 0);
+            if (Program.LogRequests)
+            {
+                Console.Error.WriteLine($"TM {requestType}");
+            }
+            writer.WriteDone(TdsWriter.TokenDone, 0, 0, 0);
         }
-        catch (Exception e) { Error(w, e, Wr.DONE); }
+        catch (Exception exception)
+        {
+            WriteError(writer, exception, TdsWriter.TokenDone);
+        }
     }
 
     // ---- text commands ----
-    void RunText(string tsql, List<Param> ps, Wr w, bool rpc)
+    void RunText(string tsql, List<RpcParameter> parameters, TdsWriter writer, bool isRpc)
     {
-        int doneTok = rpc ? Wr.DONEINPROC : Wr.DONE;
+        int doneToken = isRpc ? TdsWriter.TokenDoneInProc : TdsWriter.TokenDone;
         try
         {
-            long last = 0;
-            foreach (var st in TranslateAll(tsql))
+            long lastRowCount = 0;
+            foreach (var statement in TranslateAll(tsql))
             {
-                string sql = st.Replace("@@ROWCOUNT", last.ToString());
+                string sql = statement.Replace("@@ROWCOUNT", lastRowCount.ToString());
                 // a datetime parameter holds only 1/300 s: "col = @p" after WHERE matches within that (LINQ to SQL's update checks)
-                int where = Regex.Match(sql, @"\bWHERE\b", RegexOptions.IgnoreCase).Index;
-                foreach (var p in ps.Where(p => p.Type is 0x6F or 0x3D or 0x3A && p.Value != null && where > 0))
-                    sql = sql[..where] + Regex.Replace(sql[where..], $@"((?:""[^""]+""\.)*""[^""]+"")\s*=\s*{p.Name}\b",
-                        m => $"(abs(extract(epoch from {m.Groups[1].Value} - {p.Name})) < 0.0017)");
-                if (Program.Log) Console.Error.WriteLine("  PG: " + sql);
-                using var cmd = new NpgsqlCommand(sql, pg);
-                foreach (var p in ps) cmd.Parameters.Add(Typed(p));
-                using var rd = cmd.ExecuteReader();
-                if (rd.FieldCount > 0) { ResultSet(rd, w, doneTok, out last); continue; }
+                int whereIndex = Regex.Match(sql, @"\bWHERE\b", RegexOptions.IgnoreCase).Index;
+                foreach (var parameter in parameters.Where(parameter => parameter.TdsType is 0x6F or 0x3D or 0x3A && parameter.Value != null && whereIndex > 0))
+                {
+                    sql = sql[..whereIndex] + Regex.Replace(sql[whereIndex..], $@"((?:""[^""]+""\.)*""[^""]+"")\s*=\s*{parameter.Name}\b",
+                        match => $"(abs(extract(epoch from {match.Groups[1].Value} - {parameter.Name})) < 0.0017)");
+                }
+                if (Program.LogRequests)
+                {
+                    Console.Error.WriteLine("  PG: " + sql);
+                }
+                using var command = new NpgsqlCommand(sql, connection);
+                foreach (var parameter in parameters)
+                {
+                    command.Parameters.Add(TypedParameter(parameter));
+                }
+                using var dataReader = command.ExecuteReader();
+                if (dataReader.FieldCount > 0)
+                {
+                    WriteResultSet(dataReader, writer, doneToken, out lastRowCount);
+                    continue;
+                }
                 string verb = sql.Split((char[])null, 2, StringSplitOptions.RemoveEmptyEntries)[0].ToUpperInvariant();
-                int cur = verb switch { "INSERT" => Wr.INSERT, "UPDATE" => Wr.UPDATE, "DELETE" => Wr.DELETE, "MERGE" => Wr.UPDATE, _ => 0 };
-                last = cur == 0 ? 0 : rd.RecordsAffected;
-                w.Done(doneTok, Wr.MORE | (cur == 0 ? 0 : Wr.COUNT), cur, last);
+                int currentCommand = verb switch
+                {
+                    "INSERT" => TdsWriter.CommandInsert,
+                    "UPDATE" => TdsWriter.CommandUpdate,
+                    "DELETE" => TdsWriter.CommandDelete,
+                    "MERGE" => TdsWriter.CommandUpdate,
+                    _ => 0
+                };
+                lastRowCount = currentCommand == 0 ? 0 : dataReader.RecordsAffected;
+                writer.WriteDone(doneToken, TdsWriter.StatusMore | (currentCommand == 0 ? 0 : TdsWriter.StatusCount), currentCommand, lastRowCount);
             }
-            if (rpc) { w.U8(0x79); w.I32(0); w.Done(Wr.DONEPROC, 0, 0xE0, 0); }
-            else w.Done(Wr.DONE, 0, 0, 0);
-        }
-        catch (Exception e) { Error(w, e, rpc ? Wr.DONEPROC : Wr.DONE); }
-    }
-
-    // ---- stored procedure = PG function ----
-    void RunProc(string proc, List<Param> ps, Wr w)
-    {
-        var parts = proc.Split('.').Select(n => n.Trim('[', ']', '"').ToLowerInvariant()).ToList();
-        if (parts.Count > 1 && parts[^2] == "dbo") parts[^2] = "public";
-        string fn = string.Join(".", parts.TakeLast(2).Select(Quote));
-        var args = new List<string>();
-        using var cmd = new NpgsqlCommand { Connection = pg };
-        foreach (var p in ps)
-        {
-            if (p.ByRef && p.Value == null) continue;   // plain OUT parameter: not an input
-            cmd.Parameters.Add(new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Unknown, Value = (object)Untyped(p.Value) ?? DBNull.Value });
-            args.Add($"{Quote(PName(p.Name))} => ${cmd.Parameters.Count}");
-        }
-        cmd.CommandText = $"SELECT * FROM {fn}({string.Join(", ", args)})";
-        if (Program.Log) Console.Error.WriteLine("  PG: " + cmd.CommandText);
-        try
-        {
-            var outs = ps.Where(p => p.ByRef).ToDictionary(p => PName(p.Name));
-            using var rd = cmd.ExecuteReader();
-            var cols = Enumerable.Range(0, rd.FieldCount).Select(i => (name: rd.GetName(i), type: rd.GetDataTypeName(i))).ToList();
-            var outVals = new List<(Param p, Col c, object v)>();
-            if (cols.Count == 1 && cols[0].type == "void") { }
-            else if (cols.All(c => c.name == "rowsaffected" || outs.ContainsKey(c.name)))
+            if (isRpc)
             {
-                var row = rd.Read() ? Enumerable.Range(0, cols.Count).Select(i => rd.IsDBNull(i) ? null : Norm(rd.GetValue(i))).ToArray() : new object[cols.Count];
-                for (int i = 0; i < cols.Count; i++)
-                    if (cols[i].name == "rowsaffected") w.Done(Wr.DONEINPROC, Wr.MORE | Wr.COUNT, Wr.INSERT, Convert.ToInt64(row[i] ?? 0));
-                    else outVals.Add((outs[cols[i].name], Col.For("", NormType(rd.GetFieldType(i)), cols[i].type, new[] { row[i] }), row[i]));
+                writer.WriteUInt8(0x79);
+                writer.WriteInt32(0);
+                writer.WriteDone(TdsWriter.TokenDoneProc, 0, 0xE0, 0);
             }
             else
             {
-                var first = ResultSet(rd, w, Wr.DONEINPROC);
-                if (first != null)
-                    for (int i = 0; i < cols.Count; i++)
-                        if (outs.TryGetValue(cols[i].name, out var op))
-                            outVals.Add((op, Col.For("", NormType(rd.GetFieldType(i)), cols[i].type, new[] { first[i] }), first[i]));
+                writer.WriteDone(TdsWriter.TokenDone, 0, 0, 0);
             }
-            w.U8(0x79); w.I32(0);   // RETURNSTATUS 0
-            foreach (var (p, c, v) in outVals)
-            {
-                w.U8(0xAC); w.U16(p.Ordinal); w.BVarchar(p.Name); w.U8(1); w.I32(0); w.U16(1);
-                c.WriteTypeInfo(w); c.WriteValue(w, v);
-            }
-            w.Done(Wr.DONEPROC, 0, 0xE0, 0);
         }
-        catch (Exception e) { Error(w, e, Wr.DONEPROC, proc); }
+        catch (Exception exception)
+        {
+            WriteError(writer, exception, isRpc ? TdsWriter.TokenDoneProc : TdsWriter.TokenDone);
+        }
     }
 
-    static object Norm(object v) => v switch { DateOnly d => d.ToDateTime(TimeOnly.MinValue), TimeOnly t => t.ToTimeSpan(), _ => v };
-    static Type NormType(Type t) => t == typeof(DateOnly) ? typeof(DateTime) : t == typeof(TimeOnly) ? typeof(TimeSpan) : t;
-    static string PName(string n) => n.TrimStart('@').ToLowerInvariant();
-    static string Quote(string n) => "\"" + n.Replace("\"", "\"\"") + "\"";
+    // ---- stored procedure = PG function ----
+    void RunProcedure(string procedureName, List<RpcParameter> parameters, TdsWriter writer)
+    {
+        var nameParts = procedureName.Split('.').Select(part => part.Trim('[', ']', '"').ToLowerInvariant()).ToList();
+        if (nameParts.Count > 1 && nameParts[^2] == "dbo")
+        {
+            nameParts[^2] = "public";
+        }
+        string functionName = string.Join(".", nameParts.TakeLast(2).Select(QuoteIdentifier));
+        var arguments = new List<string>();
+        using var command = new NpgsqlCommand { Connection = connection };
+        foreach (var parameter in parameters)
+        {
+            if (parameter.ByReference && parameter.Value == null)
+            {
+                continue;   // plain OUT parameter: not an input
+            }
+            command.Parameters.Add(new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Unknown, Value = (object)UntypedArgument(parameter.Value) ?? DBNull.Value });
+            arguments.Add($"{QuoteIdentifier(ParameterName(parameter.Name))} => ${command.Parameters.Count}");
+        }
+        command.CommandText = $"SELECT * FROM {functionName}({string.Join(", ", arguments)})";
+        if (Program.LogRequests)
+        {
+            Console.Error.WriteLine("  PG: " + command.CommandText);
+        }
+        try
+        {
+            var outputParameters = parameters.Where(parameter => parameter.ByReference).ToDictionary(parameter => ParameterName(parameter.Name));
+            using var dataReader = command.ExecuteReader();
+            var columns = Enumerable.Range(0, dataReader.FieldCount).Select(i => (name: dataReader.GetName(i), type: dataReader.GetDataTypeName(i))).ToList();
+            var outputValues = new List<(RpcParameter parameter, ResultColumn column, object value)>();
+            if (columns.Count == 1 && columns[0].type == "void")
+            {
+            }
+            else if (columns.All(column => column.name == "rowsaffected" || outputParameters.ContainsKey(column.name)))
+            {
+                var row = dataReader.Read()
+                    ? Enumerable.Range(0, columns.Count).Select(i => dataReader.IsDBNull(i) ? null : NormalizeValue(dataReader.GetValue(i))).ToArray()
+                    : new object[columns.Count];
+                for (int i = 0; i < columns.Count; i++)
+                {
+                    if (columns[i].name == "rowsaffected")
+                    {
+                        writer.WriteDone(TdsWriter.TokenDoneInProc, TdsWriter.StatusMore | TdsWriter.StatusCount, TdsWriter.CommandInsert, Convert.ToInt64(row[i] ?? 0));
+                    }
+                    else
+                    {
+                        outputValues.Add((outputParameters[columns[i].name], ResultColumn.For("", NormalizeType(dataReader.GetFieldType(i)), columns[i].type, new[] { row[i] }), row[i]));
+                    }
+                }
+            }
+            else
+            {
+                var firstRow = WriteResultSet(dataReader, writer, TdsWriter.TokenDoneInProc);
+                if (firstRow != null)
+                {
+                    for (int i = 0; i < columns.Count; i++)
+                    {
+                        if (outputParameters.TryGetValue(columns[i].name, out var outputParameter))
+                        {
+                            outputValues.Add((outputParameter, ResultColumn.For("", NormalizeType(dataReader.GetFieldType(i)), columns[i].type, new[] { firstRow[i] }), firstRow[i]));
+                        }
+                    }
+                }
+            }
+            writer.WriteUInt8(0x79);   // RETURNSTATUS 0
+            writer.WriteInt32(0);
+            foreach (var (parameter, column, value) in outputValues)
+            {
+                writer.WriteUInt8(0xAC);
+                writer.WriteUInt16(parameter.Ordinal);
+                writer.WriteBVarChar(parameter.Name);
+                writer.WriteUInt8(1);
+                writer.WriteInt32(0);
+                writer.WriteUInt16(1);
+                column.WriteTypeInfo(writer);
+                column.WriteValue(writer, value);
+            }
+            writer.WriteDone(TdsWriter.TokenDoneProc, 0, 0xE0, 0);
+        }
+        catch (Exception exception)
+        {
+            WriteError(writer, exception, TdsWriter.TokenDoneProc, procedureName);
+        }
+    }
+
+    static object NormalizeValue(object value) => value switch
+    {
+        DateOnly date => date.ToDateTime(TimeOnly.MinValue),
+        TimeOnly time => time.ToTimeSpan(),
+        _ => value
+    };
+
+    static Type NormalizeType(Type type) => type == typeof(DateOnly) ? typeof(DateTime) : type == typeof(TimeOnly) ? typeof(TimeSpan) : type;
+
+    static string ParameterName(string name) => name.TrimStart('@').ToLowerInvariant();
+
+    static string QuoteIdentifier(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
     /// <summary>Writes COLMETADATA, the rows and a DONE for the reader's current result; returns the first row.</summary>
-    static object[] ResultSet(NpgsqlDataReader rd, Wr w, int doneTok) => ResultSet(rd, w, doneTok, out _);
-    static object[] ResultSet(NpgsqlDataReader rd, Wr w, int doneTok, out long count)
+    static object[] WriteResultSet(NpgsqlDataReader dataReader, TdsWriter writer, int doneToken) => WriteResultSet(dataReader, writer, doneToken, out _);
+
+    static object[] WriteResultSet(NpgsqlDataReader dataReader, TdsWriter writer, int doneToken, out long rowCount)
     {
         var rows = new List<object[]>();
-        while (rd.Read())
+        while (dataReader.Read())
         {
-            var row = new object[rd.FieldCount];
-            for (int i = 0; i < row.Length; i++) row[i] = rd.IsDBNull(i) ? null : rd.GetDataTypeName(i) == "void" ? null : Norm(rd.GetValue(i));
+            var row = new object[dataReader.FieldCount];
+            for (int i = 0; i < row.Length; i++)
+            {
+                row[i] = dataReader.IsDBNull(i) ? null : dataReader.GetDataTypeName(i) == "void" ? null : NormalizeValue(dataReader.GetValue(i));
+            }
             rows.Add(row);
         }
-        var cols = Enumerable.Range(0, rd.FieldCount).Select(i =>
-            Col.For(rd.GetName(i), rd.GetDataTypeName(i) == "void" ? typeof(string) : NormType(rd.GetFieldType(i)), rd.GetDataTypeName(i), rows.Select(r => r[i]))).ToList();
-        w.U8(0x81); w.U16(cols.Count);
-        foreach (var c in cols) c.WriteMeta(w);
+        var columns = Enumerable.Range(0, dataReader.FieldCount).Select(i =>
+            ResultColumn.For(dataReader.GetName(i), dataReader.GetDataTypeName(i) == "void" ? typeof(string) : NormalizeType(dataReader.GetFieldType(i)), dataReader.GetDataTypeName(i), rows.Select(row => row[i]))).ToList();
+        writer.WriteUInt8(0x81);
+        writer.WriteUInt16(columns.Count);
+        foreach (var column in columns)
+        {
+            column.WriteMetadata(writer);
+        }
         foreach (var row in rows)
         {
-            w.U8(0xD1);
-            for (int i = 0; i < cols.Count; i++) cols[i].WriteValue(w, row[i]);
+            writer.WriteUInt8(0xD1);
+            for (int i = 0; i < columns.Count; i++)
+            {
+                columns[i].WriteValue(writer, row[i]);
+            }
         }
-        w.Done(doneTok, Wr.MORE | Wr.COUNT, Wr.SELECT, count = rows.Count);
+        rowCount = rows.Count;
+        writer.WriteDone(doneToken, TdsWriter.StatusMore | TdsWriter.StatusCount, TdsWriter.CommandSelect, rowCount);
         return rows.FirstOrDefault();
     }
 
-    void Error(Wr w, Exception e, int doneTok, string proc = "")
+    void WriteError(TdsWriter writer, Exception exception, int doneToken, string procedureName = "")
     {
-        if (e is NpgsqlException { IsTransient: true } && pg.State != System.Data.ConnectionState.Open) throw new IOException("PostgreSQL connection lost", e);
-        string text = e is PostgresException pe ? pe.MessageText + (pe.Detail != null ? " (" + pe.Detail + ")" : "") : e.Message;
-        int number = e is PostgresException { SqlState: "23505" } ? 2627 : 50000;
-        if (Program.Log) Console.Error.WriteLine("  ERROR: " + text);
-        w.Message(true, number, 16, text, proc);
-        if (doneTok == Wr.DONEPROC) { w.U8(0x79); w.I32(-6); }
-        w.Done(doneTok, Wr.ERROR, 0, 0);
+        if (exception is NpgsqlException { IsTransient: true } && connection.State != System.Data.ConnectionState.Open)
+        {
+            throw new IOException("PostgreSQL connection lost", exception);
+        }
+        string text = exception is PostgresException postgresException
+            ? postgresException.MessageText + (postgresException.Detail != null ? " (" + postgresException.Detail + ")" : "")
+            : exception.Message;
+        int number = exception is PostgresException { SqlState: "23505" } ? 2627 : 50000;
+        if (Program.LogRequests)
+        {
+            Console.Error.WriteLine("  ERROR: " + text);
+        }
+        writer.WriteMessage(true, number, 16, text, procedureName);
+        if (doneToken == TdsWriter.TokenDoneProc)
+        {
+            writer.WriteUInt8(0x79);
+            writer.WriteInt32(-6);
+        }
+        writer.WriteDone(doneToken, TdsWriter.StatusError, 0, 0);
     }
 
     /// <summary>sp_executesql parameter: passed typed, as SQL Server declared it.</summary>
-    static NpgsqlParameter Typed(Param p)
+    static NpgsqlParameter TypedParameter(RpcParameter parameter)
     {
-        var np = new NpgsqlParameter { ParameterName = PName(p.Name) };
-        var v = p.Value;
-        if (v is DateTimeOffset dto) v = dto.UtcDateTime;
-        np.Value = v ?? DBNull.Value;
-        np.NpgsqlDbType = v switch
+        var npgsqlParameter = new NpgsqlParameter { ParameterName = ParameterName(parameter.Name) };
+        var value = parameter.Value;
+        if (value is DateTimeOffset dateTimeOffset)
         {
-            string when p.Type == 0xF1 => NpgsqlDbType.Xml,
+            value = dateTimeOffset.UtcDateTime;
+        }
+        npgsqlParameter.Value = value ?? DBNull.Value;
+        npgsqlParameter.NpgsqlDbType = value switch
+        {
+            string when parameter.TdsType == 0xF1 => NpgsqlDbType.Xml,
             string => NpgsqlDbType.Text,
             short => NpgsqlDbType.Smallint,
             int => NpgsqlDbType.Integer,
@@ -247,183 +412,332 @@ sealed class Exec : IDisposable
             decimal => NpgsqlDbType.Numeric,
             double => NpgsqlDbType.Double,
             float => NpgsqlDbType.Real,
-            DateTime d when p.Type == 0x28 => NpgsqlDbType.Date,
-            DateTime d when d.Kind == DateTimeKind.Utc => NpgsqlDbType.TimestampTz,
+            DateTime when parameter.TdsType == 0x28 => NpgsqlDbType.Date,
+            DateTime dateTime when dateTime.Kind == DateTimeKind.Utc => NpgsqlDbType.TimestampTz,
             DateTime => NpgsqlDbType.Timestamp,
             Guid => NpgsqlDbType.Uuid,
             byte[] => NpgsqlDbType.Bytea,
             TimeSpan => NpgsqlDbType.Time,
-            _ => p.Type switch
+            _ => parameter.TdsType switch
             {
-                0x26 or 0x38 => NpgsqlDbType.Integer, 0x7F => NpgsqlDbType.Bigint, 0x34 or 0x30 => NpgsqlDbType.Smallint,
-                0x68 or 0x32 => NpgsqlDbType.Boolean, 0x6A or 0x6C or 0x6E or 0x3C or 0x7A => NpgsqlDbType.Numeric,
-                0x6D or 0x3E => NpgsqlDbType.Double, 0x3B => NpgsqlDbType.Real,
-                0x6F or 0x3D or 0x3A or 0x2A => NpgsqlDbType.Timestamp, 0x28 => NpgsqlDbType.Date, 0x2B => NpgsqlDbType.TimestampTz,
-                0xF1 => NpgsqlDbType.Xml, 0x24 => NpgsqlDbType.Uuid, 0xA5 or 0xAD or 0x22 => NpgsqlDbType.Bytea, 0x29 => NpgsqlDbType.Time,
+                0x26 or 0x38 => NpgsqlDbType.Integer,
+                0x7F => NpgsqlDbType.Bigint,
+                0x34 or 0x30 => NpgsqlDbType.Smallint,
+                0x68 or 0x32 => NpgsqlDbType.Boolean,
+                0x6A or 0x6C or 0x6E or 0x3C or 0x7A => NpgsqlDbType.Numeric,
+                0x6D or 0x3E => NpgsqlDbType.Double,
+                0x3B => NpgsqlDbType.Real,
+                0x6F or 0x3D or 0x3A or 0x2A => NpgsqlDbType.Timestamp,
+                0x28 => NpgsqlDbType.Date,
+                0x2B => NpgsqlDbType.TimestampTz,
+                0xF1 => NpgsqlDbType.Xml,
+                0x24 => NpgsqlDbType.Uuid,
+                0xA5 or 0xAD or 0x22 => NpgsqlDbType.Bytea,
+                0x29 => NpgsqlDbType.Time,
                 _ => NpgsqlDbType.Text
             }
         };
-        return np;
+        return npgsqlParameter;
     }
 
     /// <summary>Stored-procedure argument: sent as text of unknown type, so PG converts it to the declared type.</summary>
-    static string Untyped(object v) => v switch
+    static string UntypedArgument(object value) => value switch
     {
         null => null,
-        bool b => b ? "1" : "0",
-        DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture),
-        DateTimeOffset d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFFzzz", CultureInfo.InvariantCulture),
-        byte[] b => "\\x" + Convert.ToHexString(b),
-        double d => d.ToString("R", CultureInfo.InvariantCulture),
-        float f => f.ToString("R", CultureInfo.InvariantCulture),
-        IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-        _ => v.ToString()
+        bool flag => flag ? "1" : "0",
+        DateTime dateTime => dateTime.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture),
+        DateTimeOffset dateTimeOffset => dateTimeOffset.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFFzzz", CultureInfo.InvariantCulture),
+        byte[] bytes => "\\x" + Convert.ToHexString(bytes),
+        double number => number.ToString("R", CultureInfo.InvariantCulture),
+        float number => number.ToString("R", CultureInfo.InvariantCulture),
+        IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
+        _ => value.ToString()
     };
 
     // ---- T-SQL -> PostgreSQL rewriting ----
-    static readonly Dictionary<string, string> Funcs = new(StringComparer.OrdinalIgnoreCase)
+    static readonly Dictionary<string, string> FunctionRewrites = new(StringComparer.OrdinalIgnoreCase)
     {
         ["SCOPE_IDENTITY()"] = "lastval()", ["@@IDENTITY"] = "lastval()", ["GETDATE()"] = "LOCALTIMESTAMP",
         ["GETUTCDATE()"] = "(now() AT TIME ZONE 'UTC')", ["NEWID()"] = "gen_random_uuid()", ["ISNULL"] = "COALESCE", ["LEN"] = "LENGTH",
         ["UNICODE"] = "ASCII", ["NCHAR"] = "CHR", ["COUNT_BIG"] = "COUNT", ["@@ROWCOUNT"] = "@@ROWCOUNT",
     };
-    static readonly Dictionary<string, string> Types = new(StringComparer.OrdinalIgnoreCase)
+    static readonly Dictionary<string, string> TypeRewrites = new(StringComparer.OrdinalIgnoreCase)
     {
         ["int"] = "integer", ["tinyint"] = "smallint", ["bit"] = "boolean", ["datetime"] = "timestamp", ["datetime2"] = "timestamp",
         ["smalldatetime"] = "timestamp", ["datetimeoffset"] = "timestamptz", ["float"] = "double precision", ["uniqueidentifier"] = "uuid",
         ["varbinary"] = "bytea", ["binary"] = "bytea", ["image"] = "bytea", ["ntext"] = "text", ["nvarchar"] = "varchar", ["nchar"] = "char",
         ["money"] = "numeric", ["smallmoney"] = "numeric", ["decimal"] = "numeric",
     };
-    static readonly string[] StartWords = { "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "EXEC", "EXECUTE" };
+    static readonly string[] StatementStartWords = { "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "EXEC", "EXECUTE" };
 
     /// <summary>T-SQL type (e.g. NVarChar(MAX), Int, Decimal(18,2)) to a PostgreSQL type.</summary>
-    static string PgType(string t)
+    static string PostgresType(string tsqlType)
     {
-        t = t.Trim(); int p = t.IndexOf('(');
-        string name = (p < 0 ? t : t[..p]).Trim().Trim('[', ']'), args = p < 0 ? "" : t[p..];
-        if (args.Contains("max", StringComparison.OrdinalIgnoreCase)) args = "";
-        if (name.Equals("nvarchar", StringComparison.OrdinalIgnoreCase) || name.Equals("varchar", StringComparison.OrdinalIgnoreCase)) return args == "" ? "text" : "varchar" + args;
-        if (Types.ContainsKey(name) && Types[name] is "bytea" or "boolean" or "timestamp" or "uuid" or "integer" or "smallint" or "double precision") args = "";
-        return (Types.TryGetValue(name, out var m) ? m : name) + args;
+        tsqlType = tsqlType.Trim();
+        int parenthesisIndex = tsqlType.IndexOf('(');
+        string typeName = (parenthesisIndex < 0 ? tsqlType : tsqlType[..parenthesisIndex]).Trim().Trim('[', ']');
+        string typeArguments = parenthesisIndex < 0 ? "" : tsqlType[parenthesisIndex..];
+        if (typeArguments.Contains("max", StringComparison.OrdinalIgnoreCase))
+        {
+            typeArguments = "";
+        }
+        if (typeName.Equals("nvarchar", StringComparison.OrdinalIgnoreCase) || typeName.Equals("varchar", StringComparison.OrdinalIgnoreCase))
+        {
+            return typeArguments == "" ? "text" : "varchar" + typeArguments;
+        }
+        if (TypeRewrites.ContainsKey(typeName) && TypeRewrites[typeName] is "bytea" or "boolean" or "timestamp" or "uuid" or "integer" or "smallint" or "double precision")
+        {
+            typeArguments = "";
+        }
+        return (TypeRewrites.TryGetValue(typeName, out var postgresName) ? postgresName : typeName) + typeArguments;
     }
 
-    /// <summary>Index just past the parenthesis that closes the one at t[open].</summary>
-    static int Close(string t, int open)
+    /// <summary>Index just past the parenthesis that closes the one at text[openIndex].</summary>
+    static int IndexAfterClosingParenthesis(string text, int openIndex)
     {
-        int d = 0, e = open;
+        int depth = 0;
+        int index = openIndex;
         do
         {
-            if (t[e] == '\'') { e = t.IndexOf('\'', e + 1); if (e < 0) return t.Length; }
-            d += t[e] == '(' ? 1 : t[e] == ')' ? -1 : 0; e++;
-        } while (e < t.Length && d > 0);
-        return e;
+            if (text[index] == '\'')
+            {
+                index = text.IndexOf('\'', index + 1);
+                if (index < 0)
+                {
+                    return text.Length;
+                }
+            }
+            depth += text[index] == '(' ? 1 : text[index] == ')' ? -1 : 0;
+            index++;
+        } while (index < text.Length && depth > 0);
+        return index;
     }
 
     /// <summary>Splits on commas at parenthesis depth 0 (outside quotes).</summary>
-    static List<string> Args(string inner)
+    static List<string> SplitArguments(string inner)
     {
-        var res = new List<string>(); int d = 0, start = 0; bool q = false;
+        var arguments = new List<string>();
+        int depth = 0;
+        int start = 0;
+        bool inQuotes = false;
         for (int i = 0; i < inner.Length; i++)
         {
-            char c = inner[i];
-            if (c == '\'') q = !q;
-            else if (!q && c == '(') d++;
-            else if (!q && c == ')') d--;
-            else if (!q && c == ',' && d == 0) { res.Add(inner[start..i]); start = i + 1; }
+            char character = inner[i];
+            if (character == '\'')
+            {
+                inQuotes = !inQuotes;
+            }
+            else if (!inQuotes && character == '(')
+            {
+                depth++;
+            }
+            else if (!inQuotes && character == ')')
+            {
+                depth--;
+            }
+            else if (!inQuotes && character == ',' && depth == 0)
+            {
+                arguments.Add(inner[start..i]);
+                start = i + 1;
+            }
         }
-        res.Add(inner[start..]);
-        return res;
+        arguments.Add(inner[start..]);
+        return arguments;
     }
 
-    static string Translate(string t) => string.Join(";\n", TranslateAll(t));
+    static string Translate(string tsql) => string.Join(";\n", TranslateAll(tsql));
 
     /// <summary>T-SQL batch to PostgreSQL statements.</summary>
-    public static List<string> TranslateAll(string t)
+    public static List<string> TranslateAll(string tsql)
     {
-        var stmts = new List<string>();
-        var sb = new StringBuilder();
-        var limits = new Dictionary<int, string>();   // paren depth -> pending LIMIT from TOP
-        int depth = 0; string prevWord = "", firstWord = ""; bool values = false;
+        var statements = new List<string>();
+        var current = new StringBuilder();
+        var pendingLimits = new Dictionary<int, string>();   // paren depth -> pending LIMIT from TOP
+        int depth = 0;
+        string previousWord = "";
+        string firstWord = "";
+        bool afterValues = false;
         void EndStatement()
         {
-            if (limits.Remove(0, out var l)) sb.Append(" LIMIT " + l);
-            var st = sb.ToString().Trim();
-            if (st.Length > 0 && !firstWord.Equals("SET", StringComparison.OrdinalIgnoreCase)) stmts.Add(st);
-            sb.Clear(); prevWord = firstWord = ""; values = false;
+            if (pendingLimits.Remove(0, out var limit))
+            {
+                current.Append(" LIMIT " + limit);
+            }
+            var statement = current.ToString().Trim();
+            if (statement.Length > 0 && !firstWord.Equals("SET", StringComparison.OrdinalIgnoreCase))
+            {
+                statements.Add(statement);
+            }
+            current.Clear();
+            previousWord = firstWord = "";
+            afterValues = false;
         }
-        for (int i = 0; i < t.Length;)
+        for (int i = 0; i < tsql.Length;)
         {
-            char c = t[i];
-            if (c == '\'' || ((c == 'N' || c == 'n') && i + 1 < t.Length && t[i + 1] == '\'' && (i == 0 || !IsWord(t[i - 1]))))
+            char character = tsql[i];
+            if (character == '\'' || ((character == 'N' || character == 'n') && i + 1 < tsql.Length && tsql[i + 1] == '\'' && (i == 0 || !IsWordCharacter(tsql[i - 1]))))
             {
-                int j = c == '\'' ? i + 1 : i + 2;
-                while (j < t.Length && !(t[j] == '\'' && (j + 1 >= t.Length || t[j + 1] != '\''))) j += t[j] == '\'' ? 2 : 1;
-                sb.Append(t, c == '\'' ? i : i + 1, j + 1 - (c == '\'' ? i : i + 1)); i = j + 1; prevWord = "'";
+                int j = character == '\'' ? i + 1 : i + 2;
+                while (j < tsql.Length && !(tsql[j] == '\'' && (j + 1 >= tsql.Length || tsql[j + 1] != '\'')))
+                {
+                    j += tsql[j] == '\'' ? 2 : 1;
+                }
+                current.Append(tsql, character == '\'' ? i : i + 1, j + 1 - (character == '\'' ? i : i + 1));
+                i = j + 1;
+                previousWord = "'";
             }
-            else if (c == '[' || c == '"')
+            else if (character == '[' || character == '"')
             {
-                char close = c == '[' ? ']' : '"';
-                int j = t.IndexOf(close, i + 1); if (j < 0) j = t.Length;
-                string name = t.Substring(i + 1, j - i - 1).ToLowerInvariant();
-                sb.Append(name == "dbo" && j + 1 < t.Length && t[j + 1] == '.' ? "public" : Quote(name));
-                prevWord = "\""; i = j + 1;
+                char closingCharacter = character == '[' ? ']' : '"';
+                int j = tsql.IndexOf(closingCharacter, i + 1);
+                if (j < 0)
+                {
+                    j = tsql.Length;
+                }
+                string name = tsql.Substring(i + 1, j - i - 1).ToLowerInvariant();
+                current.Append(name == "dbo" && j + 1 < tsql.Length && tsql[j + 1] == '.' ? "public" : QuoteIdentifier(name));
+                previousWord = "\"";
+                i = j + 1;
             }
-            else if (c == '-' && i + 1 < t.Length && t[i + 1] == '-') { int j = t.IndexOf('\n', i); i = j < 0 ? t.Length : j; }
-            else if (c == '/' && i + 1 < t.Length && t[i + 1] == '*')
+            else if (character == '-' && i + 1 < tsql.Length && tsql[i + 1] == '-')
             {
-                int j = t.IndexOf("*/", i + 2, StringComparison.Ordinal); i = j < 0 ? t.Length : j + 2;
-                sb.Append(' ');
+                int j = tsql.IndexOf('\n', i);
+                i = j < 0 ? tsql.Length : j;
             }
-            else if (IsWord(c) || c == '@')
+            else if (character == '/' && i + 1 < tsql.Length && tsql[i + 1] == '*')
             {
-                int j = i; while (j < t.Length && (IsWord(t[j]) || t[j] == '@')) j++;
-                string word = t.Substring(i, j - i), up = word.ToUpperInvariant();
-                int k = j; while (k < t.Length && char.IsWhiteSpace(t[k])) k++;
-                bool paren = k < t.Length && t[k] == '(', call = paren && k + 1 < t.Length && t[k + 1] == ')';
+                int j = tsql.IndexOf("*/", i + 2, StringComparison.Ordinal);
+                i = j < 0 ? tsql.Length : j + 2;
+                current.Append(' ');
+            }
+            else if (IsWordCharacter(character) || character == '@')
+            {
+                int j = i;
+                while (j < tsql.Length && (IsWordCharacter(tsql[j]) || tsql[j] == '@'))
+                {
+                    j++;
+                }
+                string word = tsql.Substring(i, j - i);
+                string upperWord = word.ToUpperInvariant();
+                int nextIndex = j;
+                while (nextIndex < tsql.Length && char.IsWhiteSpace(tsql[nextIndex]))
+                {
+                    nextIndex++;
+                }
+                bool hasParenthesis = nextIndex < tsql.Length && tsql[nextIndex] == '(';
+                bool isEmptyCall = hasParenthesis && nextIndex + 1 < tsql.Length && tsql[nextIndex + 1] == ')';
                 // T-SQL needs no ';' between statements: a new statement starts at depth 0 with these words
-                if (depth == 0 && firstWord != "" && StartWords.Contains(up) && prevWord.ToUpperInvariant() is not ("FOR" or "ON" or "DO" or "OR" or "INSTEAD" or "(" or "UNION" or "ALL" or "EXCEPT" or "INTERSECT")
-                    && (firstWord is "SET" or "DECLARE" || (firstWord is "UPDATE" or "DELETE" && up != "SET") || (firstWord == "INSERT" && values) || (firstWord == "SELECT" && up != "SELECT")))
+                if (depth == 0 && firstWord != "" && StatementStartWords.Contains(upperWord) && previousWord.ToUpperInvariant() is not ("FOR" or "ON" or "DO" or "OR" or "INSTEAD" or "(" or "UNION" or "ALL" or "EXCEPT" or "INTERSECT")
+                    && (firstWord is "SET" or "DECLARE" || (firstWord is "UPDATE" or "DELETE" && upperWord != "SET") || (firstWord == "INSERT" && afterValues) || (firstWord == "SELECT" && upperWord != "SELECT")))
+                {
                     EndStatement();
-                if (depth == 0 && firstWord == "") firstWord = up;
-                if (up == "VALUES" && depth == 0) values = true;
-                if (up == "TOP" && prevWord.ToUpperInvariant() is "SELECT" or "DISTINCT")
-                {
-                    int e = k;
-                    if (paren) e = Close(t, k); else while (e < t.Length && (IsWord(t[e]) || t[e] == '@')) e++;
-                    limits[depth] = Translate(t.Substring(k, e - k));
-                    i = e; continue;
                 }
-                if (paren && !call && up is "CONVERT" or "CAST" or "COUNT" or "COUNT_BIG")
+                if (depth == 0 && firstWord == "")
                 {
-                    int e = Close(t, k);
-                    string inner = t.Substring(k + 1, e - k - 2);
-                    if (up == "CONVERT") { var a = Args(inner); sb.Append($"CAST({Translate(a[1])} AS {PgType(a[0])})"); }
-                    else if (up == "CAST")
+                    firstWord = upperWord;
+                }
+                if (upperWord == "VALUES" && depth == 0)
+                {
+                    afterValues = true;
+                }
+                if (upperWord == "TOP" && previousWord.ToUpperInvariant() is "SELECT" or "DISTINCT")
+                {
+                    int end = nextIndex;
+                    if (hasParenthesis)
                     {
-                        int at = inner.LastIndexOf(" AS ", StringComparison.OrdinalIgnoreCase);
-                        sb.Append($"CAST({Translate(inner[..at])} AS {PgType(inner[(at + 4)..])})");
+                        end = IndexAfterClosingParenthesis(tsql, nextIndex);
                     }
-                    else sb.Append(up == "COUNT" ? $"CAST(COUNT({Translate(inner)}) AS integer)" : $"COUNT({Translate(inner)})");
-                    prevWord = ")"; i = e; continue;
+                    else
+                    {
+                        while (end < tsql.Length && (IsWordCharacter(tsql[end]) || tsql[end] == '@'))
+                        {
+                            end++;
+                        }
+                    }
+                    pendingLimits[depth] = Translate(tsql.Substring(nextIndex, end - nextIndex));
+                    i = end;
+                    continue;
                 }
-                if (call && Funcs.TryGetValue(word + "()", out var f)) { sb.Append(f); i = k + 2; }
-                else if (Funcs.TryGetValue(word, out f) && (word.StartsWith('@') || paren)) { sb.Append(f); i = j; }
-                else if (up == "DBO" && j < t.Length && t[j] == '.') { sb.Append("public"); i = j; }
-                else { sb.Append(word); i = j; }
-                prevWord = word;
+                if (hasParenthesis && !isEmptyCall && upperWord is "CONVERT" or "CAST" or "COUNT" or "COUNT_BIG")
+                {
+                    int end = IndexAfterClosingParenthesis(tsql, nextIndex);
+                    string inner = tsql.Substring(nextIndex + 1, end - nextIndex - 2);
+                    if (upperWord == "CONVERT")
+                    {
+                        var arguments = SplitArguments(inner);
+                        current.Append($"CAST({Translate(arguments[1])} AS {PostgresType(arguments[0])})");
+                    }
+                    else if (upperWord == "CAST")
+                    {
+                        int asIndex = inner.LastIndexOf(" AS ", StringComparison.OrdinalIgnoreCase);
+                        current.Append($"CAST({Translate(inner[..asIndex])} AS {PostgresType(inner[(asIndex + 4)..])})");
+                    }
+                    else
+                    {
+                        current.Append(upperWord == "COUNT" ? $"CAST(COUNT({Translate(inner)}) AS integer)" : $"COUNT({Translate(inner)})");
+                    }
+                    previousWord = ")";
+                    i = end;
+                    continue;
+                }
+                if (isEmptyCall && FunctionRewrites.TryGetValue(word + "()", out var replacement))
+                {
+                    current.Append(replacement);
+                    i = nextIndex + 2;
+                }
+                else if (FunctionRewrites.TryGetValue(word, out replacement) && (word.StartsWith('@') || hasParenthesis))
+                {
+                    current.Append(replacement);
+                    i = j;
+                }
+                else if (upperWord == "DBO" && j < tsql.Length && tsql[j] == '.')
+                {
+                    current.Append("public");
+                    i = j;
+                }
+                else
+                {
+                    current.Append(word);
+                    i = j;
+                }
+                previousWord = word;
             }
-            else if (c == '(') { depth++; sb.Append(c); i++; prevWord = "("; }
-            else if (c == ')')
+            else if (character == '(')
             {
-                if (limits.Remove(depth, out var l)) sb.Append(" LIMIT " + l);
-                depth--; sb.Append(c); i++; prevWord = ")";
+                depth++;
+                current.Append(character);
+                i++;
+                previousWord = "(";
             }
-            else if (c == ';' && depth == 0) { EndStatement(); i++; }
-            else { sb.Append(c); i++; if (!char.IsWhiteSpace(c)) prevWord = c.ToString(); }
+            else if (character == ')')
+            {
+                if (pendingLimits.Remove(depth, out var limit))
+                {
+                    current.Append(" LIMIT " + limit);
+                }
+                depth--;
+                current.Append(character);
+                i++;
+                previousWord = ")";
+            }
+            else if (character == ';' && depth == 0)
+            {
+                EndStatement();
+                i++;
+            }
+            else
+            {
+                current.Append(character);
+                i++;
+                if (!char.IsWhiteSpace(character))
+                {
+                    previousWord = character.ToString();
+                }
+            }
         }
         EndStatement();
-        return stmts;
+        return statements;
     }
 
-    static bool IsWord(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '#' || c == '$';
+    static bool IsWordCharacter(char character) => char.IsLetterOrDigit(character) || character == '_' || character == '#' || character == '$';
 }

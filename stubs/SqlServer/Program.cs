@@ -45,12 +45,12 @@ namespace SqlServerStandIn;
 
 static class Program
 {
-    public static bool Log = Environment.GetEnvironmentVariable("STANDIN_LOG") == "1";
+    public static bool LogRequests = Environment.GetEnvironmentVariable("STANDIN_LOG") == "1";
 
     static void Main(string[] args)
     {
         int port = args.Length > 0 ? int.Parse(args[0]) : 1433;
-        string cs = args.Length > 1 ? args[1] : "Host=127.0.0.1;Port=5433;Username=postgres;Database=vellevanx";
+        string connectionString = args.Length > 1 ? args[1] : "Host=127.0.0.1;Port=5433;Username=postgres;Database=vellevanx";
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{port}");
@@ -58,192 +58,335 @@ static class Program
         {
             var client = listener.AcceptTcpClient();
             client.NoDelay = true;
-            new Thread(() => new Conn(client, cs).Run()) { IsBackground = true }.Start();
+            new Thread(() => new TdsConnection(client, connectionString).Run()) { IsBackground = true }.Start();
         }
     }
 }
 
 /// <summary>One TDS connection: pre-login, login, then requests (optionally multiplexed with MARS/SMP).</summary>
-sealed class Conn
+sealed class TdsConnection
 {
-    readonly TcpClient client; readonly Stream s; readonly string cs;
+    readonly TcpClient client;
+    readonly Stream stream;
+    readonly string connectionString;
     int packetSize = 4096;
-    readonly Exec exec;
-    sealed class Smp { public ushort Id; public uint SeqOut, SeqIn; public MemoryStream Buf = new(); public List<byte> Msg = new(); public int Status = -1; }
-    readonly Dictionary<ushort, Smp> sessions = new();
+    readonly PostgresExecutor executor;
 
-    public Conn(TcpClient c, string cs) { client = c; s = c.GetStream(); this.cs = cs; exec = new Exec(); }
+    /// <summary>One MARS session of the SMP layer: its sequence numbers and the message it is receiving.</summary>
+    sealed class MarsSession
+    {
+        public ushort Id;
+        public uint SentSequenceNumber;
+        public uint ReceivedSequenceNumber;
+        public MemoryStream PacketBuffer = new();
+        public List<byte> MessageBytes = new();
+        public int MessageStatus = -1;
+    }
+
+    readonly Dictionary<ushort, MarsSession> sessions = new();
+
+    public TdsConnection(TcpClient client, string connectionString)
+    {
+        this.client = client;
+        stream = client.GetStream();
+        this.connectionString = connectionString;
+        executor = new PostgresExecutor();
+    }
 
     public void Run()
     {
         try
         {
-            var (type, _, msg) = ReadPlain();
-            if (type != 0x12) return;
-            bool mars = PreLogin(msg);
-            (type, _, msg) = ReadPlain();
-            if (type != 0x10) return;
-            Login(msg);
-            List<byte> plainMsg = new(); int plainStatus = -1;
+            var (messageType, _, message) = ReadPlainMessage();
+            if (messageType != 0x12)
+            {
+                return;
+            }
+            bool marsEnabled = PreLogin(message);
+            (messageType, _, message) = ReadPlainMessage();
+            if (messageType != 0x10)
+            {
+                return;
+            }
+            Login(message);
+            List<byte> plainMessage = new();
+            int plainStatus = -1;
             while (true)
             {
-                int first = s.ReadByte();
-                if (first < 0) return;
-                if (first == 0x53 && mars)
+                int firstByte = stream.ReadByte();
+                if (firstByte < 0)
                 {
-                    var h = Read(15);
-                    var r = new Rd(h);
-                    int flags = r.U8(); ushort sid = r.U16(); int len = r.I32(); uint seq = r.U32(); r.U32();
-                    var payload = Read(len - 16);
-                    if (flags == 0x01) sessions[sid] = new Smp { Id = sid };
-                    else if (flags == 0x04) { sessions.Remove(sid); }
-                    else if (flags == 0x08 && sessions.TryGetValue(sid, out var ss))
+                    return;
+                }
+                if (firstByte == 0x53 && marsEnabled)
+                {
+                    var header = ReadBytes(15);
+                    var reader = new TdsReader(header);
+                    int flags = reader.ReadUInt8();
+                    ushort sessionId = reader.ReadUInt16();
+                    int length = reader.ReadInt32();
+                    uint sequenceNumber = reader.ReadUInt32();
+                    reader.ReadUInt32();
+                    var payload = ReadBytes(length - 16);
+                    if (flags == 0x01)
                     {
-                        ss.SeqIn = seq;
-                        SmpHeader(ss, 0x02, 16);   // ACK: widen the client's window
-                        s.Flush();
-                        ss.Buf.Write(payload);
+                        sessions[sessionId] = new MarsSession { Id = sessionId };
+                    }
+                    else if (flags == 0x04)
+                    {
+                        sessions.Remove(sessionId);
+                    }
+                    else if (flags == 0x08 && sessions.TryGetValue(sessionId, out var session))
+                    {
+                        session.ReceivedSequenceNumber = sequenceNumber;
+                        WriteSmpHeader(session, 0x02, 16);   // ACK: widen the client's window
+                        stream.Flush();
+                        session.PacketBuffer.Write(payload);
                         while (true)
                         {
-                            var all = ss.Buf.ToArray();
-                            if (all.Length < 8) break;
-                            int plen = all[2] << 8 | all[3];
-                            if (all.Length < plen) break;
-                            ss.Buf = new MemoryStream(); ss.Buf.Write(all, plen, all.Length - plen);
-                            if (ss.Status < 0) ss.Status = all[1];
-                            ss.Msg.AddRange(all.AsSpan(8, plen - 8).ToArray());
-                            if ((all[1] & 1) != 0)
+                            var buffered = session.PacketBuffer.ToArray();
+                            if (buffered.Length < 8)
                             {
-                                var m = ss.Msg.ToArray(); int st = ss.Status; ss.Msg.Clear(); ss.Status = -1;
-                                Send(ss, Handle(all[0], st, m));
+                                break;
+                            }
+                            int packetLength = buffered[2] << 8 | buffered[3];
+                            if (buffered.Length < packetLength)
+                            {
+                                break;
+                            }
+                            session.PacketBuffer = new MemoryStream();
+                            session.PacketBuffer.Write(buffered, packetLength, buffered.Length - packetLength);
+                            if (session.MessageStatus < 0)
+                            {
+                                session.MessageStatus = buffered[1];
+                            }
+                            session.MessageBytes.AddRange(buffered.AsSpan(8, packetLength - 8).ToArray());
+                            if ((buffered[1] & 1) != 0)
+                            {
+                                var sessionMessage = session.MessageBytes.ToArray();
+                                int status = session.MessageStatus;
+                                session.MessageBytes.Clear();
+                                session.MessageStatus = -1;
+                                SendMessage(session, HandleMessage(buffered[0], status, sessionMessage));
                             }
                         }
                     }
                 }
                 else
                 {
-                    var h = Read(7);
-                    int plen = h[1] << 8 | h[2];
-                    if (plainStatus < 0) plainStatus = h[0];
-                    plainMsg.AddRange(Read(plen - 8));
-                    if ((h[0] & 1) != 0)
+                    var header = ReadBytes(7);
+                    int packetLength = header[1] << 8 | header[2];
+                    if (plainStatus < 0)
                     {
-                        var m = plainMsg.ToArray(); int st = plainStatus; plainMsg.Clear(); plainStatus = -1;
-                        Send(null, Handle((byte)first, st, m));
+                        plainStatus = header[0];
+                    }
+                    plainMessage.AddRange(ReadBytes(packetLength - 8));
+                    if ((header[0] & 1) != 0)
+                    {
+                        var wholeMessage = plainMessage.ToArray();
+                        int status = plainStatus;
+                        plainMessage.Clear();
+                        plainStatus = -1;
+                        SendMessage(null, HandleMessage((byte)firstByte, status, wholeMessage));
                     }
                 }
             }
         }
-        catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException) { }
-        catch (Exception e) { Console.Error.WriteLine("stand-in connection error: " + e); }
-        finally { exec.Dispose(); client.Close(); }
+        catch (Exception exception) when (exception is IOException or SocketException or ObjectDisposedException)
+        {
+        }
+        catch (Exception exception)
+        {
+            Console.Error.WriteLine("stand-in connection error: " + exception);
+        }
+        finally
+        {
+            executor.Dispose();
+            client.Close();
+        }
     }
 
-    byte[] Handle(byte type, int status, byte[] msg)
+    byte[] HandleMessage(byte messageType, int status, byte[] message)
     {
-        var w = new Wr();
-        if ((status & 0x18) != 0) { if ((status & 0x08) != 0) exec.Reset(); w.EnvChangeBytes(18, Array.Empty<byte>(), Array.Empty<byte>()); }
+        var writer = new TdsWriter();
+        if ((status & 0x18) != 0)
+        {
+            if ((status & 0x08) != 0)
+            {
+                executor.Reset();
+            }
+            writer.WriteEnvChangeBytes(18, Array.Empty<byte>(), Array.Empty<byte>());
+        }
         try
         {
-            switch (type)
+            switch (messageType)
             {
-                case 0x01: exec.Batch(msg, w); break;
-                case 0x03: exec.Rpc(msg, w); break;
-                case 0x0E: exec.Tm(msg, w); break;
-                case 0x06: w.Done(Wr.DONE, Wr.ATTN, 0, 0); break;
-                default: throw new NotSupportedException($"TDS message type {type}");
+                case 0x01:
+                    executor.RunBatch(message, writer);
+                    break;
+                case 0x03:
+                    executor.RunRpc(message, writer);
+                    break;
+                case 0x0E:
+                    executor.RunTransactionManagerRequest(message, writer);
+                    break;
+                case 0x06:
+                    writer.WriteDone(TdsWriter.TokenDone, TdsWriter.StatusAttention, 0, 0);
+                    break;
+                default:
+                    throw new NotSupportedException($"TDS message type {messageType}");
             }
         }
-        catch (Exception e) when (e is not IOException)
+        catch (Exception exception) when (exception is not IOException)
         {
-            w = new Wr();
-            w.Message(true, 50000, 16, "stand-in: " + e.Message);
-            w.Done(Wr.DONE, Wr.ERROR, 0, 0);
+            writer = new TdsWriter();
+            writer.WriteMessage(true, 50000, 16, "stand-in: " + exception.Message);
+            writer.WriteDone(TdsWriter.TokenDone, TdsWriter.StatusError, 0, 0);
         }
-        return w.ToArray();
+        return writer.ToArray();
     }
 
-    byte[] Read(int n)
+    byte[] ReadBytes(int count)
     {
-        var b = new byte[n];
-        s.ReadExactly(b);
-        return b;
+        var buffer = new byte[count];
+        stream.ReadExactly(buffer);
+        return buffer;
     }
 
-    (byte type, int status, byte[] msg) ReadPlain()
+    (byte messageType, int status, byte[] message) ReadPlainMessage()
     {
-        var all = new List<byte>(); byte type; int status = -1;
+        var message = new List<byte>();
+        byte messageType;
+        int status = -1;
         while (true)
         {
-            var h = Read(8);
-            type = h[0]; if (status < 0) status = h[1];
-            all.AddRange(Read((h[2] << 8 | h[3]) - 8));
-            if ((h[1] & 1) != 0) return (type, status, all.ToArray());
+            var header = ReadBytes(8);
+            messageType = header[0];
+            if (status < 0)
+            {
+                status = header[1];
+            }
+            message.AddRange(ReadBytes((header[2] << 8 | header[3]) - 8));
+            if ((header[1] & 1) != 0)
+            {
+                return (messageType, status, message.ToArray());
+            }
         }
     }
 
-    void SmpHeader(Smp ss, int flags, int len)
+    void WriteSmpHeader(MarsSession session, int flags, int length)
     {
-        var w = new Wr();
-        w.U8(0x53); w.U8(flags); w.U16(ss.Id); w.I32(len); w.I32((int)ss.SeqOut); w.I32((int)(ss.SeqIn + 64));
-        s.Write(w.ToArray());
+        var writer = new TdsWriter();
+        writer.WriteUInt8(0x53);
+        writer.WriteUInt8(flags);
+        writer.WriteUInt16(session.Id);
+        writer.WriteInt32(length);
+        writer.WriteInt32((int)session.SentSequenceNumber);
+        writer.WriteInt32((int)(session.ReceivedSequenceNumber + 64));
+        stream.Write(writer.ToArray());
     }
 
     /// <summary>Sends a tabular-result message in packets (inside SMP DATA frames under MARS).</summary>
-    void Send(Smp ss, byte[] msg, byte type = 0x04)
+    void SendMessage(MarsSession session, byte[] message, byte packetType = 0x04)
     {
-        int max = packetSize - 8, off = 0; byte id = 1;
+        int maxPayloadLength = packetSize - 8;
+        int offset = 0;
+        byte packetId = 1;
         do
         {
-            int n = Math.Min(max, msg.Length - off);
-            bool last = off + n >= msg.Length;
-            var h = new byte[] { type, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0x34, id++, 0 };
-            if (ss != null) { ss.SeqOut++; SmpHeader(ss, 0x08, 16 + 8 + n); }
-            s.Write(h); s.Write(msg, off, n);
-            off += n;
-        } while (off < msg.Length);
-        s.Flush();
+            int payloadLength = Math.Min(maxPayloadLength, message.Length - offset);
+            bool isLast = offset + payloadLength >= message.Length;
+            var header = new byte[] { packetType, (byte)(isLast ? 1 : 0), (byte)((payloadLength + 8) >> 8), (byte)(payloadLength + 8), 0, 0x34, packetId++, 0 };
+            if (session != null)
+            {
+                session.SentSequenceNumber++;
+                WriteSmpHeader(session, 0x08, 16 + 8 + payloadLength);
+            }
+            stream.Write(header);
+            stream.Write(message, offset, payloadLength);
+            offset += payloadLength;
+        } while (offset < message.Length);
+        stream.Flush();
     }
 
-    bool PreLogin(byte[] msg)
+    bool PreLogin(byte[] message)
     {
-        bool mars = false;
-        for (int p = 0; msg[p] != 0xFF; p += 5)
-            if (msg[p] == 4) mars = msg[msg[p + 1] << 8 | msg[p + 2]] == 1;
-        // options: VERSION, ENCRYPTION (NOT_SUP), INSTOPT, THREADID, MARS
-        byte[][] data = { new byte[] { 12, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, Array.Empty<byte>(), new byte[] { (byte)(mars ? 1 : 0) } };
-        var w = new Wr(); int off = data.Length * 5 + 1;
-        for (int i = 0; i < data.Length; i++) { w.U8(i); w.U8(off >> 8); w.U8(off); w.U8(0); w.U8(data[i].Length); off += data[i].Length; }
-        w.U8(0xFF);
-        foreach (var d in data) w.Raw(d);
-        Send(null, w.ToArray());
-        return mars;
-    }
-
-    void Login(byte[] msg)
-    {
-        var r = new Rd(msg);
-        r.P = 8; int requested = r.I32();
-        if (requested >= 512 && requested <= 32767) packetSize = requested;
-        string Field(int at) { r.P = at; int o = r.U16(), l = r.U16(); return Encoding.Unicode.GetString(msg, o, l * 2); }
-        string db = Field(68); if (db == "") db = "master";
-        var w = new Wr();
-        try { exec.Open(cs); }
-        catch (Exception e)
+        bool marsEnabled = false;
+        for (int optionOffset = 0; message[optionOffset] != 0xFF; optionOffset += 5)
         {
-            w.Message(true, 18456, 14, "Login failed: stand-in could not reach PostgreSQL: " + e.Message);
-            w.Done(Wr.DONE, Wr.ERROR, 0, 0);
-            Send(null, w.ToArray());
+            if (message[optionOffset] == 4)
+            {
+                marsEnabled = message[message[optionOffset + 1] << 8 | message[optionOffset + 2]] == 1;
+            }
+        }
+        // options: VERSION, ENCRYPTION (NOT_SUP), INSTOPT, THREADID, MARS
+        byte[][] optionData = { new byte[] { 12, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, Array.Empty<byte>(), new byte[] { (byte)(marsEnabled ? 1 : 0) } };
+        var writer = new TdsWriter();
+        int dataOffset = optionData.Length * 5 + 1;
+        for (int i = 0; i < optionData.Length; i++)
+        {
+            writer.WriteUInt8(i);
+            writer.WriteUInt8(dataOffset >> 8);
+            writer.WriteUInt8(dataOffset);
+            writer.WriteUInt8(0);
+            writer.WriteUInt8(optionData[i].Length);
+            dataOffset += optionData[i].Length;
+        }
+        writer.WriteUInt8(0xFF);
+        foreach (var data in optionData)
+        {
+            writer.WriteBytes(data);
+        }
+        SendMessage(null, writer.ToArray());
+        return marsEnabled;
+    }
+
+    void Login(byte[] message)
+    {
+        var reader = new TdsReader(message);
+        reader.Position = 8;
+        int requestedPacketSize = reader.ReadInt32();
+        if (requestedPacketSize >= 512 && requestedPacketSize <= 32767)
+        {
+            packetSize = requestedPacketSize;
+        }
+        string ReadLoginString(int offsetPosition)
+        {
+            reader.Position = offsetPosition;
+            int offset = reader.ReadUInt16();
+            int length = reader.ReadUInt16();
+            return Encoding.Unicode.GetString(message, offset, length * 2);
+        }
+        string database = ReadLoginString(68);
+        if (database == "")
+        {
+            database = "master";
+        }
+        var writer = new TdsWriter();
+        try
+        {
+            executor.Open(connectionString);
+        }
+        catch (Exception exception)
+        {
+            writer.WriteMessage(true, 18456, 14, "Login failed: stand-in could not reach PostgreSQL: " + exception.Message);
+            writer.WriteDone(TdsWriter.TokenDone, TdsWriter.StatusError, 0, 0);
+            SendMessage(null, writer.ToArray());
             throw new IOException("login failed");
         }
-        w.EnvChange(1, db, "master");
-        w.EnvChangeBytes(7, Wr.Collation, Array.Empty<byte>());
-        w.EnvChange(2, "us_english", "");
-        var ack = new Wr();
-        ack.U8(1); ack.Raw(new byte[] { 0x74, 0, 0, 0x04 }); ack.BVarchar("Microsoft SQL Server"); ack.Raw(new byte[] { 12, 0, 0x07, 0xD0 });
-        w.U8(0xAD); w.U16((int)ack.S.Length); w.Raw(ack.ToArray());
-        w.EnvChange(4, packetSize.ToString(), packetSize.ToString());
-        w.Done(Wr.DONE, 0, 0, 0);
-        Send(null, w.ToArray());
+        writer.WriteEnvChange(1, database, "master");
+        writer.WriteEnvChangeBytes(7, TdsWriter.Collation, Array.Empty<byte>());
+        writer.WriteEnvChange(2, "us_english", "");
+        var loginAck = new TdsWriter();
+        loginAck.WriteUInt8(1);
+        loginAck.WriteBytes(new byte[] { 0x74, 0, 0, 0x04 });
+        loginAck.WriteBVarChar("Microsoft SQL Server");
+        loginAck.WriteBytes(new byte[] { 12, 0, 0x07, 0xD0 });
+        writer.WriteUInt8(0xAD);
+        writer.WriteUInt16((int)loginAck.Output.Length);
+        writer.WriteBytes(loginAck.ToArray());
+        writer.WriteEnvChange(4, packetSize.ToString(), packetSize.ToString());
+        writer.WriteDone(TdsWriter.TokenDone, 0, 0, 0);
+        SendMessage(null, writer.ToArray());
     }
 }

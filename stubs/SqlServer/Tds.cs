@@ -6,253 +6,556 @@ using System.Text;
 namespace SqlServerStandIn;
 
 /// <summary>Little-endian reader over one TDS message.</summary>
-sealed class Rd
+sealed class TdsReader
 {
-    public readonly byte[] B; public int P;
-    public Rd(byte[] b, int p = 0) { B = b; P = p; }
-    public bool End => P >= B.Length;
-    public byte U8() => B[P++];
-    public ushort U16() { var v = BitConverter.ToUInt16(B, P); P += 2; return v; }
-    public int I32() { var v = BitConverter.ToInt32(B, P); P += 4; return v; }
-    public uint U32() { var v = BitConverter.ToUInt32(B, P); P += 4; return v; }
-    public long I64() { var v = BitConverter.ToInt64(B, P); P += 8; return v; }
-    public byte[] Bytes(int n) { var r = B.AsSpan(P, n).ToArray(); P += n; return r; }
-    public string Ucs2(int chars) { var s = Encoding.Unicode.GetString(B, P, chars * 2); P += chars * 2; return s; }
-    public string BVarchar() => Ucs2(U8());
-    public string UsVarchar() => Ucs2(U16());
-    public ulong UInt(int n) { ulong v = 0; for (int i = 0; i < n; i++) v |= (ulong)B[P + i] << (8 * i); P += n; return v; }
+    public readonly byte[] Buffer;
+    public int Position;
+
+    public TdsReader(byte[] buffer, int position = 0)
+    {
+        Buffer = buffer;
+        Position = position;
+    }
+
+    public bool End => Position >= Buffer.Length;
+
+    public byte ReadUInt8() => Buffer[Position++];
+
+    public ushort ReadUInt16()
+    {
+        var value = BitConverter.ToUInt16(Buffer, Position);
+        Position += 2;
+        return value;
+    }
+
+    public int ReadInt32()
+    {
+        var value = BitConverter.ToInt32(Buffer, Position);
+        Position += 4;
+        return value;
+    }
+
+    public uint ReadUInt32()
+    {
+        var value = BitConverter.ToUInt32(Buffer, Position);
+        Position += 4;
+        return value;
+    }
+
+    public long ReadInt64()
+    {
+        var value = BitConverter.ToInt64(Buffer, Position);
+        Position += 8;
+        return value;
+    }
+
+    public byte[] ReadBytes(int count)
+    {
+        var bytes = Buffer.AsSpan(Position, count).ToArray();
+        Position += count;
+        return bytes;
+    }
+
+    public string ReadUcs2(int charCount)
+    {
+        var text = Encoding.Unicode.GetString(Buffer, Position, charCount * 2);
+        Position += charCount * 2;
+        return text;
+    }
+
+    public string ReadBVarChar() => ReadUcs2(ReadUInt8());
+
+    public string ReadUsVarChar() => ReadUcs2(ReadUInt16());
+
+    public ulong ReadUnsigned(int byteCount)
+    {
+        ulong value = 0;
+        for (int i = 0; i < byteCount; i++)
+        {
+            value |= (ulong)Buffer[Position + i] << (8 * i);
+        }
+        Position += byteCount;
+        return value;
+    }
 
     /// <summary>ALL_HEADERS: skipped (the transaction descriptor is implied: one PG connection per TDS connection).</summary>
-    public void SkipAllHeaders() { int len = BitConverter.ToInt32(B, P); P += len; }
-
-    byte[] Plp()
+    public void SkipAllHeaders()
     {
-        ulong total = (ulong)I64();
-        if (total == ulong.MaxValue) return null;
-        var ms = new MemoryStream();
-        for (uint n; (n = U32()) != 0;) ms.Write(Bytes((int)n));
-        return ms.ToArray();
+        int length = BitConverter.ToInt32(Buffer, Position);
+        Position += length;
+    }
+
+    byte[] ReadPartiallyLengthPrefixed()
+    {
+        ulong totalLength = (ulong)ReadInt64();
+        if (totalLength == ulong.MaxValue)
+        {
+            return null;
+        }
+        var chunks = new MemoryStream();
+        for (uint chunkLength; (chunkLength = ReadUInt32()) != 0;)
+        {
+            chunks.Write(ReadBytes((int)chunkLength));
+        }
+        return chunks.ToArray();
     }
 
     /// <summary>Reads TYPE_INFO then the value of one RPC parameter. Returns the CLR value (null = NULL) and the type code.</summary>
-    public object TypeAndValue(out byte type)
+    public object ReadTypeAndValue(out byte type)
     {
-        type = U8();
-        int len = 0, scale = 0;
+        type = ReadUInt8();
+        int maxLength = 0;
+        int scale = 0;
         switch (type)
         {
-            case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F: len = U8(); break;
-            case 0x6A: case 0x6C: len = U8(); U8(); scale = U8(); break;
-            case 0x29: case 0x2A: case 0x2B: scale = U8(); break;
-            case 0xA5: case 0xAD: len = U16(); break;
-            case 0xA7: case 0xAF: case 0xE7: case 0xEF: len = U16(); P += 5; break;
-            case 0x22: I32(); break;
-            case 0x23: case 0x63: I32(); P += 5; break;
-            case 0xF1: if (U8() == 1) { BVarchar(); BVarchar(); UsVarchar(); } break;
+            case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F:
+                maxLength = ReadUInt8();
+                break;
+            case 0x6A: case 0x6C:
+                maxLength = ReadUInt8();
+                ReadUInt8();
+                scale = ReadUInt8();
+                break;
+            case 0x29: case 0x2A: case 0x2B:
+                scale = ReadUInt8();
+                break;
+            case 0xA5: case 0xAD:
+                maxLength = ReadUInt16();
+                break;
+            case 0xA7: case 0xAF: case 0xE7: case 0xEF:
+                maxLength = ReadUInt16();
+                Position += 5;
+                break;
+            case 0x22:
+                ReadInt32();
+                break;
+            case 0x23: case 0x63:
+                ReadInt32();
+                Position += 5;
+                break;
+            case 0xF1:
+                if (ReadUInt8() == 1)
+                {
+                    ReadBVarChar();
+                    ReadBVarChar();
+                    ReadUsVarChar();
+                }
+                break;
         }
         switch (type)
         {
             case 0x1F: return null;
-            case 0x30: return (short)U8();
-            case 0x32: return U8() != 0;
-            case 0x34: return (short)U16();
-            case 0x38: return I32();
-            case 0x7F: return I64();
-            case 0x3B: return BitConverter.Int32BitsToSingle(I32());
-            case 0x3E: return BitConverter.Int64BitsToDouble(I64());
-            case 0x3D: return DateTimeValue(8);
-            case 0x3A: return DateTimeValue(4);
-            case 0x3C: return MoneyValue(8);
-            case 0x7A: return MoneyValue(4);
+            case 0x30: return (short)ReadUInt8();
+            case 0x32: return ReadUInt8() != 0;
+            case 0x34: return (short)ReadUInt16();
+            case 0x38: return ReadInt32();
+            case 0x7F: return ReadInt64();
+            case 0x3B: return BitConverter.Int32BitsToSingle(ReadInt32());
+            case 0x3E: return BitConverter.Int64BitsToDouble(ReadInt64());
+            case 0x3D: return ReadDateTime(8);
+            case 0x3A: return ReadDateTime(4);
+            case 0x3C: return ReadMoney(8);
+            case 0x7A: return ReadMoney(4);
             case 0x28: case 0x29: case 0x2A: case 0x2B:
                 {
-                    int n = U8(); if (n == 0) return null;
-                    if (type == 0x28) return new DateTime(1, 1, 1).AddDays(UInt(3));
-                    int tl = type == 0x29 ? n : n - 3 - (type == 0x2B ? 2 : 0);
-                    var time = TimeSpan.FromTicks((long)UInt(tl) * (long)Math.Pow(10, 7 - scale));
-                    if (type == 0x29) return time;
-                    var dt = new DateTime(1, 1, 1).AddDays(UInt(3)) + time;
-                    if (type == 0x2A) return dt;
-                    short off = (short)U16();
-                    return new DateTimeOffset(dt.AddMinutes(off), TimeSpan.FromMinutes(off));
+                    int length = ReadUInt8();
+                    if (length == 0)
+                    {
+                        return null;
+                    }
+                    if (type == 0x28)
+                    {
+                        return new DateTime(1, 1, 1).AddDays(ReadUnsigned(3));
+                    }
+                    int timeLength = type == 0x29 ? length : length - 3 - (type == 0x2B ? 2 : 0);
+                    var time = TimeSpan.FromTicks((long)ReadUnsigned(timeLength) * (long)Math.Pow(10, 7 - scale));
+                    if (type == 0x29)
+                    {
+                        return time;
+                    }
+                    var dateTime = new DateTime(1, 1, 1).AddDays(ReadUnsigned(3)) + time;
+                    if (type == 0x2A)
+                    {
+                        return dateTime;
+                    }
+                    short offsetMinutes = (short)ReadUInt16();
+                    return new DateTimeOffset(dateTime.AddMinutes(offsetMinutes), TimeSpan.FromMinutes(offsetMinutes));
                 }
         }
-        if (len == 0xFFFF || type == 0xF1)     // PLP (MAX) value
+        if (maxLength == 0xFFFF || type == 0xF1)     // PLP (MAX) value
         {
-            var b = Plp();
-            return b == null ? null : type is 0xA5 or 0xAD ? b : type is 0xA7 or 0xAF ? Encoding.Latin1.GetString(b) : Encoding.Unicode.GetString(b).TrimStart('\uFEFF');
+            var bytes = ReadPartiallyLengthPrefixed();
+            return bytes == null ? null : type is 0xA5 or 0xAD ? bytes : type is 0xA7 or 0xAF ? Encoding.Latin1.GetString(bytes) : Encoding.Unicode.GetString(bytes).TrimStart('\uFEFF');
         }
         switch (type)
         {
             case 0xA5: case 0xAD: case 0xA7: case 0xAF: case 0xE7: case 0xEF:
                 {
-                    int n = U16(); if (n == 0xFFFF) return null;
-                    var b = Bytes(n);
-                    return type is 0xA5 or 0xAD ? b : type is 0xA7 or 0xAF ? Encoding.Latin1.GetString(b) : Encoding.Unicode.GetString(b);
+                    int length = ReadUInt16();
+                    if (length == 0xFFFF)
+                    {
+                        return null;
+                    }
+                    var bytes = ReadBytes(length);
+                    return type is 0xA5 or 0xAD ? bytes : type is 0xA7 or 0xAF ? Encoding.Latin1.GetString(bytes) : Encoding.Unicode.GetString(bytes);
                 }
             case 0x22: case 0x23: case 0x63:
                 {
-                    int n = I32(); if (n == -1) return null;
-                    var b = Bytes(n);
-                    return type == 0x22 ? b : type == 0x23 ? Encoding.Latin1.GetString(b) : Encoding.Unicode.GetString(b);
+                    int length = ReadInt32();
+                    if (length == -1)
+                    {
+                        return null;
+                    }
+                    var bytes = ReadBytes(length);
+                    return type == 0x22 ? bytes : type == 0x23 ? Encoding.Latin1.GetString(bytes) : Encoding.Unicode.GetString(bytes);
                 }
         }
-        int vl = U8();                           // BYTELEN types
-        if (vl == 0) return null;
+        int valueLength = ReadUInt8();           // BYTELEN types
+        if (valueLength == 0)
+        {
+            return null;
+        }
         switch (type)
         {
-            case 0x24: return new Guid(Bytes(16));
-            case 0x26: return vl switch { 1 => (short)U8(), 2 => (short)U16(), 4 => I32(), _ => (object)I64() };
-            case 0x68: return U8() != 0;
-            case 0x6D: return vl == 4 ? (object)BitConverter.Int32BitsToSingle(I32()) : BitConverter.Int64BitsToDouble(I64());
-            case 0x6E: return MoneyValue(vl);
-            case 0x6F: return DateTimeValue(vl);
+            case 0x24: return new Guid(ReadBytes(16));
+            case 0x26: return valueLength switch { 1 => (short)ReadUInt8(), 2 => (short)ReadUInt16(), 4 => ReadInt32(), _ => (object)ReadInt64() };
+            case 0x68: return ReadUInt8() != 0;
+            case 0x6D: return valueLength == 4 ? (object)BitConverter.Int32BitsToSingle(ReadInt32()) : BitConverter.Int64BitsToDouble(ReadInt64());
+            case 0x6E: return ReadMoney(valueLength);
+            case 0x6F: return ReadDateTime(valueLength);
             case 0x6A: case 0x6C:
                 {
-                    bool pos = U8() == 1;
-                    var mag = new BigInteger(Bytes(vl - 1), isUnsigned: true);
-                    var d = (decimal)mag / (decimal)BigInteger.Pow(10, scale);
-                    return pos ? d : -d;
+                    bool positive = ReadUInt8() == 1;
+                    var magnitude = new BigInteger(ReadBytes(valueLength - 1), isUnsigned: true);
+                    var value = (decimal)magnitude / (decimal)BigInteger.Pow(10, scale);
+                    return positive ? value : -value;
                 }
         }
         throw new NotSupportedException($"parameter type 0x{type:X2}");
     }
 
-    DateTime DateTimeValue(int n) => n == 4
-        ? new DateTime(1900, 1, 1).AddDays(U16()).AddMinutes(U16())
-        : new DateTime(1900, 1, 1).AddDays(I32()).AddTicks((long)Math.Round(U32() * 10_000_000.0 / 300));
+    DateTime ReadDateTime(int length) => length == 4
+        ? new DateTime(1900, 1, 1).AddDays(ReadUInt16()).AddMinutes(ReadUInt16())
+        : new DateTime(1900, 1, 1).AddDays(ReadInt32()).AddTicks((long)Math.Round(ReadUInt32() * 10_000_000.0 / 300));
 
-    decimal MoneyValue(int n) => n == 4 ? I32() / 10000m : ((long)I32() << 32 | U32()) / 10000m;
+    decimal ReadMoney(int length) => length == 4 ? ReadInt32() / 10000m : ((long)ReadInt32() << 32 | ReadUInt32()) / 10000m;
 }
 
 /// <summary>Builds a TDS message (token stream).</summary>
-sealed class Wr
+sealed class TdsWriter
 {
-    public readonly MemoryStream S = new();
+    public readonly MemoryStream Output = new();
     public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // Latin1_General (LCID 1033), CI_AS
-    public void U8(int v) => S.WriteByte((byte)v);
-    public void U16(int v) { U8(v); U8(v >> 8); }
-    public void I32(int v) => S.Write(BitConverter.GetBytes(v));
-    public void I64(long v) => S.Write(BitConverter.GetBytes(v));
-    public void Raw(byte[] b) => S.Write(b);
-    public void UInt(ulong v, int n) { for (int i = 0; i < n; i++) U8((int)(v >> (8 * i))); }
-    public void BVarchar(string s) { U8(s.Length); Raw(Encoding.Unicode.GetBytes(s)); }
-    public void UsVarchar(string s) { U16(s.Length); Raw(Encoding.Unicode.GetBytes(s)); }
-    public byte[] ToArray() => S.ToArray();
 
-    public void Done(int token, int status, int curCmd, long rows) { U8(token); U16(status); U16(curCmd); I64(rows); }
-    public const int DONE = 0xFD, DONEPROC = 0xFE, DONEINPROC = 0xFF;
-    public const int MORE = 0x01, ERROR = 0x02, COUNT = 0x10, ATTN = 0x20;
-    public const int SELECT = 0xC1, INSERT = 0xC3, DELETE = 0xC4, UPDATE = 0xC5;
+    public void WriteUInt8(int value) => Output.WriteByte((byte)value);
 
-    public void EnvChange(int type, string nv, string ov)
+    public void WriteUInt16(int value)
     {
-        U8(0xE3); U16(3 + 2 * (nv.Length + ov.Length)); U8(type); BVarchar(nv); BVarchar(ov);
+        WriteUInt8(value);
+        WriteUInt8(value >> 8);
     }
-    public void EnvChangeBytes(int type, byte[] nv, byte[] ov)
+
+    public void WriteInt32(int value) => Output.Write(BitConverter.GetBytes(value));
+
+    public void WriteInt64(long value) => Output.Write(BitConverter.GetBytes(value));
+
+    public void WriteBytes(byte[] bytes) => Output.Write(bytes);
+
+    public void WriteUnsigned(ulong value, int byteCount)
     {
-        U8(0xE3); U16(3 + nv.Length + ov.Length); U8(type); U8(nv.Length); Raw(nv); U8(ov.Length); Raw(ov);
+        for (int i = 0; i < byteCount; i++)
+        {
+            WriteUInt8((int)(value >> (8 * i)));
+        }
     }
-    public void Message(bool error, int number, int cls, string text, string proc = "")
+
+    public void WriteBVarChar(string text)
     {
-        var body = new Wr();
-        body.I32(number); body.U8(1); body.U8(cls); body.UsVarchar(text); body.BVarchar("STANDIN"); body.BVarchar(proc); body.I32(1);
-        U8(error ? 0xAA : 0xAB); U16((int)body.S.Length); Raw(body.ToArray());
+        WriteUInt8(text.Length);
+        WriteBytes(Encoding.Unicode.GetBytes(text));
+    }
+
+    public void WriteUsVarChar(string text)
+    {
+        WriteUInt16(text.Length);
+        WriteBytes(Encoding.Unicode.GetBytes(text));
+    }
+
+    public byte[] ToArray() => Output.ToArray();
+
+    public void WriteDone(int token, int status, int currentCommand, long rowCount)
+    {
+        WriteUInt8(token);
+        WriteUInt16(status);
+        WriteUInt16(currentCommand);
+        WriteInt64(rowCount);
+    }
+
+    public const int TokenDone = 0xFD, TokenDoneProc = 0xFE, TokenDoneInProc = 0xFF;
+    public const int StatusMore = 0x01, StatusError = 0x02, StatusCount = 0x10, StatusAttention = 0x20;
+    public const int CommandSelect = 0xC1, CommandInsert = 0xC3, CommandDelete = 0xC4, CommandUpdate = 0xC5;
+
+    public void WriteEnvChange(int type, string newValue, string oldValue)
+    {
+        WriteUInt8(0xE3);
+        WriteUInt16(3 + 2 * (newValue.Length + oldValue.Length));
+        WriteUInt8(type);
+        WriteBVarChar(newValue);
+        WriteBVarChar(oldValue);
+    }
+
+    public void WriteEnvChangeBytes(int type, byte[] newValue, byte[] oldValue)
+    {
+        WriteUInt8(0xE3);
+        WriteUInt16(3 + newValue.Length + oldValue.Length);
+        WriteUInt8(type);
+        WriteUInt8(newValue.Length);
+        WriteBytes(newValue);
+        WriteUInt8(oldValue.Length);
+        WriteBytes(oldValue);
+    }
+
+    public void WriteMessage(bool isError, int number, int severityClass, string text, string procedureName = "")
+    {
+        var body = new TdsWriter();
+        body.WriteInt32(number);
+        body.WriteUInt8(1);
+        body.WriteUInt8(severityClass);
+        body.WriteUsVarChar(text);
+        body.WriteBVarChar("STANDIN");
+        body.WriteBVarChar(procedureName);
+        body.WriteInt32(1);
+        WriteUInt8(isError ? 0xAA : 0xAB);
+        WriteUInt16((int)body.Output.Length);
+        WriteBytes(body.ToArray());
     }
 }
 
 /// <summary>One result column: the TDS type chosen from the PostgreSQL column and its buffered values.</summary>
-sealed class Col
+sealed class ResultColumn
 {
-    public string Name; public byte Type; public int Len; public byte Scale; public bool Max; public bool Local;
+    public string Name;
+    public byte TdsType;
+    public int Length;
+    public byte Scale;
+    public bool IsMax;
+    public bool IsLocalTime;
 
-    /// <summary>Chooses a TDS type for a column of .NET type t (as Npgsql gives it) and PostgreSQL type pgType.</summary>
-    public static Col For(string name, Type t, string pgType, IEnumerable<object> values)
+    /// <summary>Chooses a TDS type for a column of .NET type clrType (as Npgsql gives it) and PostgreSQL type postgresType.</summary>
+    public static ResultColumn For(string name, Type clrType, string postgresType, IEnumerable<object> values)
     {
-        var c = new Col { Name = name };
-        if (t == typeof(short)) { c.Type = 0x26; c.Len = 2; }
-        else if (t == typeof(int)) { c.Type = 0x26; c.Len = 4; }
-        else if (t == typeof(long)) { c.Type = 0x26; c.Len = 8; }
-        else if (t == typeof(byte)) { c.Type = 0x26; c.Len = 1; }
-        else if (t == typeof(bool)) { c.Type = 0x68; c.Len = 1; }
-        else if (t == typeof(float)) { c.Type = 0x6D; c.Len = 4; }
-        else if (t == typeof(double)) { c.Type = 0x6D; c.Len = 8; }
-        else if (t == typeof(Guid)) { c.Type = 0x24; c.Len = 16; }
-        else if (t == typeof(decimal))
+        var column = new ResultColumn { Name = name };
+        if (clrType == typeof(short))
         {
-            c.Type = 0x6A; c.Len = 17;
-            c.Scale = (byte)Math.Min(28, values.OfType<decimal>().Select(d => (int)d.Scale).DefaultIfEmpty(0).Max());
+            column.TdsType = 0x26;
+            column.Length = 2;
         }
-        else if (t == typeof(DateTime) && pgType == "date") c.Type = 0x28;
-        else if (t == typeof(DateTime)) { c.Type = 0x2A; c.Scale = 7; c.Local = pgType.Contains("with time zone"); }
-        else if (t == typeof(TimeSpan) && pgType.StartsWith("time")) { c.Type = 0x29; c.Scale = 7; }
-        else if (t == typeof(byte[])) { c.Type = 0xA5; c.Max = values.OfType<byte[]>().Any(b => b.Length > 8000); c.Len = c.Max ? 0xFFFF : 8000; }
-        else { c.Type = 0xE7; c.Max = values.Any(v => v != null && Str(v).Length > 4000); c.Len = c.Max ? 0xFFFF : 8000; }
-        return c;
+        else if (clrType == typeof(int))
+        {
+            column.TdsType = 0x26;
+            column.Length = 4;
+        }
+        else if (clrType == typeof(long))
+        {
+            column.TdsType = 0x26;
+            column.Length = 8;
+        }
+        else if (clrType == typeof(byte))
+        {
+            column.TdsType = 0x26;
+            column.Length = 1;
+        }
+        else if (clrType == typeof(bool))
+        {
+            column.TdsType = 0x68;
+            column.Length = 1;
+        }
+        else if (clrType == typeof(float))
+        {
+            column.TdsType = 0x6D;
+            column.Length = 4;
+        }
+        else if (clrType == typeof(double))
+        {
+            column.TdsType = 0x6D;
+            column.Length = 8;
+        }
+        else if (clrType == typeof(Guid))
+        {
+            column.TdsType = 0x24;
+            column.Length = 16;
+        }
+        else if (clrType == typeof(decimal))
+        {
+            column.TdsType = 0x6A;
+            column.Length = 17;
+            column.Scale = (byte)Math.Min(28, values.OfType<decimal>().Select(value => (int)value.Scale).DefaultIfEmpty(0).Max());
+        }
+        else if (clrType == typeof(DateTime) && postgresType == "date")
+        {
+            column.TdsType = 0x28;
+        }
+        else if (clrType == typeof(DateTime))
+        {
+            column.TdsType = 0x2A;
+            column.Scale = 7;
+            column.IsLocalTime = postgresType.Contains("with time zone");
+        }
+        else if (clrType == typeof(TimeSpan) && postgresType.StartsWith("time"))
+        {
+            column.TdsType = 0x29;
+            column.Scale = 7;
+        }
+        else if (clrType == typeof(byte[]))
+        {
+            column.TdsType = 0xA5;
+            column.IsMax = values.OfType<byte[]>().Any(bytes => bytes.Length > 8000);
+            column.Length = column.IsMax ? 0xFFFF : 8000;
+        }
+        else
+        {
+            column.TdsType = 0xE7;
+            column.IsMax = values.Any(value => value != null && ToText(value).Length > 4000);
+            column.Length = column.IsMax ? 0xFFFF : 8000;
+        }
+        return column;
     }
 
-    static string Str(object v) => v switch
+    static string ToText(object value) => value switch
     {
-        string s => s,
-        IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
-        System.Collections.IEnumerable e => "{" + string.Join(",", e.Cast<object>().Select(Str)) + "}",
-        _ => v.ToString()
+        string text => text,
+        IFormattable formattable => formattable.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
+        System.Collections.IEnumerable items => "{" + string.Join(",", items.Cast<object>().Select(ToText)) + "}",
+        _ => value.ToString()
     };
 
     /// <summary>TYPE_INFO (after UserType and Flags).</summary>
-    public void WriteTypeInfo(Wr w)
+    public void WriteTypeInfo(TdsWriter writer)
     {
-        w.U8(Type);
-        switch (Type)
+        writer.WriteUInt8(TdsType);
+        switch (TdsType)
         {
-            case 0x26: case 0x68: case 0x6D: case 0x24: w.U8(Len); break;
-            case 0x6A: w.U8(17); w.U8(38); w.U8(Scale); break;
-            case 0x29: case 0x2A: w.U8(Scale); break;
-            case 0xA5: w.U16(Len); break;
-            case 0xE7: w.U16(Len); w.Raw(Wr.Collation); break;
+            case 0x26: case 0x68: case 0x6D: case 0x24:
+                writer.WriteUInt8(Length);
+                break;
+            case 0x6A:
+                writer.WriteUInt8(17);
+                writer.WriteUInt8(38);
+                writer.WriteUInt8(Scale);
+                break;
+            case 0x29: case 0x2A:
+                writer.WriteUInt8(Scale);
+                break;
+            case 0xA5:
+                writer.WriteUInt16(Length);
+                break;
+            case 0xE7:
+                writer.WriteUInt16(Length);
+                writer.WriteBytes(TdsWriter.Collation);
+                break;
         }
     }
 
-    public void WriteMeta(Wr w) { w.I32(0); w.U16(0x0001 /* nullable */); WriteTypeInfo(w); w.BVarchar(Name); }
-
-    public void WriteValue(Wr w, object v)
+    public void WriteMetadata(TdsWriter writer)
     {
-        if (v == null)
+        writer.WriteInt32(0);
+        writer.WriteUInt16(0x0001 /* nullable */);
+        WriteTypeInfo(writer);
+        writer.WriteBVarChar(Name);
+    }
+
+    public void WriteValue(TdsWriter writer, object value)
+    {
+        if (value == null)
         {
-            if (Max) w.I64(-1); else if (Type == 0xE7 || Type == 0xA5) w.U16(0xFFFF); else w.U8(0);
+            if (IsMax)
+            {
+                writer.WriteInt64(-1);
+            }
+            else if (TdsType == 0xE7 || TdsType == 0xA5)
+            {
+                writer.WriteUInt16(0xFFFF);
+            }
+            else
+            {
+                writer.WriteUInt8(0);
+            }
             return;
         }
-        switch (Type)
+        switch (TdsType)
         {
-            case 0x26: w.U8(Len); w.UInt((ulong)Convert.ToInt64(v), Len); break;
-            case 0x68: w.U8(1); w.U8((bool)v ? 1 : 0); break;
-            case 0x6D: w.U8(Len); if (Len == 4) w.I32(BitConverter.SingleToInt32Bits((float)v)); else w.I64(BitConverter.DoubleToInt64Bits((double)v)); break;
-            case 0x24: w.U8(16); w.Raw(((Guid)v).ToByteArray()); break;
+            case 0x26:
+                writer.WriteUInt8(Length);
+                writer.WriteUnsigned((ulong)Convert.ToInt64(value), Length);
+                break;
+            case 0x68:
+                writer.WriteUInt8(1);
+                writer.WriteUInt8((bool)value ? 1 : 0);
+                break;
+            case 0x6D:
+                writer.WriteUInt8(Length);
+                if (Length == 4)
+                {
+                    writer.WriteInt32(BitConverter.SingleToInt32Bits((float)value));
+                }
+                else
+                {
+                    writer.WriteInt64(BitConverter.DoubleToInt64Bits((double)value));
+                }
+                break;
+            case 0x24:
+                writer.WriteUInt8(16);
+                writer.WriteBytes(((Guid)value).ToByteArray());
+                break;
             case 0x6A:
                 {
-                    var d = (decimal)v;
-                    var bits = decimal.GetBits(d);
-                    var mant = new BigInteger((uint)bits[0]) | new BigInteger((uint)bits[1]) << 32 | new BigInteger((uint)bits[2]) << 64;
-                    mant *= BigInteger.Pow(10, Scale - d.Scale);
-                    var mb = mant.ToByteArray(isUnsigned: true);
-                    w.U8(17); w.U8(d < 0 ? 0 : 1); w.Raw(mb); w.Raw(new byte[16 - mb.Length]);
+                    var number = (decimal)value;
+                    var bits = decimal.GetBits(number);
+                    var mantissa = new BigInteger((uint)bits[0]) | new BigInteger((uint)bits[1]) << 32 | new BigInteger((uint)bits[2]) << 64;
+                    mantissa *= BigInteger.Pow(10, Scale - number.Scale);
+                    var mantissaBytes = mantissa.ToByteArray(isUnsigned: true);
+                    writer.WriteUInt8(17);
+                    writer.WriteUInt8(number < 0 ? 0 : 1);
+                    writer.WriteBytes(mantissaBytes);
+                    writer.WriteBytes(new byte[16 - mantissaBytes.Length]);
                     break;
                 }
-            case 0x28: w.U8(3); w.UInt((ulong)((DateTime)v).Date.Subtract(DateTime.MinValue).Days, 3); break;
+            case 0x28:
+                writer.WriteUInt8(3);
+                writer.WriteUnsigned((ulong)((DateTime)value).Date.Subtract(DateTime.MinValue).Days, 3);
+                break;
             case 0x2A:
                 {
-                    var dt = (DateTime)v; if (Local) dt = dt.ToLocalTime();
-                    w.U8(8); w.UInt((ulong)dt.TimeOfDay.Ticks, 5); w.UInt((ulong)(dt.Date - DateTime.MinValue).Days, 3);
+                    var dateTime = (DateTime)value;
+                    if (IsLocalTime)
+                    {
+                        dateTime = dateTime.ToLocalTime();
+                    }
+                    writer.WriteUInt8(8);
+                    writer.WriteUnsigned((ulong)dateTime.TimeOfDay.Ticks, 5);
+                    writer.WriteUnsigned((ulong)(dateTime.Date - DateTime.MinValue).Days, 3);
                     break;
                 }
-            case 0x29: w.U8(5); w.UInt((ulong)((TimeSpan)v).Ticks, 5); break;
+            case 0x29:
+                writer.WriteUInt8(5);
+                writer.WriteUnsigned((ulong)((TimeSpan)value).Ticks, 5);
+                break;
             default:
                 {
-                    var b = Type == 0xA5 ? (byte[])v : Encoding.Unicode.GetBytes(Str(v));
-                    if (!Max) { w.U16(b.Length); w.Raw(b); break; }
-                    w.I64(b.Length);
-                    if (b.Length > 0) { w.I32(b.Length); w.Raw(b); }
-                    w.I32(0);
+                    var bytes = TdsType == 0xA5 ? (byte[])value : Encoding.Unicode.GetBytes(ToText(value));
+                    if (!IsMax)
+                    {
+                        writer.WriteUInt16(bytes.Length);
+                        writer.WriteBytes(bytes);
+                        break;
+                    }
+                    writer.WriteInt64(bytes.Length);
+                    if (bytes.Length > 0)
+                    {
+                        writer.WriteInt32(bytes.Length);
+                        writer.WriteBytes(bytes);
+                    }
+                    writer.WriteInt32(0);
                     break;
                 }
         }
