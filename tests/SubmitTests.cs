@@ -52,11 +52,12 @@ public class SubmitTests
         Assert.Equal("8", Web.Result(await Web.Post("SubmitLayout.aspx?clientTypeID=101", Form(null, ("token", await Db.Token(AddLayout))))));
     }
 
-    /// <summary>An account with a preview image and a background image; answers its email, token and the images' client ids.</summary>
+    /// <summary>An account holding a preview image and a background image; answers its email, token and the images' client ids.</summary>
     static async Task<(string email, string token, string preview, string background)> Designer()
     {
         string email = Db.NewAccount("pw", AllowAltBackgrounds | AddLayout), preview = Guid.NewGuid().ToString("N")[..20], background = Guid.NewGuid().ToString("N")[..20];
-        Db.Scalar("INSERT INTO images (clientid, accountid, filepath) SELECT unnest(ARRAY[$1, $2]), accountid, 'vellevan-userimages/images/' || unnest(ARRAY[$1, $2]) || '.jpg' FROM accounts WHERE email = $3",
+        Db.Scalar("WITH i AS (INSERT INTO images (clientid, accountid, filepath) SELECT unnest(ARRAY[$1, $2]), accountid, 'vellevan-userimages/images/' || unnest(ARRAY[$1, $2]) || '.jpg' " +
+            "FROM accounts WHERE email = $3 RETURNING pk, accountid) INSERT INTO accountimages (accountid, imagepk) SELECT replace(accountid::text, '-', ''), pk FROM i",
             preview, background, email);
         return (email, await Db.Login(email), preview, background);
     }
