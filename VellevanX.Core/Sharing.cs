@@ -3,9 +3,6 @@ namespace VellevanX.Core
     /// <summary>The kinds of proof render a project's owner can ask for.</summary>
     public enum ProofType
     {
-        PDF = 0,
-        Pages = 1,
-        Print = 2
     }
 }
 

@@ -58,12 +58,6 @@ CREATE TABLE pspaexports (
     created timestamp NOT NULL DEFAULT LOCALTIMESTAMP
 );
 
--- The owner of a project when the account may work on it (it owns it), else nothing.
-CREATE FUNCTION vellevanx.getuserprojectowner(projectpk bigint, accountid uuid) RETURNS text
-LANGUAGE sql AS $$
-    SELECT p.userid::text FROM userprojects p WHERE p.userprojectpk = $1 AND p.userid = $2
-$$;
-
 -- Stores a new version of an account's project (the project is made on its first upload).
 CREATE FUNCTION vellevanx.commituserproject(userid uuid, clientid uuid, installationid uuid, name varchar, producttype int,
     style int, projectxmlversion int, accessanywhere boolean, advisorrole boolean, projectxml xml, recovered boolean DEFAULT false)

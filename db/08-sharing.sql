@@ -45,7 +45,7 @@ CREATE TABLE sectioncheckouts (
 );
 
 -- The owner of a project when the account may work on it (it owns it or is on its team), else nothing.
-CREATE OR REPLACE FUNCTION vellevanx.getuserprojectowner(projectpk bigint, accountid uuid) RETURNS text
+CREATE FUNCTION vellevanx.getuserprojectowner(projectpk bigint, accountid uuid) RETURNS text
 LANGUAGE sql AS $$
     SELECT p.userid::text FROM userprojects p WHERE p.userprojectpk = $1
       AND (p.userid = $2 OR EXISTS (SELECT 1 FROM collaborationteams t WHERE t.userprojectpk = p.userprojectpk AND t.accountid = $2))
@@ -98,9 +98,9 @@ $$;
 -- A share (of that project when a client id is given; the project's latest share when no share is given), what
 -- it shows, and the page ratio of the project's product.
 CREATE FUNCTION vellevanx.getuserprojectshare(userprojectsharedpk bigint DEFAULT NULL, clientid uuid DEFAULT NULL)
-RETURNS TABLE (userprojectsharedpk bigint, userprojectpk bigint, clientid uuid, userid uuid, sharexml text, projectxml text, ratio double precision)
+RETURNS TABLE (userprojectpk bigint, clientid uuid, userid uuid, sharexml text, projectxml text, ratio double precision)
 LANGUAGE sql AS $$
-    SELECT s.userprojectsharedpk, s.userprojectpk, s.clientid, s.userid, s.sharexml, s.projectxml::text, st.ratio
+    SELECT s.userprojectpk, s.clientid, s.userid, s.sharexml, s.projectxml::text, st.ratio
     FROM userprojectshared s JOIN userprojects p ON p.userprojectpk = s.userprojectpk
     LEFT JOIN productsubtypes st ON st.productsubtypepk = p.productsubtypepk
     WHERE ($1 IS NULL OR s.userprojectsharedpk = $1) AND ($2 IS NULL OR s.clientid = $2)

@@ -25,7 +25,6 @@ namespace VellevanX.Core.DataAccessServices
     [Flags]
     public enum SpecialOpsFlags
     {
-        None = 0,
         AllowAltBackgrounds = 1,
         addlayout = 2,
         accessMetadataSite = 4,

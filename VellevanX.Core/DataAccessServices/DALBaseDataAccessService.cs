@@ -22,29 +22,19 @@ namespace VellevanX.Core.DataAccessServices
         }
 
         /// <summary>
-        /// Runs a command (SQL text or a stored procedure) with its parameters as name/value pairs ("@x", value; null
-        /// goes as NULL), on the transaction given (its connection), else on a new connection.
+        /// Runs a command (SQL text or a stored procedure) on a new connection with its parameters as name/value pairs
+        /// ("@x", value; null goes as NULL).
         /// </summary>
-        internal static T Run<T>(SqlTransaction transaction, CommandType type, string sql, object[] nameValues, Func<SqlCommand, T> run)
+        internal static T Run<T>(CommandType type, string sql, object[] nameValues, Func<SqlCommand, T> run)
         {
-            SqlConnection conn = transaction != null ? transaction.Connection : new DALBaseDataAccessService().DBConn();
-            try
+            using (SqlConnection conn = new DALBaseDataAccessService().DBConn())
+            using (SqlCommand command = new SqlCommand(sql, conn) { CommandType = type })
             {
-                using (SqlCommand command = new SqlCommand(sql, conn, transaction) { CommandType = type })
+                for (int i = 0; i < nameValues.Length; i += 2)
                 {
-                    for (int i = 0; i < nameValues.Length; i += 2)
-                    {
-                        command.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1] ?? DBNull.Value);
-                    }
-                    return run(command);
+                    command.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1] ?? DBNull.Value);
                 }
-            }
-            finally
-            {
-                if (transaction == null)
-                {
-                    conn.Dispose();
-                }
+                return run(command);
             }
         }
     }

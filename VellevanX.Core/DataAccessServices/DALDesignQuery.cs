@@ -64,7 +64,7 @@ namespace VellevanX.Core.DataAccessServices
                 nameValues[2 * i] = "@p" + i;
                 nameValues[2 * i + 1] = values[i];
             }
-            return DALBaseDataAccessService.Run(null, CommandType.Text, sql, nameValues, run);
+            return DALBaseDataAccessService.Run(CommandType.Text, sql, nameValues, run);
         }
     }
 }

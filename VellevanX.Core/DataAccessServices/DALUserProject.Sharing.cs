@@ -111,7 +111,7 @@ namespace VellevanX.Core.DataAccessServices
         {
             DataRow share = Share(userProjectSharedPK, null);
             returnCode = share == null ? ReturnCodes.ProjectNotFound : ReturnCodes.Success;
-            return share == null ? null : new UserProjectShared { UserProjectSharedPK = userProjectSharedPK, ClientID = (Guid)share["clientid"], UserID = (Guid)share["userid"] };
+            return share == null ? null : new UserProjectShared { ClientID = (Guid)share["clientid"], UserID = (Guid)share["userid"] };
         }
 
         /// <summary>

@@ -316,7 +316,7 @@ namespace VellevanX.Core.DataAccessServices
 
         private static T Run<T>(string procedure, object[] arguments, Func<SqlCommand, T> run)
         {
-            return DALBaseDataAccessService.Run(null, CommandType.StoredProcedure, procedure, arguments, run);
+            return DALBaseDataAccessService.Run(CommandType.StoredProcedure, procedure, arguments, run);
         }
     }
 }

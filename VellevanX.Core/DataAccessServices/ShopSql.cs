@@ -5,20 +5,12 @@ using System.Data.SqlClient;
 
 namespace VellevanX.Core.DataAccessServices
 {
-    /// <summary>
-    /// Parameterized SQL for the shop's data code: args are name/value pairs ("@x", value). Runs on the transaction
-    /// given (its connection), else on a new connection.
-    /// </summary>
+    /// <summary>Parameterized SQL for the shop's data code: args are name/value pairs ("@x", value).</summary>
     internal static class ShopSql
     {
         public static List<Dictionary<string, object>> Rows(string sql, params object[] args)
         {
-            return Rows(null, sql, args);
-        }
-
-        public static List<Dictionary<string, object>> Rows(SqlTransaction transaction, string sql, params object[] args)
-        {
-            return Run(transaction, sql, args, command =>
+            return Run(sql, args, command =>
             {
                 List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
                 using (SqlDataReader reader = command.ExecuteReader())
@@ -40,23 +32,23 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The first row, or null.</summary>
         public static Dictionary<string, object> Row(string sql, params object[] args)
         {
-            List<Dictionary<string, object>> rows = Rows(null, sql, args);
+            List<Dictionary<string, object>> rows = Rows(sql, args);
             return rows.Count > 0 ? rows[0] : null;
         }
 
-        public static int Exec(SqlTransaction transaction, string sql, params object[] args)
+        public static int Exec(string sql, params object[] args)
         {
-            return Run(transaction, sql, args, command => command.ExecuteNonQuery());
+            return Run(sql, args, command => command.ExecuteNonQuery());
         }
 
-        public static object Scalar(SqlTransaction transaction, string sql, params object[] args)
+        public static object Scalar(string sql, params object[] args)
         {
-            return Run(transaction, sql, args, command => command.ExecuteScalar());
+            return Run(sql, args, command => command.ExecuteScalar());
         }
 
-        private static T Run<T>(SqlTransaction transaction, string sql, object[] args, Func<SqlCommand, T> run)
+        private static T Run<T>(string sql, object[] args, Func<SqlCommand, T> run)
         {
-            return DALBaseDataAccessService.Run(transaction, CommandType.Text, sql, args, run);
+            return DALBaseDataAccessService.Run(CommandType.Text, sql, args, run);
         }
 
         public static string Str(this Dictionary<string, object> row, string column)

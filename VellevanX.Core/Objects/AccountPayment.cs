@@ -24,23 +24,23 @@ namespace VellevanX.Core.Objects
                 "@d", IsDefault, "@id", ID };
             if (create)
             {
-                ID = Convert.ToInt32(ShopSql.Scalar(null, "INSERT INTO accountpayments (accountid, creditcardnumber, creditcardlabel, " +
+                ID = Convert.ToInt32(ShopSql.Scalar("INSERT INTO accountpayments (accountid, creditcardnumber, creditcardlabel, " +
                     "expiresmonth, expiresyear, isdefault) VALUES (@a, @n, @l, @m, @y, @d) RETURNING paymentpk", values));
             }
-            else if (ShopSql.Exec(null, "UPDATE accountpayments SET creditcardnumber = COALESCE(@n, creditcardnumber), " +
+            else if (ShopSql.Exec("UPDATE accountpayments SET creditcardnumber = COALESCE(@n, creditcardnumber), " +
                 "creditcardlabel = COALESCE(@l, creditcardlabel), expiresmonth = @m, expiresyear = @y, isdefault = @d " +
                 "WHERE paymentpk = @id AND accountid = @a AND active", values) == 0)
             {
                 return false;
             }
-            ShopSql.Exec(null, "UPDATE accountpayments SET isdefault = false WHERE accountid = @a AND paymentpk <> @id AND @d",
+            ShopSql.Exec("UPDATE accountpayments SET isdefault = false WHERE accountid = @a AND paymentpk <> @id AND @d",
                 "@a", AccountID, "@id", ID, "@d", IsDefault);
             return true;
         }
 
         public bool RemoveAccountPayment(string accountID, int id)
         {
-            return ShopSql.Exec(null, "UPDATE accountpayments SET active = false WHERE paymentpk = @id AND accountid = @a AND active",
+            return ShopSql.Exec("UPDATE accountpayments SET active = false WHERE paymentpk = @id AND accountid = @a AND active",
                 "@id", id, "@a", new Guid(accountID)) > 0;
         }
 

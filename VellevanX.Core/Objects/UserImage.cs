@@ -16,8 +16,6 @@ namespace VellevanX.Core.Objects
 
         public long ID { get; set; }
         public string ClientID { get; set; }
-        public string OwnerID { get; set; }
-        public int ImageType { get; set; }
         public int Quality { get; set; }
         public string FileHash { get; set; }
         public string FilePath { get; set; }
@@ -39,7 +37,7 @@ namespace VellevanX.Core.Objects
         {
             return new UserImage
             {
-                ID = (long)row["userimagepk"], ClientID = (string)row["clientid"], OwnerID = (string)row["ownerid"], ImageType = (int)row["imagetype"],
+                ID = (long)row["userimagepk"], ClientID = (string)row["clientid"],
                 Quality = (int)row["quality"], FileHash = row["filehash"] as string, FilePath = (string)row["filepath"]
             };
         }

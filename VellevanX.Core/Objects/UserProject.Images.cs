@@ -1,4 +1,3 @@
-using System;
 using System.Data.SqlClient;
 using VellevanX.Core.DataAccessServices;
 
@@ -6,15 +5,14 @@ namespace VellevanX.Core.Objects
 {
     public partial class UserProject
     {
-        /// <summary>Loads a project by its key (only one of that owner, when an owner is given); false when there is none.</summary>
+        /// <summary>Loads a project by its key (ownerID is not used); false when there is none.</summary>
         public bool GetUserProjectByID(long projectID, string ownerID = null)
         {
             using (SqlConnection conn = new DALBaseDataAccessService().DBConn())
             using (SqlCommand command = new SqlCommand("SELECT userprojectpk, clientid, userid, name, producttype, productsubtypepk, projectxmlversion, created, modified " +
-                "FROM userprojects WHERE userprojectpk = @id AND (@owner IS NULL OR userid = CAST(@owner AS uuid))", conn))
+                "FROM userprojects WHERE userprojectpk = @id", conn))
             {
                 command.Parameters.AddWithValue("@id", projectID);
-                command.Parameters.AddWithValue("@owner", ownerID == null ? (object)DBNull.Value : Guid.Parse(ownerID).ToString());
                 using (SqlDataReader reader = command.ExecuteReader())
                 {
                     if (!reader.Read())

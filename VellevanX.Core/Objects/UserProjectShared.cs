@@ -5,7 +5,6 @@ namespace VellevanX.Core.Objects
     /// <summary>A share of a user project: a copy of its XML that its owner shared.</summary>
     public class UserProjectShared
     {
-        public long UserProjectSharedPK { get; set; }
         public Guid ClientID { get; set; }
         public Guid UserID { get; set; }
     }

@@ -20,17 +20,11 @@ namespace VellevanX.Core.Objects
     /// </summary>
     public class VellevanOrder
     {
-        private readonly SqlTransaction transaction;
         private string paymentReference;
 
-        public VellevanOrder()
+        /// <summary>An order (command and transaction are not used).</summary>
+        public VellevanOrder(SqlCommand command = null, SqlTransaction transaction = null)
         {
-        }
-
-        /// <summary>An order read and saved on a command's transaction (or the one given).</summary>
-        public VellevanOrder(SqlCommand command, SqlTransaction transaction)
-        {
-            this.transaction = transaction ?? (command == null ? null : command.Transaction);
         }
 
         public string OrderNumber { get; set; }
@@ -115,15 +109,14 @@ namespace VellevanX.Core.Objects
             error = errors.ToString();
         }
 
-        /// <summary>Stores the order (existing: updates its bill-to and totals), first working out its totals when asked.</summary>
+        /// <summary>Stores the order (existing: updates its bill-to and totals), first working out its totals when asked; transaction is not used.</summary>
         public void SaveOrder(SqlTransaction transaction, bool existing, bool calculateTotals)
         {
-            SqlTransaction tx = transaction ?? this.transaction;
             if (calculateTotals)
             {
                 CalculateTotals();
             }
-            var brand = ShopSql.Rows(tx, "SELECT brandid FROM accounts WHERE accountid = @a", "@a", AccountID);
+            var brand = ShopSql.Rows("SELECT brandid FROM accounts WHERE accountid = @a", "@a", AccountID);
             BrandID = brand.Count > 0 ? (int?)brand[0]["brandid"] : null;
             object[] values = { "@n", OrderNumber ?? "", "@a", AccountID, "@brand", BrandID ?? -1, "@email", EmailAddress,
                 "@fn", BillToFirstName, "@ln", BillToLastName, "@a1", BillToAddress1, "@a2", BillToAddress2, "@city", BillToCity,
@@ -139,10 +132,10 @@ namespace VellevanX.Core.Objects
                 "usedidd = @idd, usededd = @edd, donotdeliver = @dnd, donotdispatch = @dnds, paymentgateway = @gw, paymentresult = @res, verisignresultcode = @code";
             if (existing)
             {
-                ShopSql.Exec(tx, "UPDATE orders SET " + set + " WHERE ordernumber = @n", values);
+                ShopSql.Exec("UPDATE orders SET " + set + " WHERE ordernumber = @n", values);
                 return;
             }
-            OrderNumber = (string)ShopSql.Scalar(tx, "INSERT INTO orders (accountid, brandid, email, billtofirstname, billtolastname, billtoaddress1, " +
+            OrderNumber = (string)ShopSql.Scalar("INSERT INTO orders (accountid, brandid, email, billtofirstname, billtolastname, billtoaddress1, " +
                 "billtoaddress2, billtocity, billtostate, billtozip, billtocountry, billtophone, ccmaskednumber, ccexpmonth, ccexpyear, couponcode, " +
                 "subtotal, shippingtotal, taxestotal, surchargetotal, coupondiscount, giftcardamount, picabucksamount, ordertotal, usedidd, usededd, " +
                 "donotdeliver, donotdispatch, paymentgateway, paymentresult, verisignresultcode) VALUES (@a, NULLIF(@brand, -1), @email, @fn, @ln, @a1, @a2, " +
@@ -151,7 +144,7 @@ namespace VellevanX.Core.Objects
             for (int line = 0; line < OrderItemList.Count; line++)
             {
                 VellevanOrderItem i = OrderItemList[line];
-                ShopSql.Exec(tx, "INSERT INTO orderitems VALUES (@n, @line, @fn, @ln, @a1, @a2, @city, @state, @zip, @country, @phone, @method, " +
+                ShopSql.Exec("INSERT INTO orderitems VALUES (@n, @line, @fn, @ln, @a1, @a2, @city, @state, @zip, @country, @phone, @method, " +
                     "@project, @projectAccount, @shared, @title, @pages, @product, @style, @page, @sku, @desc, @qty, @layflat, @unit, @base, " +
                     "@ship, @tax, @sur, @total)", "@n", OrderNumber, "@line", line, "@fn", i.ShipToFirstName, "@ln", i.ShipToLastName,
                     "@a1", i.ShipToAddress1, "@a2", i.ShipToAddress2, "@city", i.ShipToCity, "@state", i.ShipToState, "@zip", i.ShipToZip,
@@ -163,7 +156,7 @@ namespace VellevanX.Core.Objects
             }
             foreach (DictionaryEntry card in giftCardAmounts)
             {
-                ShopSql.Exec(tx, "INSERT INTO ordergiftcards VALUES (@n, @c, @amount)", "@n", OrderNumber, "@c", card.Key, "@amount", card.Value);
+                ShopSql.Exec("INSERT INTO ordergiftcards VALUES (@n, @c, @amount)", "@n", OrderNumber, "@c", card.Key, "@amount", card.Value);
             }
         }
 
@@ -300,14 +293,14 @@ namespace VellevanX.Core.Objects
         {
             try
             {
-                ShopSql.Exec(transaction, "UPDATE orders SET verisignresultcode = @code, paymentresult = @res, paymentreference = @ref, paymentgateway = @gw " +
+                ShopSql.Exec("UPDATE orders SET verisignresultcode = @code, paymentresult = @res, paymentreference = @ref, paymentgateway = @gw " +
                     "WHERE ordernumber = @n", "@code", VerisignResultCode, "@res", PaymentResult, "@ref", paymentReference, "@gw", PaymentGateway, "@n", OrderNumber);
                 bool debited = true;
                 if (VerisignResultCode == 0)
                 {
-                    foreach (var card in ShopSql.Rows(transaction, "SELECT code, amount FROM ordergiftcards WHERE ordernumber = @n", "@n", OrderNumber))
+                    foreach (var card in ShopSql.Rows("SELECT code, amount FROM ordergiftcards WHERE ordernumber = @n", "@n", OrderNumber))
                     {
-                        debited &= ShopSql.Exec(transaction, "UPDATE giftcards SET balance = balance - @amount WHERE code = @c AND balance >= @amount",
+                        debited &= ShopSql.Exec("UPDATE giftcards SET balance = balance - @amount WHERE code = @c AND balance >= @amount",
                             "@amount", card["amount"], "@c", card["code"]) > 0;
                     }
                 }
@@ -322,7 +315,7 @@ namespace VellevanX.Core.Objects
         /// <summary>Reads a stored order with its items.</summary>
         public bool GetOrder(string orderNumber)
         {
-            var rows = ShopSql.Rows(transaction, "SELECT * FROM orders WHERE ordernumber = @n", "@n", orderNumber ?? "");
+            var rows = ShopSql.Rows("SELECT * FROM orders WHERE ordernumber = @n", "@n", orderNumber ?? "");
             if (rows.Count == 0)
             {
                 return false;
@@ -361,7 +354,7 @@ namespace VellevanX.Core.Objects
             paymentReference = o.Str("paymentreference");
             VerisignResultCode = (int)o["verisignresultcode"];
             OrderItemList.Clear();
-            foreach (var r in ShopSql.Rows(transaction, "SELECT * FROM orderitems WHERE ordernumber = @n ORDER BY line", "@n", OrderNumber))
+            foreach (var r in ShopSql.Rows("SELECT * FROM orderitems WHERE ordernumber = @n ORDER BY line", "@n", OrderNumber))
             {
                 OrderItemList.Add(new VellevanOrderItem(r));
             }
@@ -371,7 +364,7 @@ namespace VellevanX.Core.Objects
         /// <summary>The dealer and sales representative of a (yearbook) order; empty when it has none.</summary>
         public void GetDealerInfoByOrderNumber(out string dealerName, out string salesRep)
         {
-            var rows = ShopSql.Rows(transaction, "SELECT dealername, salesrep FROM orders WHERE ordernumber = @n", "@n", OrderNumber ?? "");
+            var rows = ShopSql.Rows("SELECT dealername, salesrep FROM orders WHERE ordernumber = @n", "@n", OrderNumber ?? "");
             dealerName = rows.Count > 0 ? rows[0].Str("dealername") ?? "" : "";
             salesRep = rows.Count > 0 ? rows[0].Str("salesrep") ?? "" : "";
         }

@@ -12,8 +12,7 @@ namespace VellevanX.Core.Utility
         LOG,
         Project,
         ClientProject,
-        NEW_PROJECT_UPLOAD,
-        Unknown
+        NEW_PROJECT_UPLOAD
     }
 
     public static class Constants

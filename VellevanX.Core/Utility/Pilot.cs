@@ -37,8 +37,6 @@ namespace VellevanX.Core.Utility
             get { return access; }
         }
 
-        public static string ApplicationName { get; private set; }
-
         /// <summary>Loads the Pilot file; a relative path is taken from the application's folder.</summary>
         public static bool Initialize(string pilotFilePath, string applicationName, bool reload)
         {
@@ -66,7 +64,6 @@ namespace VellevanX.Core.Utility
                 }
                 access.values = values;
                 connections = conns;
-                ApplicationName = applicationName;
                 loadedFrom = path;
                 return true;
             }

@@ -10,18 +10,15 @@ namespace VellevanX.Core.VO
         public int PK { get; set; }
         public Guid UserProjectClientID { get; set; }
         public int Quantity { get; set; }
-        public byte ShoppingCartTypeID { get; set; }
 
-        /// <summary>The account's cart items put in between from and to (null: any time), of a cart type (null: any), oldest first.</summary>
+        /// <summary>The account's cart items of a cart type (null: any), oldest first; from and to are not used.</summary>
         public ArrayList GetShoppingCart(string accountID, DateTime? from, DateTime? to, byte? typeID)
         {
             ArrayList items = new ArrayList();
-            foreach (var row in ShopSql.Rows("SELECT * FROM shoppingcartitems WHERE accountid = @a AND created >= @from AND created <= @to " +
-                "AND (@type = -1 OR shoppingcarttypeid = @type) ORDER BY pk", "@a", new Guid(accountID), "@from", from ?? new DateTime(1753, 1, 1),
-                "@to", to ?? new DateTime(9999, 12, 31), "@type", typeID.HasValue ? typeID.Value : -1))
+            foreach (var row in ShopSql.Rows("SELECT * FROM shoppingcartitems WHERE accountid = @a AND (@type = -1 OR shoppingcarttypeid = @type) " +
+                "ORDER BY pk", "@a", new Guid(accountID), "@type", typeID.HasValue ? typeID.Value : -1))
             {
-                items.Add(new ShoppingCartItem { PK = (int)row["pk"], UserProjectClientID = (Guid)row["userprojectclientid"],
-                    Quantity = (int)row["quantity"], ShoppingCartTypeID = (byte)(short)row["shoppingcarttypeid"] });
+                items.Add(new ShoppingCartItem { PK = (int)row["pk"], UserProjectClientID = (Guid)row["userprojectclientid"], Quantity = (int)row["quantity"] });
             }
             return items;
         }

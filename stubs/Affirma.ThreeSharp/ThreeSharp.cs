@@ -34,21 +34,11 @@ namespace Affirma.ThreeSharp.Wrapper
             Put(new PutObjectRequest { BucketName = bucketName, Key = keyName, ContentBody = data }, isPublic);
         }
 
-        /// <summary>Stores a file as an object; the MD5 hash, when given, is checked by S3.</summary>
-        public void AddFileObject(string bucketName, string keyName, string localfile, bool isPublic, string md5Hash, int retries)
-        {
-            PutObjectRequest request = new PutObjectRequest { BucketName = bucketName, Key = keyName, FilePath = localfile };
-            if (!string.IsNullOrEmpty(md5Hash))
-            {
-                request.MD5Digest = Convert.ToBase64String(HexToBytes(md5Hash));
-            }
-            Put(request, isPublic);
-        }
-
         /// <summary>Stores a file as an object; its MD5 hash, when given, is checked by S3.</summary>
         public void AddFileObject(string bucketName, string keyName, string localfile, bool isPublic, byte[] md5Hash, int retries)
         {
-            AddFileObject(bucketName, keyName, localfile, isPublic, md5Hash == null ? null : BitConverter.ToString(md5Hash).Replace("-", ""), retries);
+            Put(new PutObjectRequest { BucketName = bucketName, Key = keyName, FilePath = localfile,
+                MD5Digest = md5Hash == null ? null : Convert.ToBase64String(md5Hash) }, isPublic);
         }
 
         private void Put(PutObjectRequest request, bool isPublic)
@@ -66,16 +56,6 @@ namespace Affirma.ThreeSharp.Wrapper
             {
                 throw new ThreeSharpException(ex.Message, ex);
             }
-        }
-
-        private static byte[] HexToBytes(string hex)
-        {
-            byte[] bytes = new byte[hex.Length / 2];
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                bytes[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
-            }
-            return bytes;
         }
     }
 }

@@ -120,5 +120,5 @@ namespace Aurigma.GraphicsMill
 
 namespace Aurigma.GraphicsMill.Transforms
 {
-    public enum ColorManagementEngine { None, LittleCms, AdobeCmm }
+    public enum ColorManagementEngine { LittleCms }
 }

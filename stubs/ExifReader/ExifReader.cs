@@ -9,10 +9,9 @@ using ImageMagick;
 
 namespace ExifReader
 {
-    /// <summary>EXIF tag ids (any other id is a value of this type too).</summary>
+    /// <summary>EXIF tag ids (any id is a value of this type).</summary>
     public enum ExifTag : ushort
     {
-        Orientation = 0x0112
     }
 
     /// <summary>A property's values, all of one type.</summary>
