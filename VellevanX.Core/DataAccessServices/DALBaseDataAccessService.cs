@@ -1,5 +1,3 @@
-using System;
-using System.Data;
 using System.Data.SqlClient;
 using VellevanX.Core.Utility;
 
@@ -19,23 +17,6 @@ namespace VellevanX.Core.DataAccessServices
             SqlConnection conn = new SqlConnection(ConnectionString);
             conn.Open();
             return conn;
-        }
-
-        /// <summary>
-        /// Runs a command (SQL text or a stored procedure) on a new connection with its parameters as name/value pairs
-        /// ("@x", value; null goes as NULL).
-        /// </summary>
-        internal static T Run<T>(CommandType type, string sql, object[] nameValues, Func<SqlCommand, T> run)
-        {
-            using (SqlConnection conn = new DALBaseDataAccessService().DBConn())
-            using (SqlCommand command = new SqlCommand(sql, conn) { CommandType = type })
-            {
-                for (int i = 0; i < nameValues.Length; i += 2)
-                {
-                    command.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1] ?? DBNull.Value);
-                }
-                return run(command);
-            }
         }
     }
 }

@@ -16,7 +16,7 @@ namespace VellevanX.Core.DataAccessServices
         internal static Dictionary<string, XElement> ByTheme(string themeId)
         {
             var themes = new Dictionary<string, XElement>();
-            DALDesignQuery.Each("SELECT t.themepk, t.name, b.backgroundpk, b.highresfile, b.lowresfile, b.thumbnailfile FROM themes t " +
+            ShopSql.Each("SELECT t.themepk, t.name, b.backgroundpk, b.highresfile, b.lowresfile, b.thumbnailfile FROM themes t " +
                 "JOIN themebackgrounds tb ON tb.themepk = t.themepk JOIN backgrounds b ON b.backgroundpk = tb.backgroundpk " +
                 "WHERE t.status = 'P' AND (@p0 = '' OR t.themepk = @p0) ORDER BY t.name, t.themepk, b.backgroundpk", r =>
             {
@@ -27,7 +27,7 @@ namespace VellevanX.Core.DataAccessServices
                 }
                 theme.Add(new XElement("background", new XAttribute("id", r.GetString(2)), new XElement("highres", r[3] as string),
                     new XElement("lowres", r[4] as string), new XElement("thumbnail", r[5] as string)));
-            }, themeId.Replace("-", ""));
+            }, "@p0", themeId.Replace("-", ""));
             return themes;
         }
     }

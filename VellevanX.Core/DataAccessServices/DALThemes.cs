@@ -20,14 +20,14 @@ namespace VellevanX.Core.DataAccessServices
         public string GetAvailableThemesXML(string lang, string id, string themeID)
         {
             int type = int.TryParse(id, out type) ? type : -1;
-            return Themes("t.status = 'P' AND (@p0 = -1 OR t.producttypeid = @p0) AND (@p1 IN ('', '*') OR t.themepk = @p1)", type, themeID ?? "")
+            return Themes("t.status = 'P' AND (@p0 = -1 OR t.producttypeid = @p0) AND (@p1 IN ('', '*') OR t.themepk = @p1)", "@p0", type, "@p1", themeID ?? "")
                 .ToString(SaveOptions.DisableFormatting);
         }
 
         /// <summary>&lt;Themes&gt; with a status, of a client type and sub type (0: any).</summary>
         public XElement GetThemesByStatus(int subTypeId, string status, int clientTypeId)
         {
-            return Themes("t.status = @p0 AND (@p1 = 0 OR t.clienttypeid = @p1) AND (@p2 = 0 OR t.productsubtypeid = @p2)", status, clientTypeId, subTypeId);
+            return Themes("t.status = @p0 AND (@p1 = 0 OR t.clienttypeid = @p1) AND (@p2 = 0 OR t.productsubtypeid = @p2)", "@p0", status, "@p1", clientTypeId, "@p2", subTypeId);
         }
 
         public XElement GetThemeReviewCounts()
@@ -65,8 +65,8 @@ namespace VellevanX.Core.DataAccessServices
         {
             try
             {
-                DALDesignQuery.Execute("INSERT INTO themethemecategories (themepk, categorypk, sortorder) " +
-                    "SELECT @p0, @p1, COALESCE(max(sortorder), 0) + 1 FROM themethemecategories WHERE categorypk = @p1", themeId, categoryPk);
+                ShopSql.Exec("INSERT INTO themethemecategories (themepk, categorypk, sortorder) " +
+                    "SELECT @p0, @p1, COALESCE(max(sortorder), 0) + 1 FROM themethemecategories WHERE categorypk = @p1", "@p0", themeId, "@p1", categoryPk);
             }
             catch (SqlException ex) when (ex.Number == 2627)
             {
@@ -76,7 +76,7 @@ namespace VellevanX.Core.DataAccessServices
 
         public void UpdateThemeThemeCategory(string themeId, long catId, short sortOrder)
         {
-            if (DALDesignQuery.Execute("UPDATE themethemecategories SET sortorder = @p0 WHERE themepk = @p1 AND categorypk = @p2", sortOrder, themeId, catId) == 0)
+            if (ShopSql.Exec("UPDATE themethemecategories SET sortorder = @p0 WHERE themepk = @p1 AND categorypk = @p2", "@p0", sortOrder, "@p1", themeId, "@p2", catId) == 0)
             {
                 throw new ArgumentException("Theme " + themeId + " is not in category " + catId + ".");
             }
@@ -84,7 +84,7 @@ namespace VellevanX.Core.DataAccessServices
 
         public void UpdateThemeStatus(string id, string status)
         {
-            if (DALDesignQuery.Execute("UPDATE themes SET status = @p0, updated = LOCALTIMESTAMP WHERE themepk = @p1", status, id.Replace("-", "")) == 0)
+            if (ShopSql.Exec("UPDATE themes SET status = @p0, updated = LOCALTIMESTAMP WHERE themepk = @p1", "@p0", status, "@p1", id.Replace("-", "")) == 0)
             {
                 throw new ArgumentException("No theme with id " + id + ".");
             }
@@ -93,8 +93,9 @@ namespace VellevanX.Core.DataAccessServices
         private static KeyValuePair<string, string> Save(string id, string xml, int productTypeId, int productSubTypeId, string designerName,
             string editorName, string tags, string lowresThumbnail, string highresThumbnail)
         {
-            id = (string)DALDesignQuery.Scalar("SELECT vellevanx.savetheme(@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)",
-                id, xml, productTypeId, productSubTypeId, designerName, editorName, tags, lowresThumbnail, highresThumbnail);
+            id = (string)ShopSql.Scalar("SELECT vellevanx.savetheme(@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)",
+                "@p0", id, "@p1", xml, "@p2", productTypeId, "@p3", productSubTypeId, "@p4", designerName, "@p5", editorName, "@p6", tags,
+                "@p7", lowresThumbnail, "@p8", highresThumbnail);
             return new KeyValuePair<string, string>(id, "Static/Themes/" + id + "/");
         }
 
@@ -102,8 +103,8 @@ namespace VellevanX.Core.DataAccessServices
         private static XElement Themes(string where, params object[] values)
         {
             XElement themes = new XElement("Themes");
-            DALDesignQuery.Each(Columns + where + " ORDER BY t.name, t.themepk",
-                r => themes.Add(DALDesignQuery.Attributes(r.IsDBNull(11) ? new XElement("Theme") : XElement.Parse(r.GetString(11)), r, Names)), values);
+            ShopSql.Each(Columns + where + " ORDER BY t.name, t.themepk",
+                r => themes.Add(ShopSql.Attributes(r.IsDBNull(11) ? new XElement("Theme") : XElement.Parse(r.GetString(11)), r, Names)), values);
             return themes;
         }
     }

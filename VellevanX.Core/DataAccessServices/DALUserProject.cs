@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
@@ -39,7 +38,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The account that owns a project, when the account given may work on it; null otherwise.</summary>
         public string GetUserProjectOwner(long projectID, string accountID)
         {
-            return Proc.Scalar("VellevanX.GetUserProjectOwner", "@projectPK", projectID, "@accountID", accountID) as string;
+            return ShopSql.Scalar("VellevanX.GetUserProjectOwner", "@projectPK", projectID, "@accountID", accountID) as string;
         }
 
         /// <summary>Removes a project's published copy from the web cache; false when it can't be removed.</summary>
@@ -72,7 +71,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The latest version of the owner's project and its number; ProjectNotFound when there is none.</summary>
         public Project GetUserProjectXML(string owner, string clientID, ref int projectVersion, ref ReturnCodes returnCode)
         {
-            DataTable rows = Proc.Rows("VellevanX.GetUserProjectXML", "@userID", owner, "@clientID", clientID);
+            DataTable rows = ShopSql.Table("VellevanX.GetUserProjectXML", "@userID", owner, "@clientID", clientID);
             if (rows.Rows.Count == 0)
             {
                 returnCode = ReturnCodes.ProjectNotFound;
@@ -91,10 +90,10 @@ namespace VellevanX.Core.DataAccessServices
         public bool CheckUserProject(string owner, Project project, int projectVersion, bool useNewMethod, ref string missingAssetClientIds, ref ReturnCodes returnCode)
         {
             IEnumerable<string> missing = useNewMethod
-                ? Proc.Rows("VellevanX.GetMissingProjectAssets", "@userID", owner, "@clientID", project.id, "@versionNumber", projectVersion)
+                ? ShopSql.Table("VellevanX.GetMissingProjectAssets", "@userID", owner, "@clientID", project.id, "@versionNumber", projectVersion)
                     .Rows.Cast<DataRow>().Select(row => (string)row[0])
                 : (project.images == null ? new ProjectImagesImage[0] : project.images.image)
-                    .Where(image => !image.isServerResource && !(bool)Proc.Scalar("VellevanX.IsUserImageRegistered", "@clientID", image.id))
+                    .Where(image => !image.isServerResource && !(bool)ShopSql.Scalar("VellevanX.IsUserImageRegistered", "@clientID", image.id))
                     .Select(image => image.id);
             missingAssetClientIds = new XElement("MissingAssets", missing.Select(id => new XElement("ClientID", id))).ToString(SaveOptions.DisableFormatting);
             returnCode = ReturnCodes.Success;
@@ -104,7 +103,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The account's projects: userprojectpk, clientid, name, versions, modified.</summary>
         public DataTable GetUserProjects(AccountToken accountToken, out ReturnCodes returnCode)
         {
-            DataTable projects = Proc.Rows("VellevanX.GetUserProjects", "@userID", accountToken.token.accountID);
+            DataTable projects = ShopSql.Table("VellevanX.GetUserProjects", "@userID", accountToken.token.accountID);
             returnCode = ReturnCodes.Success;
             return projects;
         }
@@ -112,7 +111,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>A user's project by its client id; null when there is none.</summary>
         public UserProject GetUserProject(Guid projectID, Guid userID)
         {
-            DataTable rows = Proc.Rows("VellevanX.GetUserProject", "@clientID", projectID.ToString(), "@userID", userID.ToString());
+            DataTable rows = ShopSql.Table("VellevanX.GetUserProject", "@clientID", projectID.ToString(), "@userID", userID.ToString());
             if (rows.Rows.Count == 0)
             {
                 return null;
@@ -133,7 +132,7 @@ namespace VellevanX.Core.DataAccessServices
         public void PublishUserProject(string accountID, string clientID, string installationID, string versionID, out ReturnCodes returnCode,
             bool queueRender, bool replacePublished, bool finalize)
         {
-            returnCode = (ReturnCodes)(int)Proc.Scalar("VellevanX.PublishUserProject", "@userID", accountID, "@clientID", clientID,
+            returnCode = (ReturnCodes)(int)ShopSql.Scalar("VellevanX.PublishUserProject", "@userID", accountID, "@clientID", clientID,
                 "@installationID", NullIfEmpty(installationID), "@versionID", versionID, "@queueRender", queueRender,
                 "@replacePublished", replacePublished, "@finalize", finalize);
             if (returnCode == ReturnCodes.Success)
@@ -144,13 +143,13 @@ namespace VellevanX.Core.DataAccessServices
 
         public void UnPublishUserProject(string accountID, string clientID, string installationID, out ReturnCodes returnCode)
         {
-            returnCode = (ReturnCodes)(int)Proc.Scalar("VellevanX.UnPublishUserProject", "@userID", accountID, "@clientID", clientID);
+            returnCode = (ReturnCodes)(int)ShopSql.Scalar("VellevanX.UnPublishUserProject", "@userID", accountID, "@clientID", clientID);
         }
 
         /// <summary>The account's published projects of one project XML version: &lt;PublishedProjects&gt;&lt;Project .../&gt;...</summary>
         public string UserProjectPublishList(string accountID, int projectVersion, out ReturnCodes returnCode)
         {
-            DataTable rows = Proc.Rows("VellevanX.GetPublishedProjects", "@userID", accountID, "@projectXMLVersion", projectVersion);
+            DataTable rows = ShopSql.Table("VellevanX.GetPublishedProjects", "@userID", accountID, "@projectXMLVersion", projectVersion);
             returnCode = ReturnCodes.Success;
             return new XElement("PublishedProjects", rows.Rows.Cast<DataRow>().Select(row => new XElement("Project",
                 new XAttribute("projectID", row["userprojectpk"]), new XAttribute("clientID", ((Guid)row["clientid"]).ToString("N")),
@@ -169,7 +168,7 @@ namespace VellevanX.Core.DataAccessServices
             Published published = cacheFile != null && File.Exists(cacheFile) ? XMLValidator.FromXML<Published>(File.ReadAllText(cacheFile)) : null;
             if (published == null)
             {
-                DataTable rows = Proc.Rows("VellevanX.GetPublishedProjects", "@userID", accountID, "@clientID", clientID, "@versionID", versionID);
+                DataTable rows = ShopSql.Table("VellevanX.GetPublishedProjects", "@userID", accountID, "@clientID", clientID, "@versionID", versionID);
                 if (rows.Rows.Count == 0)
                 {
                     return null;
@@ -215,7 +214,7 @@ namespace VellevanX.Core.DataAccessServices
 
         public void WhiteLabelFinalization(long projectPK, string accountID, out ReturnCodes returnCode)
         {
-            returnCode = (ReturnCodes)(int)Proc.Scalar("VellevanX.WhiteLabelFinalization", "@projectPK", projectPK, "@userID", accountID);
+            returnCode = (ReturnCodes)(int)ShopSql.Scalar("VellevanX.WhiteLabelFinalization", "@projectPK", projectPK, "@userID", accountID);
         }
 
         /// <summary>
@@ -224,7 +223,7 @@ namespace VellevanX.Core.DataAccessServices
         /// </summary>
         public void ExportPSPA(long projectPK, string accountID, string recipients, out ReturnCodes returnCode)
         {
-            DataTable rows = Proc.Rows("VellevanX.ExportPSPA", "@projectPK", projectPK, "@userID", accountID, "@recipients", recipients);
+            DataTable rows = ShopSql.Table("VellevanX.ExportPSPA", "@projectPK", projectPK, "@userID", accountID, "@recipients", recipients);
             if (rows.Rows.Count == 0)
             {
                 returnCode = ReturnCodes.ProjectNotFound;
@@ -249,7 +248,7 @@ namespace VellevanX.Core.DataAccessServices
 
         private static DataRow Commit(Project project, bool accessAnyWhere, bool advisorRole, string owner, string installationID, bool recovered)
         {
-            return Proc.Rows("VellevanX.CommitUserProject", "@userID", owner, "@clientID", project.id, "@installationID", NullIfEmpty(installationID),
+            return ShopSql.Table("VellevanX.CommitUserProject", "@userID", owner, "@clientID", project.id, "@installationID", NullIfEmpty(installationID),
                 "@name", project.name, "@productType", project.type, "@style", project.style, "@projectXMLVersion", project.version,
                 "@accessAnyWhere", accessAnyWhere, "@advisorRole", advisorRole, "@projectXML", ToXML(project), "@recovered", recovered).Rows[0];
         }
@@ -285,38 +284,6 @@ namespace VellevanX.Core.DataAccessServices
                 new XmlSerializer(value.GetType()).Serialize(writer, value, namespaces);
             }
             return xml.ToString();
-        }
-    }
-
-    /// <summary>Runs the database's stored procedures; arguments are name, value pairs (a null value goes as NULL).</summary>
-    internal static class Proc
-    {
-        public static DataTable Rows(string procedure, params object[] arguments)
-        {
-            return Run(procedure, arguments, command =>
-            {
-                DataTable rows = new DataTable();
-                using (SqlDataReader reader = command.ExecuteReader())
-                {
-                    rows.Load(reader);
-                }
-                return rows;
-            });
-        }
-
-        public static object Scalar(string procedure, params object[] arguments)
-        {
-            return Run(procedure, arguments, command => command.ExecuteScalar());
-        }
-
-        public static int NonQuery(string procedure, params object[] arguments)
-        {
-            return Run(procedure, arguments, command => command.ExecuteNonQuery());
-        }
-
-        private static T Run<T>(string procedure, object[] arguments, Func<SqlCommand, T> run)
-        {
-            return DALBaseDataAccessService.Run(CommandType.StoredProcedure, procedure, arguments, run);
         }
     }
 }
