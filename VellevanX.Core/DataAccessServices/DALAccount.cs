@@ -1,7 +1,7 @@
 using System;
-using System.Data;
-using System.Data.SqlClient;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security;
 using System.Xml.Serialization;
 using VellevanX.Core.Objects;
@@ -21,49 +21,24 @@ namespace VellevanX.Core.DataAccessServices
         {
             account = null;
             tokenXML = null;
-            using (SqlConnection conn = DBConn())
-            using (SqlCommand command = new SqlCommand("VellevanX.AccountLogin", conn))
-            {
-                command.CommandType = CommandType.StoredProcedure;
-                AccountToken held = Account.GetDecryptedToken(token);
-                if (!string.IsNullOrEmpty(email) && !string.IsNullOrEmpty(password))
-                {
-                    command.Parameters.AddWithValue("@email", email);
-                    command.Parameters.AddWithValue("@password", password);
-                }
-                else if (held != null)
-                {
-                    command.Parameters.AddWithValue("@accountID", held.token.accountID);
-                }
-                else
-                {
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ErrorLogin);
-                    return false;
-                }
-                if (brandID.HasValue)
-                {
-                    command.Parameters.AddWithValue("@brandID", brandID.Value);
-                }
-                using (SqlDataReader reader = command.ExecuteReader())
-                {
-                    if (reader.Read())
-                    {
-                        account = new Account
-                        {
-                            AccountID = reader["accountID"].ToString(),
-                            EmailAddress = (string)reader["email"],
-                            FirstName = (string)reader["firstName"],
-                            LastName = (string)reader["lastName"],
-                            SpecialOps = (int)reader["specialOps"]
-                        };
-                    }
-                }
-            }
-            if (account == null)
+            AccountToken held = Account.GetDecryptedToken(token);
+            object[] login = !string.IsNullOrEmpty(email) && !string.IsNullOrEmpty(password) ? new object[] { "@email", email, "@password", password }
+                : held != null ? new object[] { "@accountID", held.token.accountID } : null;
+            Dictionary<string, object> row = login == null ? null
+                : ShopSql.Row("VellevanX.AccountLogin", brandID.HasValue ? login.Concat(new object[] { "@brandID", brandID.Value }).ToArray() : login);
+            if (row == null)
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ErrorLogin);
                 return false;
             }
+            account = new Account
+            {
+                AccountID = row["accountID"].ToString(),
+                EmailAddress = (string)row["email"],
+                FirstName = (string)row["firstName"],
+                LastName = (string)row["lastName"],
+                SpecialOps = (int)row["specialOps"]
+            };
             AccountToken accountToken = new AccountToken();
             accountToken.token.accountID = account.AccountID;
             accountToken.token.installationID = installationID.ToString("N");

@@ -1,4 +1,3 @@
-using System.Data.SqlClient;
 using System.Xml.Linq;
 
 namespace VellevanX.Core.DataAccessServices
@@ -12,30 +11,13 @@ namespace VellevanX.Core.DataAccessServices
         /// </summary>
         public string GetAvailableLayoutCategoriesXML(string lang, int clientTypeID, bool activeOnly)
         {
-            XElement categories = new XElement("LayoutCategories");
-            using (SqlConnection conn = DBConn())
-            using (SqlCommand command = new SqlCommand(
+            return ShopSql.List("LayoutCategories", "LayoutCategory", "id,clientTypeID,name",
                 "SELECT c.layoutcategorypk, c.clienttypeid, COALESCE(l.name, en.name) FROM layoutcategories c " +
                 "JOIN layoutcategorynames en ON en.layoutcategorypk = c.layoutcategorypk AND en.language = 'en' " +
                 "LEFT JOIN layoutcategorynames l ON l.layoutcategorypk = c.layoutcategorypk AND l.language = @lang " +
                 "WHERE (@clientTypeID = -1 OR c.clienttypeid = @clientTypeID) AND (c.active OR @activeOnly = 0) " +
-                "ORDER BY c.clienttypeid, c.sortorder", conn))
-            {
-                command.Parameters.AddWithValue("@lang", lang);
-                command.Parameters.AddWithValue("@clientTypeID", clientTypeID);
-                command.Parameters.AddWithValue("@activeOnly", activeOnly ? 1 : 0);
-                using (SqlDataReader reader = command.ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        categories.Add(new XElement("LayoutCategory",
-                            new XAttribute("id", reader.GetInt32(0)),
-                            new XAttribute("clientTypeID", reader.GetInt32(1)),
-                            new XAttribute("name", reader.GetString(2))));
-                    }
-                }
-            }
-            return categories.ToString(SaveOptions.DisableFormatting);
+                "ORDER BY c.clienttypeid, c.sortorder", "@lang", lang, "@clientTypeID", clientTypeID, "@activeOnly", activeOnly ? 1 : 0)
+                .ToString(SaveOptions.DisableFormatting);
         }
     }
 }

@@ -1,7 +1,5 @@
 using System.Collections;
-using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -61,47 +59,17 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>&lt;Thumbnail id name url productTypes/&gt; of a thumbnail resource; null when there is none.</summary>
         public XElement GetMDSThmbnail(string clientID)
         {
-            List<object[]> rows = Rows("SELECT name, url, producttype FROM serverresources WHERE clientid = @clientID AND assettype = 1 ORDER BY producttype", clientID, -1);
+            DataRowCollection rows = ShopSql.Table("SELECT name, url, producttype FROM serverresources WHERE clientid = @clientID AND assettype = 1 ORDER BY producttype", "@clientID", clientID).Rows;
             return rows.Count == 0 ? null : new XElement("Thumbnail", new XAttribute("id", clientID), new XAttribute("name", rows[0][0]),
-                new XAttribute("url", rows[0][1]), new XAttribute("productTypes", string.Join(",", rows.Select(r => r[2]))));
-        }
-
-        /// <summary>The rows (all columns) of a query with parameters @clientID and @productType.</summary>
-        internal List<object[]> Rows(string sql, string clientID, int productType)
-        {
-            List<object[]> rows = new List<object[]>();
-            using (SqlConnection conn = DBConn())
-            using (SqlCommand command = new SqlCommand(sql, conn))
-            {
-                command.Parameters.AddWithValue("@clientID", clientID);
-                command.Parameters.AddWithValue("@productType", productType);
-                using (SqlDataReader reader = command.ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        object[] row = new object[reader.FieldCount];
-                        reader.GetValues(row);
-                        rows.Add(row);
-                    }
-                }
-            }
-            return rows;
+                new XAttribute("url", rows[0][1]), new XAttribute("productTypes", string.Join(",", rows.Cast<DataRow>().Select(r => r[2]))));
         }
 
         private void Save(string clientID, int assetType, int productType, string ownerID, string name, string projectID, string url, string lowresUrl,
             string thumbnailUrl, byte[] md5, string categories, string tags, string designerName, string editorName)
         {
-            using (SqlConnection conn = DBConn())
-            using (SqlCommand command = new SqlCommand("VellevanX.SaveServerResource", conn) { CommandType = CommandType.StoredProcedure })
-            {
-                foreach (var p in new (string, object)[] { ("@clientID", clientID), ("@assetType", assetType), ("@productType", productType), ("@ownerID", ownerID),
-                    ("@name", name), ("@projectID", projectID), ("@url", url), ("@lowres", lowresUrl), ("@thumbnail", thumbnailUrl),
-                    ("@hash", new HashHelper().ConvertMD5ToString(md5)), ("@categories", categories), ("@tags", tags), ("@designer", designerName), ("@editor", editorName) })
-                {
-                    DALUserImage.Add(command, p.Item1, p.Item2);
-                }
-                command.ExecuteNonQuery();
-            }
+            ShopSql.Exec("VellevanX.SaveServerResource", "@clientID", clientID, "@assetType", assetType, "@productType", productType, "@ownerID", ownerID,
+                "@name", name, "@projectID", projectID, "@url", url, "@lowres", lowresUrl, "@thumbnail", thumbnailUrl,
+                "@hash", new HashHelper().ConvertMD5ToString(md5), "@categories", categories, "@tags", tags, "@designer", designerName, "@editor", editorName);
         }
 
         /// <summary>Stores a file, readable by all, in the public images bucket under key.extension; answers its url.</summary>
@@ -137,9 +105,9 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>A background by id, one navElement a product type (-1: all product types).</summary>
         public navElement[] GetBackgroundNavByID(string clientID, int productType)
         {
-            return new DALMDSServerResource().Rows("SELECT producttype, name, thumbnailurl, lowresurl, url FROM serverresources " +
-                    "WHERE clientid = @clientID AND assettype = 0 AND (@productType = -1 OR producttype = @productType) ORDER BY producttype", clientID, productType)
-                .Select(r => new navElement
+            return ShopSql.Table("SELECT producttype, name, thumbnailurl, lowresurl, url FROM serverresources " +
+                    "WHERE clientid = @clientID AND assettype = 0 AND (@productType = -1 OR producttype = @productType) ORDER BY producttype", "@clientID", clientID, "@productType", productType)
+                .Rows.Cast<DataRow>().Select(r => new navElement
                 {
                     productType = (int)r[0],
                     background = new[] { new b_background { id = clientID, name = (string)r[1], thumbnail = (string)r[2], lowres = (string)r[3], highres = (string)r[4] } }

@@ -54,41 +54,24 @@ namespace VellevanX.Core.DataAccessServices
             Guid installationID, byte bucketID, ref ReturnCodes rc, out long userImagePK, bool isYBUpload, string uploaderEmail,
             long? thirdPartyUploadProjectPK, long? userImagePKToUpdate, string imageExif = null)
         {
-            using (SqlConnection conn = DBConn())
-            using (SqlCommand command = new SqlCommand("VellevanX.RegisterNewImage", conn) { CommandType = CommandType.StoredProcedure })
+            userImagePK = ShopSql.Run("VellevanX.RegisterNewImage", new object[] { "@ownerID", ownerID.Replace("-", ""), "@clientID", Guid.Parse(clientID).ToString("N"),
+                "@filename", filename, "@fileHash", fileHash, "@quality", quality, "@fileSize", fileSize, "@imageType", imageType, "@installationID", installationID,
+                "@bucketID", (short)bucketID, "@isYBUpload", isYBUpload, "@uploaderEmail", uploaderEmail, "@thirdPartyUploadProjectPK", thirdPartyUploadProjectPK,
+                "@userImagePKToUpdate", userImagePKToUpdate, "@imageExif", imageExif }, command =>
             {
-                Add(command, "@ownerID", ownerID.Replace("-", ""));
-                Add(command, "@clientID", Guid.Parse(clientID).ToString("N"));
-                Add(command, "@filename", filename);
-                Add(command, "@fileHash", fileHash);
-                Add(command, "@quality", quality);
-                Add(command, "@fileSize", fileSize);
-                Add(command, "@imageType", imageType);
-                Add(command, "@installationID", installationID);
-                Add(command, "@bucketID", (short)bucketID);
-                Add(command, "@isYBUpload", isYBUpload);
-                Add(command, "@uploaderEmail", uploaderEmail);
-                Add(command, "@thirdPartyUploadProjectPK", thirdPartyUploadProjectPK);
-                Add(command, "@userImagePKToUpdate", userImagePKToUpdate);
-                Add(command, "@imageExif", imageExif);
                 SqlParameter pk = command.Parameters.Add("@userImagePK", SqlDbType.BigInt);
                 pk.Direction = ParameterDirection.Output;
                 command.ExecuteNonQuery();
-                userImagePK = (long)pk.Value;
-            }
+                return (long)pk.Value;
+            });
             rc = ReturnCodes.OK;
         }
 
         /// <summary>Refreshes the owner's cached row of an image from its stored files; ImageNotFound when it has none.</summary>
         public void UpdateUserImageCache(Guid ownerID, string clientID, ref ReturnCodes rc)
         {
-            using (SqlConnection conn = DBConn())
-            using (SqlCommand command = new SqlCommand("VellevanX.UpdateUserImageCache", conn) { CommandType = CommandType.StoredProcedure })
-            {
-                Add(command, "@ownerID", ownerID.ToString("N"));
-                Add(command, "@clientID", Guid.Parse(clientID).ToString("N"));
-                rc = command.ExecuteNonQuery() > 0 ? ReturnCodes.OK : ReturnCodes.ImageNotFound;
-            }
+            rc = ShopSql.Exec("VellevanX.UpdateUserImageCache", "@ownerID", ownerID.ToString("N"), "@clientID", Guid.Parse(clientID).ToString("N")) > 0
+                ? ReturnCodes.OK : ReturnCodes.ImageNotFound;
         }
 
         /// <summary>
@@ -97,22 +80,11 @@ namespace VellevanX.Core.DataAccessServices
         /// </summary>
         public UserImage GetImage(AccountToken accountToken, Guid clientID, out ReturnCodes rc)
         {
-            using (SqlConnection conn = DBConn())
-            using (SqlCommand command = new SqlCommand("SELECT * FROM accountuserimages WHERE accountid = @accountID AND clientid = @clientID ORDER BY imagetype LIMIT 1", conn))
-            {
-                Add(command, "@accountID", accountToken.token.accountID.Replace("-", ""));
-                Add(command, "@clientID", clientID.ToString("N"));
-                using (SqlDataReader reader = command.ExecuteReader())
-                {
-                    rc = reader.Read() ? ReturnCodes.OK : ReturnCodes.ImageNotFound;
-                    return rc == ReturnCodes.OK ? UserImage.FromRecord(reader) : new UserImage { ClientID = clientID.ToString("N") };
-                }
-            }
-        }
-
-        internal static void Add(SqlCommand command, string name, object value)
-        {
-            command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            UserImage image = null;
+            ShopSql.Each("SELECT * FROM accountuserimages WHERE accountid = @accountID AND clientid = @clientID ORDER BY imagetype LIMIT 1",
+                reader => image = UserImage.FromRecord(reader), "@accountID", accountToken.token.accountID.Replace("-", ""), "@clientID", clientID.ToString("N"));
+            rc = image != null ? ReturnCodes.OK : ReturnCodes.ImageNotFound;
+            return image ?? new UserImage { ClientID = clientID.ToString("N") };
         }
     }
 }

@@ -97,7 +97,8 @@ namespace VellevanX.Core.DataAccessServices
             return value is DBNull ? null : value;
         }
 
-        private static T Run<T>(string sql, object[] args, Func<SqlCommand, T> run)
+        /// <summary>Runs a command of the SQL and args (e.g. to read output parameters).</summary>
+        internal static T Run<T>(string sql, object[] args, Func<SqlCommand, T> run)
         {
             using (SqlConnection conn = new DALBaseDataAccessService().DBConn())
             using (SqlCommand command = new SqlCommand(sql, conn) { CommandType = sql.Contains(" ") ? CommandType.Text : CommandType.StoredProcedure })

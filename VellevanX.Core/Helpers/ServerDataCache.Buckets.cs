@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using VellevanX.Core.DataAccessServices;
 using S3Bucket = Core.Helpers.VellevanS3Bucket;
 
@@ -38,21 +37,16 @@ namespace Core.Helpers
                 if (buckets == null)
                 {
                     Dictionary<byte, S3Bucket> read = new Dictionary<byte, S3Bucket>();
-                    using (SqlConnection conn = new DALBaseDataAccessService().DBConn())
-                    using (SqlCommand command = new SqlCommand("SELECT bucketid, name, prefix, accesskeyid, accesssecretkey, organization, flags, imagetype FROM s3buckets", conn))
-                    using (SqlDataReader reader = command.ExecuteReader())
+                    ShopSql.Each("SELECT bucketid, name, prefix, accesskeyid, accesssecretkey, organization, flags, imagetype FROM s3buckets", reader =>
                     {
-                        while (reader.Read())
+                        byte id = (byte)reader.GetInt16(0);
+                        read[id] = new S3Bucket
                         {
-                            byte id = (byte)reader.GetInt16(0);
-                            read[id] = new S3Bucket
-                            {
-                                id = id, name = reader.GetString(1), prefix = reader.GetString(2), accessKeyID = reader.GetString(3),
-                                accessSecretKey = reader.GetString(4), organization = reader.GetString(5), flags = (VellevanS3BucketFlags)reader.GetInt32(6),
-                                imageType = reader.IsDBNull(7) ? (int?)null : reader.GetInt32(7)
-                            };
-                        }
-                    }
+                            id = id, name = reader.GetString(1), prefix = reader.GetString(2), accessKeyID = reader.GetString(3),
+                            accessSecretKey = reader.GetString(4), organization = reader.GetString(5), flags = (VellevanS3BucketFlags)reader.GetInt32(6),
+                            imageType = reader.IsDBNull(7) ? (int?)null : reader.GetInt32(7)
+                        };
+                    });
                     buckets = read;
                 }
                 return buckets;

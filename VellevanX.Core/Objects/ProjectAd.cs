@@ -1,4 +1,4 @@
-using System.Data.SqlClient;
+using System.Collections.Generic;
 using System.Net.Mail;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Utility;
@@ -14,27 +14,16 @@ namespace VellevanX.Core.Objects
         /// </summary>
         public void SendParentAdDeniedEmail(long projectID, string reason, ref ReturnCodes rc)
         {
-            string email, name;
-            using (SqlConnection conn = DBConn())
-            using (SqlCommand command = new SqlCommand("UPDATE projectads SET status = 'D', denyreason = @reason WHERE projectpk = @projectID AND status = 'S' " +
-                                                       "RETURNING parentemail, parentname", conn))
+            Dictionary<string, object> ad = ShopSql.Row("UPDATE projectads SET status = 'D', denyreason = @reason WHERE projectpk = @projectID AND status = 'S' " +
+                                                        "RETURNING parentemail, parentname", "@reason", reason, "@projectID", projectID);
+            if (ad == null)
             {
-                command.Parameters.AddWithValue("@reason", reason);
-                command.Parameters.AddWithValue("@projectID", projectID);
-                using (SqlDataReader reader = command.ExecuteReader())
-                {
-                    if (!reader.Read())
-                    {
-                        rc = ReturnCodes.ProjectNotFound;
-                        return;
-                    }
-                    email = reader.GetString(0);
-                    name = reader.GetString(1);
-                }
+                rc = ReturnCodes.ProjectNotFound;
+                return;
             }
             using (SmtpClient smtp = new SmtpClient())
-            using (MailMessage mail = new MailMessage(Pilot.Access["adsEmail"], email, "Your yearbook ad was not approved",
-                "Dear " + name + ",\n\nyour ad was not approved for the yearbook, for this reason:\n\n" + reason + "\n\nYou may change the ad and submit it again."))
+            using (MailMessage mail = new MailMessage(Pilot.Access["adsEmail"], (string)ad["parentemail"], "Your yearbook ad was not approved",
+                "Dear " + ad["parentname"] + ",\n\nyour ad was not approved for the yearbook, for this reason:\n\n" + reason + "\n\nYou may change the ad and submit it again."))
             {
                 smtp.Send(mail);
             }

@@ -1,5 +1,3 @@
-using System.Data;
-using System.Data.SqlClient;
 using VellevanX.Core.DataAccessServices;
 
 namespace VellevanX.Core.Objects
@@ -21,15 +19,7 @@ namespace VellevanX.Core.Objects
         /// <summary>Stores the document for the account, in place of the one it had under this name.</summary>
         public bool SaveXML()
         {
-            using (SqlConnection conn = new DALBaseDataAccessService().DBConn())
-            using (SqlCommand command = new SqlCommand("VellevanX.SaveAccountSettings", conn))
-            {
-                command.CommandType = CommandType.StoredProcedure;
-                command.Parameters.AddWithValue("@accountID", AccountID);
-                command.Parameters.AddWithValue("@settingsName", SettingsName);
-                command.Parameters.AddWithValue("@settingsXml", Xml);
-                return command.ExecuteNonQuery() == 1;
-            }
+            return ShopSql.Exec("VellevanX.SaveAccountSettings", "@accountID", AccountID, "@settingsName", SettingsName, "@settingsXml", Xml) == 1;
         }
     }
 
