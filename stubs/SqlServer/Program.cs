@@ -1,11 +1,12 @@
 // Stand-in for Microsoft SQL Server for this project's tests/runs (not a real SQL Server).
 // It listens for TDS 7.4 on 127.0.0.1 and hands every request to PostgreSQL 15 through Npgsql.
-//   dotnet SqlServerStandIn.dll [port=1433] ["npgsql connection string"]   (STANDIN_LOG=1: print requests to stderr)
-// Clients: Mono 6.8's System.Data.SqlClient and System.Data.Linq (LINQ to SQL, SqlProvider Sql2008 mode). Connection string:
+//   dotnet SqlServerStandIn.dll port "npgsql connection string"
+// Clients: Mono 6.8's System.Data.SqlClient and System.Data.Linq (LINQ to SQL, SqlProvider Sql2008 mode). Connection string
+// (MARS is required: after login every request comes in SMP frames):
 //   Data Source=127.0.0.1,1433;Initial Catalog=VellevanX;User ID=sa;Password=standin;MultipleActiveResultSets=True
 // Conventions for db/*.sql:
-// - Names fold to lower case. T-SQL [Name] and "Name" become "name"; create tables/columns unquoted.
-//   Schema VellevanX -> vellevanx; unqualified names and dbo.* live in public.
+// - Names fold to lower case. T-SQL [Name] becomes "name"; create tables/columns unquoted.
+//   Schema VellevanX -> vellevanx; unqualified names live in public.
 // - Stored procedure RPC Schema.Proc(@a, @b) runs  SELECT * FROM schema.proc(a => $1, b => $2)
 //   (one PG function per name; arguments untyped so PG fits them to the declared types; parameters
 //   the caller leaves out take the function's DEFAULTs). Booleans arrive as '1'/'0'.
@@ -14,28 +15,25 @@
 //   - RETURNS void                        -> nothing (ExecuteNonQuery gives -1)
 //   - OUT rowsaffected int (its only OUT) -> no result set; the value is the "rows affected" count
 //     (compute it with GET DIAGNOSTICS rowsaffected = ROW_COUNT;)
-//   - output parameters (@x Direction=Output/InputOutput) are filled from the function's OUT column
-//     of the same name (x); an Output parameter sent as NULL is not passed in. Return status is 0.
-//     If every result column is such an OUT column (or rowsaffected), no result set is sent.
-// - Text (batches, sp_executesql) runs on PG statement by statement after rewrites: [x] -> "x", N'..' -> '..',
-//   statements split where T-SQL needs no ';', statements starting with SET dropped,
-//   TOP n / TOP (n) -> LIMIT n, CONVERT(type, x)/CAST(x AS type) with T-SQL types, COUNT(..) -> integer,
-//   SCOPE_IDENTITY()/@@IDENTITY -> lastval() (so identity keys are serial/identity columns),
-//   @@ROWCOUNT -> the previous statement's count, GETDATE() -> LOCALTIMESTAMP, GETUTCDATE(), ISNULL -> COALESCE,
-//   LEN -> LENGTH, UNICODE -> ASCII, NCHAR(n) -> CHR, NEWID() -> gen_random_uuid(), dbo. -> public.
-//   @p0 parameters are passed typed (nvarchar -> text, int -> integer, xml -> xml, datetime -> timestamp...);
-//   "col = @p" with a datetime @p (1/300 s) after WHERE compares within 1/300 s (LINQ to SQL update checks).
+//   - OUT columns named as the caller's output parameters (@x Direction=Output -> x), with or without
+//     rowsaffected -> no result set; the parameters get the values. An Output parameter sent as NULL is not
+//     passed in. Return status is 0.
+// - Text (batches, sp_executesql) runs on PG as sent (the program's SQL is PostgreSQL's) after the rewrites
+//   LINQ to SQL's T-SQL needs: [x] -> "x", TOP (n) -> LIMIT n, CONVERT(type, x) -> CAST(x AS type),
+//   COUNT(..) -> integer, SCOPE_IDENTITY() -> lastval() (so identity keys are serial/identity columns),
+//   UNICODE -> ASCII, and a SELECT after INSERT ... VALUES (..) starts a new statement.
+//   @p0 parameters are passed typed (nvarchar -> text, int -> integer, datetime -> timestamp...).
 //   On connecting it adds to public (once): operators boolean = integer, boolean <> integer (LINQ's
 //   "[flag] = 1") and text + text (string concatenation).
 // - Result types: int2/int4/int8 -> short/int/long, bool -> bit, numeric -> decimal, float4/8 -> float/double,
-//   timestamp/timestamptz(local time)/date -> DateTime, time -> TimeSpan, uuid -> Guid, bytea -> byte[],
-//   anything else (text, varchar, char, xml, json...) -> nvarchar string. Column names come back lower case
-//   unless the function/query quotes them (SqlDataReader/DataRow lookups ignore case anyway).
+//   timestamp -> DateTime, uuid -> Guid, anything else (text, varchar, xml...) -> nvarchar string. Column names come
+//   back lower case unless the function/query quotes them (SqlDataReader/DataRow lookups ignore case anyway).
 // - PG errors become SqlException (error 50000, class 16; unique violation 2627); the connection stays usable.
 // - One thread and one NpgsqlConnection per TDS connection; BeginTransaction/Commit/Rollback map to PG's;
 //   MARS sessions share that connection (results are buffered whole). sp_reset_connection rolls back.
 // Not supported: TLS (leave Encrypt off), LINQ to SQL's DECLARE/OUTPUT INTO pattern (a DB-generated key that is
-//   not an identity), sp_prepare/sp_execute, bulk copy, several RPCs in one request.
+//   not an identity), savepoints, sp_prepare/sp_execute, bulk copy, several RPCs in one request, binary, date, time,
+//   money and xml parameters or results.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -45,12 +43,10 @@ namespace SqlServerStandIn;
 
 static class Program
 {
-    public static bool LogRequests = Environment.GetEnvironmentVariable("STANDIN_LOG") == "1";
-
     static void Main(string[] args)
     {
-        int port = args.Length > 0 ? int.Parse(args[0]) : 1433;
-        string connectionString = args.Length > 1 ? args[1] : "Host=127.0.0.1;Port=5433;Username=postgres;Database=vellevanx";
+        int port = int.Parse(args[0]);
+        string connectionString = args[1];
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{port}");
@@ -63,7 +59,7 @@ static class Program
     }
 }
 
-/// <summary>One TDS connection: pre-login, login, then requests (optionally multiplexed with MARS/SMP).</summary>
+/// <summary>One TDS connection: pre-login, login, then requests multiplexed with MARS/SMP.</summary>
 sealed class TdsConnection
 {
     readonly TcpClient client;
@@ -97,97 +93,55 @@ sealed class TdsConnection
     {
         try
         {
-            var (messageType, _, message) = ReadPlainMessage();
-            if (messageType != 0x12)
-            {
-                return;
-            }
-            bool marsEnabled = PreLogin(message);
-            (messageType, _, message) = ReadPlainMessage();
-            if (messageType != 0x10)
-            {
-                return;
-            }
-            Login(message);
-            List<byte> plainMessage = new();
-            int plainStatus = -1;
+            PreLogin(ReadPlainMessage());
+            Login(ReadPlainMessage());
             while (true)
             {
-                int firstByte = stream.ReadByte();
-                if (firstByte < 0)
+                var header = ReadBytes(16);
+                var reader = new TdsReader(header, 1);
+                int flags = reader.ReadUInt8();
+                ushort sessionId = reader.ReadUInt16();
+                int length = reader.ReadInt32();
+                uint sequenceNumber = reader.ReadUInt32();
+                reader.ReadUInt32();
+                var payload = ReadBytes(length - 16);
+                if (flags == 0x01)
                 {
-                    return;
+                    sessions[sessionId] = new MarsSession { Id = sessionId };
                 }
-                if (firstByte == 0x53 && marsEnabled)
+                else if (flags == 0x08 && sessions.TryGetValue(sessionId, out var session))
                 {
-                    var header = ReadBytes(15);
-                    var reader = new TdsReader(header);
-                    int flags = reader.ReadUInt8();
-                    ushort sessionId = reader.ReadUInt16();
-                    int length = reader.ReadInt32();
-                    uint sequenceNumber = reader.ReadUInt32();
-                    reader.ReadUInt32();
-                    var payload = ReadBytes(length - 16);
-                    if (flags == 0x01)
+                    session.ReceivedSequenceNumber = sequenceNumber;
+                    WriteSmpHeader(session, 0x02, 16);   // ACK: widen the client's window
+                    stream.Flush();
+                    session.PacketBuffer.Write(payload);
+                    while (true)
                     {
-                        sessions[sessionId] = new MarsSession { Id = sessionId };
-                    }
-                    else if (flags == 0x04)
-                    {
-                        sessions.Remove(sessionId);
-                    }
-                    else if (flags == 0x08 && sessions.TryGetValue(sessionId, out var session))
-                    {
-                        session.ReceivedSequenceNumber = sequenceNumber;
-                        WriteSmpHeader(session, 0x02, 16);   // ACK: widen the client's window
-                        stream.Flush();
-                        session.PacketBuffer.Write(payload);
-                        while (true)
+                        var buffered = session.PacketBuffer.ToArray();
+                        if (buffered.Length < 8)
                         {
-                            var buffered = session.PacketBuffer.ToArray();
-                            if (buffered.Length < 8)
-                            {
-                                break;
-                            }
-                            int packetLength = buffered[2] << 8 | buffered[3];
-                            if (buffered.Length < packetLength)
-                            {
-                                break;
-                            }
-                            session.PacketBuffer = new MemoryStream();
-                            session.PacketBuffer.Write(buffered, packetLength, buffered.Length - packetLength);
-                            if (session.MessageStatus < 0)
-                            {
-                                session.MessageStatus = buffered[1];
-                            }
-                            session.MessageBytes.AddRange(buffered.AsSpan(8, packetLength - 8).ToArray());
-                            if ((buffered[1] & 1) != 0)
-                            {
-                                var sessionMessage = session.MessageBytes.ToArray();
-                                int status = session.MessageStatus;
-                                session.MessageBytes.Clear();
-                                session.MessageStatus = -1;
-                                SendMessage(session, HandleMessage(buffered[0], status, sessionMessage));
-                            }
+                            break;
                         }
-                    }
-                }
-                else
-                {
-                    var header = ReadBytes(7);
-                    int packetLength = header[1] << 8 | header[2];
-                    if (plainStatus < 0)
-                    {
-                        plainStatus = header[0];
-                    }
-                    plainMessage.AddRange(ReadBytes(packetLength - 8));
-                    if ((header[0] & 1) != 0)
-                    {
-                        var wholeMessage = plainMessage.ToArray();
-                        int status = plainStatus;
-                        plainMessage.Clear();
-                        plainStatus = -1;
-                        SendMessage(null, HandleMessage((byte)firstByte, status, wholeMessage));
+                        int packetLength = buffered[2] << 8 | buffered[3];
+                        if (buffered.Length < packetLength)
+                        {
+                            break;
+                        }
+                        session.PacketBuffer = new MemoryStream();
+                        session.PacketBuffer.Write(buffered, packetLength, buffered.Length - packetLength);
+                        if (session.MessageStatus < 0)
+                        {
+                            session.MessageStatus = buffered[1];
+                        }
+                        session.MessageBytes.AddRange(buffered.AsSpan(8, packetLength - 8).ToArray());
+                        if ((buffered[1] & 1) != 0)
+                        {
+                            var sessionMessage = session.MessageBytes.ToArray();
+                            int status = session.MessageStatus;
+                            session.MessageBytes.Clear();
+                            session.MessageStatus = -1;
+                            SendMessage(session, HandleMessage(buffered[0], status, sessionMessage));
+                        }
                     }
                 }
             }
@@ -217,31 +171,20 @@ sealed class TdsConnection
             }
             writer.WriteEnvChangeBytes(18, Array.Empty<byte>(), Array.Empty<byte>());
         }
-        try
+        switch (messageType)
         {
-            switch (messageType)
-            {
-                case 0x01:
-                    executor.RunBatch(message, writer);
-                    break;
-                case 0x03:
-                    executor.RunRpc(message, writer);
-                    break;
-                case 0x0E:
-                    executor.RunTransactionManagerRequest(message, writer);
-                    break;
-                case 0x06:
-                    writer.WriteDone(TdsWriter.TokenDone, TdsWriter.StatusAttention, 0, 0);
-                    break;
-                default:
-                    throw new NotSupportedException($"TDS message type {messageType}");
-            }
-        }
-        catch (Exception exception) when (exception is not IOException)
-        {
-            writer = new TdsWriter();
-            writer.WriteMessage(true, 50000, 16, "stand-in: " + exception.Message);
-            writer.WriteDone(TdsWriter.TokenDone, TdsWriter.StatusError, 0, 0);
+            case 0x03:
+                executor.RunRpc(message, writer);
+                break;
+            case 0x0E:
+                executor.RunTransactionManagerRequest(message, writer);
+                break;
+            case 0x06:
+                writer.WriteDone(TdsWriter.TokenDone, TdsWriter.StatusAttention, 0, 0);
+                break;
+            default:
+                executor.RunBatch(message, writer);
+                break;
         }
         return writer.ToArray();
     }
@@ -253,23 +196,17 @@ sealed class TdsConnection
         return buffer;
     }
 
-    (byte messageType, int status, byte[] message) ReadPlainMessage()
+    /// <summary>Reads a message sent before MARS starts (pre-login, login).</summary>
+    byte[] ReadPlainMessage()
     {
         var message = new List<byte>();
-        byte messageType;
-        int status = -1;
         while (true)
         {
             var header = ReadBytes(8);
-            messageType = header[0];
-            if (status < 0)
-            {
-                status = header[1];
-            }
             message.AddRange(ReadBytes((header[2] << 8 | header[3]) - 8));
             if ((header[1] & 1) != 0)
             {
-                return (messageType, status, message.ToArray());
+                return message.ToArray();
             }
         }
     }
@@ -287,7 +224,7 @@ sealed class TdsConnection
     }
 
     /// <summary>Sends a tabular-result message in packets (inside SMP DATA frames under MARS).</summary>
-    void SendMessage(MarsSession session, byte[] message, byte packetType = 0x04)
+    void SendMessage(MarsSession session, byte[] message)
     {
         int maxPayloadLength = packetSize - 8;
         int offset = 0;
@@ -296,7 +233,7 @@ sealed class TdsConnection
         {
             int payloadLength = Math.Min(maxPayloadLength, message.Length - offset);
             bool isLast = offset + payloadLength >= message.Length;
-            var header = new byte[] { packetType, (byte)(isLast ? 1 : 0), (byte)((payloadLength + 8) >> 8), (byte)(payloadLength + 8), 0, 0x34, packetId++, 0 };
+            var header = new byte[] { 0x04, (byte)(isLast ? 1 : 0), (byte)((payloadLength + 8) >> 8), (byte)(payloadLength + 8), 0, 0x34, packetId++, 0 };
             if (session != null)
             {
                 session.SentSequenceNumber++;
@@ -309,7 +246,7 @@ sealed class TdsConnection
         stream.Flush();
     }
 
-    bool PreLogin(byte[] message)
+    void PreLogin(byte[] message)
     {
         bool marsEnabled = false;
         for (int optionOffset = 0; message[optionOffset] != 0xFF; optionOffset += 5)
@@ -338,7 +275,6 @@ sealed class TdsConnection
             writer.WriteBytes(data);
         }
         SendMessage(null, writer.ToArray());
-        return marsEnabled;
     }
 
     void Login(byte[] message)
@@ -358,22 +294,8 @@ sealed class TdsConnection
             return Encoding.Unicode.GetString(message, offset, length * 2);
         }
         string database = ReadLoginString(68);
-        if (database == "")
-        {
-            database = "master";
-        }
+        executor.Open(connectionString);
         var writer = new TdsWriter();
-        try
-        {
-            executor.Open(connectionString);
-        }
-        catch (Exception exception)
-        {
-            writer.WriteMessage(true, 18456, 14, "Login failed: stand-in could not reach PostgreSQL: " + exception.Message);
-            writer.WriteDone(TdsWriter.TokenDone, TdsWriter.StatusError, 0, 0);
-            SendMessage(null, writer.ToArray());
-            throw new IOException("login failed");
-        }
         writer.WriteEnvChange(1, database, "master");
         writer.WriteEnvChangeBytes(7, TdsWriter.Collation, Array.Empty<byte>());
         writer.WriteEnvChange(2, "us_english", "");

@@ -65,19 +65,6 @@ sealed class TdsReader
 
     public string ReadBVarChar() => ReadUcs2(ReadUInt8());
 
-    public string ReadUsVarChar() => ReadUcs2(ReadUInt16());
-
-    public ulong ReadUnsigned(int byteCount)
-    {
-        ulong value = 0;
-        for (int i = 0; i < byteCount; i++)
-        {
-            value |= (ulong)Buffer[Position + i] << (8 * i);
-        }
-        Position += byteCount;
-        return value;
-    }
-
     /// <summary>ALL_HEADERS: skipped (the transaction descriptor is implied: one PG connection per TDS connection).</summary>
     public void SkipAllHeaders()
     {
@@ -100,7 +87,11 @@ sealed class TdsReader
         return chunks.ToArray();
     }
 
-    /// <summary>Reads TYPE_INFO then the value of one RPC parameter. Returns the CLR value (null = NULL) and the type code.</summary>
+    /// <summary>
+    /// Reads TYPE_INFO then the value of one RPC parameter. Returns the CLR value (null = NULL) and the type code.
+    /// The types SqlClient sends for the program's values: uniqueidentifier, intN, bitN, floatN, datetimeN, decimal/numeric,
+    /// nvarchar (PLP when MAX).
+    /// </summary>
     public object ReadTypeAndValue(out byte type)
     {
         type = ReadUInt8();
@@ -108,7 +99,7 @@ sealed class TdsReader
         int scale = 0;
         switch (type)
         {
-            case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F:
+            case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6F:
                 maxLength = ReadUInt8();
                 break;
             case 0x6A: case 0x6C:
@@ -116,99 +107,22 @@ sealed class TdsReader
                 ReadUInt8();
                 scale = ReadUInt8();
                 break;
-            case 0x29: case 0x2A: case 0x2B:
-                scale = ReadUInt8();
-                break;
-            case 0xA5: case 0xAD:
-                maxLength = ReadUInt16();
-                break;
-            case 0xA7: case 0xAF: case 0xE7: case 0xEF:
+            case 0xE7:
                 maxLength = ReadUInt16();
                 Position += 5;
                 break;
-            case 0x22:
-                ReadInt32();
-                break;
-            case 0x23: case 0x63:
-                ReadInt32();
-                Position += 5;
-                break;
-            case 0xF1:
-                if (ReadUInt8() == 1)
-                {
-                    ReadBVarChar();
-                    ReadBVarChar();
-                    ReadUsVarChar();
-                }
-                break;
+            default:
+                throw new NotSupportedException($"parameter type 0x{type:X2}");
         }
-        switch (type)
+        if (type == 0xE7)
         {
-            case 0x1F: return null;
-            case 0x30: return (short)ReadUInt8();
-            case 0x32: return ReadUInt8() != 0;
-            case 0x34: return (short)ReadUInt16();
-            case 0x38: return ReadInt32();
-            case 0x7F: return ReadInt64();
-            case 0x3B: return BitConverter.Int32BitsToSingle(ReadInt32());
-            case 0x3E: return BitConverter.Int64BitsToDouble(ReadInt64());
-            case 0x3D: return ReadDateTime(8);
-            case 0x3A: return ReadDateTime(4);
-            case 0x3C: return ReadMoney(8);
-            case 0x7A: return ReadMoney(4);
-            case 0x28: case 0x29: case 0x2A: case 0x2B:
-                {
-                    int length = ReadUInt8();
-                    if (length == 0)
-                    {
-                        return null;
-                    }
-                    if (type == 0x28)
-                    {
-                        return new DateTime(1, 1, 1).AddDays(ReadUnsigned(3));
-                    }
-                    int timeLength = type == 0x29 ? length : length - 3 - (type == 0x2B ? 2 : 0);
-                    var time = TimeSpan.FromTicks((long)ReadUnsigned(timeLength) * (long)Math.Pow(10, 7 - scale));
-                    if (type == 0x29)
-                    {
-                        return time;
-                    }
-                    var dateTime = new DateTime(1, 1, 1).AddDays(ReadUnsigned(3)) + time;
-                    if (type == 0x2A)
-                    {
-                        return dateTime;
-                    }
-                    short offsetMinutes = (short)ReadUInt16();
-                    return new DateTimeOffset(dateTime.AddMinutes(offsetMinutes), TimeSpan.FromMinutes(offsetMinutes));
-                }
-        }
-        if (maxLength == 0xFFFF || type == 0xF1)     // PLP (MAX) value
-        {
-            var bytes = ReadPartiallyLengthPrefixed();
-            return bytes == null ? null : type is 0xA5 or 0xAD ? bytes : type is 0xA7 or 0xAF ? Encoding.Latin1.GetString(bytes) : Encoding.Unicode.GetString(bytes).TrimStart('\uFEFF');
-        }
-        switch (type)
-        {
-            case 0xA5: case 0xAD: case 0xA7: case 0xAF: case 0xE7: case 0xEF:
-                {
-                    int length = ReadUInt16();
-                    if (length == 0xFFFF)
-                    {
-                        return null;
-                    }
-                    var bytes = ReadBytes(length);
-                    return type is 0xA5 or 0xAD ? bytes : type is 0xA7 or 0xAF ? Encoding.Latin1.GetString(bytes) : Encoding.Unicode.GetString(bytes);
-                }
-            case 0x22: case 0x23: case 0x63:
-                {
-                    int length = ReadInt32();
-                    if (length == -1)
-                    {
-                        return null;
-                    }
-                    var bytes = ReadBytes(length);
-                    return type == 0x22 ? bytes : type == 0x23 ? Encoding.Latin1.GetString(bytes) : Encoding.Unicode.GetString(bytes);
-                }
+            if (maxLength == 0xFFFF)     // PLP (MAX) value
+            {
+                var chunks = ReadPartiallyLengthPrefixed();
+                return chunks == null ? null : Encoding.Unicode.GetString(chunks).TrimStart('\uFEFF');
+            }
+            int length = ReadUInt16();
+            return length == 0xFFFF ? null : Encoding.Unicode.GetString(ReadBytes(length));
         }
         int valueLength = ReadUInt8();           // BYTELEN types
         if (valueLength == 0)
@@ -221,24 +135,13 @@ sealed class TdsReader
             case 0x26: return valueLength switch { 1 => (short)ReadUInt8(), 2 => (short)ReadUInt16(), 4 => ReadInt32(), _ => (object)ReadInt64() };
             case 0x68: return ReadUInt8() != 0;
             case 0x6D: return valueLength == 4 ? (object)BitConverter.Int32BitsToSingle(ReadInt32()) : BitConverter.Int64BitsToDouble(ReadInt64());
-            case 0x6E: return ReadMoney(valueLength);
-            case 0x6F: return ReadDateTime(valueLength);
-            case 0x6A: case 0x6C:
-                {
-                    bool positive = ReadUInt8() == 1;
-                    var magnitude = new BigInteger(ReadBytes(valueLength - 1), isUnsigned: true);
-                    var value = (decimal)magnitude / (decimal)BigInteger.Pow(10, scale);
-                    return positive ? value : -value;
-                }
+            case 0x6F: return new DateTime(1900, 1, 1).AddDays(ReadInt32()).AddTicks((long)Math.Round(ReadUInt32() * 10_000_000.0 / 300));
         }
-        throw new NotSupportedException($"parameter type 0x{type:X2}");
+        bool positive = ReadUInt8() == 1;        // decimal/numeric
+        var magnitude = new BigInteger(ReadBytes(valueLength - 1), isUnsigned: true);
+        var value = (decimal)magnitude / (decimal)BigInteger.Pow(10, scale);
+        return positive ? value : -value;
     }
-
-    DateTime ReadDateTime(int length) => length == 4
-        ? new DateTime(1900, 1, 1).AddDays(ReadUInt16()).AddMinutes(ReadUInt16())
-        : new DateTime(1900, 1, 1).AddDays(ReadInt32()).AddTicks((long)Math.Round(ReadUInt32() * 10_000_000.0 / 300));
-
-    decimal ReadMoney(int length) => length == 4 ? ReadInt32() / 10000m : ((long)ReadInt32() << 32 | ReadUInt32()) / 10000m;
 }
 
 /// <summary>Builds a TDS message (token stream).</summary>
@@ -315,7 +218,8 @@ sealed class TdsWriter
         WriteBytes(oldValue);
     }
 
-    public void WriteMessage(bool isError, int number, int severityClass, string text, string procedureName = "")
+    /// <summary>An ERROR token.</summary>
+    public void WriteMessage(int number, int severityClass, string text, string procedureName = "")
     {
         var body = new TdsWriter();
         body.WriteInt32(number);
@@ -325,7 +229,7 @@ sealed class TdsWriter
         body.WriteBVarChar("STANDIN");
         body.WriteBVarChar(procedureName);
         body.WriteInt32(1);
-        WriteUInt8(isError ? 0xAA : 0xAB);
+        WriteUInt8(0xAA);
         WriteUInt16((int)body.Output.Length);
         WriteBytes(body.ToArray());
     }
@@ -339,10 +243,9 @@ sealed class ResultColumn
     public int Length;
     public byte Scale;
     public bool IsMax;
-    public bool IsLocalTime;
 
-    /// <summary>Chooses a TDS type for a column of .NET type clrType (as Npgsql gives it) and PostgreSQL type postgresType.</summary>
-    public static ResultColumn For(string name, Type clrType, string postgresType, IEnumerable<object> values)
+    /// <summary>Chooses a TDS type for a column of .NET type clrType (as Npgsql gives it).</summary>
+    public static ResultColumn For(string name, Type clrType, IEnumerable<object> values)
     {
         var column = new ResultColumn { Name = name };
         if (clrType == typeof(short))
@@ -359,11 +262,6 @@ sealed class ResultColumn
         {
             column.TdsType = 0x26;
             column.Length = 8;
-        }
-        else if (clrType == typeof(byte))
-        {
-            column.TdsType = 0x26;
-            column.Length = 1;
         }
         else if (clrType == typeof(bool))
         {
@@ -391,26 +289,10 @@ sealed class ResultColumn
             column.Length = 17;
             column.Scale = (byte)Math.Min(28, values.OfType<decimal>().Select(value => (int)value.Scale).DefaultIfEmpty(0).Max());
         }
-        else if (clrType == typeof(DateTime) && postgresType == "date")
-        {
-            column.TdsType = 0x28;
-        }
         else if (clrType == typeof(DateTime))
         {
             column.TdsType = 0x2A;
             column.Scale = 7;
-            column.IsLocalTime = postgresType.Contains("with time zone");
-        }
-        else if (clrType == typeof(TimeSpan) && postgresType.StartsWith("time"))
-        {
-            column.TdsType = 0x29;
-            column.Scale = 7;
-        }
-        else if (clrType == typeof(byte[]))
-        {
-            column.TdsType = 0xA5;
-            column.IsMax = values.OfType<byte[]>().Any(bytes => bytes.Length > 8000);
-            column.Length = column.IsMax ? 0xFFFF : 8000;
         }
         else
         {
@@ -421,13 +303,7 @@ sealed class ResultColumn
         return column;
     }
 
-    static string ToText(object value) => value switch
-    {
-        string text => text,
-        IFormattable formattable => formattable.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
-        System.Collections.IEnumerable items => "{" + string.Join(",", items.Cast<object>().Select(ToText)) + "}",
-        _ => value.ToString()
-    };
+    static string ToText(object value) => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>TYPE_INFO (after UserType and Flags).</summary>
     public void WriteTypeInfo(TdsWriter writer)
@@ -443,11 +319,8 @@ sealed class ResultColumn
                 writer.WriteUInt8(38);
                 writer.WriteUInt8(Scale);
                 break;
-            case 0x29: case 0x2A:
+            case 0x2A:
                 writer.WriteUInt8(Scale);
-                break;
-            case 0xA5:
-                writer.WriteUInt16(Length);
                 break;
             case 0xE7:
                 writer.WriteUInt16(Length);
@@ -472,7 +345,7 @@ sealed class ResultColumn
             {
                 writer.WriteInt64(-1);
             }
-            else if (TdsType == 0xE7 || TdsType == 0xA5)
+            else if (TdsType == 0xE7)
             {
                 writer.WriteUInt16(0xFFFF);
             }
@@ -520,29 +393,17 @@ sealed class ResultColumn
                     writer.WriteBytes(new byte[16 - mantissaBytes.Length]);
                     break;
                 }
-            case 0x28:
-                writer.WriteUInt8(3);
-                writer.WriteUnsigned((ulong)((DateTime)value).Date.Subtract(DateTime.MinValue).Days, 3);
-                break;
             case 0x2A:
                 {
                     var dateTime = (DateTime)value;
-                    if (IsLocalTime)
-                    {
-                        dateTime = dateTime.ToLocalTime();
-                    }
                     writer.WriteUInt8(8);
                     writer.WriteUnsigned((ulong)dateTime.TimeOfDay.Ticks, 5);
                     writer.WriteUnsigned((ulong)(dateTime.Date - DateTime.MinValue).Days, 3);
                     break;
                 }
-            case 0x29:
-                writer.WriteUInt8(5);
-                writer.WriteUnsigned((ulong)((TimeSpan)value).Ticks, 5);
-                break;
             default:
                 {
-                    var bytes = TdsType == 0xA5 ? (byte[])value : Encoding.Unicode.GetBytes(ToText(value));
+                    var bytes = Encoding.Unicode.GetBytes(ToText(value));
                     if (!IsMax)
                     {
                         writer.WriteUInt16(bytes.Length);
