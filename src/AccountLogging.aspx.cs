@@ -60,8 +60,10 @@ public partial class AccountLogging : System.Web.UI.Page
 
             resultXML = ReturnCodesHelper.BuildResultXML(returnCode);            
         }
-        catch (System.Exception)
+        catch (System.Exception exc)
         {
+            Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, exc, 4097, 0);
+            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UnknownError);
             return;
         }
         finally
@@ -154,8 +156,7 @@ public partial class AccountLogging : System.Web.UI.Page
             _installationID = new Guid(Request.Params["installationID"]);
             _emailAddress = Request.Params["email"];
             
-            string result = String.Empty;
-            if (TokenHelper.CheckToken(Request.Params["token"], _installationID, out accountTokenUnEncrypted, out result, false) != ReturnCodes.OK)
+            if (TokenHelper.CheckToken(Request.Params["token"], _installationID, out accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.OK)
             {
                 return false;
             }

@@ -28,12 +28,16 @@ public partial class GetUserProject : System.Web.UI.Page
         string userID = Request["userID"];
 
         string resultingXML = "<ServiceResult><Result>" + ReturnCodes.FAIL.ToString() + "</Result></ServiceResult>";
+        Guid projectGuid, userGuid;
+        AccountToken accountToken;
+        string tokenResult;
 
-        if (projectID != null && userID != null )
+        if (Guid.TryParse(projectID, out projectGuid) && Guid.TryParse(userID, out userGuid) &&
+            TokenHelper.CheckToken(Request["token"], Guid.Empty, out accountToken, out tokenResult) == ReturnCodes.OK && new Guid(accountToken.token.accountID) == userGuid)
         {
             DALUserProject dalUserProject = new DALUserProject();
 
-            UserProject project = dalUserProject.GetUserProject(new Guid(projectID), new Guid(userID));
+            UserProject project = dalUserProject.GetUserProject(projectGuid, userGuid);
 
             if (project == null)
             {

@@ -63,7 +63,8 @@ public partial class LoginAccount : System.Web.UI.Page
                     return;
                 }
 
-                AppCookieManager.SetAppCookies(tokenXML, account.FirstName, account.LastName, account.EmailAddress, persist);
+                if (account != null)
+                    AppCookieManager.SetAppCookies(tokenXML, account.FirstName, account.LastName, account.EmailAddress, persist);
                 
                 Response.ContentType = "application/javascript";
                 Response.Headers["X-Content-Type-Options"] = "nosniff";

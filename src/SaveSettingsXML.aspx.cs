@@ -68,6 +68,7 @@ public partial class SaveSettingsXML : System.Web.UI.Page
                 if (fileHash != hh.ComputeHashFromString(settingsData))
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FileHashMatchError);
+                    return;
                 }
             }
 

@@ -50,7 +50,11 @@ public class UserProjectCheck : System.Web.UI.Page
             if (projectID > 0)
                 projectOwner = userProject.GetUserProjectOwner(projectID, accountTokenUnEncrypted.token.accountID);
 
-            if (projectOwner == null) return;
+            if (projectOwner == null)
+            {
+                resultXML = ReturnCodesHelper.BuildResultXML(retCode);
+                return;
+            }
 
             int projectVersion = 0;
             var project = userProject.GetUserProjectXML(projectOwner, clientID, ref projectVersion, ref retCode);
@@ -75,6 +79,7 @@ public class UserProjectCheck : System.Web.UI.Page
             if (!userProject.CheckUserProject(projectOwner, project, projectVersion, useNewMethod, ref missingAssetClientIds, ref retCode))
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(retCode);
+                return;
             }
             else
             {

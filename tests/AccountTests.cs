@@ -31,6 +31,7 @@ public class AccountTests
         Assert.EndsWith(");", body);
         Assert.Contains(response.Headers.GetValues("Set-Cookie"), c => c.StartsWith("tokenData="));
         Assert.Equal(HttpStatusCode.BadRequest, (await Web.Client.GetAsync(url + "1cb")).StatusCode);
+        Assert.StartsWith("app.cb({\"Result\":\"10\"", await Web.Get(url.Replace("=secret", "=wrong") + "app.cb"));
     }
 
     [Fact]
@@ -56,7 +57,8 @@ public class AccountTests
             texts.Add(await new HttpClient().GetStringAsync("http://127.0.0.1:4568/vellevan-devlogs/" + key.Value));
         Assert.Contains(text, texts);
 
-        Assert.Equal("", await Web.Post("AccountLogging.aspx", new MultipartFormDataContent { { new StringContent("bad"), "token" }, { new StringContent(Db.Installation), "installationID" } }));
+        Assert.Equal("6", Web.Result(await Web.Post("AccountLogging.aspx", new MultipartFormDataContent { { new StringContent("bad"), "token" }, { new StringContent(Db.Installation), "installationID" } })));
+        Assert.Equal("3", Web.Result(await Web.Post("AccountLogging.aspx", new MultipartFormDataContent { { new StringContent(token), "token" }, { new StringContent(Db.Installation), "installationID" } })));
     }
 
     [Fact]
@@ -64,15 +66,18 @@ public class AccountTests
     {
         string email = Db.NewAccount("pw");
         string token = await Db.Login(email);
-        MultipartFormDataContent Form(string tokenValue, string name, bool withFile = true)
+        MultipartFormDataContent Form(string tokenValue, string name, bool withFile = true, string fileHash = "")
         {
-            var form = new MultipartFormDataContent { { new StringContent(tokenValue), "token" }, { new StringContent(name), "settingsName" } };
+            var form = new MultipartFormDataContent { { new StringContent(tokenValue), "token" }, { new StringContent(name), "settingsName" }, { new StringContent(fileHash), "fileHash" } };
             if (withFile) form.Add(new ByteArrayContent("<CalendarDays><day n=\"1\"/></CalendarDays>"u8.ToArray()), "file", "cd.xml");
             return form;
         }
+        string count = "SELECT COUNT(*) FROM accountsettings s JOIN accounts a USING (accountid) WHERE a.email = $1";
+        Assert.Equal("22", Web.Result(await Web.Post("SaveSettingsXML.aspx", Form(token, "CalendarDays", fileHash: "00"))));
+        Assert.Equal(0L, Db.Scalar(count, email));
         Assert.Equal("0", Web.Result(await Web.Post("SaveSettingsXML.aspx", Form(token, "CalendarDays"))));
         Assert.Equal("0", Web.Result(await Web.Post("SaveSettingsXML.aspx", Form(token, "VellevanPreferences"))));
-        Assert.Equal(2L, Db.Scalar("SELECT COUNT(*) FROM accountsettings s JOIN accounts a USING (accountid) WHERE a.email = $1", email));
+        Assert.Equal(2L, Db.Scalar(count, email));
         Assert.Equal("6", Web.Result(await Web.Post("SaveSettingsXML.aspx", Form("bad", "CalendarDays"))));
         Assert.Equal("24", Web.Result(await Web.Post("SaveSettingsXML.aspx", Form(token, "CalendarDays", withFile: false))));
         Assert.Equal("3", Web.Result(await Web.Post("SaveSettingsXML.aspx", Form(token, "Other"))));

@@ -67,12 +67,15 @@ public class ProjectTests
         string projectID = uploaded.Element("projectID").Value;
         Assert.Equal(projectID, await editor.Upload(Editor.ProjectXML(clientID, Guid.NewGuid().ToString(), name: "Trip 2")));
 
-        XElement project = XElement.Parse(await Web.Get($"GetUserProject.aspx?projectID={clientID}&userID={editor.AccountID}"));
+        string get = $"GetUserProject.aspx?projectID={clientID}&userID={editor.AccountID}&token=";
+        XElement project = XElement.Parse(await Web.Get(get + WebUtility.UrlEncode(editor.Token)));
         Assert.Equal(projectID, project.Element("UserProjectPK").Value);
         Assert.Equal("Trip 2", project.Element("Name").Value);
         Assert.Equal("3", project.Element("ProjectXMLVersion").Value);
         Assert.Equal("2", project.Element("Versions").Value);
-        Assert.Equal("Bad or missing inputs", XElement.Parse(await Web.Get($"GetUserProject.aspx?projectID={clientID}&userID={Guid.NewGuid()}")).Element("Message").Value);
+        Assert.Equal("Bad or missing inputs", XElement.Parse(await Web.Get($"GetUserProject.aspx?projectID={clientID}&userID={Guid.NewGuid()}&token={WebUtility.UrlEncode(editor.Token)}")).Element("Message").Value);
+        Assert.Equal("Bad or missing inputs", XElement.Parse(await Web.Get(get + WebUtility.UrlEncode((await Editor.New()).Token))).Element("Message").Value);
+        Assert.Equal("Bad or missing inputs", XElement.Parse(await Web.Get(get)).Element("Message").Value);
 
         string grid = await Web.Get($"ViewProjects.aspx?installationID={Db.Installation}&token={WebUtility.UrlEncode(editor.Token)}");
         Assert.Contains($"<td>{projectID}</td><td>Trip 2</td><td>{clientID}</td><td>2</td>", grid);
@@ -100,6 +103,8 @@ public class ProjectTests
         Assert.Equal("0", check.Element("Result").Value);
         Assert.Equal(new[] { imageID }, check.Element("MissingAssets").Elements("ClientID").Select(e => e.Value));
         Assert.Equal("34", Web.Result(await Web.Post("UserProjectCheck.aspx", editor.Form(("clientID", Guid.NewGuid().ToString())))));
+        string projectID = await (await Editor.New()).Upload(Editor.ProjectXML(Guid.NewGuid().ToString(), imageID));
+        Assert.Equal("2", Web.Result(await Web.Post("UserProjectCheck.aspx", editor.Form(("clientID", clientID), ("projectID", projectID)))));
         Assert.Equal("8", Web.Result(await Web.Post("UserProjectCheck.aspx", editor.Form())));
     }
 
@@ -132,6 +137,8 @@ public class ProjectTests
         Assert.Equal(0, JsonDocument.Parse(json).RootElement.GetProperty("Result").GetInt32());
         Assert.Equal("7", Web.Result(await Web.Post("Server/GetProjectPublished.aspx", editor.Form(("clientID", clientID)))));
         Assert.Equal("34", Web.Result(await Web.Post("Server/UserProjectUnPublish.aspx", editor.Form(("clientID", clientID)))));
+        Assert.Equal("{\"Result\":34}", await Web.Post("Server/UserProjectUnPublish.aspx?responseFormat=json", editor.Form(("clientID", clientID))));
+        Assert.Equal("{\"Result\":7}", await Web.Post("Server/UserProjectUnPublish.aspx?responseFormat=json", new Editor { Token = "bad" }.Form(("clientID", clientID))));
     }
 
     [Fact]

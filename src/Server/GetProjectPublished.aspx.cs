@@ -100,10 +100,10 @@ namespace Server
                     projectAccountID = dalUserProject.GetUserProjectOwner(_projectID, accountTokenUnEncrypted.token.accountID);
                 }
 
-                // A null owner returns early with resultXML still empty, and the empty body is
-                // written in finally.
+                // A null owner returns early with the not-found code.
                 if (projectAccountID == null)
                 {
+                    resultXML = ReturnCodesHelper.BuildResultXML(returnCodes);
                     return;
                 }
 

@@ -85,10 +85,10 @@ namespace Server
                     projectAccountID = dalProject.GetUserProjectOwner(projectID, accountTokenUnEncrypted.token.accountID);
                 }
 
-                // A null owner returns early without setting resultXML, so the reply body is
-                // empty.
+                // A null owner returns early with the not-found code.
                 if (projectAccountID == null)
                 {
+                    resultXML = ReturnCodesHelper.BuildResultXML(returnCodes);
                     return;
                 }
 

@@ -37,8 +37,7 @@ namespace Server
         private String projectID;
         private String resultXML = string.Empty;
         /// <summary>
-        /// Set only on success or exception, so a validation failure or a failed data call with
-        /// responseFormat=json writes an empty body.
+        /// The reply for responseFormat=json, set beside resultXML with the same code.
         /// </summary>
         private String resultJSON = string.Empty;
 
@@ -71,6 +70,7 @@ namespace Server
                     {
                         VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 4097);
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
+                        resultJSON = ReturnCodesHelper.BuildResultJSON(ReturnCodes.InvalidFileUpload);
                     }
                     catch { }
                     return;
@@ -83,16 +83,16 @@ namespace Server
                 if (!dalUserProject.PurgeCachedProject(accountTokenUnEncrypted.token.accountID, projectID))
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Failed);
+                    resultJSON = ReturnCodesHelper.BuildResultJSON(ReturnCodes.Failed);
                     return;
                 }
 
                 // Unpublish the project
                 dalUserProject.UnPublishUserProject(accountTokenUnEncrypted.token.accountID, projectID, _installationID, out returnCodes);
-                // A non-OK unpublish code is returned as XML only; resultJSON is not built on this
-                // path.
                 if (returnCodes != ReturnCodes.OK)
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(returnCodes);
+                    resultJSON = ReturnCodesHelper.BuildResultJSON(returnCodes);
                     return;
                 }
 

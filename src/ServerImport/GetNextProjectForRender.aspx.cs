@@ -55,8 +55,9 @@ namespace ServerImport
 			{
 				job = rendererJOB.GetNextJobXML(server, projectXMLVersionNumber, processID);
 			}
-			catch (Exception)
+			catch (Exception exc)
 			{
+				VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc);
 				job = null;
 			}
 

@@ -30,9 +30,10 @@ namespace ServerImport
 			string userID = Request["userID"];
 
 			string output = "<ServiceResult><Result>" + ReturnCodes.ReturnCodeUnknown.ToString() + "</Result></ServiceResult>";
-			if (clientID != null && userID != null)
+			System.Guid userGuid, clientGuid;
+			if (System.Guid.TryParse(clientID, out clientGuid) && System.Guid.TryParse(userID, out userGuid))
 			{
-				RendererJob job = new DALRendererJob().GetJobXMLByClientID(new System.Guid(userID), new System.Guid(clientID), true);
+				RendererJob job = new DALRendererJob().GetJobXMLByClientID(userGuid, clientGuid, true);
 	
 				// Serialize the job to XML and return it
 				XmlSerializer xmlSer = new XmlSerializer(typeof(RendererJob));

@@ -27,10 +27,10 @@ namespace ServerImport
 		protected void Page_Load(object sender, System.EventArgs e)
 		{
 			string orderNumber = Request["orderNumber"];
-			int orderLine	   = Request["orderLine"] != null ? int.Parse(Request["orderLine"]) : 0;
+			int orderLine	   = 0;
 
 			string output = "<ServiceResult><Result>" + ReturnCodes.ReturnCodeUnknown.ToString() + "</Result></ServiceResult>";
-			if (orderNumber != null)
+			if (orderNumber != null && (Request["orderLine"] == null || int.TryParse(Request["orderLine"], out orderLine)))
 			{
 				RendererJob job = new DALRendererJob().GetJobXMLByOrderNumber(orderNumber, orderLine, true);
 	
