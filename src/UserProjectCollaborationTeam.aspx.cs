@@ -55,7 +55,8 @@ public class UserProjectCollaborationTeam : System.Web.UI.Page
                         System.Diagnostics.EventLogEntryType.Warning,
                         (int)LogEvents.EXECUTION_EVENT,
                         (short)0);
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UNKNOWN_ERROR);
+                    if (String.IsNullOrEmpty(resultXML))
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UNKNOWN_ERROR);
                 }
                 catch { }
                 return;

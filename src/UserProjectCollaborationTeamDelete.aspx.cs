@@ -49,7 +49,8 @@ public partial class UserProjectCollaborationTeamDelete : System.Web.UI.Page
                 try { Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0); }
                 catch { }
 
-                resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.BadPostFormat);
+                if (String.IsNullOrEmpty(resultXML))
+                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.BadPostFormat);
                 return;
             }
 
@@ -57,7 +58,7 @@ public partial class UserProjectCollaborationTeamDelete : System.Web.UI.Page
             System.Web.HttpPostedFile collaborationRequestXMLPostedFile = Request.Files["collaborationRequestXML"];
             byte[] data = new Byte[collaborationRequestXMLPostedFile.ContentLength];
 
-            collaborationRequestXMLPostedFile.InputStream.Read(data, 0, data.Length);
+            data = new System.IO.BinaryReader(collaborationRequestXMLPostedFile.InputStream).ReadBytes(data.Length);
             string collaborationRequestXML = new System.Text.UTF8Encoding().GetString(data);
 
             if (collaborationRequestXML == string.Empty)

@@ -59,7 +59,8 @@ public class UserProjectCollaborationTeamEdit : System.Web.UI.Page
                         (int)LogEvents.EXECUTION_EVENT,
                         (short)0
                         );
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UNKNOWN_ERROR);
+                    if (String.IsNullOrEmpty(resultXML))
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UNKNOWN_ERROR);
                 }
                 catch { }
                 return;
@@ -69,7 +70,7 @@ public class UserProjectCollaborationTeamEdit : System.Web.UI.Page
 
             //Get the stream object from the Bytearray 
             byte[] paramXML = new byte[teamFile.ContentLength];
-            teamFile.InputStream.Read(paramXML, 0, paramXML.Length);
+            paramXML = new System.IO.BinaryReader(teamFile.InputStream).ReadBytes(paramXML.Length);
 
             //convert the bytes array to string
             string required = new UTF8Encoding().GetString(paramXML);

@@ -59,7 +59,8 @@ public class UserProjectSectionCheckout : System.Web.UI.Page
                         (int)LogEvents.EXECUTION_EVENT,
                         (short)0
                         );
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UNKNOWN_ERROR);
+                    if (String.IsNullOrEmpty(resultXML))
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UNKNOWN_ERROR);
                 }
                 catch { }
                 return;
@@ -85,7 +86,7 @@ public class UserProjectSectionCheckout : System.Web.UI.Page
             if (returnCode != ReturnCodes.SUCCESS)
             {
                 if (returnCode == ReturnCodes.PROJECT_ALREADY_CHECKEDOUT_TO_ANOTHER)
-                    resultXML = ReturnCodesHelper.BuildResultXML(returnCode, "<CheckedOutBy>" + checkedOutBy + "</CheckedOutBy>" + "<CheckedOutSince>" + checkedOutSince + "</CheckedOutSince>");
+                    resultXML = ReturnCodesHelper.BuildResultXML(returnCode, "<CheckedOutBy>" + System.Security.SecurityElement.Escape(checkedOutBy) + "</CheckedOutBy>" + "<CheckedOutSince>" + checkedOutSince + "</CheckedOutSince>");
                 else
                     resultXML = ReturnCodesHelper.BuildResultXML(returnCode);
                 return;

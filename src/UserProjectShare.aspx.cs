@@ -49,7 +49,8 @@ public class UserProjectShare : System.Web.UI.Page
                 try
                 {
                     SystemEventLog.WriteMessage(Pilot.Access["applicationName"], "UserProjectShare.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidPostFormat);
+                    if (String.IsNullOrEmpty(resultXML))
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidPostFormat);
                 }
                 catch
                 {
@@ -147,10 +148,12 @@ public class UserProjectShare : System.Web.UI.Page
             {
                 try
                 {
-                    var captchaResult = new WebClient().DownloadString(
-                        String.Format(
-                            Pilot.Access["captchaVerifyURL"] + "?secret={0}&response={1}",
-                            Pilot.Access["captchaSecret"], Request.Params["response"]));
+                    string captchaResult;
+                    using (var webClient = new WebClient())
+                        captchaResult = webClient.DownloadString(
+                            String.Format(
+                                Pilot.Access["captchaVerifyURL"] + "?secret={0}&response={1}",
+                                Pilot.Access["captchaSecret"], Request.Params["response"]));
                     var ret = JsonConvert.DeserializeObject<CaptchaResponse>(captchaResult.ToString());
 
                     //When using invisible captcha, failure is thrown as a google exception

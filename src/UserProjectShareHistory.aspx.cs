@@ -43,7 +43,8 @@ public class UserProjectShareHistory : System.Web.UI.Page
                 try
                 {
                     SystemEventLog.WriteMessage(Pilot.Access["applicationName"], "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidPostFormat);
+                    if (String.IsNullOrEmpty(resultXML))
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidPostFormat);
                 }
                 catch
                 {

@@ -69,7 +69,7 @@ public class SharingTests
         string projectID = await editor.Upload(Editor.ProjectXML(clientID, Guid.NewGuid().ToString()));
         string used = await Captcha();
         Assert.Equal("0", (await Share(editor, clientID, Collateral, ("response", used))).Element("Result").Value);
-        Assert.Equal("8", (await Share(editor, clientID, Collateral)).Element("Result").Value);
+        Assert.Equal("20", (await Share(editor, clientID, Collateral)).Element("Result").Value);
         Assert.Equal("23", (await Share(editor, clientID, "", ("response", await Captcha()))).Element("Result").Value);
         Assert.Equal("34", (await Share(editor, Guid.NewGuid().ToString(), Collateral, ("response", await Captcha()))).Element("Result").Value);
 
@@ -92,7 +92,7 @@ public class SharingTests
         Assert.Empty(XElement.Parse(await Post("UserProjectShareHistory.aspx", editor, ("from", "2000-01-01"), ("to", "2001-01-01"))).Element("Shares").Elements());
         XElement project = XElement.Parse(await Post("ServerImport/UserProjectShareList.aspx", editor)).Element("SharedProjects").Element("Project");
         Assert.Equal((projectID, last, "2"), (project.Attribute("projectID").Value, project.Attribute("sharePK").Value, project.Attribute("shares").Value));
-        Assert.Equal("8", Web.Result(await Post("UserProjectShareHistory.aspx", new Editor { Token = "bad" })));
+        Assert.Equal("6", Web.Result(await Post("UserProjectShareHistory.aspx", new Editor { Token = "bad" })));
         Assert.Equal("8", Web.Result(await Post("ServerImport/UserProjectShareList.aspx", new Editor { Token = "bad" })));
     }
 
@@ -105,6 +105,8 @@ public class SharingTests
         Assert.Equal("19", Web.Result(await Post("UserProjectAcceptCollaborationRequest.aspx", other, ("invitationID", invitation))));
         Assert.Equal(projectID, XElement.Parse(await Post("UserProjectAcceptCollaborationRequest.aspx", member, ("invitationID", invitation))).Element("projectID").Value);
         Assert.Equal("34", Web.Result(await Post("UserProjectAcceptCollaborationRequest.aspx", member, ("invitationID", invitation))));
+        Assert.Equal("6", Web.Result(await Post("UserProjectAcceptCollaborationRequest.aspx", new Editor { Token = "bad" }, ("invitationID", invitation))));
+        Assert.Equal("6", Web.Result(await Post("UserProjectCollaborationTeam.aspx", new Editor { Token = "bad" }, ("projectID", projectID))));
 
         XElement team = XElement.Parse(await Post("UserProjectCollaborationTeam.aspx", member, ("projectID", projectID))).Element("Team");
         Assert.Equal((owner.AccountID, member.AccountID, "editor"), (team.Element("Owner").Attribute("accountID").Value, team.Element("Member").Attribute("accountID").Value, team.Element("Member").Attribute("role").Value));
@@ -139,5 +141,7 @@ public class SharingTests
 
         Assert.Equal("19", Web.Result(await Post("UserProjectSectionCheckout.aspx", other, section)));
         Assert.Equal("3", Web.Result(await Post("UserProjectSectionCheckout.aspx", member, ("projectID", projectID))));
+        foreach (string page in new[] { "UserProjectSectionCheckout.aspx", "UserProjectSectionCheckin.aspx", "UserProjectSectionCheckoutList.aspx" })
+            Assert.Equal("6", Web.Result(await Post(page, new Editor { Token = "bad" }, section)));
     }
 }
