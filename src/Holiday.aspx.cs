@@ -102,7 +102,8 @@ public class Holiday : System.Web.UI.Page
     }
     catch (Exception exc)
     {
-      returnXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);
+      if (string.IsNullOrEmpty(returnXML))
+        returnXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);
       Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0",
           "Error getting holidays for groups " + groups + ".",
           exc,

@@ -36,8 +36,8 @@ public class Layout : System.Web.UI.Page
             {
                 xmlData = new DALLayout().GetAvailableLayoutsXML(lang != null ? lang : "en", type, id0, true);
 
-                ServerDataCache.Instance.AppValues[GetLayoutTimestampKey(type, id0, lang)] = DateTime.Now;
                 ServerDataCache.Instance.AppValues[GetLayoutKey(type, id0, lang)] = xmlData;
+                ServerDataCache.Instance.AppValues[GetLayoutTimestampKey(type, id0, lang)] = DateTime.Now;
             }
             else
             {

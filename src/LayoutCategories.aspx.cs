@@ -30,8 +30,8 @@ public class LayoutCategories : System.Web.UI.Page
             {
                 xmlData = new DALLayout().GetAvailableLayoutCategoriesXML(lang != null ? lang : "en", -1, true);
 
-                ServerDataCache.Instance.AppValues[GetLayoutCategoryTimestampKey(id, lang)] = DateTime.Now;
                 ServerDataCache.Instance.AppValues[GetLayoutCategoryKey(id, lang)] = xmlData;
+                ServerDataCache.Instance.AppValues[GetLayoutCategoryTimestampKey(id, lang)] = DateTime.Now;
             }
 			else
 			{

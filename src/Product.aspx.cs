@@ -46,8 +46,8 @@ public class Product : System.Web.UI.Page
 	            {
 	                xmlData = new DALProduct().GetAvailableProductsXML(lang ?? "en");
 
-	                ServerDataCache.Instance.AppValues[GetProductTimestampKey(id, lang)] = DateTime.Now;
 	                ServerDataCache.Instance.AppValues[GetProductKey(id, lang)] = xmlData;
+	                ServerDataCache.Instance.AppValues[GetProductTimestampKey(id, lang)] = DateTime.Now;
 	            }
 	            else
 	            {

@@ -30,8 +30,8 @@ public class Section : System.Web.UI.Page
             {
                 returnXML = new DALSection().GetAvailableSectionsXML(lang ?? "en", id);
 
-                ServerDataCache.Instance.AppValues[GetSectionTimestampKey(id, lang)] = DateTime.Now;
                 ServerDataCache.Instance.AppValues[GetSectionKey(id, lang)] = returnXML;
+                ServerDataCache.Instance.AppValues[GetSectionTimestampKey(id, lang)] = DateTime.Now;
             }
             else returnXML = (string)ServerDataCache.Instance.AppValues[GetSectionKey(id, lang)];
 

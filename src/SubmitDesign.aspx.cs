@@ -396,7 +396,7 @@ public class SubmitDesign : System.Web.UI.Page
 	        }
     	
 	        string filename = designPreviewNode["filename"].InnerText;
-	        string imageName = filename.Remove(filename.LastIndexOf('.'));
+	        string imageName = System.IO.Path.GetFileNameWithoutExtension(filename);
 	        string previewPath = GetServerUrlByClientID(designPreviewNode["id"].InnerText);
 	        string previewGUID = DALVellevanImage.RegisterNewImage(uploadType, imageName, previewPath, true);
 
@@ -502,7 +502,7 @@ public class SubmitDesign : System.Web.UI.Page
         {
             asset.IsServerAsset = asset.IsInMDS = false;
             string filename = imageXml["filename"].InnerText;
-            asset.ImageName = filename.Remove(filename.LastIndexOf('.'));
+            asset.ImageName = System.IO.Path.GetFileNameWithoutExtension(filename);
         }
         else
         {

@@ -33,7 +33,8 @@ public partial class SubmitLayout : System.Web.UI.Page
         string categoryList = Request["layoutCategories"];
         int clientTypeID = -1;
 
-        int.TryParse(Request["clientTypeID"], out clientTypeID);
+        if (!int.TryParse(Request["clientTypeID"], out clientTypeID))
+            clientTypeID = -1;
 
         string XMLData = Request.Files.Count > 0 ? new StreamReader(Request.Files[0].InputStream).ReadToEnd() : null;
 
@@ -252,7 +253,7 @@ public partial class SubmitLayout : System.Web.UI.Page
             }
 
             //Check if we need to add this to some categories
-            if (isBook)
+            if (isBook && !string.IsNullOrEmpty(categoryList))
             {
                 foreach (string layoutCategoryPK in categoryList.Split(','))
                 {

@@ -22,11 +22,11 @@ public class Theme : System.Web.UI.Page
 
 			String accountOID = (String)Session["AccountOID"];
 
-            String themeID = Request["ThemeID"] == null || Request["ThemeID"] != String.Empty ? Request["ThemeID"] : "*";
+            String themeID = Request["ThemeID"] != null && Request["ThemeID"] != String.Empty ? Request["ThemeID"] : "*";
 
             int refreshTime = int.Parse(ConfigurationManager.AppSettings["refreshTime"]);
 
-            DateTime cacheTimeStamp = ServerDataCache.Instance.AppValues[GetThemeTimestampKey(id + themeID, lang)] != null ? (DateTime)ServerDataCache.Instance.AppValues[GetThemeTimestampKey(id + themeID, lang)] : DateTime.MinValue;
+            DateTime cacheTimeStamp = ServerDataCache.Instance.AppValues[GetThemeTimestampKey(id + "_" + themeID, lang)] != null ? (DateTime)ServerDataCache.Instance.AppValues[GetThemeTimestampKey(id + "_" + themeID, lang)] : DateTime.MinValue;
 
             String xmlData = null;
 
@@ -36,12 +36,12 @@ public class Theme : System.Web.UI.Page
             {
                 xmlData = new DALThemes().GetAvailableThemesXML(lang ?? "en", id, themeID);
 
-                ServerDataCache.Instance.AppValues[GetThemeTimestampKey(id + themeID, lang)] = DateTime.Now;
-                ServerDataCache.Instance.AppValues[GetThemeKey(id + themeID, lang)] = xmlData;
+                ServerDataCache.Instance.AppValues[GetThemeKey(id + "_" + themeID, lang)] = xmlData;
+                ServerDataCache.Instance.AppValues[GetThemeTimestampKey(id + "_" + themeID, lang)] = DateTime.Now;
             }
             else
             {
-                xmlData = (String)ServerDataCache.Instance.AppValues[GetThemeKey(id + themeID, lang)];
+                xmlData = (String)ServerDataCache.Instance.AppValues[GetThemeKey(id + "_" + themeID, lang)];
             }
             
             Response.Clear();

@@ -31,8 +31,8 @@ public class ThemeBackgrounds : System.Web.UI.Page
             {
                 returnXML =
                     new DALThemeBackgrounds().GetAvailableThemesBackgroundsXML(lang ?? "en", id);
-                ServerDataCache.Instance.AppValues[GetThemeBackgroundsTimestampKey(id, lang)] = DateTime.Now;
                 ServerDataCache.Instance.AppValues[GetThemeBackgroundsKey(id, lang)] = returnXML;
+                ServerDataCache.Instance.AppValues[GetThemeBackgroundsTimestampKey(id, lang)] = DateTime.Now;
             }
             else
             {

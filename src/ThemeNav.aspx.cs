@@ -40,8 +40,8 @@ public class ThemeNav : System.Web.UI.Page
             {
                 xmlData = new DALThemeNav().GetAvailableThemesNavXML(lang ?? "en", id, doIncludeBGDetails);
 
-                ServerDataCache.Instance.AppValues[GetThemeNavTimestampKey(id, lang)] = DateTime.Now;
                 ServerDataCache.Instance.AppValues[GetThemeNavKey(id, lang)] = xmlData;
+                ServerDataCache.Instance.AppValues[GetThemeNavTimestampKey(id, lang)] = DateTime.Now;
             }
             else
             {

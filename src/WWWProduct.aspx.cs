@@ -40,8 +40,8 @@ public class WWWProduct : System.Web.UI.Page
         if (DateTime.Now.Subtract(timeStamp).TotalMinutes > refreshTime)
         {
             xmlValue = new DALProduct().GetAvailableWWWProductsXML(lang ?? "en");
-            ServerDataCache.Instance.AppValues[GetProductTimestampKey(lang)] = DateTime.Now;
             ServerDataCache.Instance.AppValues[GetProductKey(lang)] = xmlValue;
+            ServerDataCache.Instance.AppValues[GetProductTimestampKey(lang)] = DateTime.Now;
         }
         else
         {

@@ -25,7 +25,7 @@ public class DataTests
         XElement all = XElement.Parse(await Web.Get("Holiday.aspx"));
         Assert.Contains(all.Elements("group"), g => g.Element("id").Value == "CA");
         Assert.Contains(all.Elements("group"), g => g.Element("id").Value == "US");
-        Assert.Equal("3", Web.Result(await Web.Get("Holiday.aspx?groups=us")));
+        Assert.Equal("9", Web.Result(await Web.Get("Holiday.aspx?groups=us")));
         Assert.Equal("3", Web.Result(await Web.Get("Holiday.aspx?groups=ZZ,")));
     }
 

@@ -92,6 +92,9 @@ public class LayoutTests
         Assert.Equal("4", Web.Result(await Web.Post(update + Guid.NewGuid().ToString("N"), Form(good, "layout", "<TypeLayout/>"))));
         Assert.Equal("4", Web.Result(await Web.Post(update + "abc", Form(good, "layout", null))));
         Assert.Equal("4", Web.Result(await Web.Get($"Server/Services/Layouts/UpdateMDSLayoutStatus.aspx?token={Uri.EscapeDataString(good)}&type=1&clientTypeId=101&status=P")));
+        string id = (await Add(good, "name=Kept", "k")).Element("Message").Value;
+        Assert.Equal("4", Web.Result(await Web.Get($"Server/Services/Layouts/UpdateMDSLayoutStatus.aspx?token={Uri.EscapeDataString(good)}&id={id}&type=1&clientTypeId=101&status=P")));
+        Assert.Equal("W", (string)Mds(XElement.Parse(await Web.Get("MDSTypeLayouts.aspx?type=1&all=1")), id).Attribute("status"));
     }
 
     [Fact]

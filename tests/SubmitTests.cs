@@ -50,6 +50,7 @@ public class SubmitTests
     {
         Assert.Equal("29", Web.Result(await Web.Post("SubmitLayout.aspx?clientTypeID=101&layoutCategories=1", Form(Page, ("token", await Db.Token(AllowAltBackgrounds))))));
         Assert.Equal("8", Web.Result(await Web.Post("SubmitLayout.aspx?clientTypeID=101", Form(null, ("token", await Db.Token(AddLayout))))));
+        Assert.Equal("0", Web.Result(await Web.Post("SubmitLayout.aspx?clientTypeID=101", Form(Page, ("token", await Db.Token(AddLayout))))));
     }
 
     /// <summary>An account holding a preview image and a background image; answers its email, token and the images' client ids.</summary>

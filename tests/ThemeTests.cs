@@ -24,7 +24,7 @@ public class ThemeTests
         Assert.Equal("0", added.Element("Result").Value);
         string id = added.Element("Message").Element("id").Value;
         Assert.Equal($"Static/Themes/{id}/", added.Element("Message").Element("path").Value);
-        Assert.Equal("0", Web.Result(await Web.Get($"Server/Services/Themes/UpdateThemeStatus.aspx?id={id}&status=P")));
+        Assert.Equal("0", Web.Result(await Web.Get($"Server/Services/Themes/UpdateThemeStatus.aspx?id={id}&status=P&token={Uri.EscapeDataString(token)}")));
         return id;
     }
 
@@ -38,7 +38,7 @@ public class ThemeTests
         Assert.Equal("Dee", (string)Theme(XElement.Parse(await Web.Get($"Server/Services/Themes/GetThemesByStatus.aspx?subTypeId={type}&status=W")), id).Attribute("designerName"));
 
         Assert.Equal("0", Web.Result(await Post("UpdateTheme", token, $"productTypeId={type}&productSubTypeId={type}&categories=3,4", Doc("Sunny", bg + "b", id))));
-        Assert.Equal("0", Web.Result(await Web.Get($"Server/Services/Themes/UpdateThemeStatus.aspx?id={id}&status=P")));
+        Assert.Equal("0", Web.Result(await Web.Get($"Server/Services/Themes/UpdateThemeStatus.aspx?id={id}&status=P&token={Uri.EscapeDataString(token)}")));
         string other = await Published(token, type, "Moon", bg + "c");
         var sort = new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = token, ["catid"] = "3", ["themes"] = other + "," + id });
         Assert.Equal("0", Web.Result(await Web.Post("Server/Services/Themes/SortThemes.aspx", sort)));
@@ -71,11 +71,14 @@ public class ThemeTests
         Assert.Equal("W", (string)Theme(mds.Elements("navElement").Single(n => (string)n.Attribute("id") == "1"), draft).Attribute("status"));
         Assert.Null(Theme(XElement.Parse(await Web.Get($"Server/Services/Themes/GetThemeNav.aspx?id={type}")), draft));
 
-        Assert.Equal("0", Web.Result(await Web.Get($"Server/Services/Themes/PublishThemes.aspx?id={type}&version=2")));
+        string publish = $"Server/Services/Themes/PublishThemes.aspx?id={type}&version=2&token=";
+        Assert.Equal("-1", Web.Result(await Web.Get(publish + Uri.EscapeDataString(await Db.Token()))));
+        Assert.Equal(404, (int)(await new HttpClient().GetAsync($"http://127.0.0.1:4568/vellevan-mds/metadata/ThemeNav{type}V2.xml")).StatusCode);
+        Assert.Equal("0", Web.Result(await Web.Get(publish + Uri.EscapeDataString(token))));
         XElement published = XElement.Parse(await LayoutTests.S3($"metadata/ThemeNav{type}V2.xml"));
         Assert.NotNull(Theme(published, id));
         Assert.Null(Theme(published, draft));
-        Assert.Equal("-1", Web.Result(await Web.Get("Server/Services/Themes/PublishThemes.aspx?version=2")));
+        Assert.Equal("-1", Web.Result(await Web.Get("Server/Services/Themes/PublishThemes.aspx?version=2&token=" + Uri.EscapeDataString(token))));
     }
 
     [Fact]
@@ -87,7 +90,15 @@ public class ThemeTests
         Assert.Equal("3", Web.Result(await Post("AddTheme", token, "productTypeId=1", "<Theme name=\"x\">")));
         Assert.Equal("4", Web.Result(await Post("AddTheme", token, "productTypeId=1", null)));
         Assert.Equal("4", Web.Result(await Post("UpdateTheme", token, "productTypeId=1", Doc("x", "y"))));
-        Assert.Equal("-1", Web.Result(await Web.Get("Server/Services/Themes/UpdateThemeStatus.aspx?id=nothere&status=P")));
+        string status = "Server/Services/Themes/UpdateThemeStatus.aspx?id=nothere&status=P&token=";
+        Assert.Equal("-1", Web.Result(await Web.Get(status + Uri.EscapeDataString(token))));
+        Assert.Equal("The submitted account token is invalid.", XElement.Parse(await Web.Get(status)).Element("Message").Value);
+        Assert.Contains("does not have access", XElement.Parse(await Web.Get(status + Uri.EscapeDataString(noFlags))).Element("Message").Value);
+
+        int sub = Random.Shared.Next(1000, 1000000);
+        Db.Scalar("INSERT INTO themes (name, clienttypeid, productsubtypeid, status) VALUES ('one', 101, $1, 'W'), ('other', 101, $2, 'W')", sub, sub + 1);
+        Assert.Equal(new[] { "one" }, XElement.Parse(await Web.Get($"Server/Services/Themes/GetThemesByStatus.aspx?clientTypeId=101&subTypeId={sub}&status=W"))
+            .Elements().Select(t => (string)t.Attribute("name")));
 
         async Task<XElement> Sort(string t, string themes) => XElement.Parse(await Web.Post("Server/Services/Themes/SortThemes.aspx",
             new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = t, ["catid"] = "3", ["themes"] = themes })));

@@ -20,7 +20,7 @@ namespace Server.Services
                 DALLayout dalLayut = new DALLayout();
                 if (!string.IsNullOrEmpty(lang))
                 {
-                    if (dalLayut.ConvertMDSLayouts("en"))
+                    if (dalLayut.ConvertMDSLayouts(lang))
                         response = "<Result>Success</Result>";
                     else
                         response = "<Result>Fail</Result>";

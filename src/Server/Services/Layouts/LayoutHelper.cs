@@ -30,6 +30,7 @@ namespace Server.Services.Layouts
             }
             catch (Exception ex)
             {
+                VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex);
             }
             return null;
         }
@@ -44,6 +45,7 @@ namespace Server.Services.Layouts
             var reader = new StreamReader(respStream);
             var layoutXML = reader.ReadToEnd();
             reader.Close();
+            wresp.Close();
             var s3Helper = new S3Helper(bucket, false, null, Pilot.Access["awsMDSAccessKeyId"], Pilot.Access["awsMDSSecretAccessKey"]);
             var ms = new MemoryStream();
             var encoder = new UTF8Encoding();
@@ -94,11 +96,12 @@ namespace Server.Services.Layouts
                 }
                 catch (Exception ex)
                 {
+                    throw new System.ApplicationException("Failed to write the JSON layout file.", ex);
                 }
             }
             catch (Exception e)
             {
-                // Revert the new layout file as the type layout copy failed.
+                // Revert the new layout file as the type layout copy or its JSON file failed.
                 s3Helper.CopyObject(bucket, oldFileName, bucket, newFileName, 3, 30, true);
                 s3Helper.DeleteObject(bucket, oldFileName, 3, 30);
                 throw new System.ApplicationException("Failed to replace the old layout file.", e);

@@ -25,6 +25,8 @@ namespace Server.Services.Layouts
             if (new[] { "GET", "POST" }.Contains(Request.HttpMethod))
             {
                 XElement rootElement = new XElement("ServiceResult");
+                try
+                {
                 AccountToken token = null;
                 string tokenString = Request["token"];
                 string id = Request["id"];
@@ -50,8 +52,6 @@ namespace Server.Services.Layouts
                         : enc.GetString(fileData));
                 }
 
-                try
-                {
                     if (string.IsNullOrEmpty(tokenString))
                         throw new ArgumentException("A required argument is missing.", "token");
                     if (string.IsNullOrEmpty(id))

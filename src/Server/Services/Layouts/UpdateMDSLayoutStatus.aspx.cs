@@ -43,6 +43,8 @@ namespace Server.Services.Layouts
                         throw new ArgumentException("A required argument is missing.", "clientTypeId");
                     if (string.IsNullOrEmpty(status))
                         throw new ArgumentException("A required argument is missing.", "status");
+                    if (status == "P" && string.IsNullOrEmpty(version))
+                        throw new ArgumentException("A required argument is missing.", "version");
 
                     token = Account.GetDecryptedToken(tokenString);
 
@@ -58,9 +60,6 @@ namespace Server.Services.Layouts
                     id = id.Replace("-", "");
                     if (dalLayout.UpdateMDSTypeLayoutStatus(id, type, clientTypeId, status) && status == "P")
                     {
-                        if (string.IsNullOrEmpty(version))
-                            throw new ArgumentException("A required argument is missing.", "version");
-
                         LayoutHelper.Publish(Request, "UpdateMDSLayoutStatus", type, version);
                     }
 

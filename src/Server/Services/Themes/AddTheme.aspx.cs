@@ -38,7 +38,9 @@ namespace Server.Services.Themes
                 string tags = Request["tags"];
                 string lowresThumbnail = Request["lowresThumbnail"];
                 string highresThumbnail = Request["highresThumbnail"];
-                
+
+                try
+                {
                     string layoutX = "";
                     if (Request.Files["xml"] != null)
                     {
@@ -52,8 +54,6 @@ namespace Server.Services.Themes
                             : enc.GetString(fileData)); 
                     }   
 
-                try
-                {
                     if (string.IsNullOrEmpty(tokenString))
                         throw new ArgumentException("A required argument is missing.", "token");
                     if (string.IsNullOrEmpty(layoutX))
@@ -74,7 +74,8 @@ namespace Server.Services.Themes
                         throw new UnauthorizedAccessException("The client account does not have access to this service.");
 
                     DALThemes dalThemes = new DALThemes();
-                    
+                    // categories are read before the theme is stored, so a bad list stores nothing
+                    int[] categoryPKs = string.IsNullOrEmpty(categories) ? null : Array.ConvertAll(categories.Split(','), int.Parse);
 
                     var kvp = dalThemes.InsertTheme(layoutX, int.Parse(productTypeId), int.Parse(productSubTypeId), designerName,
                         editorName,
@@ -88,7 +89,7 @@ namespace Server.Services.Themes
                         string[] categoriesArray = categories.Split(',');
                         for (int i = 0; i < categoriesArray.Length; i++)
                         {
-                            dalThemes.InsertThemeThemeCategory(kvp.Key, int.Parse(categoriesArray[i]));
+                            dalThemes.InsertThemeThemeCategory(kvp.Key, categoryPKs[i]);
                         }
                     }
                     else

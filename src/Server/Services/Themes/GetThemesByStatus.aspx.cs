@@ -20,7 +20,7 @@ namespace Server.Services.Themes
                 int subTypeId = 0;
                 string status = Request["status"];
 
-                if (!int.TryParse(Request["clientTypeId"], out clientTypeId) && !int.TryParse(Request["subTypeId"], out subTypeId))
+                if (!int.TryParse(Request["clientTypeId"], out clientTypeId) & !int.TryParse(Request["subTypeId"], out subTypeId))
                     throw new ArgumentException("A required argument is missing.", "subTypeId");
                 if (string.IsNullOrEmpty(status))
                     throw new ArgumentException("A required argument is missing.", "status");

@@ -5,6 +5,7 @@ using System.Net;
 using System.Text;
 using System.Xml.Linq;
 
+using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Helpers;
 using VellevanX.Core.Objects;
 using VellevanX.Core.Utility;
@@ -35,6 +36,15 @@ namespace Server.Services.Themes
                         throw new ArgumentException("A required argument is missing.", "version");
                     if (string.IsNullOrEmpty(lang))
                         lang = "en";
+
+                    AccountToken token = Account.GetDecryptedToken(Request["token"]);
+                    if (token == null || token.token.accountID == null)
+                        throw new InvalidDataException("The submitted account token is invalid.");
+
+                    // Verify if the client has the rights to do this.
+                    SpecialOpsFlags flags = (SpecialOpsFlags)token.token.specialOps;
+                    if (!flags.HasFlag(SpecialOpsFlags.UploadTheme))
+                        throw new UnauthorizedAccessException("The client account does not have access to this service.");
 
                     string bucket = Pilot.Access["MDSBucket"];
 

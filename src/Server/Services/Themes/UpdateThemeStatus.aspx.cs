@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using VellevanX.Core.DataAccessServices;
 using VellevanX.Core.Logger;
@@ -28,6 +29,15 @@ namespace Server.Services.Themes
                         throw new ArgumentException("A required argument is missing.", "id");
                     if (string.IsNullOrEmpty(status))
                         throw new ArgumentException("A required argument is missing.", "status");
+
+                    AccountToken token = Account.GetDecryptedToken(Request["token"]);
+                    if (token == null || token.token.accountID == null)
+                        throw new InvalidDataException("The submitted account token is invalid.");
+
+                    // Verify if the client has the rights to do this.
+                    SpecialOpsFlags flags = (SpecialOpsFlags)token.token.specialOps;
+                    if (!flags.HasFlag(SpecialOpsFlags.UploadTheme))
+                        throw new UnauthorizedAccessException("The client account does not have access to this service.");
 
                     DALThemes dalThemes = new DALThemes();
                     dalThemes.UpdateThemeStatus(id, status);
