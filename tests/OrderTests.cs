@@ -13,11 +13,11 @@ public class OrderTests
         public Editor Editor;
         public string ClientID, ProjectID, AddressID, CardID, Card = "4" + Random.Shared.NextInt64(100000000000000, 999999999999999);
 
-        public static async Task<Buyer> New(string state = "CA", string country = "US")
+        public static async Task<Buyer> New(string state = "CA", string country = "US", string address = "1 Main St", string title = "Trip")
         {
             var b = new Buyer { Editor = await Editor.New(), ClientID = Guid.NewGuid().ToString() };
-            b.ProjectID = await b.Editor.Upload(Editor.ProjectXML(b.ClientID, Guid.NewGuid().ToString()));
-            b.AddressID = (string)(await AddAddress(b.Editor.Token, state, country)).Element("labelID");
+            b.ProjectID = await b.Editor.Upload(Editor.ProjectXML(b.ClientID, Guid.NewGuid().ToString(), name: title));
+            b.AddressID = (string)(await AddAddress(b.Editor.Token, state, country, address: address)).Element("labelID");
             b.CardID = (string)XElement.Parse(await Helper("8", ("token", b.Editor.Token), ("paymentID", "0"), ("card", b.Card), ("expiresMonth", "12"),
                 ("expiresYear", "2030"), ("defaultPayment", "true"), ("newPaymentOption", "true"))).Element("id");
             return b;
@@ -34,7 +34,7 @@ public class OrderTests
     [Fact]
     public async Task OrderIsDeclinedThenPaidQueuedMailedAndShown()
     {
-        Buyer b = await Buyer.New();
+        Buyer b = await Buyer.New(title: "Tom &amp; Jerry &lt;3");
         Assert.Contains("STD", await Helper("6", ("country", "US"), ("state", "CA"), ("productType", "101")));
         XElement declined = XElement.Parse(await b.Order());
         Assert.Equal("17", (string)declined.Element("Result"));
@@ -48,15 +48,20 @@ public class OrderTests
         Assert.Equal(("39.99", "7.99", "2.9", "50.88"), ((string)order.Element("orderSubTotal"), (string)order.Element("orderShipping"),
             (string)order.Element("orderTax"), (string)order.Element("orderTotal")));
         Assert.Equal("PB8X8-HARD", (string)order.Descendants("itemSKU").Single());
+        Assert.Equal("Tom & Jerry <3", (string)order.Descendants("itemTitle").Single());
         Assert.Equal("Q", Db.Scalar("SELECT status FROM rendererjobs WHERE ordernumber = $1 AND userprojectpk = $2", number, long.Parse(b.ProjectID)));
         string mail = await new HttpClient().GetStringAsync("http://127.0.0.1:1080/api/email");
         Assert.Contains(b.Editor.Email, mail);
         Assert.Contains(number, mail);
 
-        string receipt = await Web.Get("Server/Web/OrderConfirmation.aspx?orderNumber=" + number);
+        string confirmation = "Server/Web/OrderConfirmation.aspx?orderNumber=" + number + "&token=";
+        string receipt = await Web.Get(confirmation + WebUtility.UrlEncode(b.Editor.Token));
         Assert.Contains(">" + number + "<", receipt);
         Assert.Contains("US $50.88", receipt);
         Assert.Contains("xxxx-xxxx-xxxx-" + b.Card[^4..], receipt);
+        Assert.Contains("Tom &amp; Jerry &lt;3", receipt);
+        Assert.DoesNotContain(number, await Web.Get(confirmation + WebUtility.UrlEncode((await Editor.New()).Token)));
+        Assert.DoesNotContain(number, await Web.Get(confirmation));
     }
 
     [Fact]
@@ -114,9 +119,17 @@ public class OrderTests
         Assert.Equal("29.99", (string)pricing.Descendants("Product").Single(p => (string)p.Attribute("id") == "PB8X8").Attribute("price"));
         Assert.Equal("34", Web.Result(await Web.Get($"GetUserProjectStorePricing.aspx?token={token}&projectID=0")));
         Assert.Equal("2", Web.Result(await Web.Get($"GetUserProjectStorePricing.aspx?token=bad&projectID={b.ProjectID}")));
+        await b.Editor.Upload(Editor.ProjectXML(b.ClientID, Guid.NewGuid().ToString()).Replace("page id=\"p1\"", "page id=\"p\\1\""));
         string prints = await Web.Get($"Server/Web/OrderPrints.aspx?installationID={Db.Installation}&token={token}&projectID={b.ClientID}");
         Assert.Contains("var projectPages = 2;", prints);
-        Assert.Contains("<Page id=\"p1\" />", prints);
+        Assert.Contains("<Page id=\"p\\1\" />", Script(prints, "projectPagesXML"));
+        Assert.Equal("1 Main St", (string)XElement.Parse(Script(prints, "recipientsXML")).Element("Address").Attribute("address"));
+        await AddAddress(b.Editor.Token, address: "Apt 5 \\ B");
+        prints = await Web.Get($"Server/Web/OrderPrints.aspx?installationID={Db.Installation}&token={token}&projectID={b.ClientID}");
+        Assert.Equal("Apt 5 \\ B", (string)XElement.Parse(Script(prints, "recipientsXML")).Elements("Address").Last().Attribute("address"));
+        Buyer odd = await Buyer.New();
+        await odd.Editor.Upload(Editor.ProjectXML(odd.ClientID, Guid.NewGuid().ToString()).Replace("type=\"101\"", "type=\"999\""));
+        Assert.Contains("ErrorPage.aspx?msg=Order+options", await Web.Get($"Server/Web/OrderPrints.aspx?installationID={Db.Installation}&token={WebUtility.UrlEncode(odd.Editor.Token)}&projectID={odd.ClientID}"));
         Assert.Contains("ErrorPage", await Web.Get($"Server/Web/OrderPrints.aspx?installationID={Guid.NewGuid()}&token={token}&projectID={b.ClientID}"));
     }
 }

@@ -20,6 +20,10 @@ public class ShopTests
             .Concat(card == null ? [] : new[] { ("card", card), ("expiresMonth", "12"), ("expiresYear", "2030"), ("defaultPayment", "true"), ("newPaymentOption", "true") })
             .ToArray()).ContinueWith(t => XElement.Parse(t.Result));
 
+    /// <summary>The value of a string variable in a page's script, as the browser reads it.</summary>
+    public static string Script(string page, string name) =>
+        System.Text.Json.JsonSerializer.Deserialize<string>("\"" + Regex.Match(page, $@"var {name} = (['""])((?:\\.|(?!\1).)*)\1;").Groups[2].Value + "\"");
+
     [Fact]
     public async Task ProductFeedsAnswerProductsByLanguage()
     {
@@ -132,12 +136,21 @@ public class ShopTests
         Editor editor = await Editor.New();
         string clientID = Guid.NewGuid().ToString(), imageID = Guid.NewGuid().ToString();
         Assert.Equal("0", Web.Result(await ImageTests.Upload(editor.Token, imageID, "srgb.jpg", ("fileType", "0"))));
-        await editor.Upload(Editor.ProjectXML(clientID, Guid.NewGuid().ToString()).Replace("page id=\"p1\"", $"page id=\"{imageID}\""));
+        await editor.Upload(Editor.ProjectXML(clientID, Guid.NewGuid().ToString()).Replace("page id=\"p1\"", $"page id=\"{imageID}\"")
+            .Replace("cover=\"linen\"", "cover=\"x&quot;y&lt;/script&gt;\\\""));
+        await AddAddress(editor.Token, address: "Apt 5 \\ B");
         string order = $"Server/Web/Order.aspx?installationID={Db.Installation}&token={Uri.EscapeDataString(editor.Token)}&projectID=";
         string orderPage = await Web.Get(order + clientID);
         Assert.Contains("var picabucksBalance = 0.00;", orderPage);
         string thumbnailURL = Regex.Match(orderPage, "var thumbnailURL = \"([^\"]*)\";").Groups[1].Value;
         Assert.Equal(ImageTests.Fixture("srgb.jpg"), await new HttpClient().GetByteArrayAsync(thumbnailURL));
+        Assert.Equal("x\"y</script>\\", Script(orderPage, "defaultCover"));
+        Assert.Equal("Apt 5 \\ B", (string)XElement.Parse(Script(orderPage, "recipientsXML")).Element("Address").Attribute("address"));
+        string noThumbnail = Guid.NewGuid().ToString();
+        await editor.Upload(Editor.ProjectXML(noThumbnail, Guid.NewGuid().ToString()));
+        string plainPage = await Web.Get(order + noThumbnail);
+        Assert.Equal("", Script(plainPage, "thumbnailURL"));
+        Assert.Contains("var orderOptionsXML", plainPage);
         Assert.Contains("ErrorPage.aspx?msg=Couldn", await Web.Get(order + Guid.NewGuid()));
         string[] art = ["ok.jpg", "back.jpg", "delete.jpg", "continue.jpg", "Vellevan_order_confirmation.png", "yb_email_order_confirm_header_0413.jpg"];
         foreach (string image in art.Select(name => "Server/Web/images/" + name).Append("Images/notfound.gif"))

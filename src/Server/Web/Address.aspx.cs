@@ -95,6 +95,7 @@ namespace Server.Web
 			catch(Exception error)
 			{
 				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+				throw;
 			}
 		}
 
@@ -304,7 +305,7 @@ namespace Server.Web
                 }
 				_installationID = new Guid((string)Request.Params["installationID"]);
                 _mode = int.Parse((string)Request.Params["mode"]);
-                if(Request.Params["isFirst"] != string.Empty)
+                if(!string.IsNullOrEmpty(Request.Params["isFirst"]))
                     _first = int.Parse((string)Request.Params["isFirst"]);
                 else _first = 0;
 

@@ -92,7 +92,7 @@ namespace Server.Web
                     this.picabucksBalance.Text = "var picabucksBalance = " + (picabucksBalancePublic.ToString("0.00")) + ";";
 
                     this.thumbnailURL.Text = "var thumbnailURL = \"" + GetThumbnailURL(project) + "\";";
-			        this.defaultCover.Text = "var defaultCover = \"" + project.cover + "\";";
+			        this.defaultCover.Text = "var defaultCover = \"" + HttpUtility.JavaScriptStringEncode(project.cover) + "\";";
 
 			        this.projectStyle.Text = "var projectStyle = \"" + project.style.ToString() + "\";";
 			        FillDefaultProductOptions(project);
@@ -114,6 +114,7 @@ namespace Server.Web
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ErrorInternal);
                 }
                 catch { }
+                this.Server.Transfer("ErrorPage.aspx?msg=" + Server.UrlEncode(error.Message));
 			}
 		}
 
@@ -121,13 +122,13 @@ namespace Server.Web
         {
             
 			UserImage page = LoadFirstPage(project);
-            return ((object)Core.Helpers.ServerDataCache.Instance.AppValues["uploadImagePrefix"])?.ToString() + page.FilePath;
+            return page == null ? String.Empty : ((object)Core.Helpers.ServerDataCache.Instance.AppValues["uploadImagePrefix"])?.ToString() + page.FilePath;
         }
 
         private void FillRecipients()
         {
             AccountAddress add = new AccountAddress();
-            recipients.Text = "var recipientsXML = \"" + add.GetAllShippingAddressesXML(accountTokenUnEncrypted.token.accountID).Replace("\"", "\\\"") + "\";";
+            recipients.Text = "var recipientsXML = \"" + HttpUtility.JavaScriptStringEncode(add.GetAllShippingAddressesXML(accountTokenUnEncrypted.token.accountID)) + "\";";
         }
 
         private void FillDefaultProductOptions(Project project)

@@ -51,7 +51,8 @@ namespace Server.Web
 			pOrder = new VellevanOrder((SqlCommand)null, (SqlTransaction)null);
 			pOrder.GetOrder(_trackingNumber);
 
-			if (pOrder == null)
+			var accountToken = Account.GetDecryptedToken(Request.Params["token"]);
+			if (pOrder == null || accountToken == null || new Guid(accountToken.token.accountID) != pOrder.AccountID)
 				return;
 
 			Label_TrackingNumber.Text = pOrder.OrderNumber;
@@ -97,7 +98,7 @@ namespace Server.Web
 				}
 
 				projString.Append("<TR>");
-				projString.Append("<TD align=\"left\" valign=\"top\" style=\"width: 55%;\" class=\"orderLabelRowSmall\">" + pI.ProjectTitleDisplay + " (" + pI.ProductDescription + ")" + "</TD>");
+				projString.Append("<TD align=\"left\" valign=\"top\" style=\"width: 55%;\" class=\"orderLabelRowSmall\">" + HttpUtility.HtmlEncode(pI.ProjectTitleDisplay) + " (" + pI.ProductDescription + ")" + "</TD>");
 				projString.Append("<TD align=\"center\" valign=\"top\" style=\"width: 15%;\" class=\"orderLabelRowSmall\">" + pI.OrderQuantity.ToString() + "</TD>");
 				projString.Append("<TD align=\"right\" valign=\"top\" style=\"width: 15%;\" class=\"orderLabelRowSmall\">$" + Math.Round(pI.GetItemPrice(),2).ToString() + "</TD>");
 				projString.Append("<TD align=\"right\" valign=\"top\" style=\"height: 15%\" class=\"orderLabelRowSmall\">$" + Math.Round(pI.ItemTotal,2).ToString() + "</TD>");

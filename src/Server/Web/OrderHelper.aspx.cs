@@ -1000,12 +1000,11 @@ namespace Server.Web
             msgData.Append(porder.EmailAddress);
             msgData.Append(". The user may or may not have been charged.");
 
-            System.Net.Mail.MailMessage m = new System.Net.Mail.MailMessage(Pilot.Access["BugSubmitEmail"],
+            using (System.Net.Mail.MailMessage m = new System.Net.Mail.MailMessage(Pilot.Access["BugSubmitEmail"],
                 Pilot.Access["AccountingEmail"], "Notification: Possible Duplicate Charge",
-                msgData.ToString());
-
-            System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(Pilot.Access["SMTPMachineName"]);
-            smtp.Send(m);
+                msgData.ToString()))
+            using (System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(Pilot.Access["SMTPMachineName"]))
+                smtp.Send(m);
         }
         
         private string BuildPaypalOrderResult(VellevanOrder porder)
@@ -1080,7 +1079,7 @@ namespace Server.Web
                 response.Append("<itemTax>" + Math.Round(pitem.ItemTax + pitem.ItemInternationalSurcharge, 2).ToString() + "</itemTax>");
                 response.Append("<itemTotal>" + Math.Round(pitem.ItemTotal, 2).ToString() + "</itemTotal>");
                 response.Append("<itemDescription>" + XMLEncode.EncodeNonAllowedXMLChars(pitem.ProductDescription) + "</itemDescription>");
-                response.Append("<itemTitle>" + pitem.ProjectTitle + "</itemTitle>");
+                response.Append("<itemTitle>" + XMLEncode.EncodeNonAllowedXMLChars(pitem.ProjectTitle) + "</itemTitle>");
                 response.Append("</Item>");
             }
 

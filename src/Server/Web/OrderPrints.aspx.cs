@@ -92,7 +92,7 @@ namespace Server.Web
                     this.priberoBalance.Text = "var priberoBalance = " + balance.ToString("0.00") + ";";
 
 
-                    this.defaultCover.Text = "var defaultCover = \"" + project.cover + "\";";
+                    this.defaultCover.Text = "var defaultCover = \"" + System.Web.HttpUtility.JavaScriptStringEncode(project.cover) + "\";";
                     this.projectStyle.Text = "var projectStyle = \"" + project.style.ToString() + "\";";
                     this.FillDefaultProductOptions(project);
                     this.FillRecipients();
@@ -121,6 +121,7 @@ namespace Server.Web
                 catch
                 {
                 }
+                this.Server.Transfer("ErrorPage.aspx?msg=" + Server.UrlEncode(x.Message));
             }
         }
 
@@ -128,7 +129,7 @@ namespace Server.Web
         {
             AccountAddress accountAddress = new AccountAddress();
             this.recipients.Text = "var recipientsXML = \"" +
-                                accountAddress.GetAllShippingAddressesXML(this.accountTokenUnEncrypted.token.accountID).Replace("\"", "\\\"") + "\";";
+                                System.Web.HttpUtility.JavaScriptStringEncode(accountAddress.GetAllShippingAddressesXML(this.accountTokenUnEncrypted.token.accountID)) + "\";";
         }
 
 
@@ -153,7 +154,7 @@ namespace Server.Web
 
             // active pages  XML
             string baseURL = string.Empty;
-            this.projectPagesXML.Text = "var projectPagesXML = '" + DALUserProject.GetProjectPages(project, accountTokenUnEncrypted.token.accountID, ref baseURL) + "';";
+            this.projectPagesXML.Text = "var projectPagesXML = '" + System.Web.HttpUtility.JavaScriptStringEncode(DALUserProject.GetProjectPages(project, accountTokenUnEncrypted.token.accountID, ref baseURL)) + "';";
             this.thumbnailURL.Text = "var thumbnailURL = \"" + baseURL + "\";";
         }
 
