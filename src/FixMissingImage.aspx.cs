@@ -56,12 +56,15 @@ public partial class FixMissingImage : System.Web.UI.Page
                 {
                 }
 
-                resultJson = ReturnCodesHelper.BuildResultJSON(ReturnCodes.UnknownError);
+                if (resultJson == String.Empty)
+                    resultJson = ReturnCodesHelper.BuildResultJSON(ReturnCodes.UnknownError);
                 Response.Write(resultJson);
+                return;
             }
 
             ReturnCodes returnCode = await Fix();
-            Response.Write(ReturnCodesHelper.BuildResultJSON(returnCode));
+            if (resultJson == String.Empty)
+                resultJson = ReturnCodesHelper.BuildResultJSON(returnCode);
         }
         catch (System.Exception ex)
         {
@@ -145,8 +148,8 @@ public partial class FixMissingImage : System.Web.UI.Page
         uploadFileName = Path.GetTempFileName().Replace(".tmp", "." + FilesHelper.GetFileExtension(fileType));
         // get clientID and put item to medium bucket
         string mediumSuffix = UserImage.GetImagePrefix(UserImage.UserImageTypes.Medium) + clientID.ToString("N");
-        var mediumKey = FilesHelper.GetS3Path(missingBucketInfo.prefix, mediumSuffix, fileType, clientID, accountID);
         missingBucketInfo = DALUserImage.GetS3Bucket((int)UserImage.UserImageTypes.Medium);
+        var mediumKey = FilesHelper.GetS3Path(missingBucketInfo.prefix, mediumSuffix, fileType, clientID, accountID);
 
         amazonApi = new S3Helper(missingBucketInfo.name, false, null, missingBucketInfo.accessKeyID, missingBucketInfo.accessSecretKey);
         amazonApi.GetFileFromS3(mediumKey, uploadFileName);
@@ -166,7 +169,7 @@ public partial class FixMissingImage : System.Web.UI.Page
                 thumbnail.Dispose();
         }
 
-        fileLength = fileInfo.Length;
+        fileLength = new FileInfo(uploadFileName).Length;
         string remoteFileName = fileInfo.Name;
         fileHash = hashHelper.GetMD5HashFromFile(uploadFileName);
         fileHashString = hashHelper.ConvertMD5ToString(fileHash).ToUpper();
@@ -183,8 +186,8 @@ public partial class FixMissingImage : System.Web.UI.Page
         uploadFileName = Path.GetTempFileName().Replace(".tmp", "." + FilesHelper.GetFileExtension(fileType));
         // get clientID and put item to thumbnail bucket
         string thumbnailSuffix = UserImage.GetImagePrefix(UserImage.UserImageTypes.Thumbnail) + clientID.ToString("N");
-        string thumbnailkey = FilesHelper.GetS3Path(missingBucketInfo.prefix, thumbnailSuffix, fileType, clientID, accountID);
         missingBucketInfo = DALUserImage.GetS3Bucket((int)UserImage.UserImageTypes.Thumbnail);
+        string thumbnailkey = FilesHelper.GetS3Path(missingBucketInfo.prefix, thumbnailSuffix, fileType, clientID, accountID);
 
         amazonApi = new S3Helper(missingBucketInfo.name, false, null, missingBucketInfo.accessKeyID, missingBucketInfo.accessSecretKey);
         amazonApi.GetFileFromS3(thumbnailkey, uploadFileName);
@@ -206,8 +209,8 @@ public partial class FixMissingImage : System.Web.UI.Page
         uploadFileName = Path.GetTempFileName().Replace(".tmp", "." + FilesHelper.GetFileExtension(fileType));
         // get clientID and put item to micro thumbnail bucket
         string microThumbnailSuffix = UserImage.GetImagePrefix(UserImage.UserImageTypes.MicroThumbnail) + clientID.ToString("N");
-        string microThumbnailkey = FilesHelper.GetS3Path(missingBucketInfo.prefix, microThumbnailSuffix, fileType, clientID, accountID);
         missingBucketInfo = DALUserImage.GetS3Bucket((int)UserImage.UserImageTypes.MicroThumbnail);
+        string microThumbnailkey = FilesHelper.GetS3Path(missingBucketInfo.prefix, microThumbnailSuffix, fileType, clientID, accountID);
 
         amazonApi = new S3Helper(missingBucketInfo.name, false, null, missingBucketInfo.accessKeyID, missingBucketInfo.accessSecretKey);
         amazonApi.GetFileFromS3(microThumbnailkey, uploadFileName);

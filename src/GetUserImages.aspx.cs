@@ -28,12 +28,16 @@ public partial class GetUserImages : System.Web.UI.Page
         string userID = Request["userID"];
 
         string resultingXML = "<ServiceResult><Result>" + ReturnCodes.FAIL.ToString() + "</Result></ServiceResult>";
+        Guid projectGuid, userGuid;
+        AccountToken accountToken;
+        string tokenResult;
 
-        if (projectID != null && userID != null)
+        if (Guid.TryParse(projectID, out projectGuid) && Guid.TryParse(userID, out userGuid) &&
+            TokenHelper.CheckToken(Request["token"], Guid.Empty, out accountToken, out tokenResult) == ReturnCodes.OK && new Guid(accountToken.token.accountID) == userGuid)
         {
             DALUserProject dalUserProject = new DALUserProject();
 
-            List<TotalImage> list = dalUserProject.GetUserProjectImages(new Guid(projectID), new Guid(userID));
+            List<TotalImage> list = dalUserProject.GetUserProjectImages(projectGuid, userGuid);
 
             if (list == null)
             {

@@ -209,7 +209,8 @@ public class MDSUploadServerResource : System.Web.UI.Page
                 }
                 catch { /* ignored */}
 
-                resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);
+                if (string.IsNullOrEmpty(resultXML))
+                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);
                 return;
             }
 

@@ -96,8 +96,8 @@ public class UploadImageThumbnail : System.Web.UI.Page
             accountTokenUnEncrypted = Account.GetDecryptedToken((Request.Params["token"] ?? Request["tokenData"]));
             if (accountTokenUnEncrypted == null)
             {
-                // if authentication failed, and no temp account, then return an error.
-                if (String.IsNullOrEmpty(Request["tempAccountID"]))
+                // if authentication failed, and no temp account (a GUID of no registered account), then return an error.
+                if (String.IsNullOrEmpty(Request["tempAccountID"]) || new Account().GetAccountByID(Request["tempAccountID"]))
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.AuthenticationFailed);
                     return false;
@@ -183,7 +183,8 @@ private async Task ProcessUploadAsync()
     {
         if(!IsValidPostFormat())
         {
-            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);
+            if (string.IsNullOrEmpty(resultXML))
+                resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);
             return;
         }
 
@@ -191,10 +192,10 @@ private async Task ProcessUploadAsync()
         _ownerID = _ownerID == string.Empty ? null : _ownerID;
         _ownerID = _ownerID ?? accountTokenUnEncrypted.token.accountID;
 
-        if(_projectID > 0 && string.IsNullOrEmpty(Request["tempAccountID"]))
+        if(_projectID > 0)
         {
             string acctname = string.Empty;
-            if(!userProject.GetUserProjectOwner(_projectID, accountTokenUnEncrypted.token.accountID,
+            if(!userProject.GetUserProjectOwner(_projectID, _ownerID,
                 ref _ownerID, ref acctname))
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);

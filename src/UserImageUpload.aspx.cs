@@ -344,6 +344,8 @@ public class UserImageUpload : System.Web.UI.Page
 					HashHelper h = new HashHelper();
 					byte[] b1 = h.GetMD5HashFromFile(fullFilePath);
 					string calculatedFileHash = h.ConvertMD5ToString(b1).ToUpper();
+					postedFile.InputStream.Position = 0;
+					string postedFileHash = h.ConvertMD5ToString(System.Security.Cryptography.MD5.Create().ComputeHash(postedFile.InputStream));
 
 					// Verify the Hash of the file.
 					bool fileHashVerified = false;
@@ -356,9 +358,14 @@ public class UserImageUpload : System.Web.UI.Page
 							{
 								long imagePK = foundImages.ToList()[0].pk;
 								fileHashVerified = true;
-								var foundAI = from x in db.AccountImages where x.accountID == _ownerID && x.imagePK == imagePK select x;
+								var foundAI = from x in db.AccountImages where x.accountID == _ownerID.Replace("-", "") && x.imagePK == imagePK select x;
 								if (!foundAI.Any())
 								{
+									if (!DALUserImage.HasImageFile(_clientID.ToString("N"), calculatedFileHash))
+									{
+										SetResult(ReturnCodes.INVALID_HASH_VALUE);
+										return;
+									}
 									AccountImage imageNew = new AccountImage();
 									imageNew.accountID = _ownerID.Replace("-", ""); ;
 									imageNew.imagePK = imagePK;
@@ -380,9 +387,9 @@ public class UserImageUpload : System.Web.UI.Page
 						if (string.IsNullOrEmpty(_fileHash))
 							// Can only happen with old save databundles from the C++ client.
 							_fileHash = calculatedFileHash;
-						else if (_fileHash != calculatedFileHash)
+						else if (_fileHash != postedFileHash)
 						{
-							Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "UserImageUpload: Hash file mismatch. Calculated: <" + calculatedFileHash + "> Received: <" + _fileHash + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+							Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "UserImageUpload: Hash file mismatch. Calculated: <" + postedFileHash + "> Received: <" + _fileHash + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
 							SetResult(ReturnCodes.INVALID_HASH_VALUE);
 							return;
 						}
@@ -425,7 +432,7 @@ public class UserImageUpload : System.Web.UI.Page
 
 										using (System.Drawing.Image largeResizedImage = ImageUtil.ResizeImage(inputImage, largeResizeDimensions, true, true))
 										{
-											fullFilePath = fullFilePath.Replace(string.Format(".{0}", _fileType), string.Format("_final.{0}", _fileType));
+											fullFilePath = fullFilePath.Replace(string.Format(".{0}", FilesHelper.GetFileExtension(_fileType)), string.Format("_final.{0}", FilesHelper.GetFileExtension(_fileType)));
 											ImageUtil.SaveImage(largeResizedImage, fullFilePath, imageFormat, 92, true);
 
 											filesToDelete.Add(fullFilePath);
@@ -462,7 +469,6 @@ public class UserImageUpload : System.Web.UI.Page
 							{
 								if (bool.Parse(Pilot.Access["useS3"]) && !doTest)
 								{
-									_isPublic = true;
 									uploadedObject = DALUserImage.UploadImageToS3(fullFilePath, b1, _fileType, _ownerID, _clientID, _isPublic, isYBUpload, null);
 								}
 
@@ -902,8 +908,8 @@ public class UserImageUpload : System.Web.UI.Page
 						return false;
 					}
 				}
-				// use the tempAccountID that is passed from the app
-				if (!string.IsNullOrEmpty(Request["tempAccountID"]))
+				// use the tempAccountID that is passed from the app (a GUID of no registered account)
+				if (!string.IsNullOrEmpty(Request["tempAccountID"]) && !new VellevanX.Core.Objects.Account().GetAccountByID(Request["tempAccountID"]))
 				{
 					_ownerID = Request["tempAccountID"];
 				}

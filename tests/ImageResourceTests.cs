@@ -33,7 +33,9 @@ public class ImageResourceTests
         long others = NewProject(await NewUser()).pk;
         Assert.Equal("3", Web.Result(await Web.Post("UploadImageThumbnail.aspx", Form("srgb.jpg", ("token", user.Token), ("clientID", id), ("projectID", others.ToString())))));
         Assert.Equal("14", Web.Result(await Web.Post("UploadImageThumbnail.aspx", Form(null, ("token", user.Token), ("clientID", id), ("projectID", project.pk.ToString())))));
-        Assert.Equal("3", Web.Result(await Web.Post("UploadImageThumbnail.aspx", Form("srgb.jpg", ("token", "bad"), ("clientID", id)))));
+        Assert.Equal("10", Web.Result(await Web.Post("UploadImageThumbnail.aspx", Form("srgb.jpg", ("token", "bad"), ("clientID", id)))));
+        Assert.Equal("10", Web.Result(await Web.Post("UploadImageThumbnail.aspx", Form("srgb.jpg", ("clientID", id), ("tempAccountID", user.ID.ToString())))));
+        Assert.Equal("0", Web.Result(await Web.Post("UploadImageThumbnail.aspx", Form("srgb.jpg", ("clientID", id), ("tempAccountID", Guid.NewGuid().ToString())))));
     }
 
     [Fact]
@@ -49,7 +51,11 @@ public class ImageResourceTests
         Assert.StartsWith($"vellevan-public-images/projects/{user.ID:N}/{project.id:N}/", path);
         Assert.Equal(Fixture("srgb.jpg"), await S3(path));
         Assert.Contains("/sc_", (string)Db.Scalar("SELECT path FROM userprojectthumbnails WHERE userprojectpk = $1 AND issc", project.pk));
-        Assert.Equal("5", Web.Result(await Web.Post("Server/UserProjectThumbnailUpload.aspx", Thumb("false", NewProject(await NewUser()).pk.ToString()))));
+        long others = NewProject(await NewUser()).pk;
+        Assert.Equal("5", Web.Result(await Web.Post("Server/UserProjectThumbnailUpload.aspx", Thumb("false", others.ToString()))));
+        Assert.Equal("5", Web.Result(await Web.Post("Server/UserProjectThumbnailUpload.aspx", Form("srgb.jpg", ("tempAccountID", Guid.NewGuid().ToString()),
+            ("clientID", Guid.NewGuid().ToString()), ("projectID", others.ToString()), ("installationID", Db.Installation)))));
+        Assert.Equal(0L, Db.Scalar("SELECT COUNT(*) FROM userprojectthumbnails WHERE userprojectpk = $1", others));
         Assert.Equal("8", Web.Result(await Web.Post("Server/UserProjectThumbnailUpload.aspx", Form("srgb.jpg", ("token", user.Token), ("clientID", Guid.NewGuid().ToString())))));
     }
 
@@ -70,7 +76,8 @@ public class ImageResourceTests
         Assert.Equal("0", Web.Result(await Resource("drawing.png", ("assetType", "2"))));
         Assert.Equal("22", Web.Result(await Resource("srgb.jpg", ("assetType", "2"), ("fileHash", "ABC"))));
         Assert.Equal("9", Web.Result(await Resource("srgb.jpg", ("assetType", "7"), ("productType", "1"))));
-        Assert.Equal("3", Web.Result(await Resource("srgb.jpg", ("assetType", "0"))));
+        Assert.Equal("9", Web.Result(await Resource("srgb.jpg", ("assetType", "0"))));
+        Assert.Equal("10", Web.Result(await Web.Post("MDSUploadServerResource.aspx", Form("srgb.jpg", ("token", "bad"), ("clientID", id), ("fileType", "0"), ("name", "x"), ("assetType", "2")))));
     }
 
     [Fact]

@@ -105,7 +105,7 @@ public class ImageTests
     {
         User user = await NewUser();
         string id = Guid.NewGuid().ToString();
-        Assert.Equal("0", Web.Result(await Upload(user.Token, id, "adobe.jpg", ("fileType", "0"))));
+        Assert.Equal("0", Web.Result(await Upload(user.Token, id, "adobe.jpg", ("fileType", "0"), ("fileHash", Hash(Fixture("adobe.jpg"))))));
         string stored = Encoding.Latin1.GetString(await S3(Files(id).Single().path));
         Assert.Contains("sRGB", stored);
         Assert.DoesNotContain("Adobe RGB", stored);
@@ -131,7 +131,9 @@ public class ImageTests
         User first = await NewUser(), second = await NewUser();
         string id = Guid.NewGuid().ToString();
         Assert.Equal("0", Web.Result(await Upload(first.Token, id, "srgb.jpg", ("fileType", "0"))));
-        Assert.Equal("0", Web.Result(await Upload(second.Token, id, "photo.jpg", ("fileType", "0"))));
+        Assert.Equal("22", Web.Result(await Upload(second.Token, id, "photo.jpg", ("fileType", "0"))));
+        Assert.Equal("3", Web.Result(await Web.Get($"CheckUserImage.aspx?token={WebUtility.UrlEncode(second.Token)}&clientID={id}&quality=0&installationID={Db.Installation}")));
+        Assert.Equal("0", Web.Result(await Upload(second.Token, id, "srgb.jpg", ("fileType", "0"))));
         Assert.Single(Files(id));
         Assert.Equal("0", Web.Result(await Web.Get($"CheckUserImage.aspx?token={WebUtility.UrlEncode(second.Token)}&clientID={id}&quality=0&installationID={Db.Installation}")));
     }
@@ -174,6 +176,17 @@ public class ImageTests
     }
 
     [Fact]
+    public async Task UploadWithoutTokenTakesATemporaryAccountButNoRegisteredOne()
+    {
+        User victim = await NewUser();
+        string id = Guid.NewGuid().ToString(), temp = Guid.NewGuid().ToString("N");
+        Assert.Equal("10", Web.Result(await Upload(null, id, "srgb.jpg", ("fileType", "0"), ("tempAccountID", victim.ID.ToString("N")))));
+        Assert.Empty(Files(id));
+        Assert.Equal("0", Web.Result(await Upload(null, id, "srgb.jpg", ("fileType", "0"), ("tempAccountID", temp))));
+        Assert.Equal(temp, Db.Scalar("SELECT ownerid FROM userimages u JOIN images i ON i.pk = u.imagepk WHERE i.clientid = $1", id.Replace("-", "")));
+    }
+
+    [Fact]
     public async Task CheckUserImageAnswersOkOrOutdated()
     {
         User user = await NewUser();
@@ -197,13 +210,16 @@ public class ImageTests
         string id = Guid.NewGuid().ToString();
         await Upload(user.Token, id, "photo.jpg", ("fileType", "0"), ("doCreateCopies", "true"));
         var project = NewProject(user, 1, id, Guid.NewGuid().ToString());
-        XElement list = XElement.Parse(await Web.Get($"GetUserImages.aspx?projectID={project.id}&userID={user.ID}"));
+        string token = "&token=" + WebUtility.UrlEncode(user.Token);
+        XElement list = XElement.Parse(await Web.Get($"GetUserImages.aspx?projectID={project.id}&userID={user.ID}" + token));
         XElement image = Assert.Single(list.Elements("TotalImage"));
         Assert.Equal(id.Replace("-", ""), image.Element("ClientID").Value);
         Assert.Equal(Files(id)[3].path, image.Element("ThumbnailPath").Value);
-        Assert.Empty(XElement.Parse(await Web.Get($"GetUserImages.aspx?projectID={NewProject(user).id}&userID={user.ID}")).Elements());
-        Assert.Equal("Bad or missing inputs", XElement.Parse(await Web.Get($"GetUserImages.aspx?projectID={Guid.NewGuid()}&userID={user.ID}")).Element("Message").Value);
-        Assert.Equal("Bad or missing inputs", XElement.Parse(await Web.Get($"GetUserImages.aspx?projectID={project.id}")).Element("Message").Value);
+        Assert.Empty(XElement.Parse(await Web.Get($"GetUserImages.aspx?projectID={NewProject(user).id}&userID={user.ID}" + token)).Elements());
+        Assert.Equal("Bad or missing inputs", XElement.Parse(await Web.Get($"GetUserImages.aspx?projectID={Guid.NewGuid()}&userID={user.ID}" + token)).Element("Message").Value);
+        Assert.Equal("Bad or missing inputs", XElement.Parse(await Web.Get($"GetUserImages.aspx?projectID={project.id}" + token)).Element("Message").Value);
+        Assert.Equal("Bad or missing inputs", XElement.Parse(await Web.Get($"GetUserImages.aspx?projectID={project.id}&userID={user.ID}")).Element("Message").Value);
+        Assert.Equal("Bad or missing inputs", XElement.Parse(await Web.Get($"GetUserImages.aspx?projectID={project.id}&userID={user.ID}&token={WebUtility.UrlEncode((await NewUser()).Token)}")).Element("Message").Value);
     }
 
     [Fact]
@@ -243,7 +259,7 @@ public class ImageTests
         User user = await NewUser();
         var project = NewProject(user);
         string id = Guid.NewGuid().ToString(), n = id.Replace("-", "");
-        await Upload(user.Token, id, "drawing.png", ("fileType", "0"), ("doCreateCopies", "true"));
+        await Upload(user.Token, id, "srgb.jpg", ("fileType", "0"), ("doCreateCopies", "true"));
         foreach (string table in new[] { "userimagecache", "userimages", "accountimages", "images" })
             Db.Scalar($"DELETE FROM {table} WHERE {(table is "userimagecache" or "images" ? "clientid = $1" : "imagepk IN (SELECT pk FROM images WHERE clientid = $1)")}", n);
         string url = $"FixMissingImage.aspx?tokenData={WebUtility.UrlEncode(user.Token)}&projectPK={project.pk}&sectionID=s2&clientID=";
@@ -252,7 +268,8 @@ public class ImageTests
         Assert.Equal(new[] { 0, 1, 2, 3 }, Files(id).Select(f => f.type));
         Assert.Equal(4L, Db.Scalar("SELECT COUNT(*) FROM userimages u JOIN images i ON i.pk = u.imagepk WHERE i.clientid = $1 AND u.quality = 100", n));
         Assert.Equal("0", Web.Result(await Web.Get($"CheckUserImage.aspx?token={WebUtility.UrlEncode(user.Token)}&clientID={id}&quality=100&installationID={Db.Installation}")));
-        Assert.Equal("", await Web.Get(url + Guid.NewGuid()));
-        Assert.Equal("{\"Result\":3}", await Web.Get($"FixMissingImage.aspx?tokenData=bad&projectPK={project.pk}&clientID={id}"));
+        Assert.Equal((await S3(Files(id)[1].path)).Length, Db.Scalar("SELECT u.filesize FROM userimages u JOIN images i ON i.pk = u.imagepk WHERE i.clientid = $1 AND u.imagetype = 1", n));
+        Assert.Equal("{\"Result\":0}", await Web.Get(url + Guid.NewGuid()));
+        Assert.Equal("{\"Result\":6}", await Web.Get($"FixMissingImage.aspx?tokenData=bad&projectPK={project.pk}&clientID={id}"));
     }
 }

@@ -67,6 +67,13 @@ namespace VellevanX.Core.DataAccessServices
             rc = ReturnCodes.OK;
         }
 
+        /// <summary>Whether a stored file of the image with that client id (N form) has that hash.</summary>
+        public static bool HasImageFile(string clientID, string fileHash)
+        {
+            return ShopSql.Scalar("SELECT 1 FROM userimages u JOIN images i ON i.pk = u.imagepk WHERE i.clientid = @clientID AND u.filehash = @fileHash LIMIT 1",
+                "@clientID", clientID, "@fileHash", fileHash) != null;
+        }
+
         /// <summary>Refreshes the owner's cached row of an image from its stored files; ImageNotFound when it has none.</summary>
         public void UpdateUserImageCache(Guid ownerID, string clientID, ref ReturnCodes rc)
         {

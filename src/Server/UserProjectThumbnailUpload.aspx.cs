@@ -74,14 +74,14 @@ namespace Server
 				
 				// Either a clientID was passed in from the SC upload or there was an accountToken (Editor)
 				// We need to find a real ownerID (SC client other wise the tempAccountID is passed in that
-				// needs to be deleted on merge.
+				// needs to be deleted on merge; a numeric project must be that owner's too.
 				DALUserProject dALUserProject = new DALUserProject();
 				_ownerID = (_ownerID == string.Empty) ? accountTokenUnEncrypted.token.accountID : _ownerID;
 
-				if (_projectID > 0 && string.IsNullOrEmpty(Request["tempAccountID"]))
+				if (_projectID > 0)
 				{
 					String projectGUID = String.Empty;
-					if (!dALUserProject.GetUserProjectOwner(_projectID, accountTokenUnEncrypted.token.accountID, ref _ownerID, ref projectGUID))
+					if (!dALUserProject.GetUserProjectOwner(_projectID, _ownerID, ref _ownerID, ref projectGUID))
 					{
 						this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnCodeUnknown);
 						return;
@@ -99,7 +99,7 @@ namespace Server
 					HashHelper hashHelper = new HashHelper();
 					byte[] hash = hashHelper.GetMD5HashFromFile(fileName);
 					string cHash = hashHelper.ConvertMD5ToString(hash).ToUpper();
-					this._fileHash = cHash;
+					this._fileHash = string.IsNullOrEmpty(Request["fileHash"]) ? cHash : Request["fileHash"].ToUpper();
 
 					if (bool.Parse(Pilot.Access["useS3"]))
 					{
@@ -272,7 +272,7 @@ namespace Server
 
 				if (this.accountTokenUnEncrypted == null)
 				{
-					if (!string.IsNullOrEmpty(Request["tempAccountID"]))
+					if (!string.IsNullOrEmpty(Request["tempAccountID"]) && !new Account().GetAccountByID(Request["tempAccountID"]))
 					{
 						_ownerID = Request["tempAccountID"];
 					}

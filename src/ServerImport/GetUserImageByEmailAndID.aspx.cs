@@ -36,7 +36,7 @@ namespace ServerImport
                 {
                     string fileURL = userImage.FilePath;
 
-                    output = "<ServiceResult><Result>0</Result><Path>" + fileURL + "</Path></ServiceResult>";
+                    output = "<ServiceResult><Result>0</Result><Path>" + System.Security.SecurityElement.Escape(fileURL) + "</Path></ServiceResult>";
                 }
                 else
                 {
