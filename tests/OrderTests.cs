@@ -55,7 +55,7 @@ public class OrderTests
         Assert.Contains(number, mail);
 
         string confirmation = "Server/Web/OrderConfirmation.aspx?orderNumber=" + number + "&token=";
-        string receipt = await Web.Get(confirmation + WebUtility.UrlEncode(b.Editor.Token));
+        string receipt = await Web.Get(confirmation + System.Text.RegularExpressions.Regex.Match(mail, $"orderNumber={number}&token=([A-Za-z0-9%]+)").Groups[1].Value);
         Assert.Contains(">" + number + "<", receipt);
         Assert.Contains("US $50.88", receipt);
         Assert.Contains("xxxx-xxxx-xxxx-" + b.Card[^4..], receipt);
