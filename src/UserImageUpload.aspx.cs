@@ -345,7 +345,7 @@ public class UserImageUpload : System.Web.UI.Page
 					byte[] b1 = h.GetMD5HashFromFile(fullFilePath);
 					string calculatedFileHash = h.ConvertMD5ToString(b1).ToUpper();
 					postedFile.InputStream.Position = 0;
-					string postedFileHash = h.ConvertMD5ToString(System.Security.Cryptography.MD5.Create().ComputeHash(postedFile.InputStream));
+					string postedFileHash = h.ComputeHash(new BinaryReader(postedFile.InputStream).ReadBytes(postedFile.ContentLength));
 
 					// Verify the Hash of the file.
 					bool fileHashVerified = false;
