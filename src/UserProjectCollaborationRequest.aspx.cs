@@ -58,7 +58,8 @@ public class UserProjectCollaborationRequest : System.Web.UI.Page
                         (int)LogEvents.EXECUTION_EVENT,
                         (short)0
                         );
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UNKNOWN_ERROR);
+                    if (String.IsNullOrEmpty(resultXML))
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UNKNOWN_ERROR);
                 }
                 catch { }
                 return;

@@ -93,7 +93,7 @@ public class SharingTests
         XElement project = XElement.Parse(await Post("ServerImport/UserProjectShareList.aspx", editor)).Element("SharedProjects").Element("Project");
         Assert.Equal((projectID, last, "2"), (project.Attribute("projectID").Value, project.Attribute("sharePK").Value, project.Attribute("shares").Value));
         Assert.Equal("6", Web.Result(await Post("UserProjectShareHistory.aspx", new Editor { Token = "bad" })));
-        Assert.Equal("8", Web.Result(await Post("ServerImport/UserProjectShareList.aspx", new Editor { Token = "bad" })));
+        Assert.Equal("6", Web.Result(await Post("ServerImport/UserProjectShareList.aspx", new Editor { Token = "bad" })));
     }
 
     [Fact]

@@ -66,7 +66,8 @@ namespace ServerImport
 					try
 					{
 						VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)VellevanX.Core.Logger.Events.AttentionRequired, (short)Category.None);
-						this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnCodeInvalidPostFormat);
+						if (String.IsNullOrEmpty(this.resultXML))
+							this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnCodeInvalidPostFormat);
 					}
 					catch
 					{
