@@ -10,7 +10,7 @@ namespace VellevanX.Core.DataAccessServices
         public void AccountGetPaymentOptions(string accountID, ref string xml)
         {
             XElement options = new XElement("PaymentOptions");
-            foreach (var row in ShopSql.Rows("SELECT * FROM accountpayments WHERE accountid = @a AND active ORDER BY paymentpk", "@a", new Guid(accountID)))
+            foreach (var row in Sql.Rows("SELECT * FROM accountpayments WHERE accountid = @a AND active ORDER BY paymentpk", "@a", new Guid(accountID)))
             {
                 options.Add(new XElement("PaymentOption", new XAttribute("id", row["paymentpk"]), new XAttribute("label", row.Str("creditcardlabel")),
                     new XAttribute("expiresMonth", row["expiresmonth"]), new XAttribute("expiresYear", row["expiresyear"]),
@@ -31,7 +31,7 @@ namespace VellevanX.Core.DataAccessServices
 
         private static double Balance(string accountID, string column)
         {
-            var row = ShopSql.Row("SELECT " + column + " FROM accountbalances WHERE accountid = @a", "@a", new Guid(accountID));
+            var row = Sql.Row("SELECT " + column + " FROM accountbalances WHERE accountid = @a", "@a", new Guid(accountID));
             return row == null ? 0 : row.Num(column);
         }
     }

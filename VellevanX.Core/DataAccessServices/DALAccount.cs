@@ -25,7 +25,7 @@ namespace VellevanX.Core.DataAccessServices
             object[] login = !string.IsNullOrEmpty(email) && !string.IsNullOrEmpty(password) ? new object[] { "@email", email, "@password", password }
                 : held != null ? new object[] { "@accountID", held.token.accountID } : null;
             Dictionary<string, object> row = login == null ? null
-                : ShopSql.Row("VellevanX.AccountLogin", brandID.HasValue ? login.Concat(new object[] { "@brandID", brandID.Value }).ToArray() : login);
+                : Sql.Row("VellevanX.AccountLogin", brandID.HasValue ? login.Concat(new object[] { "@brandID", brandID.Value }).ToArray() : login);
             if (row == null)
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ErrorLogin);

@@ -20,7 +20,7 @@ namespace VellevanX.Core.DataAccessServices
             int clientType = int.TryParse(type, out clientType) ? clientType : -1;
             int category = int.TryParse(id, out category) ? category : -1;
             XElement layouts = new XElement("Layouts");
-            ShopSql.Each("SELECT layoutdocument(l.layoutpk)::text FROM layouts l WHERE (@p0 = -1 OR l.clienttypeid = @p0) " +
+            Sql.Each("SELECT layoutdocument(l.layoutpk)::text FROM layouts l WHERE (@p0 = -1 OR l.clienttypeid = @p0) " +
                 "AND (@p1 = -1 OR EXISTS (SELECT 1 FROM layoutcategorylayouts c WHERE c.layoutpk = l.layoutpk AND c.layoutcategorypk = @p1)) " +
                 "AND NOT EXISTS (SELECT 1 FROM mdslayouts m WHERE m.id = l.layoutpk" + (activeOnly ? " AND m.status = 'P'" : "") + ") ORDER BY l.created",
                 r => layouts.Add(XElement.Parse(r.GetString(0))), "@p0", clientType, "@p1", category);
@@ -47,7 +47,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>Makes the layouts the editor submitted MDS layouts (work in progress); true when that ran.</summary>
         public bool ConvertMDSLayouts(string lang)
         {
-            return Convert.ToInt32(ShopSql.Scalar("SELECT vellevanx.convertmdslayouts()")) >= 0;
+            return Convert.ToInt32(Sql.Scalar("SELECT vellevanx.convertmdslayouts()")) >= 0;
         }
 
         /// <summary>Adds an MDS layout (work in progress); answers its id.</summary>
@@ -67,7 +67,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>Sets the status of an MDS layout; false when there is no such layout.</summary>
         public bool UpdateMDSTypeLayoutStatus(string id, string type, string clientTypeId, string status)
         {
-            return ShopSql.Exec("UPDATE mdslayouts SET status = @p0, updated = LOCALTIMESTAMP WHERE id = @p1 AND type = @p2 AND clienttypeid = @p3",
+            return Sql.Exec("UPDATE mdslayouts SET status = @p0, updated = LOCALTIMESTAMP WHERE id = @p1 AND type = @p2 AND clienttypeid = @p3",
                 "@p0", status, "@p1", id, "@p2", int.Parse(type), "@p3", int.Parse(clientTypeId)) > 0;
         }
 
@@ -85,14 +85,14 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>&lt;name&gt;&lt;Count clientTypeId status count/&gt;...: the rows of a table with one of the statuses.</summary>
         internal static XElement Counts(string name, string table, string statuses)
         {
-            return ShopSql.List(name, "Count", "clientTypeId,status,count", "SELECT clienttypeid, status, count(*) FROM " + table +
+            return Sql.List(name, "Count", "clientTypeId,status,count", "SELECT clienttypeid, status, count(*) FROM " + table +
                 " WHERE status = ANY (string_to_array(@p0, ',')) GROUP BY clienttypeid, status ORDER BY 1, 2", "@p0", statuses);
         }
 
         private static string Save(string id, int type, int clientTypeId, string layout, string authorId, int category, int subcategory,
             string newSubcategory, string name, int makecategorydefault)
         {
-            return (string)ShopSql.Scalar("SELECT vellevanx.savemdstypelayout(@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
+            return (string)Sql.Scalar("SELECT vellevanx.savemdstypelayout(@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
                 "@p0", id, "@p1", type, "@p2", clientTypeId, "@p3", layout, "@p4", authorId, "@p5", category, "@p6", subcategory,
                 "@p7", newSubcategory, "@p8", name, "@p9", makecategorydefault);
         }
@@ -100,7 +100,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>Adds each MDS layout matching the condition: its document, with its id, type, status... as attributes.</summary>
         private static XElement AddMDSLayouts(XElement layouts, string where, params object[] values)
         {
-            ShopSql.Each(MDSColumns + where + " ORDER BY pk", r => layouts.Add(ShopSql.Attributes(XElement.Parse(r.GetString(7)), r, "id,type,clientTypeId,status,name,category,subcategory")), values);
+            Sql.Each(MDSColumns + where + " ORDER BY pk", r => layouts.Add(Sql.Attributes(XElement.Parse(r.GetString(7)), r, "id,type,clientTypeId,status,name,category,subcategory")), values);
             return layouts;
         }
     }

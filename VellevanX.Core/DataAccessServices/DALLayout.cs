@@ -11,7 +11,7 @@ namespace VellevanX.Core.DataAccessServices
         /// </summary>
         public string GetAvailableLayoutCategoriesXML(string lang, int clientTypeID, bool activeOnly)
         {
-            return ShopSql.List("LayoutCategories", "LayoutCategory", "id,clientTypeID,name",
+            return Sql.List("LayoutCategories", "LayoutCategory", "id,clientTypeID,name",
                 "SELECT c.layoutcategorypk, c.clienttypeid, COALESCE(l.name, en.name) FROM layoutcategories c " +
                 "JOIN layoutcategorynames en ON en.layoutcategorypk = c.layoutcategorypk AND en.language = 'en' " +
                 "LEFT JOIN layoutcategorynames l ON l.layoutcategorypk = c.layoutcategorypk AND l.language = @lang " +

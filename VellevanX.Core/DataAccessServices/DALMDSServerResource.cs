@@ -59,7 +59,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>&lt;Thumbnail id name url productTypes/&gt; of a thumbnail resource; null when there is none.</summary>
         public XElement GetMDSThmbnail(string clientID)
         {
-            DataRowCollection rows = ShopSql.Table("SELECT name, url, producttype FROM serverresources WHERE clientid = @clientID AND assettype = 1 ORDER BY producttype", "@clientID", clientID).Rows;
+            DataRowCollection rows = Sql.Table("SELECT name, url, producttype FROM serverresources WHERE clientid = @clientID AND assettype = 1 ORDER BY producttype", "@clientID", clientID).Rows;
             return rows.Count == 0 ? null : new XElement("Thumbnail", new XAttribute("id", clientID), new XAttribute("name", rows[0][0]),
                 new XAttribute("url", rows[0][1]), new XAttribute("productTypes", string.Join(",", rows.Cast<DataRow>().Select(r => r[2]))));
         }
@@ -67,7 +67,7 @@ namespace VellevanX.Core.DataAccessServices
         private void Save(string clientID, int assetType, int productType, string ownerID, string name, string projectID, string url, string lowresUrl,
             string thumbnailUrl, byte[] md5, string categories, string tags, string designerName, string editorName)
         {
-            ShopSql.Exec("VellevanX.SaveServerResource", "@clientID", clientID, "@assetType", assetType, "@productType", productType, "@ownerID", ownerID,
+            Sql.Exec("VellevanX.SaveServerResource", "@clientID", clientID, "@assetType", assetType, "@productType", productType, "@ownerID", ownerID,
                 "@name", name, "@projectID", projectID, "@url", url, "@lowres", lowresUrl, "@thumbnail", thumbnailUrl,
                 "@hash", new HashHelper().ConvertMD5ToString(md5), "@categories", categories, "@tags", tags, "@designer", designerName, "@editor", editorName);
         }
@@ -105,7 +105,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>A background by id, one navElement a product type (-1: all product types).</summary>
         public navElement[] GetBackgroundNavByID(string clientID, int productType)
         {
-            return ShopSql.Table("SELECT producttype, name, thumbnailurl, lowresurl, url FROM serverresources " +
+            return Sql.Table("SELECT producttype, name, thumbnailurl, lowresurl, url FROM serverresources " +
                     "WHERE clientid = @clientID AND assettype = 0 AND (@productType = -1 OR producttype = @productType) ORDER BY producttype", "@clientID", clientID, "@productType", productType)
                 .Rows.Cast<DataRow>().Select(r => new navElement
                 {

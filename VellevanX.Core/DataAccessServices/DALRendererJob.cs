@@ -13,18 +13,18 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>Hands the oldest queued job (of projects of that XML version; 0: any) to a render server; null when none.</summary>
         public RendererJob GetNextJobXML(string server, int projectXMLVersion, long processID)
         {
-            return ToJob(ShopSql.Table("VellevanX.GetNextRendererJob", "@server", server, "@projectXMLVersion", projectXMLVersion, "@processID", processID), true);
+            return ToJob(Sql.Table("VellevanX.GetNextRendererJob", "@server", server, "@projectXMLVersion", projectXMLVersion, "@processID", processID), true);
         }
 
         /// <summary>The latest job of a user's project, or the project alone (job 0) when it has none.</summary>
         public RendererJob GetJobXMLByClientID(Guid userID, Guid clientID, bool includeProject)
         {
-            return ToJob(ShopSql.Table("VellevanX.GetRendererJobByClientID", "@userID", userID.ToString(), "@clientID", clientID.ToString()), includeProject);
+            return ToJob(Sql.Table("VellevanX.GetRendererJobByClientID", "@userID", userID.ToString(), "@clientID", clientID.ToString()), includeProject);
         }
 
         public RendererJob GetJobXMLByOrderNumber(string orderNumber, int orderLine, bool includeProject)
         {
-            return ToJob(ShopSql.Table("VellevanX.GetRendererJobByOrderNumber", "@orderNumber", orderNumber, "@orderLine", orderLine), includeProject);
+            return ToJob(Sql.Table("VellevanX.GetRendererJobByOrderNumber", "@orderNumber", orderNumber, "@orderLine", orderLine), includeProject);
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace VellevanX.Core.DataAccessServices
         /// </summary>
         public int UpdateRenderJobStatus(string[] jobIDs, char status, string message, string rendererManagerOverride, bool force)
         {
-            return ShopSql.Exec("VellevanX.UpdateRendererJobStatus", "@jobIDs", string.Join(",", jobIDs.Where(id => id != "").Select(long.Parse)),
+            return Sql.Exec("VellevanX.UpdateRendererJobStatus", "@jobIDs", string.Join(",", jobIDs.Where(id => id != "").Select(long.Parse)),
                 "@status", status.ToString(), "@message", message, "@override", rendererManagerOverride == "1", "@force", force);
         }
 

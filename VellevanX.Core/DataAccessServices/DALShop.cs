@@ -12,7 +12,7 @@ namespace VellevanX.Core.DataAccessServices
         public ArrayList GetAvailableCountries()
         {
             ArrayList countries = new ArrayList();
-            foreach (var row in ShopSql.Rows("SELECT isocode, name FROM countries ORDER BY sortorder, name"))
+            foreach (var row in Sql.Rows("SELECT isocode, name FROM countries ORDER BY sortorder, name"))
             {
                 countries.Add(row.Str("isocode") + ":" + row.Str("name"));
             }
@@ -43,7 +43,7 @@ namespace VellevanX.Core.DataAccessServices
 
         private static List<Dictionary<string, object>> States(string countryISO, bool activeOnly)
         {
-            return ShopSql.Rows("SELECT code, name FROM states WHERE countryisocode = @c AND (active OR NOT @a) ORDER BY name",
+            return Sql.Rows("SELECT code, name FROM states WHERE countryisocode = @c AND (active OR NOT @a) ORDER BY name",
                 "@c", countryISO, "@a", activeOnly);
         }
     }
@@ -68,7 +68,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The shipping options of a product (by its key) for the web site, named in a language.</summary>
         public string GetAvailableWWWShippingXML(string lang, string productPK, string countryISO2, string state)
         {
-            var product = ShopSql.Row("SELECT producttype, productsubtype FROM products WHERE productpk = @p AND active AND www", "@p", productPK);
+            var product = Sql.Row("SELECT producttype, productsubtype FROM products WHERE productpk = @p AND active AND www", "@p", productPK);
             if (product == null)
             {
                 return new XElement("ShippingOptions").ToString(SaveOptions.DisableFormatting);
@@ -79,7 +79,7 @@ namespace VellevanX.Core.DataAccessServices
         private static string OptionsXML(string lang, int productType, int productSubType, string country, string state)
         {
             XElement options = new XElement("ShippingOptions");
-            foreach (var row in ShopSql.Rows(MethodsSql + "ORDER BY m.price", "@lang", lang, "@country", country, "@type", productType,
+            foreach (var row in Sql.Rows(MethodsSql + "ORDER BY m.price", "@lang", lang, "@country", country, "@type", productType,
                 "@subType", productSubType, "@state", state))
             {
                 options.Add(new XElement("ShippingOption", new XAttribute("id", row["shippingpk"]), new XAttribute("code", row.Str("code")),
@@ -107,7 +107,7 @@ namespace VellevanX.Core.DataAccessServices
 
         internal static XElement ProductsXML(XElement parent, string lang, bool wwwOnly, int productType, int productSubType)
         {
-            foreach (var row in ShopSql.Rows(
+            foreach (var row in Sql.Rows(
                 "SELECT p.*, COALESCE(l.name, p.name) AS localname FROM products p " +
                 "LEFT JOIN localizednames l ON l.kind = 'product' AND l.key = p.productpk AND l.language = @lang " +
                 "WHERE p.active AND (p.www OR NOT @www) AND (@type = -1 OR p.producttype = @type) " +
@@ -140,7 +140,7 @@ namespace VellevanX.Core.DataAccessServices
                 xml = string.Empty;
                 return;
             }
-            foreach (var row in ShopSql.Rows("SELECT stylepk, name, price FROM productstyles ORDER BY price"))
+            foreach (var row in Sql.Rows("SELECT stylepk, name, price FROM productstyles ORDER BY price"))
             {
                 options.Add(new XElement("Style", new XAttribute("id", row.Str("stylepk")), new XAttribute("name", row.Str("name")),
                     new XAttribute("price", row.Str("price"))));
@@ -155,7 +155,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>A usable gift card's balance: SUCCESS with &lt;GiftCard code balance/&gt;, else FAIL.</summary>
         public void GetGiftCard(string code, ref string xml)
         {
-            var row = ShopSql.Row("SELECT code, balance FROM giftcards WHERE code = @c AND active AND (expires IS NULL OR expires >= CURRENT_DATE)", "@c", code ?? "");
+            var row = Sql.Row("SELECT code, balance FROM giftcards WHERE code = @c AND active AND (expires IS NULL OR expires >= CURRENT_DATE)", "@c", code ?? "");
             xml = row == null
                 ? ReturnCodesHelper.BuildResultXML(ReturnCodes.FAIL, "<ErrorDescription>Invalid gift card</ErrorDescription>")
                 : ReturnCodesHelper.BuildResultXML(ReturnCodes.SUCCESS, new XElement("GiftCard", new XAttribute("code", row.Str("code")),
@@ -173,7 +173,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>A coupon the account may use on a product: SUCCESS with &lt;Coupon code percentOff amountOff/&gt;, else FAIL.</summary>
         public void GetCouponXML(string code, string accountID, int productType, int productSubType, ref string xml)
         {
-            var row = ShopSql.Row(ValidSql, "@c", (code ?? "").ToUpper(), "@a", new Guid(accountID), "@t", productType, "@s", productSubType);
+            var row = Sql.Row(ValidSql, "@c", (code ?? "").ToUpper(), "@a", new Guid(accountID), "@t", productType, "@s", productSubType);
             xml = row == null
                 ? ReturnCodesHelper.BuildResultXML(ReturnCodes.FAIL, "<ErrorDescription>Invalid coupon</ErrorDescription>")
                 : ReturnCodesHelper.BuildResultXML(ReturnCodes.SUCCESS, new XElement("Coupon", new XAttribute("code", row.Str("code")),
@@ -186,7 +186,7 @@ namespace VellevanX.Core.DataAccessServices
     {
         public void GetServerState(ref bool ccTestingMode, ref bool shouldProcessPayments, ref string primaryGateway, ref string secondaryGateway)
         {
-            var row = ShopSql.Row("SELECT * FROM serverstate");
+            var row = Sql.Row("SELECT * FROM serverstate");
             ccTestingMode = (bool)row["cctestingmode"];
             shouldProcessPayments = (bool)row["processpayments"];
             primaryGateway = row.Str("primarygateway");

@@ -16,7 +16,7 @@ namespace VellevanX.Core.DataAccessServices
         internal static Dictionary<string, XElement> ByTheme(string themeId)
         {
             var themes = new Dictionary<string, XElement>();
-            ShopSql.Each("SELECT t.themepk, t.name, b.backgroundpk, b.highresfile, b.lowresfile, b.thumbnailfile FROM themes t " +
+            Sql.Each("SELECT t.themepk, t.name, b.backgroundpk, b.highresfile, b.lowresfile, b.thumbnailfile FROM themes t " +
                 "JOIN themebackgrounds tb ON tb.themepk = t.themepk JOIN backgrounds b ON b.backgroundpk = tb.backgroundpk " +
                 "WHERE t.status = 'P' AND (@p0 = '' OR t.themepk = @p0) ORDER BY t.name, t.themepk, b.backgroundpk", r =>
             {

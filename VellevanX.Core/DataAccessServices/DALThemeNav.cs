@@ -27,7 +27,7 @@ namespace VellevanX.Core.DataAccessServices
             int type = int.TryParse(id, out type) ? type : -1;
             XElement nav = new XElement("ThemeNav");
             var categories = new Dictionary<long, XElement>();
-            ShopSql.Each("SELECT c.pk, c.parentcategory, COALESCE(l.name, en.name, '') FROM mdsthemecategories c " +
+            Sql.Each("SELECT c.pk, c.parentcategory, COALESCE(l.name, en.name, '') FROM mdsthemecategories c " +
                 "LEFT JOIN mdsthemecategorynames en ON en.pk = c.pk AND en.language = 'en' " +
                 "LEFT JOIN mdsthemecategorynames l ON l.pk = c.pk AND l.language = @p0 ORDER BY c.parentcategory NULLS FIRST, c.sortorder, c.pk", r =>
             {
@@ -36,11 +36,11 @@ namespace VellevanX.Core.DataAccessServices
                 (r.IsDBNull(1) ? nav : categories[r.GetInt64(1)]).Add(category);
             }, "@p0", lang);
             Dictionary<string, XElement> themeBackgrounds = backgrounds ? DALThemeBackgrounds.ByTheme("") : null;
-            ShopSql.Each("SELECT t.themepk, t.name, t.status, t.lowresthumbnail, t.highresthumbnail, tc.sortorder, tc.categorypk " +
+            Sql.Each("SELECT t.themepk, t.name, t.status, t.lowresthumbnail, t.highresthumbnail, tc.sortorder, tc.categorypk " +
                 " FROM themethemecategories tc JOIN themes t ON t.themepk = tc.themepk " +
                 "WHERE (@p0 = -1 OR t.producttypeid = @p0) AND (@p1 = 1 OR t.status = 'P') ORDER BY tc.sortorder, t.name", r =>
             {
-                XElement theme = ShopSql.Attributes(new XElement("theme"), r, "id,name,status,lowresThumbnail,highresThumbnail,sortOrder");
+                XElement theme = Sql.Attributes(new XElement("theme"), r, "id,name,status,lowresThumbnail,highresThumbnail,sortOrder");
                 XElement themeBackground;
                 if (themeBackgrounds != null && themeBackgrounds.TryGetValue(r.GetString(0), out themeBackground))
                 {

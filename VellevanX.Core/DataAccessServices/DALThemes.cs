@@ -65,7 +65,7 @@ namespace VellevanX.Core.DataAccessServices
         {
             try
             {
-                ShopSql.Exec("INSERT INTO themethemecategories (themepk, categorypk, sortorder) " +
+                Sql.Exec("INSERT INTO themethemecategories (themepk, categorypk, sortorder) " +
                     "SELECT @p0, @p1, COALESCE(max(sortorder), 0) + 1 FROM themethemecategories WHERE categorypk = @p1", "@p0", themeId, "@p1", categoryPk);
             }
             catch (SqlException ex) when (ex.Number == 2627)
@@ -76,7 +76,7 @@ namespace VellevanX.Core.DataAccessServices
 
         public void UpdateThemeThemeCategory(string themeId, long catId, short sortOrder)
         {
-            if (ShopSql.Exec("UPDATE themethemecategories SET sortorder = @p0 WHERE themepk = @p1 AND categorypk = @p2", "@p0", sortOrder, "@p1", themeId, "@p2", catId) == 0)
+            if (Sql.Exec("UPDATE themethemecategories SET sortorder = @p0 WHERE themepk = @p1 AND categorypk = @p2", "@p0", sortOrder, "@p1", themeId, "@p2", catId) == 0)
             {
                 throw new ArgumentException("Theme " + themeId + " is not in category " + catId + ".");
             }
@@ -84,7 +84,7 @@ namespace VellevanX.Core.DataAccessServices
 
         public void UpdateThemeStatus(string id, string status)
         {
-            if (ShopSql.Exec("UPDATE themes SET status = @p0, updated = LOCALTIMESTAMP WHERE themepk = @p1", "@p0", status, "@p1", id.Replace("-", "")) == 0)
+            if (Sql.Exec("UPDATE themes SET status = @p0, updated = LOCALTIMESTAMP WHERE themepk = @p1", "@p0", status, "@p1", id.Replace("-", "")) == 0)
             {
                 throw new ArgumentException("No theme with id " + id + ".");
             }
@@ -93,7 +93,7 @@ namespace VellevanX.Core.DataAccessServices
         private static KeyValuePair<string, string> Save(string id, string xml, int productTypeId, int productSubTypeId, string designerName,
             string editorName, string tags, string lowresThumbnail, string highresThumbnail)
         {
-            id = (string)ShopSql.Scalar("SELECT vellevanx.savetheme(@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)",
+            id = (string)Sql.Scalar("SELECT vellevanx.savetheme(@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)",
                 "@p0", id, "@p1", xml, "@p2", productTypeId, "@p3", productSubTypeId, "@p4", designerName, "@p5", editorName, "@p6", tags,
                 "@p7", lowresThumbnail, "@p8", highresThumbnail);
             return new KeyValuePair<string, string>(id, "Static/Themes/" + id + "/");
@@ -103,8 +103,8 @@ namespace VellevanX.Core.DataAccessServices
         private static XElement Themes(string where, params object[] values)
         {
             XElement themes = new XElement("Themes");
-            ShopSql.Each(Columns + where + " ORDER BY t.name, t.themepk",
-                r => themes.Add(ShopSql.Attributes(r.IsDBNull(11) ? new XElement("Theme") : XElement.Parse(r.GetString(11)), r, Names)), values);
+            Sql.Each(Columns + where + " ORDER BY t.name, t.themepk",
+                r => themes.Add(Sql.Attributes(r.IsDBNull(11) ? new XElement("Theme") : XElement.Parse(r.GetString(11)), r, Names)), values);
             return themes;
         }
     }

@@ -54,7 +54,7 @@ namespace VellevanX.Core.DataAccessServices
             Guid installationID, byte bucketID, ref ReturnCodes rc, out long userImagePK, bool isYBUpload, string uploaderEmail,
             long? thirdPartyUploadProjectPK, long? userImagePKToUpdate, string imageExif = null)
         {
-            userImagePK = ShopSql.Run("VellevanX.RegisterNewImage", new object[] { "@ownerID", ownerID.Replace("-", ""), "@clientID", Guid.Parse(clientID).ToString("N"),
+            userImagePK = Sql.Run("VellevanX.RegisterNewImage", new object[] { "@ownerID", ownerID.Replace("-", ""), "@clientID", Guid.Parse(clientID).ToString("N"),
                 "@filename", filename, "@fileHash", fileHash, "@quality", quality, "@fileSize", fileSize, "@imageType", imageType, "@installationID", installationID,
                 "@bucketID", (short)bucketID, "@isYBUpload", isYBUpload, "@uploaderEmail", uploaderEmail, "@thirdPartyUploadProjectPK", thirdPartyUploadProjectPK,
                 "@userImagePKToUpdate", userImagePKToUpdate, "@imageExif", imageExif }, command =>
@@ -70,14 +70,14 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>Whether a stored file of the image with that client id (N form) has that hash.</summary>
         public static bool HasImageFile(string clientID, string fileHash)
         {
-            return ShopSql.Scalar("SELECT 1 FROM userimages u JOIN images i ON i.pk = u.imagepk WHERE i.clientid = @clientID AND u.filehash = @fileHash LIMIT 1",
+            return Sql.Scalar("SELECT 1 FROM userimages u JOIN images i ON i.pk = u.imagepk WHERE i.clientid = @clientID AND u.filehash = @fileHash LIMIT 1",
                 "@clientID", clientID, "@fileHash", fileHash) != null;
         }
 
         /// <summary>Refreshes the owner's cached row of an image from its stored files; ImageNotFound when it has none.</summary>
         public void UpdateUserImageCache(Guid ownerID, string clientID, ref ReturnCodes rc)
         {
-            rc = ShopSql.Exec("VellevanX.UpdateUserImageCache", "@ownerID", ownerID.ToString("N"), "@clientID", Guid.Parse(clientID).ToString("N")) > 0
+            rc = Sql.Exec("VellevanX.UpdateUserImageCache", "@ownerID", ownerID.ToString("N"), "@clientID", Guid.Parse(clientID).ToString("N")) > 0
                 ? ReturnCodes.OK : ReturnCodes.ImageNotFound;
         }
 
@@ -88,7 +88,7 @@ namespace VellevanX.Core.DataAccessServices
         public UserImage GetImage(AccountToken accountToken, Guid clientID, out ReturnCodes rc)
         {
             UserImage image = null;
-            ShopSql.Each("SELECT * FROM accountuserimages WHERE accountid = @accountID AND clientid = @clientID ORDER BY imagetype LIMIT 1",
+            Sql.Each("SELECT * FROM accountuserimages WHERE accountid = @accountID AND clientid = @clientID ORDER BY imagetype LIMIT 1",
                 reader => image = UserImage.FromRecord(reader), "@accountID", accountToken.token.accountID.Replace("-", ""), "@clientID", clientID.ToString("N"));
             rc = image != null ? ReturnCodes.OK : ReturnCodes.ImageNotFound;
             return image ?? new UserImage { ClientID = clientID.ToString("N") };

@@ -19,7 +19,7 @@ namespace VellevanX.Core.DataAccessServices
             {
                 return false;
             }
-            Dictionary<string, object> row = ShopSql.Row("SELECT userid, clientid FROM userprojects WHERE userprojectpk = @projectID AND userid = CAST(@accountID AS uuid)",
+            Dictionary<string, object> row = Sql.Row("SELECT userid, clientid FROM userprojects WHERE userprojectpk = @projectID AND userid = CAST(@accountID AS uuid)",
                 "@projectID", projectID, "@accountID", account.ToString());
             if (row == null)
             {
@@ -46,7 +46,7 @@ namespace VellevanX.Core.DataAccessServices
         {
             List<TotalImage> images = new List<TotalImage>();
             bool any = false;
-            ShopSql.Each("SELECT * FROM vellevanx.getuserprojectimages(CAST(@p AS uuid), CAST(@u AS uuid))", reader =>
+            Sql.Each("SELECT * FROM vellevanx.getuserprojectimages(CAST(@p AS uuid), CAST(@u AS uuid))", reader =>
             {
                 any = true;
                 if (reader.IsDBNull(0))
@@ -72,14 +72,14 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>Records the thumbnail (bucket/key) of a project, one for the editor and one for SC uploads.</summary>
         public void UpdateUserProjectThumbnail(long projectID, string path, bool isSC)
         {
-            ShopSql.Scalar("SELECT vellevanx.updateuserprojectthumbnail(@a, @b, @c)", "@a", projectID, "@b", isSC, "@c", path);
+            Sql.Scalar("SELECT vellevanx.updateuserprojectthumbnail(@a, @b, @c)", "@a", projectID, "@b", isSC, "@c", path);
         }
 
         /// <summary>Exports the submitted ads of an account's project; NO_EDIT_ON_PROJECT when the account doesn't own it.</summary>
         public void ExportProjectAds(long projectID, string accountID, out ReturnCodes returnCode)
         {
             Guid account;
-            returnCode = Guid.TryParse(accountID, out account) && (int)ShopSql.Scalar("SELECT vellevanx.exportprojectads(@a, CAST(@b AS uuid))", "@a", projectID, "@b", account.ToString()) >= 0
+            returnCode = Guid.TryParse(accountID, out account) && (int)Sql.Scalar("SELECT vellevanx.exportprojectads(@a, CAST(@b AS uuid))", "@a", projectID, "@b", account.ToString()) >= 0
                 ? ReturnCodes.OK : ReturnCodes.NO_EDIT_ON_PROJECT;
         }
     }

@@ -21,7 +21,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>Shares the latest version of the account's project with what the share shows (a UserProjectCollateral).</summary>
         public void ShareUserProject(string accountID, string clientID, string xml, out ReturnCodes returnCode, out long userProjectSharedPK)
         {
-            object pk = ShopSql.Scalar("VellevanX.ShareUserProject", "@userID", accountID, "@clientID", clientID, "@shareXML", xml);
+            object pk = Sql.Scalar("VellevanX.ShareUserProject", "@userID", accountID, "@clientID", clientID, "@shareXML", xml);
             userProjectSharedPK = pk as long? ?? 0;
             returnCode = pk is long ? ReturnCodes.Success : ReturnCodes.ProjectNotFound;
         }
@@ -29,7 +29,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>Queues a proof render of a project the account may work on (projectID, or its own clientID when none).</summary>
         public void RequestUserProjectProof(long projectID, string accountID, string clientID, string xml, string pagesToRender, ProofType proofType, out ReturnCodes returnCode)
         {
-            object job = ShopSql.Scalar("VellevanX.RequestUserProjectProof", "@projectPK", projectID, "@accountID", accountID, "@clientID", clientID,
+            object job = Sql.Scalar("VellevanX.RequestUserProjectProof", "@projectPK", projectID, "@accountID", accountID, "@clientID", clientID,
                 "@proofXML", xml, "@pagesToRender", pagesToRender, "@proofType", (int)proofType);
             returnCode = job is long ? ReturnCodes.Success : ReturnCodes.ProjectNotFound;
         }
@@ -37,7 +37,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The account's shares made between two times: &lt;Shares&gt;&lt;Share .../&gt;...</summary>
         public string ShareUserProjectHistory(string accountID, DateTime from, DateTime to, out ReturnCodes returnCode)
         {
-            DataTable rows = ShopSql.Table("VellevanX.GetUserProjectShareHistory", "@userID", accountID,
+            DataTable rows = Sql.Table("VellevanX.GetUserProjectShareHistory", "@userID", accountID,
                 "@fromDate", from == DateTime.MinValue ? null : (object)from, "@toDate", to == DateTime.MaxValue ? null : (object)to);
             returnCode = ReturnCodes.Success;
             return Fragment("Shares", rows, row => new XElement("Share", new XAttribute("sharePK", row["userprojectsharedpk"]),
@@ -48,7 +48,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The account's shared projects with their latest share: &lt;SharedProjects&gt;&lt;Project .../&gt;...</summary>
         public string UserProjectShareList(string accountID, ref ReturnCodes returnCode)
         {
-            DataTable rows = ShopSql.Table("VellevanX.GetUserProjectShareList", "@userID", accountID);
+            DataTable rows = Sql.Table("VellevanX.GetUserProjectShareList", "@userID", accountID);
             returnCode = ReturnCodes.Success;
             return Fragment("SharedProjects", rows, row => new XElement("Project", new XAttribute("projectID", row["userprojectpk"]),
                 new XAttribute("clientID", ((Guid)row["clientid"]).ToString("N")), new XAttribute("name", row["name"]),
@@ -126,7 +126,7 @@ namespace VellevanX.Core.DataAccessServices
                 returnCode = ReturnCodes.BadCollaborationRequestXML;
                 return;
             }
-            DataTable invitations = ShopSql.Table("VellevanX.UserCollaborationRequest", "@accountID", accountID, "@projectPK", projectID, "@installationID", installationID,
+            DataTable invitations = Sql.Table("VellevanX.UserCollaborationRequest", "@accountID", accountID, "@projectPK", projectID, "@installationID", installationID,
                 "@emails", string.Join(",", invitees.Select(i => ((string)i.Attribute("email")).Trim())),
                 "@roles", string.Join(",", invitees.Select(i => (string)i.Attribute("role") ?? "member")));
             if (invitations.Rows.Count == 0)
@@ -149,7 +149,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The account invited (by its email) joins the team; projectID: the project it joined.</summary>
         public void UserProjectAcceptCollaborationRequest(string accountID, string invitationID, string installationID, ref long projectID, ref ReturnCodes returnCode)
         {
-            DataRow accepted = ShopSql.Table("VellevanX.AcceptCollaborationRequest", "@accountID", accountID, "@invitationID", invitationID).Rows[0];
+            DataRow accepted = Sql.Table("VellevanX.AcceptCollaborationRequest", "@accountID", accountID, "@invitationID", invitationID).Rows[0];
             returnCode = (ReturnCodes)(int)accepted["result"];
             if (returnCode == ReturnCodes.SUCCESS)
             {
@@ -160,7 +160,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The whole reply: the team (&lt;Owner/&gt;, &lt;Member/&gt;s, open &lt;Invitation/&gt;s), or NO_EDIT_ON_PROJECT.</summary>
         public string UserProjectCollaborationTeam(string accountID, long projectID, string installationID)
         {
-            DataTable rows = ShopSql.Table("VellevanX.GetCollaborationTeam", "@accountID", accountID, "@projectPK", projectID);
+            DataTable rows = Sql.Table("VellevanX.GetCollaborationTeam", "@accountID", accountID, "@projectPK", projectID);
             if (rows.Rows.Count == 0)
             {
                 return ReturnCodesHelper.BuildResultXML(ReturnCodes.NO_EDIT_ON_PROJECT);
@@ -209,7 +209,7 @@ namespace VellevanX.Core.DataAccessServices
             {
                 return ReturnCodesHelper.BuildResultXML(ReturnCodes.NO_EDIT_ON_PROJECT);
             }
-            DataTable rows = ShopSql.Table("VellevanX.GetSectionCheckouts", "@accountID", accountID, "@projectPK", projectID);
+            DataTable rows = Sql.Table("VellevanX.GetSectionCheckouts", "@accountID", accountID, "@projectPK", projectID);
             return ReturnCodesHelper.BuildResultXML(ReturnCodes.SUCCESS, Fragment("Sections", rows, row => new XElement("Section",
                 new XAttribute("id", ((Guid)row["sectionid"]).ToString("N")), new XAttribute("accountID", row["accountid"]),
                 new XAttribute("checkedOutBy", row["email"]), new XAttribute("since", ((DateTime)row["since"]).ToString("s")),
@@ -218,7 +218,7 @@ namespace VellevanX.Core.DataAccessServices
 
         private DataRow Section(string accountID, long projectID, string installationID, string sectionID, bool overrideOwner, bool checkout)
         {
-            return ShopSql.Table("VellevanX.UserSectionCheckout", "@accountID", accountID, "@projectPK", projectID, "@installationID", installationID,
+            return Sql.Table("VellevanX.UserSectionCheckout", "@accountID", accountID, "@projectPK", projectID, "@installationID", installationID,
                 "@sectionID", sectionID, "@overrideOwner", overrideOwner, "@checkout", checkout).Rows[0];
         }
 
@@ -228,7 +228,7 @@ namespace VellevanX.Core.DataAccessServices
             {
                 return ReturnCodes.BadCollaborationRequestXML;
             }
-            return (ReturnCodes)(int)ShopSql.Scalar("VellevanX.EditCollaborationTeam", "@accountID", accountID, "@projectPK", projectID,
+            return (ReturnCodes)(int)Sql.Scalar("VellevanX.EditCollaborationTeam", "@accountID", accountID, "@projectPK", projectID,
                 "@accountIDs", string.Join(",", members.Select(m => Guid.Parse((string)m.Attribute("accountID")).ToString())),
                 "@roles", string.Join(",", members.Select(m => (string)m.Attribute("role") ?? "member")), "@remove", remove);
         }
@@ -248,7 +248,7 @@ namespace VellevanX.Core.DataAccessServices
 
         private static DataRow Share(long? sharePK, string clientID)
         {
-            DataTable rows = ShopSql.Table("VellevanX.GetUserProjectShare", "@userProjectSharedPK", sharePK, "@clientID", clientID);
+            DataTable rows = Sql.Table("VellevanX.GetUserProjectShare", "@userProjectSharedPK", sharePK, "@clientID", clientID);
             return rows.Rows.Count == 0 ? null : rows.Rows[0];
         }
 

@@ -15,7 +15,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The latest version of an account's project (client id); OK, or ProjectNotFound and null.</summary>
         public Project GetUserProjectXML(AccountToken accountToken, string projectID, ref ReturnCodes returnCode)
         {
-            var row = ShopSql.Row("SELECT v.projectxml::text AS projectxml FROM userprojects p JOIN userprojectversions v ON v.userprojectpk = p.userprojectpk " +
+            var row = Sql.Row("SELECT v.projectxml::text AS projectxml FROM userprojects p JOIN userprojectversions v ON v.userprojectpk = p.userprojectpk " +
                 "WHERE p.userid = @u AND p.clientid = @c ORDER BY v.versionnumber DESC LIMIT 1", "@u", new Guid(accountToken.token.accountID), "@c", new Guid(projectID));
             return Read(row == null ? null : row.Str("projectxml"), ref returnCode);
         }
@@ -23,7 +23,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The project (client id) of a share; OK, or ProjectNotFound and null.</summary>
         public Project GetUserProjectSharedXML(long userProjectSharedPK, string projectID, ref ReturnCodes returnCode)
         {
-            var row = ShopSql.Row("SELECT projectxml::text AS projectxml FROM userprojectshared WHERE userprojectsharedpk = @pk AND clientid = @c",
+            var row = Sql.Row("SELECT projectxml::text AS projectxml FROM userprojectshared WHERE userprojectsharedpk = @pk AND clientid = @c",
                 "@pk", userProjectSharedPK, "@c", new Guid(projectID));
             return Read(row == null ? null : row.Str("projectxml"), ref returnCode);
         }
@@ -40,7 +40,7 @@ namespace VellevanX.Core.DataAccessServices
         /// </summary>
         public string GetUserProjectStorePricing(string accountID, long projectID)
         {
-            var project = ShopSql.Row("SELECT p.producttype, p.productsubtypepk, (SELECT COUNT(*) FROM userprojectversions v, " +
+            var project = Sql.Row("SELECT p.producttype, p.productsubtypepk, (SELECT COUNT(*) FROM userprojectversions v, " +
                 "unnest(xpath('/Project/pages/page', v.projectxml)) WHERE v.userprojectpk = p.userprojectpk AND v.versionnumber = " +
                 "(SELECT MAX(versionnumber) FROM userprojectversions w WHERE w.userprojectpk = p.userprojectpk)) AS pages " +
                 "FROM userprojects p WHERE p.userprojectpk = @pk AND p.userid = @u", "@pk", projectID, "@u", new Guid(accountID));

@@ -38,7 +38,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The account that owns a project, when the account given may work on it; null otherwise.</summary>
         public string GetUserProjectOwner(long projectID, string accountID)
         {
-            return ShopSql.Scalar("VellevanX.GetUserProjectOwner", "@projectPK", projectID, "@accountID", accountID) as string;
+            return Sql.Scalar("VellevanX.GetUserProjectOwner", "@projectPK", projectID, "@accountID", accountID) as string;
         }
 
         /// <summary>Removes a project's published copy from the web cache; false when it can't be removed.</summary>
@@ -71,7 +71,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The latest version of the owner's project and its number; ProjectNotFound when there is none.</summary>
         public Project GetUserProjectXML(string owner, string clientID, ref int projectVersion, ref ReturnCodes returnCode)
         {
-            DataTable rows = ShopSql.Table("VellevanX.GetUserProjectXML", "@userID", owner, "@clientID", clientID);
+            DataTable rows = Sql.Table("VellevanX.GetUserProjectXML", "@userID", owner, "@clientID", clientID);
             if (rows.Rows.Count == 0)
             {
                 returnCode = ReturnCodes.ProjectNotFound;
@@ -90,10 +90,10 @@ namespace VellevanX.Core.DataAccessServices
         public bool CheckUserProject(string owner, Project project, int projectVersion, bool useNewMethod, ref string missingAssetClientIds, ref ReturnCodes returnCode)
         {
             IEnumerable<string> missing = useNewMethod
-                ? ShopSql.Table("VellevanX.GetMissingProjectAssets", "@userID", owner, "@clientID", project.id, "@versionNumber", projectVersion)
+                ? Sql.Table("VellevanX.GetMissingProjectAssets", "@userID", owner, "@clientID", project.id, "@versionNumber", projectVersion)
                     .Rows.Cast<DataRow>().Select(row => (string)row[0])
                 : (project.images == null ? new ProjectImagesImage[0] : project.images.image)
-                    .Where(image => !image.isServerResource && !(bool)ShopSql.Scalar("VellevanX.IsUserImageRegistered", "@clientID", image.id))
+                    .Where(image => !image.isServerResource && !(bool)Sql.Scalar("VellevanX.IsUserImageRegistered", "@clientID", image.id))
                     .Select(image => image.id);
             missingAssetClientIds = new XElement("MissingAssets", missing.Select(id => new XElement("ClientID", id))).ToString(SaveOptions.DisableFormatting);
             returnCode = ReturnCodes.Success;
@@ -103,7 +103,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>The account's projects: userprojectpk, clientid, name, versions, modified.</summary>
         public DataTable GetUserProjects(AccountToken accountToken, out ReturnCodes returnCode)
         {
-            DataTable projects = ShopSql.Table("VellevanX.GetUserProjects", "@userID", accountToken.token.accountID);
+            DataTable projects = Sql.Table("VellevanX.GetUserProjects", "@userID", accountToken.token.accountID);
             returnCode = ReturnCodes.Success;
             return projects;
         }
@@ -111,7 +111,7 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>A user's project by its client id; null when there is none.</summary>
         public UserProject GetUserProject(Guid projectID, Guid userID)
         {
-            DataTable rows = ShopSql.Table("VellevanX.GetUserProject", "@clientID", projectID.ToString(), "@userID", userID.ToString());
+            DataTable rows = Sql.Table("VellevanX.GetUserProject", "@clientID", projectID.ToString(), "@userID", userID.ToString());
             if (rows.Rows.Count == 0)
             {
                 return null;
@@ -132,7 +132,7 @@ namespace VellevanX.Core.DataAccessServices
         public void PublishUserProject(string accountID, string clientID, string installationID, string versionID, out ReturnCodes returnCode,
             bool queueRender, bool replacePublished, bool finalize)
         {
-            returnCode = (ReturnCodes)(int)ShopSql.Scalar("VellevanX.PublishUserProject", "@userID", accountID, "@clientID", clientID,
+            returnCode = (ReturnCodes)(int)Sql.Scalar("VellevanX.PublishUserProject", "@userID", accountID, "@clientID", clientID,
                 "@installationID", NullIfEmpty(installationID), "@versionID", versionID, "@queueRender", queueRender,
                 "@replacePublished", replacePublished, "@finalize", finalize);
             if (returnCode == ReturnCodes.Success)
@@ -143,13 +143,13 @@ namespace VellevanX.Core.DataAccessServices
 
         public void UnPublishUserProject(string accountID, string clientID, string installationID, out ReturnCodes returnCode)
         {
-            returnCode = (ReturnCodes)(int)ShopSql.Scalar("VellevanX.UnPublishUserProject", "@userID", accountID, "@clientID", clientID);
+            returnCode = (ReturnCodes)(int)Sql.Scalar("VellevanX.UnPublishUserProject", "@userID", accountID, "@clientID", clientID);
         }
 
         /// <summary>The account's published projects of one project XML version: &lt;PublishedProjects&gt;&lt;Project .../&gt;...</summary>
         public string UserProjectPublishList(string accountID, int projectVersion, out ReturnCodes returnCode)
         {
-            DataTable rows = ShopSql.Table("VellevanX.GetPublishedProjects", "@userID", accountID, "@projectXMLVersion", projectVersion);
+            DataTable rows = Sql.Table("VellevanX.GetPublishedProjects", "@userID", accountID, "@projectXMLVersion", projectVersion);
             returnCode = ReturnCodes.Success;
             return new XElement("PublishedProjects", rows.Rows.Cast<DataRow>().Select(row => new XElement("Project",
                 new XAttribute("projectID", row["userprojectpk"]), new XAttribute("clientID", ((Guid)row["clientid"]).ToString("N")),
@@ -168,7 +168,7 @@ namespace VellevanX.Core.DataAccessServices
             Published published = cacheFile != null && File.Exists(cacheFile) ? XMLValidator.FromXML<Published>(File.ReadAllText(cacheFile)) : null;
             if (published == null)
             {
-                DataTable rows = ShopSql.Table("VellevanX.GetPublishedProjects", "@userID", accountID, "@clientID", clientID, "@versionID", versionID);
+                DataTable rows = Sql.Table("VellevanX.GetPublishedProjects", "@userID", accountID, "@clientID", clientID, "@versionID", versionID);
                 if (rows.Rows.Count == 0)
                 {
                     return null;
@@ -214,7 +214,7 @@ namespace VellevanX.Core.DataAccessServices
 
         public void WhiteLabelFinalization(long projectPK, string accountID, out ReturnCodes returnCode)
         {
-            returnCode = (ReturnCodes)(int)ShopSql.Scalar("VellevanX.WhiteLabelFinalization", "@projectPK", projectPK, "@userID", accountID);
+            returnCode = (ReturnCodes)(int)Sql.Scalar("VellevanX.WhiteLabelFinalization", "@projectPK", projectPK, "@userID", accountID);
         }
 
         /// <summary>
@@ -223,7 +223,7 @@ namespace VellevanX.Core.DataAccessServices
         /// </summary>
         public void ExportPSPA(long projectPK, string accountID, string recipients, out ReturnCodes returnCode)
         {
-            DataTable rows = ShopSql.Table("VellevanX.ExportPSPA", "@projectPK", projectPK, "@userID", accountID, "@recipients", recipients);
+            DataTable rows = Sql.Table("VellevanX.ExportPSPA", "@projectPK", projectPK, "@userID", accountID, "@recipients", recipients);
             if (rows.Rows.Count == 0)
             {
                 returnCode = ReturnCodes.ProjectNotFound;
@@ -248,7 +248,7 @@ namespace VellevanX.Core.DataAccessServices
 
         private static DataRow Commit(Project project, bool accessAnyWhere, bool advisorRole, string owner, string installationID, bool recovered)
         {
-            return ShopSql.Table("VellevanX.CommitUserProject", "@userID", owner, "@clientID", project.id, "@installationID", NullIfEmpty(installationID),
+            return Sql.Table("VellevanX.CommitUserProject", "@userID", owner, "@clientID", project.id, "@installationID", NullIfEmpty(installationID),
                 "@name", project.name, "@productType", project.type, "@style", project.style, "@projectXMLVersion", project.version,
                 "@accessAnyWhere", accessAnyWhere, "@advisorRole", advisorRole, "@projectXML", ToXML(project), "@recovered", recovered).Rows[0];
         }

@@ -15,7 +15,7 @@ namespace VellevanX.Core.DataAccessServices
         public static string RegisterNewImage(VellevanImageType type, string imageName, string serverUrl, bool sizedCopies)
         {
             string folder = serverUrl.Substring(0, serverUrl.LastIndexOf('/') + 1), file = Path.GetFileName(serverUrl);
-            return (string)ShopSql.Scalar("INSERT INTO vellevanimages (imagetype, name, highresfile, lowresfile, thumbnailfile) " +
+            return (string)Sql.Scalar("INSERT INTO vellevanimages (imagetype, name, highresfile, lowresfile, thumbnailfile) " +
                 "VALUES (@p0, @p1, @p2, @p3, @p4) RETURNING imageguid", "@p0", type.ToString(), "@p1", imageName, "@p2", serverUrl,
                 "@p3", sizedCopies ? folder + "xl_" + file : serverUrl, "@p4", sizedCopies ? folder + "t_" + file : serverUrl);
         }
@@ -24,7 +24,7 @@ namespace VellevanX.Core.DataAccessServices
         public static XmlDocument GetImageInfo(string guid)
         {
             XElement navElement = new XElement("navElement");
-            ShopSql.Each("SELECT imageguid, imagetype, name, highresfile, lowresfile, thumbnailfile FROM vellevanimages WHERE imageguid = @p0",
+            Sql.Each("SELECT imageguid, imagetype, name, highresfile, lowresfile, thumbnailfile FROM vellevanimages WHERE imageguid = @p0",
                 r => navElement.Add(new XElement("background", new XAttribute("id", r.GetString(0)), new XAttribute("type", r.GetString(1)),
                     new XElement("name", r[2] as string), new XElement("highres", r.GetString(3)), new XElement("lowres", r.GetString(4)),
                     new XElement("thumbnail", r.GetString(5)))), "@p0", guid ?? "");

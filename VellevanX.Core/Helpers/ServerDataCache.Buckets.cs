@@ -37,7 +37,7 @@ namespace Core.Helpers
                 if (buckets == null)
                 {
                     Dictionary<byte, S3Bucket> read = new Dictionary<byte, S3Bucket>();
-                    ShopSql.Each("SELECT bucketid, name, prefix, accesskeyid, accesssecretkey, organization, flags, imagetype FROM s3buckets", reader =>
+                    Sql.Each("SELECT bucketid, name, prefix, accesskeyid, accesssecretkey, organization, flags, imagetype FROM s3buckets", reader =>
                     {
                         byte id = (byte)reader.GetInt16(0);
                         read[id] = new S3Bucket

@@ -13,7 +13,7 @@ namespace Core.Helpers
         {
             get
             {
-                return Cached("corners", () => ShopSql.List("Corners", "Corner", "id,name,highres,lowres,thumbnail",
+                return Cached("corners", () => Sql.List("Corners", "Corner", "id,name,highres,lowres,thumbnail",
                     "SELECT cornerpk, name, highresfile, lowresfile, thumbnailfile FROM corners ORDER BY sortorder, cornerpk"));
             }
         }
@@ -23,7 +23,7 @@ namespace Core.Helpers
         {
             get
             {
-                return Cached("allBackers", () => ShopSql.List("Backers", "Backer", "id,name,clientTypeID,status",
+                return Cached("allBackers", () => Sql.List("Backers", "Backer", "id,name,clientTypeID,status",
                     "SELECT themepk, name, clienttypeid, status FROM themes WHERE isbacker ORDER BY name, themepk"));
             }
         }

@@ -11,7 +11,7 @@ namespace VellevanX.Core.Objects
         /// <summary>Loads an account by its id.</summary>
         public bool GetAccountByID(string accountID)
         {
-            var row = ShopSql.Row("SELECT * FROM accounts WHERE accountid = @a", "@a", new Guid(accountID));
+            var row = Sql.Row("SELECT * FROM accounts WHERE accountid = @a", "@a", new Guid(accountID));
             if (row == null)
             {
                 return false;

@@ -51,12 +51,12 @@ namespace VellevanX.Core.Objects
                 "@s", Shipping, "@db", IsDefaultBilling, "@ds", IsDefaultShipping, "@po", IsPOBox, "@id", ID, "@mode", editingMode };
             if (create)
             {
-                ID = Convert.ToInt64(ShopSql.Scalar(
+                ID = Convert.ToInt64(Sql.Scalar(
                     "INSERT INTO accountaddresses (accountid, title, firstname, lastname, address, address2, city, state, zipcode, " +
                     "countryisocode, phone, billing, shipping, isdefaultbilling, isdefaultshipping, ispobox) VALUES (@a, @title, @fn, @ln, " +
                     "@ad, @ad2, @city, @state, @zip, @country, @phone, @b, @s, @db, @ds, @po) RETURNING addresspk", values));
             }
-            else if (ShopSql.Exec(
+            else if (Sql.Exec(
                 "UPDATE accountaddresses SET title = @title, firstname = @fn, lastname = @ln, address = @ad, address2 = @ad2, city = @city, " +
                 "state = @state, zipcode = @zip, countryisocode = @country, phone = @phone, ispobox = @po, " +
                 "shipping = CASE WHEN @mode = 0 THEN @s ELSE shipping OR @s END, isdefaultshipping = CASE WHEN @mode = 0 THEN @ds ELSE isdefaultshipping OR @ds END, " +
@@ -65,7 +65,7 @@ namespace VellevanX.Core.Objects
             {
                 return false;
             }
-            ShopSql.Exec("UPDATE accountaddresses SET isdefaultbilling = isdefaultbilling AND NOT @db, " +
+            Sql.Exec("UPDATE accountaddresses SET isdefaultbilling = isdefaultbilling AND NOT @db, " +
                 "isdefaultshipping = isdefaultshipping AND NOT @ds WHERE accountid = @a AND addresspk <> @id",
                 "@db", IsDefaultBilling, "@ds", IsDefaultShipping, "@a", account, "@id", ID);
             return true;
@@ -74,7 +74,7 @@ namespace VellevanX.Core.Objects
         /// <summary>Loads the account's active address of that id kept for that role.</summary>
         public bool GetAddressByID(string accountID, int id, AddressType type)
         {
-            var row = ShopSql.Row("SELECT * FROM accountaddresses WHERE addresspk = @id AND accountid = @a AND active AND " +
+            var row = Sql.Row("SELECT * FROM accountaddresses WHERE addresspk = @id AND accountid = @a AND active AND " +
                 (type == AddressType.BILLING ? "billing" : "shipping"), "@id", (long)id, "@a", new Guid(accountID));
             if (row == null)
             {
@@ -87,7 +87,7 @@ namespace VellevanX.Core.Objects
         /// <summary>Takes a role (mode 0 shipping, 1 billing) from the account's address; with no role left it goes.</summary>
         public bool RemoveAccountAddressByID(string accountID, long id, int mode)
         {
-            return ShopSql.Exec("UPDATE accountaddresses SET shipping = shipping AND @mode <> 0, isdefaultshipping = isdefaultshipping AND @mode <> 0, " +
+            return Sql.Exec("UPDATE accountaddresses SET shipping = shipping AND @mode <> 0, isdefaultshipping = isdefaultshipping AND @mode <> 0, " +
                 "billing = billing AND @mode = 0, isdefaultbilling = isdefaultbilling AND @mode = 0, " +
                 "active = (shipping AND @mode <> 0) OR (billing AND @mode = 0) WHERE addresspk = @id AND accountid = @a AND active",
                 "@mode", mode, "@id", id, "@a", new Guid(accountID)) > 0;
@@ -97,7 +97,7 @@ namespace VellevanX.Core.Objects
         public string GetAllShippingAddressesXML(string accountID)
         {
             XElement addresses = new XElement("Addresses");
-            foreach (var row in ShopSql.Rows("SELECT * FROM accountaddresses WHERE accountid = @a AND active AND shipping ORDER BY addresspk",
+            foreach (var row in Sql.Rows("SELECT * FROM accountaddresses WHERE accountid = @a AND active AND shipping ORDER BY addresspk",
                 "@a", new Guid(accountID)))
             {
                 AccountAddress a = new AccountAddress();

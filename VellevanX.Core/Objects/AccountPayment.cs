@@ -24,30 +24,30 @@ namespace VellevanX.Core.Objects
                 "@d", IsDefault, "@id", ID };
             if (create)
             {
-                ID = Convert.ToInt32(ShopSql.Scalar("INSERT INTO accountpayments (accountid, creditcardnumber, creditcardlabel, " +
+                ID = Convert.ToInt32(Sql.Scalar("INSERT INTO accountpayments (accountid, creditcardnumber, creditcardlabel, " +
                     "expiresmonth, expiresyear, isdefault) VALUES (@a, @n, @l, @m, @y, @d) RETURNING paymentpk", values));
             }
-            else if (ShopSql.Exec("UPDATE accountpayments SET creditcardnumber = COALESCE(@n, creditcardnumber), " +
+            else if (Sql.Exec("UPDATE accountpayments SET creditcardnumber = COALESCE(@n, creditcardnumber), " +
                 "creditcardlabel = COALESCE(@l, creditcardlabel), expiresmonth = @m, expiresyear = @y, isdefault = @d " +
                 "WHERE paymentpk = @id AND accountid = @a AND active", values) == 0)
             {
                 return false;
             }
-            ShopSql.Exec("UPDATE accountpayments SET isdefault = false WHERE accountid = @a AND paymentpk <> @id AND @d",
+            Sql.Exec("UPDATE accountpayments SET isdefault = false WHERE accountid = @a AND paymentpk <> @id AND @d",
                 "@a", AccountID, "@id", ID, "@d", IsDefault);
             return true;
         }
 
         public bool RemoveAccountPayment(string accountID, int id)
         {
-            return ShopSql.Exec("UPDATE accountpayments SET active = false WHERE paymentpk = @id AND accountid = @a AND active",
+            return Sql.Exec("UPDATE accountpayments SET active = false WHERE paymentpk = @id AND accountid = @a AND active",
                 "@id", id, "@a", new Guid(accountID)) > 0;
         }
 
         /// <summary>Loads the account's active card of that id.</summary>
         public bool GetAccountPayment(string accountID, int id)
         {
-            var row = ShopSql.Row("SELECT * FROM accountpayments WHERE paymentpk = @id AND accountid = @a AND active", "@id", id, "@a", new Guid(accountID));
+            var row = Sql.Row("SELECT * FROM accountpayments WHERE paymentpk = @id AND accountid = @a AND active", "@id", id, "@a", new Guid(accountID));
             if (row == null)
             {
                 return false;

@@ -14,7 +14,7 @@ namespace VellevanX.Core.Objects
         /// </summary>
         public void SendParentAdDeniedEmail(long projectID, string reason, ref ReturnCodes rc)
         {
-            Dictionary<string, object> ad = ShopSql.Row("UPDATE projectads SET status = 'D', denyreason = @reason WHERE projectpk = @projectID AND status = 'S' " +
+            Dictionary<string, object> ad = Sql.Row("UPDATE projectads SET status = 'D', denyreason = @reason WHERE projectpk = @projectID AND status = 'S' " +
                                                         "RETURNING parentemail, parentname", "@reason", reason, "@projectID", projectID);
             if (ad == null)
             {

@@ -22,7 +22,7 @@ namespace VellevanX.Core.Objects
         /// <summary>Queues the mail and sends it (connection and transaction are not used); addresses are split on ';' or ','.</summary>
         public void QueueEmail(SqlConnection connection, SqlTransaction transaction)
         {
-            int pk = Convert.ToInt32(ShopSql.Scalar("INSERT INTO emailqueue (accountid, emailtype, fromaddress, toaddresses, bccaddresses, " +
+            int pk = Convert.ToInt32(Sql.Scalar("INSERT INTO emailqueue (accountid, emailtype, fromaddress, toaddresses, bccaddresses, " +
                 "subject, bodytext, htmlbody, created) VALUES (@a, @t, @f, @to, @bcc, @s, @b, @h, @c) RETURNING pk", "@a", accountID, "@t", emailType,
                 "@f", fromAddress, "@to", toAddresses, "@bcc", bccAddresses, "@s", subject, "@b", bodyText, "@h", htmlBody, "@c", creationTimestamp));
             using (MailMessage message = new MailMessage { From = new MailAddress(fromAddress), Subject = subject, Body = bodyText, IsBodyHtml = htmlBody })
@@ -37,7 +37,7 @@ namespace VellevanX.Core.Objects
                 }
                 new SmtpClient(Pilot.Access["SMTPMachineName"]).Send(message);
             }
-            ShopSql.Exec("UPDATE emailqueue SET sent = LOCALTIMESTAMP WHERE pk = @pk", "@pk", pk);
+            Sql.Exec("UPDATE emailqueue SET sent = LOCALTIMESTAMP WHERE pk = @pk", "@pk", pk);
         }
     }
 }

@@ -8,7 +8,7 @@ namespace VellevanX.Core.Objects
         public bool GetUserProjectByID(long projectID, string ownerID = null)
         {
             bool found = false;
-            ShopSql.Each("SELECT userprojectpk, clientid, userid, name, producttype, productsubtypepk, projectxmlversion, created, modified " +
+            Sql.Each("SELECT userprojectpk, clientid, userid, name, producttype, productsubtypepk, projectxmlversion, created, modified " +
                 "FROM userprojects WHERE userprojectpk = @id", reader =>
             {
                 UserProjectPK = reader.GetInt64(0);

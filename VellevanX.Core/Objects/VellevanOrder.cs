@@ -116,7 +116,7 @@ namespace VellevanX.Core.Objects
             {
                 CalculateTotals();
             }
-            var brand = ShopSql.Rows("SELECT brandid FROM accounts WHERE accountid = @a", "@a", AccountID);
+            var brand = Sql.Rows("SELECT brandid FROM accounts WHERE accountid = @a", "@a", AccountID);
             BrandID = brand.Count > 0 ? (int?)brand[0]["brandid"] : null;
             object[] values = { "@n", OrderNumber ?? "", "@a", AccountID, "@brand", BrandID ?? -1, "@email", EmailAddress,
                 "@fn", BillToFirstName, "@ln", BillToLastName, "@a1", BillToAddress1, "@a2", BillToAddress2, "@city", BillToCity,
@@ -132,10 +132,10 @@ namespace VellevanX.Core.Objects
                 "usedidd = @idd, usededd = @edd, donotdeliver = @dnd, donotdispatch = @dnds, paymentgateway = @gw, paymentresult = @res, verisignresultcode = @code";
             if (existing)
             {
-                ShopSql.Exec("UPDATE orders SET " + set + " WHERE ordernumber = @n", values);
+                Sql.Exec("UPDATE orders SET " + set + " WHERE ordernumber = @n", values);
                 return;
             }
-            OrderNumber = (string)ShopSql.Scalar("INSERT INTO orders (accountid, brandid, email, billtofirstname, billtolastname, billtoaddress1, " +
+            OrderNumber = (string)Sql.Scalar("INSERT INTO orders (accountid, brandid, email, billtofirstname, billtolastname, billtoaddress1, " +
                 "billtoaddress2, billtocity, billtostate, billtozip, billtocountry, billtophone, ccmaskednumber, ccexpmonth, ccexpyear, couponcode, " +
                 "subtotal, shippingtotal, taxestotal, surchargetotal, coupondiscount, giftcardamount, picabucksamount, ordertotal, usedidd, usededd, " +
                 "donotdeliver, donotdispatch, paymentgateway, paymentresult, verisignresultcode) VALUES (@a, NULLIF(@brand, -1), @email, @fn, @ln, @a1, @a2, " +
@@ -144,7 +144,7 @@ namespace VellevanX.Core.Objects
             for (int line = 0; line < OrderItemList.Count; line++)
             {
                 VellevanOrderItem i = OrderItemList[line];
-                ShopSql.Exec("INSERT INTO orderitems VALUES (@n, @line, @fn, @ln, @a1, @a2, @city, @state, @zip, @country, @phone, @method, " +
+                Sql.Exec("INSERT INTO orderitems VALUES (@n, @line, @fn, @ln, @a1, @a2, @city, @state, @zip, @country, @phone, @method, " +
                     "@project, @projectAccount, @shared, @title, @pages, @product, @style, @page, @sku, @desc, @qty, @layflat, @unit, @base, " +
                     "@ship, @tax, @sur, @total)", "@n", OrderNumber, "@line", line, "@fn", i.ShipToFirstName, "@ln", i.ShipToLastName,
                     "@a1", i.ShipToAddress1, "@a2", i.ShipToAddress2, "@city", i.ShipToCity, "@state", i.ShipToState, "@zip", i.ShipToZip,
@@ -156,7 +156,7 @@ namespace VellevanX.Core.Objects
             }
             foreach (DictionaryEntry card in giftCardAmounts)
             {
-                ShopSql.Exec("INSERT INTO ordergiftcards VALUES (@n, @c, @amount)", "@n", OrderNumber, "@c", card.Key, "@amount", card.Value);
+                Sql.Exec("INSERT INTO ordergiftcards VALUES (@n, @c, @amount)", "@n", OrderNumber, "@c", card.Key, "@amount", card.Value);
             }
         }
 
@@ -168,7 +168,7 @@ namespace VellevanX.Core.Objects
             foreach (VellevanOrderItem i in OrderItemList)
             {
                 var method = Shipping(i);
-                var rates = ShopSql.Row("SELECT c.surcharge, COALESCE(s.taxrate, 0) AS taxrate FROM countries c LEFT JOIN states s " +
+                var rates = Sql.Row("SELECT c.surcharge, COALESCE(s.taxrate, 0) AS taxrate FROM countries c LEFT JOIN states s " +
                     "ON s.countryisocode = c.isocode AND s.code = @state WHERE c.isocode = @country", "@state", i.ShipToState ?? "", "@country", i.ShipToCountry);
                 double amount = i.GetItemPrice() * i.OrderQuantity;
                 i.ItemShipping = method.Num("price") + method.Num("additionalprice") * (i.OrderQuantity - 1);
@@ -189,7 +189,7 @@ namespace VellevanX.Core.Objects
             giftCardAmounts.Clear();
             foreach (DictionaryEntry card in GiftCardsUsed)
             {
-                var row = ShopSql.Row("SELECT balance FROM giftcards WHERE code = @c AND active AND (expires IS NULL OR expires >= CURRENT_DATE)", "@c", card.Key);
+                var row = Sql.Row("SELECT balance FROM giftcards WHERE code = @c AND active AND (expires IS NULL OR expires >= CURRENT_DATE)", "@c", card.Key);
                 double asked;
                 if (row != null && double.TryParse((string)card.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out asked))
                 {
@@ -203,13 +203,13 @@ namespace VellevanX.Core.Objects
 
         private Dictionary<string, object> Shipping(VellevanOrderItem i)
         {
-            return ShopSql.Row(DALShipping.MethodsSql + "AND m.code = @code", "@lang", "en", "@country", i.ShipToCountry ?? "", "@type", i.ProductType,
+            return Sql.Row(DALShipping.MethodsSql + "AND m.code = @code", "@lang", "en", "@country", i.ShipToCountry ?? "", "@type", i.ProductType,
                 "@subType", i.ProductSubType, "@state", i.ShipToState ?? "", "@code", i.ShippingMethod ?? "");
         }
 
         private Dictionary<string, object> Coupon()
         {
-            return ShopSql.Row(DALCoupon.ValidSql, "@c", CouponCode, "@a", AccountID, "@t", OrderItemList[0].ProductType, "@s", OrderItemList[0].ProductSubType);
+            return Sql.Row(DALCoupon.ValidSql, "@c", CouponCode, "@a", AccountID, "@t", OrderItemList[0].ProductType, "@s", OrderItemList[0].ProductSubType);
         }
 
         /// <summary>
@@ -293,14 +293,14 @@ namespace VellevanX.Core.Objects
         {
             try
             {
-                ShopSql.Exec("UPDATE orders SET verisignresultcode = @code, paymentresult = @res, paymentreference = @ref, paymentgateway = @gw " +
+                Sql.Exec("UPDATE orders SET verisignresultcode = @code, paymentresult = @res, paymentreference = @ref, paymentgateway = @gw " +
                     "WHERE ordernumber = @n", "@code", VerisignResultCode, "@res", PaymentResult, "@ref", paymentReference, "@gw", PaymentGateway, "@n", OrderNumber);
                 bool debited = true;
                 if (VerisignResultCode == 0)
                 {
-                    foreach (var card in ShopSql.Rows("SELECT code, amount FROM ordergiftcards WHERE ordernumber = @n", "@n", OrderNumber))
+                    foreach (var card in Sql.Rows("SELECT code, amount FROM ordergiftcards WHERE ordernumber = @n", "@n", OrderNumber))
                     {
-                        debited &= ShopSql.Exec("UPDATE giftcards SET balance = balance - @amount WHERE code = @c AND balance >= @amount",
+                        debited &= Sql.Exec("UPDATE giftcards SET balance = balance - @amount WHERE code = @c AND balance >= @amount",
                             "@amount", card["amount"], "@c", card["code"]) > 0;
                     }
                 }
@@ -315,7 +315,7 @@ namespace VellevanX.Core.Objects
         /// <summary>Reads a stored order with its items.</summary>
         public bool GetOrder(string orderNumber)
         {
-            var rows = ShopSql.Rows("SELECT * FROM orders WHERE ordernumber = @n", "@n", orderNumber ?? "");
+            var rows = Sql.Rows("SELECT * FROM orders WHERE ordernumber = @n", "@n", orderNumber ?? "");
             if (rows.Count == 0)
             {
                 return false;
@@ -354,7 +354,7 @@ namespace VellevanX.Core.Objects
             paymentReference = o.Str("paymentreference");
             VerisignResultCode = (int)o["verisignresultcode"];
             OrderItemList.Clear();
-            foreach (var r in ShopSql.Rows("SELECT * FROM orderitems WHERE ordernumber = @n ORDER BY line", "@n", OrderNumber))
+            foreach (var r in Sql.Rows("SELECT * FROM orderitems WHERE ordernumber = @n ORDER BY line", "@n", OrderNumber))
             {
                 OrderItemList.Add(new VellevanOrderItem(r));
             }
@@ -364,7 +364,7 @@ namespace VellevanX.Core.Objects
         /// <summary>The dealer and sales representative of a (yearbook) order; empty when it has none.</summary>
         public void GetDealerInfoByOrderNumber(out string dealerName, out string salesRep)
         {
-            var rows = ShopSql.Rows("SELECT dealername, salesrep FROM orders WHERE ordernumber = @n", "@n", OrderNumber ?? "");
+            var rows = Sql.Rows("SELECT dealername, salesrep FROM orders WHERE ordernumber = @n", "@n", OrderNumber ?? "");
             dealerName = rows.Count > 0 ? rows[0].Str("dealername") ?? "" : "";
             salesRep = rows.Count > 0 ? rows[0].Str("salesrep") ?? "" : "";
         }

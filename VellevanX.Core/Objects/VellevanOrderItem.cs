@@ -88,12 +88,12 @@ namespace VellevanX.Core.Objects
         /// </summary>
         public void SetProductSKUAndDescription()
         {
-            var p = ShopSql.Row("SELECT * FROM products WHERE productpk = @p AND active", "@p", ProductPK ?? "");
+            var p = Sql.Row("SELECT * FROM products WHERE productpk = @p AND active", "@p", ProductPK ?? "");
             if (p == null)
             {
                 throw new ArgumentException("Unknown product " + ProductPK);
             }
-            var style = string.IsNullOrEmpty(ProductStylePK) ? null : ShopSql.Row("SELECT * FROM productstyles WHERE stylepk = @s", "@s", ProductStylePK);
+            var style = string.IsNullOrEmpty(ProductStylePK) ? null : Sql.Row("SELECT * FROM productstyles WHERE stylepk = @s", "@s", ProductStylePK);
             if (style == null && !string.IsNullOrEmpty(ProductStylePK))
             {
                 throw new ArgumentException("Unknown style " + ProductStylePK);

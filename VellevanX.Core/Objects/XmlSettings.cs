@@ -19,7 +19,7 @@ namespace VellevanX.Core.Objects
         /// <summary>Stores the document for the account, in place of the one it had under this name.</summary>
         public bool SaveXML()
         {
-            return ShopSql.Exec("VellevanX.SaveAccountSettings", "@accountID", AccountID, "@settingsName", SettingsName, "@settingsXml", Xml) == 1;
+            return Sql.Exec("VellevanX.SaveAccountSettings", "@accountID", AccountID, "@settingsName", SettingsName, "@settingsXml", Xml) == 1;
         }
     }
 

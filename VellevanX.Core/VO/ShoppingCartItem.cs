@@ -15,7 +15,7 @@ namespace VellevanX.Core.VO
         public ArrayList GetShoppingCart(string accountID, DateTime? from, DateTime? to, byte? typeID)
         {
             ArrayList items = new ArrayList();
-            foreach (var row in ShopSql.Rows("SELECT * FROM shoppingcartitems WHERE accountid = @a AND (@type = -1 OR shoppingcarttypeid = @type) " +
+            foreach (var row in Sql.Rows("SELECT * FROM shoppingcartitems WHERE accountid = @a AND (@type = -1 OR shoppingcarttypeid = @type) " +
                 "ORDER BY pk", "@a", new Guid(accountID), "@type", typeID.HasValue ? typeID.Value : -1))
             {
                 items.Add(new ShoppingCartItem { PK = (int)row["pk"], UserProjectClientID = (Guid)row["userprojectclientid"], Quantity = (int)row["quantity"] });

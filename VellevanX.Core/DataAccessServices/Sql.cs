@@ -10,7 +10,7 @@ namespace VellevanX.Core.DataAccessServices
     /// Parameterized SQL for the data code: SQL text, or the name of a stored procedure (no space); args are name/value
     /// pairs ("@x", value; null goes as NULL). Each call runs on a new connection.
     /// </summary>
-    internal static class ShopSql
+    internal static class Sql
     {
         public static List<Dictionary<string, object>> Rows(string sql, params object[] args)
         {
