@@ -74,12 +74,12 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>Sets the first columns of a row (those not null) as the attributes named (comma list) of an element.</summary>
         public static XElement Attributes(XElement element, SqlDataReader row, string names)
         {
-            string[] name = names.Split(',');
-            for (int i = 0; i < name.Length; i++)
+            string[] attributeNames = names.Split(',');
+            for (int i = 0; i < attributeNames.Length; i++)
             {
                 if (!row.IsDBNull(i))
                 {
-                    element.SetAttributeValue(name[i], row.GetValue(i));
+                    element.SetAttributeValue(attributeNames[i], row.GetValue(i));
                 }
             }
             return element;
