@@ -30,8 +30,7 @@ namespace Core.Helpers
 
         public static string GZipDecompressToString(byte[] data, TextEncoding encoding)
         {
-            byte[] text = GZipDecompress(data);
-            return (encoding == TextEncoding.Unicode ? Encoding.Unicode : Encoding.UTF8).GetString(text);
+            return (encoding == TextEncoding.Unicode ? Encoding.Unicode : Encoding.UTF8).GetString(GZipDecompress(data));
         }
     }
 }
