@@ -10,7 +10,7 @@ namespace VellevanX.Core.DataAccessServices
     /// Parameterized SQL for the data code: SQL text, or the name of a stored procedure (no space); args are name/value
     /// pairs ("@x", value; null goes as NULL). Each call runs on a new connection.
     /// </summary>
-    internal static class ShopSql
+    internal static class Sql
     {
         public static List<Dictionary<string, object>> Rows(string sql, params object[] args)
         {
@@ -74,12 +74,12 @@ namespace VellevanX.Core.DataAccessServices
         /// <summary>Sets the first columns of a row (those not null) as the attributes named (comma list) of an element.</summary>
         public static XElement Attributes(XElement element, SqlDataReader row, string names)
         {
-            string[] name = names.Split(',');
-            for (int i = 0; i < name.Length; i++)
+            string[] attributeNames = names.Split(',');
+            for (int i = 0; i < attributeNames.Length; i++)
             {
                 if (!row.IsDBNull(i))
                 {
-                    element.SetAttributeValue(name[i], row.GetValue(i));
+                    element.SetAttributeValue(attributeNames[i], row.GetValue(i));
                 }
             }
             return element;
