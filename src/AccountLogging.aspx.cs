@@ -62,7 +62,7 @@ public partial class AccountLogging : System.Web.UI.Page
         }
         catch (System.Exception exc)
         {
-            Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, exc, 4097, 0);
+            Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, exc, (int)LogEvents.EXECUTION_EVENT, 0);
             resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UnknownError);
             return;
         }
@@ -81,7 +81,7 @@ public partial class AccountLogging : System.Web.UI.Page
         String returnPath = SaveUserLogfile(logfile, accountTokenUnEncrypted.token.accountID, accountTokenUnEncrypted.token.installationID, out returnCode);
         if (returnCode != ReturnCodes.OK)
         {
-            Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Error while uploading loggile for account <" + accountTokenUnEncrypted.token.accountID + "> error code: " + returnCode.ToString(), EventLogEntryType.Warning, 4097, 0);
+            Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Error while uploading loggile for account <" + accountTokenUnEncrypted.token.accountID + "> error code: " + returnCode.ToString(), EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
         }
     }
 
@@ -167,7 +167,7 @@ public partial class AccountLogging : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, e, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, e, (int)LogEvents.EXECUTION_EVENT, 0);
             }
             catch
             {

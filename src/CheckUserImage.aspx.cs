@@ -39,7 +39,7 @@ public partial class CheckUserImage : System.Web.UI.Page
             {
                 try
                 {
-                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "CheckUserImage: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "CheckUserImage: invalid post format", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                 }
                 catch
                 {
@@ -62,7 +62,7 @@ public partial class CheckUserImage : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LogEvents.EXECUTION_EVENT, 0);
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UnknownError);
             }
             catch
@@ -133,7 +133,7 @@ public partial class CheckUserImage : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", e, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", e, (int)LogEvents.EXECUTION_EVENT, 0);
             }
             catch
             {

@@ -50,7 +50,7 @@ public partial class FixMissingImage : System.Web.UI.Page
             {
                 try
                 {
-                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "CheckUserImage: invalid post format", EventLogEntryType.Warning, 4097, 0);
+                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "CheckUserImage: invalid post format", EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                 }
                 catch
                 {
@@ -70,7 +70,7 @@ public partial class FixMissingImage : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LogEvents.EXECUTION_EVENT, 0);
                 resultJson = ReturnCodesHelper.BuildResultJSON(ReturnCodes.UnknownError);
             }
             catch
@@ -284,7 +284,7 @@ public partial class FixMissingImage : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", e, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", e, (int)LogEvents.EXECUTION_EVENT, 0);
             }
             catch
             {

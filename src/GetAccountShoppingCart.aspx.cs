@@ -52,7 +52,7 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
 				// unsuccessfull submission
 				try
 				{
-					Logger.SystemEventLog.WriteMessage( "Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0 );
+					Logger.SystemEventLog.WriteMessage( "Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0 );
 
 					resultXML = ReturnCodesHelper.BuildResultXML( ReturnCodes.FAIL );
 				}
@@ -99,7 +99,7 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
 		{
 			try 
 			{ 
-				Logger.SystemEventLog.WriteException( "Vellevan Server, Version 0.1.0", ex, 4097, 0 );
+				Logger.SystemEventLog.WriteException( "Vellevan Server, Version 0.1.0", ex, (int)LogEvents.EXECUTION_EVENT, 0 );
 
 				this.resultXML = ReturnCodesHelper.BuildResultXML( ReturnCodes.FAIL );
 			}
@@ -149,7 +149,7 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
 		}
 		catch( Exception unhandledEx )
 		{
-			try { Logger.SystemEventLog.WriteException( "Vellevan Server, Version 0.1.0", unhandledEx, 0x00001001, 0 ); }
+			try { Logger.SystemEventLog.WriteException( "Vellevan Server, Version 0.1.0", unhandledEx, (int)LogEvents.EXECUTION_EVENT, 0 ); }
 			catch {}
 			return false;
 		}		

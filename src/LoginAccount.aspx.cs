@@ -49,7 +49,7 @@ public partial class LoginAccount : System.Web.UI.Page
             catch (Exception exp)
             {
                 result = ReturnCodesHelper.BuildResultXML(ReturnCodes.UnknownError);
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, 4097, 0);
+                VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, (int)VellevanX.Core.Logger.LogEvents.EXECUTION_EVENT, 0);
             }
 
             Response.Clear();

@@ -389,7 +389,7 @@ public class UserImageUpload : System.Web.UI.Page
 							_fileHash = calculatedFileHash;
 						else if (_fileHash != postedFileHash)
 						{
-							Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "UserImageUpload: Hash file mismatch. Calculated: <" + postedFileHash + "> Received: <" + _fileHash + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+							Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "UserImageUpload: Hash file mismatch. Calculated: <" + postedFileHash + "> Received: <" + _fileHash + ">", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
 							SetResult(ReturnCodes.INVALID_HASH_VALUE);
 							return;
 						}

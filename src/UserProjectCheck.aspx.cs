@@ -34,7 +34,7 @@ public class UserProjectCheck : System.Web.UI.Page
             {
                 try
                 {
-                    SystemEventLog.WriteMessage(Pilot.Access["applicationName"], "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    SystemEventLog.WriteMessage(Pilot.Access["applicationName"], "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidPostFormat);
                 }
                 catch

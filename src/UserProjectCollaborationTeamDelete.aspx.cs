@@ -46,7 +46,7 @@ public partial class UserProjectCollaborationTeamDelete : System.Web.UI.Page
             if (IsValidPostFormat() == false)
             {
                 // unsuccessfull submission
-                try { Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0); }
+                try { Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0); }
                 catch { }
 
                 if (String.IsNullOrEmpty(resultXML))
@@ -86,7 +86,7 @@ public partial class UserProjectCollaborationTeamDelete : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x00001001, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LogEvents.EXECUTION_EVENT, 0);
 
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAIL);
             }
@@ -134,7 +134,7 @@ public partial class UserProjectCollaborationTeamDelete : System.Web.UI.Page
         }
         catch (Exception unhandledEx)
         {
-            try { Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", unhandledEx, 0x00001001, 0); }
+            try { Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", unhandledEx, (int)LogEvents.EXECUTION_EVENT, 0); }
             catch { }
             return false;
         }

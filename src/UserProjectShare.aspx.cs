@@ -48,7 +48,7 @@ public class UserProjectShare : System.Web.UI.Page
             {
                 try
                 {
-                    SystemEventLog.WriteMessage(Pilot.Access["applicationName"], "UserProjectShare.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    SystemEventLog.WriteMessage(Pilot.Access["applicationName"], "UserProjectShare.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     if (String.IsNullOrEmpty(resultXML))
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidPostFormat);
                 }
