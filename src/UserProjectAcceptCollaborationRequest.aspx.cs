@@ -41,7 +41,7 @@ public class UserProjectAcceptCollaborationRequest : System.Web.UI.Page
 
         try
         {
-            QueryPerformanceCounter(ref (ticks0));            
+            QueryPerformanceCounter(ref ticks0);            
 
             MonitoringClass monitoring = new MonitoringClass();
             monitoring.ProjectCollaborationAcceptRequestCall();
@@ -82,7 +82,7 @@ public class UserProjectAcceptCollaborationRequest : System.Web.UI.Page
             }
 
             monitoring.ProjectCollaborationAcceptRequestSuccessCall();
-            QueryPerformanceCounter(ref (ticks1));
+            QueryPerformanceCounter(ref ticks1);
             monitoring.ProjectCollaborationAcceptRequestResponseTime(ticks1 - ticks0);
            
 

@@ -43,7 +43,7 @@ public class UserProjectCollaborationRequest : System.Web.UI.Page
 
         try
         {
-            QueryPerformanceCounter(ref (ticks0));            
+            QueryPerformanceCounter(ref ticks0);            
 
             MonitoringClass monitoring = new MonitoringClass();
             monitoring.ProjectCollaborationRequestCall();
@@ -97,7 +97,7 @@ public class UserProjectCollaborationRequest : System.Web.UI.Page
             }
 
             monitoring.ProjectCollaborationRequestSuccessCall();
-            QueryPerformanceCounter(ref (ticks1));
+            QueryPerformanceCounter(ref ticks1);
             monitoring.ProjectCollaborationRequestResponseTime(ticks1 - ticks0);
            
 

@@ -42,7 +42,7 @@ public class UserProjectCollaborationTeam : System.Web.UI.Page
 
         try
         {
-            QueryPerformanceCounter(ref (ticks0));            
+            QueryPerformanceCounter(ref ticks0);            
 
             MonitoringClass monitoring = new MonitoringClass();
             monitoring.ProjectCollaborationTeamListCall();
@@ -69,7 +69,7 @@ public class UserProjectCollaborationTeam : System.Web.UI.Page
                 _installationID);
 
             monitoring.ProjectCollaborationTeamListSuccessCall();
-            QueryPerformanceCounter(ref (ticks1));
+            QueryPerformanceCounter(ref ticks1);
             monitoring.ProjectCollaborationTeamListResponseTime(ticks1 - ticks0); 
            
             return;

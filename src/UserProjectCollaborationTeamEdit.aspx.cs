@@ -44,7 +44,7 @@ public class UserProjectCollaborationTeamEdit : System.Web.UI.Page
 
         try
         {
-            QueryPerformanceCounter(ref (ticks0));            
+            QueryPerformanceCounter(ref ticks0);            
 
             MonitoringClass monitoring = new MonitoringClass();
             monitoring.ProjectCollaborationTeamEditCall();
@@ -92,7 +92,7 @@ public class UserProjectCollaborationTeamEdit : System.Web.UI.Page
             resultXML = ReturnCodesHelper.BuildResultXML(returnCode);
 
             monitoring.ProjectCollaborationTeamEditSuccessCall();
-            QueryPerformanceCounter(ref (ticks1));
+            QueryPerformanceCounter(ref ticks1);
             monitoring.ProjectCollaborationTeamEditResponseTime(ticks1 - ticks0); 
            
             return;

@@ -44,7 +44,7 @@ public class UserProjectSectionCheckin : System.Web.UI.Page
 
         try
         {
-            QueryPerformanceCounter(ref (ticks0));            
+            QueryPerformanceCounter(ref ticks0);            
 
             MonitoringClass monitoring = new MonitoringClass();
             monitoring.ProjectSectionCheckinCall();
@@ -84,7 +84,7 @@ public class UserProjectSectionCheckin : System.Web.UI.Page
                 return;
             }
             monitoring.ProjectSectionCheckinSuccessCall();
-            QueryPerformanceCounter(ref (ticks1));
+            QueryPerformanceCounter(ref ticks1);
             monitoring.ProjectSectionCheckinResponseTime(ticks1 - ticks0);
            
 

@@ -44,7 +44,7 @@ public class UserProjectSectionCheckout : System.Web.UI.Page
 
         try
         {
-            QueryPerformanceCounter(ref (ticks0));            
+            QueryPerformanceCounter(ref ticks0);            
 
             MonitoringClass monitoring = new MonitoringClass();
             monitoring.ProjectSectionCheckoutCall();
@@ -92,7 +92,7 @@ public class UserProjectSectionCheckout : System.Web.UI.Page
                 return;
             }
             monitoring.ProjectSectionCheckoutSuccessCall();
-            QueryPerformanceCounter(ref (ticks1));
+            QueryPerformanceCounter(ref ticks1);
             monitoring.ProjectSectionCheckoutResponseTime(ticks1 - ticks0);
            
 

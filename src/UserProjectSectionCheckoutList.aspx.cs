@@ -41,7 +41,7 @@ public class UserProjectSectionCheckoutList : System.Web.UI.Page
 
         try
         {
-            QueryPerformanceCounter(ref (ticks0));            
+            QueryPerformanceCounter(ref ticks0);            
 
             MonitoringClass monitoring = new MonitoringClass();
             monitoring.ProjectSectionCheckoutListCall();
@@ -70,7 +70,7 @@ public class UserProjectSectionCheckoutList : System.Web.UI.Page
                 _installationID);
 
             monitoring.ProjectSectionCheckoutListSuccessCall();
-            QueryPerformanceCounter(ref (ticks1));
+            QueryPerformanceCounter(ref ticks1);
             monitoring.ProjectSectionCheckoutListResponseTime(ticks1 - ticks0); 
            
             return;
