@@ -48,21 +48,21 @@ public partial class ExportPSPA : System.Web.UI.Page
                 return;
             }
                         
-            string str = string.Empty;
+            string recipients = string.Empty;
             if (emails != null)
             {
                 foreach (string email in emails)
                 {
                     if (email.Contains("@"))
                     {
-                        str += "," + email;
+                        recipients += "," + email;
                     }
                 }
             }
 
             ReturnCodes resultCode = ReturnCodes.Unknown;
             DALUserProject dalUserProject = new DALUserProject();
-            dalUserProject.ExportPSPA(this.projectPK, this.accountTokenUnEncrypted.token.accountID, str, out resultCode);
+            dalUserProject.ExportPSPA(this.projectPK, this.accountTokenUnEncrypted.token.accountID, recipients, out resultCode);
             if (resultCode != ReturnCodes.Success)
             {
                 this.resultXML = ReturnCodesHelper.BuildResultXML(resultCode);

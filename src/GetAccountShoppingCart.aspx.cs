@@ -61,25 +61,25 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
 				return;
 			}
 			
-			ShoppingCartItem sci = new ShoppingCartItem();
+			ShoppingCartItem shoppingCartItem = new ShoppingCartItem();
 			byte? shoppingCartTypeID = FrameworkHelper.TryParse<byte>(this.Request.Params["shoppingCartTypeID"]);
-			ArrayList results = sci.GetShoppingCart(accountTokenUnEncrypted.token.accountID, null, null, shoppingCartTypeID);
+			ArrayList results = shoppingCartItem.GetShoppingCart(accountTokenUnEncrypted.token.accountID, null, null, shoppingCartTypeID);
 
 			StringBuilder resultBody = new StringBuilder();
 			resultBody.Append( "<CartItems>" );
 			if( results != null )
 			{
-				foreach( ShoppingCartItem rsc in results )
+				foreach( ShoppingCartItem cartItem in results )
 				{
 					resultBody.Append("<Item ");
 					resultBody.Append("cartID=\"");
-					resultBody.Append(rsc.PK);
+					resultBody.Append(cartItem.PK);
 					resultBody.Append("\" ");
 					resultBody.Append("clientID=\"");
-					resultBody.Append(rsc.UserProjectClientID);
+					resultBody.Append(cartItem.UserProjectClientID);
 					resultBody.Append("\" ");
 					resultBody.Append("quantity=\"");
-					resultBody.Append(rsc.Quantity);
+					resultBody.Append(cartItem.Quantity);
 					resultBody.Append("\" ");
 					resultBody.Append(" />");
 				}

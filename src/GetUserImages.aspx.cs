@@ -54,9 +54,9 @@ public partial class GetUserImages : System.Web.UI.Page
                 xmlTextWriter.Close();
                 memoryStream.Close();
 
-                string tmp = Encoding.UTF8.GetString(memoryStream.GetBuffer());
-                tmp = tmp.Substring(tmp.IndexOf(Convert.ToChar(60)));
-                resultingXML = tmp.Substring(0, (tmp.LastIndexOf(Convert.ToChar(62)) + 1));
+                string serializedXml = Encoding.UTF8.GetString(memoryStream.GetBuffer());
+                serializedXml = serializedXml.Substring(serializedXml.IndexOf(Convert.ToChar(60)));
+                resultingXML = serializedXml.Substring(0, (serializedXml.LastIndexOf(Convert.ToChar(62)) + 1));
             }
         }
         else

@@ -54,11 +54,11 @@ public partial class GetUserProject : System.Web.UI.Page
                 xmlTextWriter.Close();
                 memoryStream.Close();
 
-                string tmp = Encoding.UTF8.GetString(memoryStream.GetBuffer());
+                string serializedXml = Encoding.UTF8.GetString(memoryStream.GetBuffer());
 
-                tmp = tmp.Substring(tmp.IndexOf(Convert.ToChar(60)));
+                serializedXml = serializedXml.Substring(serializedXml.IndexOf(Convert.ToChar(60)));
                 //Strip off last bad chars ...
-                resultingXML = tmp.Substring(0, (tmp.LastIndexOf(Convert.ToChar(62)) + 1));
+                resultingXML = serializedXml.Substring(0, (serializedXml.LastIndexOf(Convert.ToChar(62)) + 1));
             }
         }
         else

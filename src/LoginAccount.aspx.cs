@@ -43,8 +43,8 @@ public partial class LoginAccount : System.Web.UI.Page
             try
             {
                 var installationID = new Guid(pInstallationID);
-                DALAccount accountInfo = new DALAccount();
-                accountInfo.AccountLogin(pEmailAddress, pPassword, installationID, remoteHost, pToken, clientChallenge, brandID, out result, out account, out tokenXML, persist);
+                DALAccount dalAccount = new DALAccount();
+                dalAccount.AccountLogin(pEmailAddress, pPassword, installationID, remoteHost, pToken, clientChallenge, brandID, out result, out account, out tokenXML, persist);
             }
             catch (Exception exp)
             {
@@ -70,8 +70,8 @@ public partial class LoginAccount : System.Web.UI.Page
                 Response.Headers["X-Content-Type-Options"] = "nosniff";
                 Response.Write(callback);
                 Response.Write("(");
-                String s = JsonConvert.SerializeXNode(XElement.Parse(result), Formatting.None, true);
-                Response.Write(s);
+                String json = JsonConvert.SerializeXNode(XElement.Parse(result), Formatting.None, true);
+                Response.Write(json);
                 Response.Write(");");
                 Response.End();
             }

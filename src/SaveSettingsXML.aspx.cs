@@ -63,9 +63,9 @@ public partial class SaveSettingsXML : System.Web.UI.Page
 
             if (!String.IsNullOrEmpty(fileHash))
             {
-                HashHelper hh = new HashHelper();
-                hh.ComputeHashFromString(settingsData);
-                if (fileHash != hh.ComputeHashFromString(settingsData))
+                HashHelper hashHelper = new HashHelper();
+                hashHelper.ComputeHashFromString(settingsData);
+                if (fileHash != hashHelper.ComputeHashFromString(settingsData))
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FileHashMatchError);
                     return;

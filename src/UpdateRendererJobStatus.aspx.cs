@@ -30,19 +30,19 @@ public class UpdateRendererJobStatus : System.Web.UI.Page
             char newStatus = status[0];
 
             string[] jobIDs = jobIDString.Split(new char[] { ',' } );
-            int ret = 0;
+            int updatedCount = 0;
             try
             {
                 if(jobIDs.Length > 1)
                 {
-                    ret = new DALRendererJob().UpdateRenderJobStatus(jobIDs, newStatus, message, rendererManagerOverride, false);
+                    updatedCount = new DALRendererJob().UpdateRenderJobStatus(jobIDs, newStatus, message, rendererManagerOverride, false);
                 }
                 else
                 {
                     long jobID = int.Parse(jobIDString);
-                    ret = new DALRendererJob().UpdateRenderJobStatus(jobID, newStatus, message, rendererManagerOverride, false);
+                    updatedCount = new DALRendererJob().UpdateRenderJobStatus(jobID, newStatus, message, rendererManagerOverride, false);
                 }
-                result = "<ServiceResult><Result>" + (ret > 0 ? ReturnCodes.Success : ReturnCodes.Failed).ToString() + "</Result></ServiceResult>";
+                result = "<ServiceResult><Result>" + (updatedCount > 0 ? ReturnCodes.Success : ReturnCodes.Failed).ToString() + "</Result></ServiceResult>";
             }
             catch(Exception ex)
             {

@@ -27,8 +27,8 @@ public class UserProjectCheck : System.Web.UI.Page
 
         try
         {
-            var m = new MonitoringClass();
-            m.ProjectCheckCall();
+            var monitor = new MonitoringClass();
+            monitor.ProjectCheckCall();
 
             if (!IsValidPostFormat())
             {
@@ -86,8 +86,8 @@ public class UserProjectCheck : System.Web.UI.Page
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, missingAssetClientIds);
             }
 
-            m.ProjectCheckSuccessCall();
-            m.ProjectCheckResponseTime(m.ElapsedTicks());
+            monitor.ProjectCheckSuccessCall();
+            monitor.ProjectCheckResponseTime(monitor.ElapsedTicks());
             return;
         }
         catch (Exception ex)

@@ -69,13 +69,13 @@ public class UserProjectCollaborationRequest : System.Web.UI.Page
             HttpPostedFile teamFile = Request.Files[0];
 
             //Get the stream object from the Bytearray 
-            byte[] paramXML = new byte[teamFile.ContentLength];
-            teamFile.InputStream.Read(paramXML, 0, paramXML.Length);
+            byte[] teamFileBytes = new byte[teamFile.ContentLength];
+            teamFile.InputStream.Read(teamFileBytes, 0, teamFileBytes.Length);
 
             //convert the bytes array to string
-            string required = new UTF8Encoding().GetString(paramXML);
+            string teamXML = new UTF8Encoding().GetString(teamFileBytes);
 
-            if (required == string.Empty)
+            if (teamXML == string.Empty)
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.NO_EDIT_ON_PROJECT);
                 return;
@@ -87,7 +87,7 @@ public class UserProjectCollaborationRequest : System.Web.UI.Page
             dalUserProject.UserProjectCollaborationRequest(accountTokenUnEncrypted.token.accountID, 
                 projectID, 
                 _installationID.ToString("N"), 
-                required, 
+                teamXML, 
                 ref shareProjectID, 
                 ref returnCode);
             if (returnCode != ReturnCodes.SUCCESS)

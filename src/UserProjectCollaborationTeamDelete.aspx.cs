@@ -67,13 +67,13 @@ public partial class UserProjectCollaborationTeamDelete : System.Web.UI.Page
                 return;
             }
 
-            ReturnCodes rc = ReturnCodes.Unknown;           
+            ReturnCodes returnCode = ReturnCodes.Unknown;           
 
             DALUserProject dalUserProject = new DALUserProject();
-            dalUserProject.UserProjectCollaborationTeamDelete(this.accountTokenUnEncrypted.token.accountID, this.projectID, _installationID, collaborationRequestXML, out rc);
+            dalUserProject.UserProjectCollaborationTeamDelete(this.accountTokenUnEncrypted.token.accountID, this.projectID, _installationID, collaborationRequestXML, out returnCode);
 
             // form xml results page
-            resultXML = ReturnCodesHelper.BuildResultXML(rc);
+            resultXML = ReturnCodesHelper.BuildResultXML(returnCode);
 
             monitor.ProjectCollaborationTeamDeleteSuccessCall();
 

@@ -69,13 +69,13 @@ public class UserProjectCollaborationTeamEdit : System.Web.UI.Page
             HttpPostedFile teamFile = Request.Files["collaborationRequestXML"];
 
             //Get the stream object from the Bytearray 
-            byte[] paramXML = new byte[teamFile.ContentLength];
-            paramXML = new System.IO.BinaryReader(teamFile.InputStream).ReadBytes(paramXML.Length);
+            byte[] teamFileBytes = new byte[teamFile.ContentLength];
+            teamFileBytes = new System.IO.BinaryReader(teamFile.InputStream).ReadBytes(teamFileBytes.Length);
 
             //convert the bytes array to string
-            string required = new UTF8Encoding().GetString(paramXML);
+            string teamXML = new UTF8Encoding().GetString(teamFileBytes);
 
-            if (required == string.Empty)
+            if (teamXML == string.Empty)
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.NO_EDIT_ON_PROJECT);
                 return;
@@ -86,7 +86,7 @@ public class UserProjectCollaborationTeamEdit : System.Web.UI.Page
             new DALUserProject().UserProjectCollaborationTeamEdit(accountTokenUnEncrypted.token.accountID,
                 projectID,
                 _installationID,
-                required,
+                teamXML,
                 ref returnCode);
 
             resultXML = ReturnCodesHelper.BuildResultXML(returnCode);

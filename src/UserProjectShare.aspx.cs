@@ -123,8 +123,8 @@ public class UserProjectShare : System.Web.UI.Page
         {
             string varValue = string.Empty;
             
-            var caResult = TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), out accountTokenUnEncrypted, out resultXML, true);
-            if (caResult != ReturnCodes.Success)
+            var tokenResult = TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), out accountTokenUnEncrypted, out resultXML, true);
+            if (tokenResult != ReturnCodes.Success)
             {
                 return false;
             }
@@ -154,10 +154,10 @@ public class UserProjectShare : System.Web.UI.Page
                             String.Format(
                                 Pilot.Access["captchaVerifyURL"] + "?secret={0}&response={1}",
                                 Pilot.Access["captchaSecret"], Request.Params["response"]));
-                    var ret = JsonConvert.DeserializeObject<CaptchaResponse>(captchaResult.ToString());
+                    var captchaResponse = JsonConvert.DeserializeObject<CaptchaResponse>(captchaResult.ToString());
 
                     //When using invisible captcha, failure is thrown as a google exception
-                    if (!ret.Success) 
+                    if (!captchaResponse.Success) 
                     {
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Locked);
                         return false;

@@ -103,9 +103,9 @@ public class UserProjectUpload : System.Web.UI.Page
         {
             try
             {
-                string fn = DALUserProject.SaveFailedUserProject(xml);
+                string failedProjectFile = DALUserProject.SaveFailedUserProject(xml);
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Failed);
-                SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", "URL <" + Request.RawUrl + "> saved to File <" + fn + ">", ex);
+                SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", "URL <" + Request.RawUrl + "> saved to File <" + failedProjectFile + ">", ex);
             }
             catch
             {

@@ -39,9 +39,9 @@ public class ViewImages : System.Web.UI.Page
         string localCacheDirectory = System.Configuration.ConfigurationManager.AppSettings["globalCacheDirectory"];
 
         //Build thumbnail linkbuttons
-        VellevanX.Core.DataAccessServices.DALUserProject test = new VellevanX.Core.DataAccessServices.DALUserProject();
-        VellevanX.Core.ReturnCodes ret = VellevanX.Core.ReturnCodes._UNDEFINED_VALUE;
-        Project proj = test.GetUserProjectXML(accountTokenUnEncrypted, this._clientID, ref ret);
+        VellevanX.Core.DataAccessServices.DALUserProject dalUserProject = new VellevanX.Core.DataAccessServices.DALUserProject();
+        VellevanX.Core.ReturnCodes returnCode = VellevanX.Core.ReturnCodes._UNDEFINED_VALUE;
+        Project proj = dalUserProject.GetUserProjectXML(accountTokenUnEncrypted, this._clientID, ref returnCode);
         ImageButton[] imgFront = new ImageButton[VellevanX.Core.DataAccessServices.DALUserProject.GetProjectImagesCount(proj.images, false) + proj.pages.page.Length];
         int counter = 0;
 
@@ -49,9 +49,9 @@ public class ViewImages : System.Web.UI.Page
         {
             //Create thumbnail image button
             imgFront[counter] = new ImageButton();
-            DALUserImage getImage = new DALUserImage();
+            DALUserImage dalUserImage = new DALUserImage();
             ReturnCodes status = ReturnCodes._UNDEFINED_VALUE;
-            VellevanX.Core.Objects.UserImage pageImage = getImage.GetImage(accountTokenUnEncrypted, new Guid(proj.pages.page[z].id), out status);
+            VellevanX.Core.Objects.UserImage pageImage = dalUserImage.GetImage(accountTokenUnEncrypted, new Guid(proj.pages.page[z].id), out status);
 
             if (status == ReturnCodes._SUCCESS)
             {
@@ -97,9 +97,9 @@ public class ViewImages : System.Web.UI.Page
             {
                 //Create thumbnail image button
                 imgFront[counter] = new ImageButton();
-                DALUserImage getImage = new DALUserImage();
+                DALUserImage dalUserImage = new DALUserImage();
                 ReturnCodes status = ReturnCodes._UNDEFINED_VALUE;
-                VellevanX.Core.Objects.UserImage pageImage = getImage.GetImage(accountTokenUnEncrypted, new Guid(proj.images.image[z].id), out status);
+                VellevanX.Core.Objects.UserImage pageImage = dalUserImage.GetImage(accountTokenUnEncrypted, new Guid(proj.images.image[z].id), out status);
 
                 if (status == ReturnCodes._SUCCESS)
                 {

@@ -36,9 +36,9 @@ public class ViewProjects : System.Web.UI.Page
         
         //databind grid
 
-        DALUserProject ret = new DALUserProject();
-        ReturnCodes rtn = ReturnCodes._UNDEFINED_VALUE;
-        this.userProjects.DataSource = ret.GetUserProjects(accountTokenUnEncrypted, out rtn);
+        DALUserProject dalUserProject = new DALUserProject();
+        ReturnCodes returnCode = ReturnCodes._UNDEFINED_VALUE;
+        this.userProjects.DataSource = dalUserProject.GetUserProjects(accountTokenUnEncrypted, out returnCode);
         this.userProjects.DataBind();
     }
 
