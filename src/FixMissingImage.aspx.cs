@@ -187,17 +187,17 @@ public partial class FixMissingImage : System.Web.UI.Page
         // get clientID and put item to thumbnail bucket
         string thumbnailSuffix = UserImage.GetImagePrefix(UserImage.UserImageTypes.Thumbnail) + clientID.ToString("N");
         missingBucketInfo = DALUserImage.GetS3Bucket((int)UserImage.UserImageTypes.Thumbnail);
-        string thumbnailkey = FilesHelper.GetS3Path(missingBucketInfo.prefix, thumbnailSuffix, fileType, clientID, accountID);
+        string thumbnailKey = FilesHelper.GetS3Path(missingBucketInfo.prefix, thumbnailSuffix, fileType, clientID, accountID);
 
         amazonApi = new S3Helper(missingBucketInfo.name, false, null, missingBucketInfo.accessKeyID, missingBucketInfo.accessSecretKey);
-        amazonApi.GetFileFromS3(thumbnailkey, uploadFileName);
+        amazonApi.GetFileFromS3(thumbnailKey, uploadFileName);
 
         fileInfo = new FileInfo(uploadFileName);
         fileLength = fileInfo.Length;
         fileHash = hashHelper.GetMD5HashFromFile(uploadFileName);
         fileHashString = hashHelper.ConvertMD5ToString(fileHash).ToUpper();
 
-        dbImageHelper.RegisterNewImage(accountID, clientID.ToString("N"), thumbnailkey, fileHashString, 100, Convert.ToInt32(fileLength), (int)UserImage.UserImageTypes.Thumbnail,
+        dbImageHelper.RegisterNewImage(accountID, clientID.ToString("N"), thumbnailKey, fileHashString, 100, Convert.ToInt32(fileLength), (int)UserImage.UserImageTypes.Thumbnail,
             Guid.NewGuid(), missingBucketInfo.id, ref returnCode, out imagePk, true, null, null, null);
 
         // return if it fails to register
@@ -235,10 +235,10 @@ public partial class FixMissingImage : System.Web.UI.Page
             if (imageInfo.Count() > 0)
             {
                 var image = imageInfo.ToList()[0];
-                var accImage = dc.AccountImages.Any(x => x.accountID == accountID && x.imagePK == image.pk);
+                var hasAccountImage = dc.AccountImages.Any(x => x.accountID == accountID && x.imagePK == image.pk);
 
                 // if the account matching record don't exist, insert it.
-                if (accImage == false)
+                if (hasAccountImage == false)
                 {
                     var accountImage = new AccountImage();
                     accountImage.accountID = accountID.Replace("-", "");

@@ -67,7 +67,7 @@ public class Holiday : System.Web.UI.Page
       XmlNode holidays = holidayXml.CreateNode(XmlNodeType.Element, "holidays", holidayXml.NamespaceURI);
       holidayXml.AppendChild(holidays);
 
-      ArrayList resources = new ArrayList();
+      ArrayList seenGroupIDs = new ArrayList();
       ArrayList groupList = new ArrayList();
 
       foreach (DataRow row in dt.Rows)
@@ -75,9 +75,9 @@ public class Holiday : System.Web.UI.Page
         string groupId = (string)row["holidayGroupPK"];
 
         // If we haven't seen this holiday group yet, append it to xml.
-        if (!resources.Contains(groupId))
+        if (!seenGroupIDs.Contains(groupId))
         {
-          resources.Add(groupId);
+          seenGroupIDs.Add(groupId);
           XmlNode group = holidayXml.CreateNode(XmlNodeType.Element, "group", holidayXml.NamespaceURI);
           group.AppendChild(CreateElement("id", groupId));
           holidays.AppendChild(group);

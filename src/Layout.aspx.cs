@@ -15,9 +15,9 @@ public class Layout : System.Web.UI.Page
     {
 		if (!IsPostBack)
         {
-			String id0 = Request["ID"];
+			String id = Request["ID"];
 
-            if (id0 == null) { id0 = String.Empty; }
+            if (id == null) { id = String.Empty; }
 
             String type = Request["TYPE"];
 
@@ -27,41 +27,41 @@ public class Layout : System.Web.UI.Page
 
             int refreshTime = int.Parse(ConfigurationManager.AppSettings["refreshTime"]);
 
-            DateTime cacheTimeStamp = ServerDataCache.Instance.AppValues[GetLayoutTimestampKey(type, id0, lang)] != null ? (DateTime)ServerDataCache.Instance.AppValues[GetLayoutTimestampKey(type, id0, lang)] : DateTime.MinValue;
+            DateTime cacheTimeStamp = ServerDataCache.Instance.AppValues[GetLayoutTimestampKey(type, id, lang)] != null ? (DateTime)ServerDataCache.Instance.AppValues[GetLayoutTimestampKey(type, id, lang)] : DateTime.MinValue;
             TimeSpan ts = DateTime.Now.Subtract(cacheTimeStamp);
 
             String xmlData = null;
 
             if (ts.TotalMinutes > refreshTime)
             {
-                xmlData = new DALLayout().GetAvailableLayoutsXML(lang != null ? lang : "en", type, id0, true);
+                xmlData = new DALLayout().GetAvailableLayoutsXML(lang != null ? lang : "en", type, id, true);
 
-                ServerDataCache.Instance.AppValues[GetLayoutKey(type, id0, lang)] = xmlData;
-                ServerDataCache.Instance.AppValues[GetLayoutTimestampKey(type, id0, lang)] = DateTime.Now;
+                ServerDataCache.Instance.AppValues[GetLayoutKey(type, id, lang)] = xmlData;
+                ServerDataCache.Instance.AppValues[GetLayoutTimestampKey(type, id, lang)] = DateTime.Now;
             }
             else
             {
-                xmlData = (String)ServerDataCache.Instance.AppValues[GetLayoutKey(type, id0, lang)];
+                xmlData = (String)ServerDataCache.Instance.AppValues[GetLayoutKey(type, id, lang)];
             }
    
             Response.Clear();
             Response.ContentType = "text/xml";
-            Response.Cache.SetLastModified((DateTime)ServerDataCache.Instance.AppValues[GetLayoutTimestampKey(type, id0, lang)]);
+            Response.Cache.SetLastModified((DateTime)ServerDataCache.Instance.AppValues[GetLayoutTimestampKey(type, id, lang)]);
             Response.Write(xmlData);
             Response.End();
         }
     }
 
-    private String GetLayoutTimestampKey(String id0, String id1, String lang)
+    private String GetLayoutTimestampKey(String type, String id, String lang)
     {
-        return this.GetLayoutKey(id0, id1, lang) + "_timestamp";
+        return this.GetLayoutKey(type, id, lang) + "_timestamp";
     }
 
-    private String GetLayoutKey(String id0, String id1, String lang)
+    private String GetLayoutKey(String type, String id, String lang)
     {
         string key = "layouts";
-        if (id0 != String.Empty) { key += "_" + id0; }
-        if (id1 != String.Empty) { key += "_" + id1; }
+        if (type != String.Empty) { key += "_" + type; }
+        if (id != String.Empty) { key += "_" + id; }
 
         return key + "_" + lang;
     }

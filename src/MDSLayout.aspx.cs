@@ -22,8 +22,8 @@ public class MDSLayout : System.Web.UI.Page
 
             String returnXML = null;
 
-            DALLayout thisDal = new DALLayout();
-            returnXML = thisDal.GetAvailableMDSLayoutsXML(lang != null ? lang : "en", imageType, id, true);
+            DALLayout dalLayout = new DALLayout();
+            returnXML = dalLayout.GetAvailableMDSLayoutsXML(lang != null ? lang : "en", imageType, id, true);
 
             Response.Clear();
             Response.ContentType = "text/xml";

@@ -23,8 +23,8 @@ public class MDSTypeLayouts : System.Web.UI.Page
             if (all == "1") all = "true";
             else all = "false";
 
-            DALLayout thisDal = new DALLayout();
-            returnXML = thisDal.GetMDSTypeLayoutsXML(
+            DALLayout dalLayout = new DALLayout();
+            returnXML = dalLayout.GetMDSTypeLayoutsXML(
                     Int32.Parse(type),
                     Boolean.Parse(all));
 

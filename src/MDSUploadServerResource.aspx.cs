@@ -231,9 +231,9 @@ public class MDSUploadServerResource : System.Web.UI.Page
             switch (_assetType)
             {
                 case 0:
-                    foreach (int _productType in _productTypes)
+                    foreach (int productType in _productTypes)
                     {
-                        dalMdsResource.AddMDSBackground(_productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete, _categories, _tags, _designerName, _editorName);
+                        dalMdsResource.AddMDSBackground(productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete, _categories, _tags, _designerName, _editorName);
                         if (errorCode != ReturnCodes.Success)
                             break;
                     }
@@ -261,9 +261,9 @@ public class MDSUploadServerResource : System.Web.UI.Page
                         resultXML = ReturnCodesHelper.BuildResultXML(errorCode);
                     break;
                 case 1:
-                    foreach (int _productType in _productTypes)
+                    foreach (int productType in _productTypes)
                     {
-                        dalMdsResource.AddMDSThumbnail(_productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete);
+                        dalMdsResource.AddMDSThumbnail(productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete);
                         if (errorCode != ReturnCodes.Success)
                             break;
                     }
@@ -281,9 +281,9 @@ public class MDSUploadServerResource : System.Web.UI.Page
                     }
                     break;
                 case 2:
-                    foreach (int _productType in _productTypes)
+                    foreach (int productType in _productTypes)
                     {
-                        dalMdsResource.AddMDSSticker(_productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete, _categories, _tags);
+                        dalMdsResource.AddMDSSticker(productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete, _categories, _tags);
                         if (errorCode != ReturnCodes.Success)
                             break;
                     }

@@ -302,9 +302,9 @@ public class SubmitDesign : System.Web.UI.Page
             throw new Exception("Bad account token.");
         }
 
-        SpecialOpsFlags so = (SpecialOpsFlags)token.token.specialOps;
+        SpecialOpsFlags specialOps = (SpecialOpsFlags)token.token.specialOps;
 
-        if (!so.HasFlag(SpecialOpsFlags.AllowAltBackgrounds))
+        if (!specialOps.HasFlag(SpecialOpsFlags.AllowAltBackgrounds))
         {
             resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.SpecialOpsError);
             throw new Exception("Account lacks required permission.");
@@ -400,9 +400,9 @@ public class SubmitDesign : System.Web.UI.Page
 	        string previewPath = GetServerUrlByClientID(designPreviewNode["id"].InnerText);
 	        string previewGUID = DALVellevanImage.RegisterNewImage(uploadType, imageName, previewPath, true);
 
-	        XmlDocument previewXMl = DALVellevanImage.GetImageInfo(previewGUID);
-	        string previewImageUrl = previewXMl.SelectSingleNode("/BackgroundsNavigation/backgrounds/navElement/background/highres").InnerText;
-	        string previewThumbUrl = previewXMl.SelectSingleNode("/BackgroundsNavigation/backgrounds/navElement/background/thumbnail").InnerText;
+	        XmlDocument previewXml = DALVellevanImage.GetImageInfo(previewGUID);
+	        string previewImageUrl = previewXml.SelectSingleNode("/BackgroundsNavigation/backgrounds/navElement/background/highres").InnerText;
+	        string previewThumbUrl = previewXml.SelectSingleNode("/BackgroundsNavigation/backgrounds/navElement/background/thumbnail").InnerText;
 
 	        theme.DesignPreview = new ProjectImage(previewGUID, previewImageUrl, imageName, previewThumbUrl);
         }
@@ -435,22 +435,22 @@ public class SubmitDesign : System.Web.UI.Page
             }
 
             // Process all the captions on this page.
-            XmlNodeList CaptionsXml = pageXml.SelectNodes("graphicItems/caption");
+            XmlNodeList captionsXml = pageXml.SelectNodes("graphicItems/caption");
             if (theme.IsFixed)
             {
-                for (byte i = 0; i < CaptionsXml.Count; i++)
+                for (byte i = 0; i < captionsXml.Count; i++)
                 {
-                    XmlNode captionXml = CaptionsXml[i];
+                    XmlNode captionXml = captionsXml[i];
                     ProjectCaption newCaption = new ProjectCaption(projectPage, i);
                     newCaption.ParseXml(captionXml);
                 }
             }
 
             // Process all the embellishments on this page.
-            XmlNodeList EmbellishingXml = pageXml.SelectNodes("graphicItems/graphicItem");
-            for (byte i = 0; i < EmbellishingXml.Count; i++)
+            XmlNodeList embellishmentsXml = pageXml.SelectNodes("graphicItems/graphicItem");
+            for (byte i = 0; i < embellishmentsXml.Count; i++)
             {
-                XmlNode imageIDXml = EmbellishingXml[i]["imageID"];
+                XmlNode imageIDXml = embellishmentsXml[i]["imageID"];
                 if (imageIDXml != null)
                 {
                     // An empty embellishment has no image to process.
@@ -462,7 +462,7 @@ public class SubmitDesign : System.Web.UI.Page
                     }
                 }
 
-                XmlNode borderNode = EmbellishingXml[i].SelectSingleNode("filters/filter[name='Border']");
+                XmlNode borderNode = embellishmentsXml[i].SelectSingleNode("filters/filter[name='Border']");
 
                 if (borderNode != null && borderNode["value"] != null // Border is ON
                 	&& !string.IsNullOrWhiteSpace(borderNode["value"].InnerText))

@@ -36,13 +36,13 @@ public partial class SubmitLayout : System.Web.UI.Page
         if (!int.TryParse(Request["clientTypeID"], out clientTypeID))
             clientTypeID = -1;
 
-        string XMLData = Request.Files.Count > 0 ? new StreamReader(Request.Files[0].InputStream).ReadToEnd() : null;
+        string layoutXml = Request.Files.Count > 0 ? new StreamReader(Request.Files[0].InputStream).ReadToEnd() : null;
 
         DALLayout dalLayout = new DALLayout();
 
         try
         {
-            if (string.IsNullOrEmpty(tokenData) || clientTypeID == -1 || string.IsNullOrEmpty(XMLData))
+            if (string.IsNullOrEmpty(tokenData) || clientTypeID == -1 || string.IsNullOrEmpty(layoutXml))
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.BadPostFormat);
                 throw new Exception("Bad post format.");
@@ -72,7 +72,7 @@ public partial class SubmitLayout : System.Web.UI.Page
             }
 
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(XMLData);
+            doc.LoadXml(layoutXml);
 
             LayoutsTypeLayout layout = new LayoutsTypeLayout();
             layout.applyTo = doc.SelectSingleNode("/page/pageType").InnerText;

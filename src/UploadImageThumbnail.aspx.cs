@@ -38,8 +38,8 @@ public class UploadImageThumbnail : System.Web.UI.Page
     private async Task<string> SendChangesets(String imageURL)
     {
         List<Object> changesets = new List<Object>();
-        Object ThumbImagesets = ProjectCache.GetChangesetUpdatePageThumb(param, imageURL);
-        changesets.Add(ThumbImagesets);
+        Object changesetUpdatePageThumb = ProjectCache.GetChangesetUpdatePageThumb(param, imageURL);
+        changesets.Add(changesetUpdatePageThumb);
         return await ProjectCache.SendChangesets(_projectID, changesets.ToArray(), "");
     }
 
@@ -194,9 +194,9 @@ private async Task ProcessUploadAsync()
 
         if(_projectID > 0)
         {
-            string acctname = string.Empty;
+            string projectGUID = string.Empty;
             if(!userProject.GetUserProjectOwner(_projectID, _ownerID,
-                ref _ownerID, ref acctname))
+                ref _ownerID, ref projectGUID))
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);
                 return;

@@ -103,23 +103,23 @@ public class UserImageUpload : System.Web.UI.Page
 		try
 		{
 			QueryPerformanceCounter(ref start);
-			var counter = new MonitoringClass();
-			counter.ImageUploadCall();
+			var monitor = new MonitoringClass();
+			monitor.ImageUploadCall();
 
 #if DO_TIMINGS
 			int T0 = GetTickCount();
 #endif
 			if (IsValidPostFormat())
 			{
-				DALUserProject dal = new DALUserProject();
+				DALUserProject dalUserProject = new DALUserProject();
 
 				_ownerID = _ownerID ?? accountTokenUnEncrypted.token.accountID;
 
 				//This is a child photo uploaded from the web interface
 				if (_projectID > 0)
 				{
-					string prevOwnerID = string.Empty;
-					if (!dal.GetUserProjectOwner(_projectID, _ownerID, ref _ownerID, ref prevOwnerID))
+					string projectGUID = string.Empty;
+					if (!dalUserProject.GetUserProjectOwner(_projectID, _ownerID, ref _ownerID, ref projectGUID))
 					{
 						SetResult(ReturnCodes.UNKNOWN_ERROR);
 						return;
@@ -341,11 +341,11 @@ public class UserImageUpload : System.Web.UI.Page
 						filesToDelete.Add(fullFilePath);
 					}
 
-					HashHelper h = new HashHelper();
-					byte[] b1 = h.GetMD5HashFromFile(fullFilePath);
-					string calculatedFileHash = h.ConvertMD5ToString(b1).ToUpper();
+					HashHelper hashHelper = new HashHelper();
+					byte[] calculatedHash = hashHelper.GetMD5HashFromFile(fullFilePath);
+					string calculatedFileHash = hashHelper.ConvertMD5ToString(calculatedHash).ToUpper();
 					postedFile.InputStream.Position = 0;
-					string postedFileHash = h.ComputeHash(new BinaryReader(postedFile.InputStream).ReadBytes(postedFile.ContentLength));
+					string postedFileHash = hashHelper.ComputeHash(new BinaryReader(postedFile.InputStream).ReadBytes(postedFile.ContentLength));
 
 					// Verify the Hash of the file.
 					bool fileHashVerified = false;
@@ -358,18 +358,18 @@ public class UserImageUpload : System.Web.UI.Page
 							{
 								long imagePK = foundImages.ToList()[0].pk;
 								fileHashVerified = true;
-								var foundAI = from x in db.AccountImages where x.accountID == _ownerID.Replace("-", "") && x.imagePK == imagePK select x;
-								if (!foundAI.Any())
+								var foundAccountImages = from x in db.AccountImages where x.accountID == _ownerID.Replace("-", "") && x.imagePK == imagePK select x;
+								if (!foundAccountImages.Any())
 								{
 									if (!DALUserImage.HasImageFile(_clientID.ToString("N"), calculatedFileHash))
 									{
 										SetResult(ReturnCodes.INVALID_HASH_VALUE);
 										return;
 									}
-									AccountImage imageNew = new AccountImage();
-									imageNew.accountID = _ownerID.Replace("-", ""); ;
-									imageNew.imagePK = imagePK;
-									db.AccountImages.InsertOnSubmit(imageNew);
+									AccountImage accountImage = new AccountImage();
+									accountImage.accountID = _ownerID.Replace("-", ""); ;
+									accountImage.imagePK = imagePK;
+									db.AccountImages.InsertOnSubmit(accountImage);
 									db.SubmitChanges();
 								}
 							}
@@ -469,7 +469,7 @@ public class UserImageUpload : System.Web.UI.Page
 							{
 								if (bool.Parse(Pilot.Access["useS3"]) && !doTest)
 								{
-									uploadedObject = DALUserImage.UploadImageToS3(fullFilePath, b1, _fileType, _ownerID, _clientID, _isPublic, isYBUpload, null);
+									uploadedObject = DALUserImage.UploadImageToS3(fullFilePath, calculatedHash, _fileType, _ownerID, _clientID, _isPublic, isYBUpload, null);
 								}
 
 								_returnCode = ReturnCodes.IMAGE_PROCESSING_FAILED;
@@ -502,18 +502,18 @@ public class UserImageUpload : System.Web.UI.Page
 						// Upload to S3
 						if (bool.Parse(Pilot.Access["useS3"]))
 						{
-							uploadedObject = DALUserImage.UploadImageToS3(fullFilePath, b1, _fileType, _ownerID, _clientID, _isPublic, isYBUpload, null);
+							uploadedObject = DALUserImage.UploadImageToS3(fullFilePath, calculatedHash, _fileType, _ownerID, _clientID, _isPublic, isYBUpload, null);
 
 							if (_doCreateCopies)
 							{
-								largeHash = h.GetMD5HashFromFile(largeImagePath);
-								largeHashText = h.ConvertMD5ToString(largeHash).ToUpper();
+								largeHash = hashHelper.GetMD5HashFromFile(largeImagePath);
+								largeHashText = hashHelper.ConvertMD5ToString(largeHash).ToUpper();
 
-								mSizeHash = h.GetMD5HashFromFile(mSizeImagePath);
-								mSizeHashText = h.ConvertMD5ToString(mSizeHash).ToUpper();
+								mSizeHash = hashHelper.GetMD5HashFromFile(mSizeImagePath);
+								mSizeHashText = hashHelper.ConvertMD5ToString(mSizeHash).ToUpper();
 
-								thumbHash = h.GetMD5HashFromFile(thumbnailPath);
-								thumbHashText = h.ConvertMD5ToString(thumbHash).ToUpper();
+								thumbHash = hashHelper.GetMD5HashFromFile(thumbnailPath);
+								thumbHashText = hashHelper.ConvertMD5ToString(thumbHash).ToUpper();
 
 								largeUploadedObject = DALUserImage.UploadImageToS3(largeImagePath, largeHash, _fileType, _ownerID, _clientID, _isPublic, isYBUpload, (int)UserImage.UserImageTypes.TYPE_BASE_XL_SIZE);
 								mSizeUploadedObject = DALUserImage.UploadImageToS3(mSizeImagePath, mSizeHash, _fileType, _ownerID, _clientID, _isPublic, isYBUpload, (int)UserImage.UserImageTypes.TYPE_preview);
@@ -553,9 +553,9 @@ public class UserImageUpload : System.Web.UI.Page
 						int T5 = GetTickCount();
 #endif
 						// SF monitoring service call
-						counter.ImageUploadSuccessCall();
+						monitor.ImageUploadSuccessCall();
 						QueryPerformanceCounter(ref stop);
-						counter.ImageUploadResponseTime(stop - start);
+						monitor.ImageUploadResponseTime(stop - start);
 					}
 					// *************************
 					// Output data for response
@@ -977,19 +977,19 @@ public class UserImageUpload : System.Web.UI.Page
 	private string GetUploadFilename(int? thisImageType = null)
 	{
 		string localFilePath;
-		string s3FilePath;
+		string folderPath;
 
 		thisImageType = thisImageType ?? _imageType;
 
 		string imagePath = Pilot.Access["globalCacheDirectory"];
 		localFilePath = string.Empty;
-		s3FilePath = string.Empty;
+		folderPath = string.Empty;
 
-		FilesHelper.GetFilePath(imagePath, UserImage.GetImagePrefix((UserImage.UserImageTypes)thisImageType) + _clientID.ToString("N"), _fileType, _installationID, _ownerID, out s3FilePath, out localFilePath);
+		FilesHelper.GetFilePath(imagePath, UserImage.GetImagePrefix((UserImage.UserImageTypes)thisImageType) + _clientID.ToString("N"), _fileType, _installationID, _ownerID, out folderPath, out localFilePath);
 
-		if (!Directory.Exists(s3FilePath))
+		if (!Directory.Exists(folderPath))
 		{
-			Directory.CreateDirectory(s3FilePath);
+			Directory.CreateDirectory(folderPath);
 		}
 		return localFilePath;
 	}
