@@ -55,8 +55,8 @@ public partial class GetUserImages : System.Web.UI.Page
                 memoryStream.Close();
 
                 string serializedXml = Encoding.UTF8.GetString(memoryStream.GetBuffer());
-                serializedXml = serializedXml.Substring(serializedXml.IndexOf(Convert.ToChar(60)));
-                resultingXML = serializedXml.Substring(0, (serializedXml.LastIndexOf(Convert.ToChar(62)) + 1));
+                serializedXml = serializedXml.Substring(serializedXml.IndexOf('<'));
+                resultingXML = serializedXml.Substring(0, (serializedXml.LastIndexOf('>') + 1));
             }
         }
         else

@@ -56,9 +56,9 @@ public partial class GetUserProject : System.Web.UI.Page
 
                 string serializedXml = Encoding.UTF8.GetString(memoryStream.GetBuffer());
 
-                serializedXml = serializedXml.Substring(serializedXml.IndexOf(Convert.ToChar(60)));
+                serializedXml = serializedXml.Substring(serializedXml.IndexOf('<'));
                 //Strip off last bad chars ...
-                resultingXML = serializedXml.Substring(0, (serializedXml.LastIndexOf(Convert.ToChar(62)) + 1));
+                resultingXML = serializedXml.Substring(0, (serializedXml.LastIndexOf('>') + 1));
             }
         }
         else
