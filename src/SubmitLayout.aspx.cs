@@ -48,11 +48,11 @@ public partial class SubmitLayout : System.Web.UI.Page
                 throw new Exception("Bad post format.");
             }
 
-            if (clientTypeID == 101)
+            if (clientTypeID == (int)ProductTypes.ImageBookSquare)
             {
                 isBook = true;
             }
-            else if (clientTypeID == 102)
+            else if (clientTypeID == (int)ProductTypes.ImageCard)
             {
                 isCard = true;
             }
