@@ -469,7 +469,7 @@ public class SubmitDesign : System.Web.UI.Page
                 {
                 	if (theme.IsCard || borderNode["value"].InnerText != "16777215|1")
                 	{
-                		((PageWell)projectPage.GetWell(i)).Border = borderNode["value"].InnerText;
+                		projectPage.GetWell(i).Border = borderNode["value"].InnerText;
                 	}
                 }
             }

@@ -367,7 +367,7 @@ public class UserImageUpload : System.Web.UI.Page
 										return;
 									}
 									AccountImage accountImage = new AccountImage();
-									accountImage.accountID = _ownerID.Replace("-", ""); ;
+									accountImage.accountID = _ownerID.Replace("-", "");
 									accountImage.imagePK = imagePK;
 									db.AccountImages.InsertOnSubmit(accountImage);
 									db.SubmitChanges();

@@ -154,7 +154,7 @@ public class UserProjectShare : System.Web.UI.Page
                             String.Format(
                                 Pilot.Access["captchaVerifyURL"] + "?secret={0}&response={1}",
                                 Pilot.Access["captchaSecret"], Request.Params["response"]));
-                    var captchaResponse = JsonConvert.DeserializeObject<CaptchaResponse>(captchaResult.ToString());
+                    var captchaResponse = JsonConvert.DeserializeObject<CaptchaResponse>(captchaResult);
 
                     //When using invisible captcha, failure is thrown as a google exception
                     if (!captchaResponse.Success) 

@@ -197,7 +197,7 @@ public class ViewImages : System.Web.UI.Page
             }
             else
             {
-                this._installationID = (Guid)(this._installationID = (Guid)((Guid)Session["installationID"]));
+                this._installationID = (Guid)Session["installationID"];
             }
 
             this._clientID = Request.Params["clientID"];
@@ -216,7 +216,7 @@ public class ViewImages : System.Web.UI.Page
 
             if (encryptedToken == null)
             {
-                encryptedToken = (String)Session["token"]; ;
+                encryptedToken = (String)Session["token"];
 
             }
             else
