@@ -51,11 +51,9 @@ public partial class AccountLogging : System.Web.UI.Page
             
             var encoder = new System.Text.UTF8Encoding();
 
-            var pContentEncoding = Request.Headers["Content-Encoding"];
             logfile = (Request.Headers["Content-Encoding"] == "gzip" ? CompressHelper.GZipDecompressToString(bytes, CompressHelper.TextEncoding.Unicode) : encoder.GetString(bytes));
 
             ReturnCodes returnCode = ReturnCodes.UnknownError;
-            string responseContent = String.Empty;
             UpdateDatabase(logfile, out returnCode);
 
             resultXML = ReturnCodesHelper.BuildResultXML(returnCode);            
@@ -142,7 +140,6 @@ public partial class AccountLogging : System.Web.UI.Page
 
     private String GetS3Path( Guid installationID, String accountID)
     {
-        String filepath = String.Empty;
         String fileName = System.Guid.NewGuid().ToString("N");
         String prefix = Pilot.Access["uploadPrefix"];
 

@@ -58,7 +58,6 @@ public partial class SaveSettingsXML : System.Web.UI.Page
 
             var encoder = new System.Text.UTF8Encoding();
 
-            var pContentEncoding = Request.Headers["Content-Encoding"];
             var settingsData = (Request.Headers["Content-Encoding"] == "gzip" ? CompressHelper.GZipDecompressToString(bytes, CompressHelper.TextEncoding.Unicode) : encoder.GetString(bytes));
 
             if (!String.IsNullOrEmpty(fileHash))
