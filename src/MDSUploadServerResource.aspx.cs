@@ -242,15 +242,14 @@ public class MDSUploadServerResource : System.Web.UI.Page
                         DALBackgroundNav dalBgNav = new DALBackgroundNav();
                         VellevanX.Core.Schemas.Backgrounds.BackgroundsNavigation backNav = new VellevanX.Core.Schemas.Backgrounds.BackgroundsNavigation();
                         backNav.backgrounds = dalBgNav.GetBackgroundNavByID(_clientID, -1);
-                        var Br = new VellevanX.Core.Schemas.Backgrounds.b_background();
-                        Br = backNav.backgrounds[0].background[0];
+                        var background = backNav.backgrounds[0].background[0];
                         //build return xml
                         xmlResource = new XElement("Background",
-                            new XAttribute("id", Br.id),
-                            new XAttribute("name", Br.name),
-                            new XAttribute("thumbnail", Br.thumbnail),
-                            new XAttribute("lowres", Br.lowres),
-                            new XAttribute("highres", Br.highres));
+                            new XAttribute("id", background.id),
+                            new XAttribute("name", background.name),
+                            new XAttribute("thumbnail", background.thumbnail),
+                            new XAttribute("lowres", background.lowres),
+                            new XAttribute("highres", background.highres));
 
 
                         resultString = xmlResource.ToString();
