@@ -20,7 +20,7 @@ public class UploadImageThumbnail : System.Web.UI.Page
     #region Private Properties
 
     private long _projectID = -1;
-    private string param;
+    private string _clientIDParam;
     private string _clientID = String.Empty;
     private string _fileHash = String.Empty;
     private string resultXML = String.Empty;
@@ -38,7 +38,7 @@ public class UploadImageThumbnail : System.Web.UI.Page
     private async Task<string> SendChangesets(String imageURL)
     {
         List<Object> changesets = new List<Object>();
-        Object changesetUpdatePageThumb = ProjectCache.GetChangesetUpdatePageThumb(param, imageURL);
+        Object changesetUpdatePageThumb = ProjectCache.GetChangesetUpdatePageThumb(_clientIDParam, imageURL);
         changesets.Add(changesetUpdatePageThumb);
         return await ProjectCache.SendChangesets(_projectID, changesets.ToArray(), "");
     }
@@ -80,9 +80,9 @@ public class UploadImageThumbnail : System.Web.UI.Page
     {
         try
         {
-            param = string.Empty;
-            param = Request.Params["clientID"];
-            if (param == null || param == string.Empty)
+            _clientIDParam = string.Empty;
+            _clientIDParam = Request.Params["clientID"];
+            if (_clientIDParam == null || _clientIDParam == string.Empty)
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ProjectClientIDInvalid);
                 return false;

@@ -198,10 +198,10 @@ public class UserImageUpload : System.Web.UI.Page
 
 						if (isJPEG && ImageUtil.IsTiff(postedFile.InputStream))
 						{
-							using (System.Drawing.Image b = ImageUtil.ResizeImage(img, new Size(img.Width, img.Height), true, false))
+							using (System.Drawing.Image fromTiffImage = ImageUtil.ResizeImage(img, new Size(img.Width, img.Height), true, false))
 							{
 								fullFilePath = fullFilePath.Replace(currentFileExtension, "_fromTiff" + currentFileExtension);
-								b.Save(fullFilePath);
+								fromTiffImage.Save(fullFilePath);
 							}
 						}
 
