@@ -51,18 +51,16 @@ public partial class AccountLogging : System.Web.UI.Page
             
             var encoder = new System.Text.UTF8Encoding();
 
-            var pContentEncoding = Request.Headers["Content-Encoding"];
             logfile = (Request.Headers["Content-Encoding"] == "gzip" ? CompressHelper.GZipDecompressToString(bytes, CompressHelper.TextEncoding.Unicode) : encoder.GetString(bytes));
 
             ReturnCodes returnCode = ReturnCodes.UnknownError;
-            string responseContent = String.Empty;
             UpdateDatabase(logfile, out returnCode);
 
             resultXML = ReturnCodesHelper.BuildResultXML(returnCode);            
         }
         catch (System.Exception exc)
         {
-            Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, exc, 4097, 0);
+            Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, exc, (int)LogEvents.EXECUTION_EVENT, 0);
             resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.UnknownError);
             return;
         }
@@ -81,7 +79,7 @@ public partial class AccountLogging : System.Web.UI.Page
         String returnPath = SaveUserLogfile(logfile, accountTokenUnEncrypted.token.accountID, accountTokenUnEncrypted.token.installationID, out returnCode);
         if (returnCode != ReturnCodes.OK)
         {
-            Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Error while uploading loggile for account <" + accountTokenUnEncrypted.token.accountID + "> error code: " + returnCode.ToString(), EventLogEntryType.Warning, 4097, 0);
+            Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Error while uploading loggile for account <" + accountTokenUnEncrypted.token.accountID + "> error code: " + returnCode.ToString(), EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
         }
     }
 
@@ -142,7 +140,6 @@ public partial class AccountLogging : System.Web.UI.Page
 
     private String GetS3Path( Guid installationID, String accountID)
     {
-        String filepath = String.Empty;
         String fileName = System.Guid.NewGuid().ToString("N");
         String prefix = Pilot.Access["uploadPrefix"];
 
@@ -167,7 +164,7 @@ public partial class AccountLogging : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, e, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, e, (int)LogEvents.EXECUTION_EVENT, 0);
             }
             catch
             {

@@ -52,7 +52,7 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
 				// unsuccessfull submission
 				try
 				{
-					Logger.SystemEventLog.WriteMessage( "Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0 );
+					Logger.SystemEventLog.WriteMessage( "Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0 );
 
 					resultXML = ReturnCodesHelper.BuildResultXML( ReturnCodes.FAIL );
 				}
@@ -61,25 +61,25 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
 				return;
 			}
 			
-			ShoppingCartItem sci = new ShoppingCartItem();
+			ShoppingCartItem shoppingCartItem = new ShoppingCartItem();
 			byte? shoppingCartTypeID = FrameworkHelper.TryParse<byte>(this.Request.Params["shoppingCartTypeID"]);
-			ArrayList results = sci.GetShoppingCart(accountTokenUnEncrypted.token.accountID, null, null, shoppingCartTypeID);
+			ArrayList results = shoppingCartItem.GetShoppingCart(accountTokenUnEncrypted.token.accountID, null, null, shoppingCartTypeID);
 
 			StringBuilder resultBody = new StringBuilder();
 			resultBody.Append( "<CartItems>" );
 			if( results != null )
 			{
-				foreach( ShoppingCartItem rsc in results )
+				foreach( ShoppingCartItem cartItem in results )
 				{
 					resultBody.Append("<Item ");
 					resultBody.Append("cartID=\"");
-					resultBody.Append(rsc.PK);
+					resultBody.Append(cartItem.PK);
 					resultBody.Append("\" ");
 					resultBody.Append("clientID=\"");
-					resultBody.Append(rsc.UserProjectClientID);
+					resultBody.Append(cartItem.UserProjectClientID);
 					resultBody.Append("\" ");
 					resultBody.Append("quantity=\"");
-					resultBody.Append(rsc.Quantity);
+					resultBody.Append(cartItem.Quantity);
 					resultBody.Append("\" ");
 					resultBody.Append(" />");
 				}
@@ -99,7 +99,7 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
 		{
 			try 
 			{ 
-				Logger.SystemEventLog.WriteException( "Vellevan Server, Version 0.1.0", ex, 4097, 0 );
+				Logger.SystemEventLog.WriteException( "Vellevan Server, Version 0.1.0", ex, (int)LogEvents.EXECUTION_EVENT, 0 );
 
 				this.resultXML = ReturnCodesHelper.BuildResultXML( ReturnCodes.FAIL );
 			}
@@ -149,7 +149,7 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
 		}
 		catch( Exception unhandledEx )
 		{
-			try { Logger.SystemEventLog.WriteException( "Vellevan Server, Version 0.1.0", unhandledEx, 0x00001001, 0 ); }
+			try { Logger.SystemEventLog.WriteException( "Vellevan Server, Version 0.1.0", unhandledEx, (int)LogEvents.EXECUTION_EVENT, 0 ); }
 			catch {}
 			return false;
 		}		

@@ -43,13 +43,13 @@ public partial class LoginAccount : System.Web.UI.Page
             try
             {
                 var installationID = new Guid(pInstallationID);
-                DALAccount accountInfo = new DALAccount();
-                accountInfo.AccountLogin(pEmailAddress, pPassword, installationID, remoteHost, pToken, clientChallenge, brandID, out result, out account, out tokenXML, persist);
+                DALAccount dalAccount = new DALAccount();
+                dalAccount.AccountLogin(pEmailAddress, pPassword, installationID, remoteHost, pToken, clientChallenge, brandID, out result, out account, out tokenXML, persist);
             }
             catch (Exception exp)
             {
                 result = ReturnCodesHelper.BuildResultXML(ReturnCodes.UnknownError);
-                VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, 4097, 0);
+                VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, (int)VellevanX.Core.Logger.LogEvents.EXECUTION_EVENT, 0);
             }
 
             Response.Clear();
@@ -70,8 +70,8 @@ public partial class LoginAccount : System.Web.UI.Page
                 Response.Headers["X-Content-Type-Options"] = "nosniff";
                 Response.Write(callback);
                 Response.Write("(");
-                String s = JsonConvert.SerializeXNode(XElement.Parse(result), Formatting.None, true);
-                Response.Write(s);
+                String json = JsonConvert.SerializeXNode(XElement.Parse(result), Formatting.None, true);
+                Response.Write(json);
                 Response.Write(");");
                 Response.End();
             }

@@ -231,9 +231,9 @@ public class MDSUploadServerResource : System.Web.UI.Page
             switch (_assetType)
             {
                 case 0:
-                    foreach (int _productType in _productTypes)
+                    foreach (int productType in _productTypes)
                     {
-                        dalMdsResource.AddMDSBackground(_productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete, _categories, _tags, _designerName, _editorName);
+                        dalMdsResource.AddMDSBackground(productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete, _categories, _tags, _designerName, _editorName);
                         if (errorCode != ReturnCodes.Success)
                             break;
                     }
@@ -242,15 +242,14 @@ public class MDSUploadServerResource : System.Web.UI.Page
                         DALBackgroundNav dalBgNav = new DALBackgroundNav();
                         VellevanX.Core.Schemas.Backgrounds.BackgroundsNavigation backNav = new VellevanX.Core.Schemas.Backgrounds.BackgroundsNavigation();
                         backNav.backgrounds = dalBgNav.GetBackgroundNavByID(_clientID, -1);
-                        var Br = new VellevanX.Core.Schemas.Backgrounds.b_background();
-                        Br = backNav.backgrounds[0].background[0];
+                        var background = backNav.backgrounds[0].background[0];
                         //build return xml
                         xmlResource = new XElement("Background",
-                            new XAttribute("id", Br.id),
-                            new XAttribute("name", Br.name),
-                            new XAttribute("thumbnail", Br.thumbnail),
-                            new XAttribute("lowres", Br.lowres),
-                            new XAttribute("highres", Br.highres));
+                            new XAttribute("id", background.id),
+                            new XAttribute("name", background.name),
+                            new XAttribute("thumbnail", background.thumbnail),
+                            new XAttribute("lowres", background.lowres),
+                            new XAttribute("highres", background.highres));
 
 
                         resultString = xmlResource.ToString();
@@ -261,9 +260,9 @@ public class MDSUploadServerResource : System.Web.UI.Page
                         resultXML = ReturnCodesHelper.BuildResultXML(errorCode);
                     break;
                 case 1:
-                    foreach (int _productType in _productTypes)
+                    foreach (int productType in _productTypes)
                     {
-                        dalMdsResource.AddMDSThumbnail(_productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete);
+                        dalMdsResource.AddMDSThumbnail(productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete);
                         if (errorCode != ReturnCodes.Success)
                             break;
                     }
@@ -281,9 +280,9 @@ public class MDSUploadServerResource : System.Web.UI.Page
                     }
                     break;
                 case 2:
-                    foreach (int _productType in _productTypes)
+                    foreach (int productType in _productTypes)
                     {
-                        dalMdsResource.AddMDSSticker(_productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete, _categories, _tags);
+                        dalMdsResource.AddMDSSticker(productType, _assetType, _ownerID, _clientID, _name, uploadFilename, _fileHashMD5, _fileType, out errorCode, filesToDelete, _categories, _tags);
                         if (errorCode != ReturnCodes.Success)
                             break;
                     }

@@ -58,14 +58,13 @@ public partial class SaveSettingsXML : System.Web.UI.Page
 
             var encoder = new System.Text.UTF8Encoding();
 
-            var pContentEncoding = Request.Headers["Content-Encoding"];
             var settingsData = (Request.Headers["Content-Encoding"] == "gzip" ? CompressHelper.GZipDecompressToString(bytes, CompressHelper.TextEncoding.Unicode) : encoder.GetString(bytes));
 
             if (!String.IsNullOrEmpty(fileHash))
             {
-                HashHelper hh = new HashHelper();
-                hh.ComputeHashFromString(settingsData);
-                if (fileHash != hh.ComputeHashFromString(settingsData))
+                HashHelper hashHelper = new HashHelper();
+                hashHelper.ComputeHashFromString(settingsData);
+                if (fileHash != hashHelper.ComputeHashFromString(settingsData))
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FileHashMatchError);
                     return;

@@ -1,5 +1,6 @@
 using System;
-using System.Threading.Tasks;using System.Collections;
+using System.Threading.Tasks;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Web;
@@ -20,7 +21,7 @@ public class UploadImageThumbnail : System.Web.UI.Page
     #region Private Properties
 
     private long _projectID = -1;
-    private string param;
+    private string _clientIDParam;
     private string _clientID = String.Empty;
     private string _fileHash = String.Empty;
     private string resultXML = String.Empty;
@@ -38,8 +39,8 @@ public class UploadImageThumbnail : System.Web.UI.Page
     private async Task<string> SendChangesets(String imageURL)
     {
         List<Object> changesets = new List<Object>();
-        Object ThumbImagesets = ProjectCache.GetChangesetUpdatePageThumb(param, imageURL);
-        changesets.Add(ThumbImagesets);
+        Object changesetUpdatePageThumb = ProjectCache.GetChangesetUpdatePageThumb(_clientIDParam, imageURL);
+        changesets.Add(changesetUpdatePageThumb);
         return await ProjectCache.SendChangesets(_projectID, changesets.ToArray(), "");
     }
 
@@ -80,9 +81,9 @@ public class UploadImageThumbnail : System.Web.UI.Page
     {
         try
         {
-            param = string.Empty;
-            param = Request.Params["clientID"];
-            if (param == null || param == string.Empty)
+            _clientIDParam = string.Empty;
+            _clientIDParam = Request.Params["clientID"];
+            if (_clientIDParam == null || _clientIDParam == string.Empty)
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ProjectClientIDInvalid);
                 return false;
@@ -194,9 +195,9 @@ private async Task ProcessUploadAsync()
 
         if(_projectID > 0)
         {
-            string acctname = string.Empty;
+            string projectGUID = string.Empty;
             if(!userProject.GetUserProjectOwner(_projectID, _ownerID,
-                ref _ownerID, ref acctname))
+                ref _ownerID, ref projectGUID))
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Unknown);
                 return;

@@ -27,14 +27,14 @@ public class UserProjectCheck : System.Web.UI.Page
 
         try
         {
-            var m = new MonitoringClass();
-            m.ProjectCheckCall();
+            var monitor = new MonitoringClass();
+            monitor.ProjectCheckCall();
 
             if (!IsValidPostFormat())
             {
                 try
                 {
-                    SystemEventLog.WriteMessage(Pilot.Access["applicationName"], "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    SystemEventLog.WriteMessage(Pilot.Access["applicationName"], "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidPostFormat);
                 }
                 catch
@@ -86,8 +86,8 @@ public class UserProjectCheck : System.Web.UI.Page
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, missingAssetClientIds);
             }
 
-            m.ProjectCheckSuccessCall();
-            m.ProjectCheckResponseTime(m.ElapsedTicks());
+            monitor.ProjectCheckSuccessCall();
+            monitor.ProjectCheckResponseTime(monitor.ElapsedTicks());
             return;
         }
         catch (Exception ex)

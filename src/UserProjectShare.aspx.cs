@@ -48,7 +48,7 @@ public class UserProjectShare : System.Web.UI.Page
             {
                 try
                 {
-                    SystemEventLog.WriteMessage(Pilot.Access["applicationName"], "UserProjectShare.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    SystemEventLog.WriteMessage(Pilot.Access["applicationName"], "UserProjectShare.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     if (String.IsNullOrEmpty(resultXML))
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidPostFormat);
                 }
@@ -123,8 +123,8 @@ public class UserProjectShare : System.Web.UI.Page
         {
             string varValue = string.Empty;
             
-            var caResult = TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), out accountTokenUnEncrypted, out resultXML, true);
-            if (caResult != ReturnCodes.Success)
+            var tokenResult = TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), out accountTokenUnEncrypted, out resultXML, true);
+            if (tokenResult != ReturnCodes.Success)
             {
                 return false;
             }
@@ -154,10 +154,10 @@ public class UserProjectShare : System.Web.UI.Page
                             String.Format(
                                 Pilot.Access["captchaVerifyURL"] + "?secret={0}&response={1}",
                                 Pilot.Access["captchaSecret"], Request.Params["response"]));
-                    var ret = JsonConvert.DeserializeObject<CaptchaResponse>(captchaResult.ToString());
+                    var captchaResponse = JsonConvert.DeserializeObject<CaptchaResponse>(captchaResult);
 
                     //When using invisible captcha, failure is thrown as a google exception
-                    if (!ret.Success) 
+                    if (!captchaResponse.Success) 
                     {
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Locked);
                         return false;

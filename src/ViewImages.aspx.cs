@@ -28,7 +28,7 @@ public class ViewImages : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
             }
             catch
             {
@@ -39,9 +39,9 @@ public class ViewImages : System.Web.UI.Page
         string localCacheDirectory = System.Configuration.ConfigurationManager.AppSettings["globalCacheDirectory"];
 
         //Build thumbnail linkbuttons
-        VellevanX.Core.DataAccessServices.DALUserProject test = new VellevanX.Core.DataAccessServices.DALUserProject();
-        VellevanX.Core.ReturnCodes ret = VellevanX.Core.ReturnCodes._UNDEFINED_VALUE;
-        Project proj = test.GetUserProjectXML(accountTokenUnEncrypted, this._clientID, ref ret);
+        VellevanX.Core.DataAccessServices.DALUserProject dalUserProject = new VellevanX.Core.DataAccessServices.DALUserProject();
+        VellevanX.Core.ReturnCodes returnCode = VellevanX.Core.ReturnCodes._UNDEFINED_VALUE;
+        Project proj = dalUserProject.GetUserProjectXML(accountTokenUnEncrypted, this._clientID, ref returnCode);
         ImageButton[] imgFront = new ImageButton[VellevanX.Core.DataAccessServices.DALUserProject.GetProjectImagesCount(proj.images, false) + proj.pages.page.Length];
         int counter = 0;
 
@@ -49,9 +49,9 @@ public class ViewImages : System.Web.UI.Page
         {
             //Create thumbnail image button
             imgFront[counter] = new ImageButton();
-            DALUserImage getImage = new DALUserImage();
+            DALUserImage dalUserImage = new DALUserImage();
             ReturnCodes status = ReturnCodes._UNDEFINED_VALUE;
-            VellevanX.Core.Objects.UserImage pageImage = getImage.GetImage(accountTokenUnEncrypted, new Guid(proj.pages.page[z].id), out status);
+            VellevanX.Core.Objects.UserImage pageImage = dalUserImage.GetImage(accountTokenUnEncrypted, new Guid(proj.pages.page[z].id), out status);
 
             if (status == ReturnCodes._SUCCESS)
             {
@@ -97,9 +97,9 @@ public class ViewImages : System.Web.UI.Page
             {
                 //Create thumbnail image button
                 imgFront[counter] = new ImageButton();
-                DALUserImage getImage = new DALUserImage();
+                DALUserImage dalUserImage = new DALUserImage();
                 ReturnCodes status = ReturnCodes._UNDEFINED_VALUE;
-                VellevanX.Core.Objects.UserImage pageImage = getImage.GetImage(accountTokenUnEncrypted, new Guid(proj.images.image[z].id), out status);
+                VellevanX.Core.Objects.UserImage pageImage = dalUserImage.GetImage(accountTokenUnEncrypted, new Guid(proj.images.image[z].id), out status);
 
                 if (status == ReturnCodes._SUCCESS)
                 {
@@ -197,7 +197,7 @@ public class ViewImages : System.Web.UI.Page
             }
             else
             {
-                this._installationID = (Guid)(this._installationID = (Guid)((Guid)Session["installationID"]));
+                this._installationID = (Guid)Session["installationID"];
             }
 
             this._clientID = Request.Params["clientID"];
@@ -216,7 +216,7 @@ public class ViewImages : System.Web.UI.Page
 
             if (encryptedToken == null)
             {
-                encryptedToken = (String)Session["token"]; ;
+                encryptedToken = (String)Session["token"];
 
             }
             else
@@ -237,7 +237,7 @@ public class ViewImages : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LogEvents.EXECUTION_EVENT, 0);
             }
             catch
             {

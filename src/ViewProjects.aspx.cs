@@ -26,7 +26,7 @@ public class ViewProjects : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
             }
             catch
             {
@@ -36,9 +36,9 @@ public class ViewProjects : System.Web.UI.Page
         
         //databind grid
 
-        DALUserProject ret = new DALUserProject();
-        ReturnCodes rtn = ReturnCodes._UNDEFINED_VALUE;
-        this.userProjects.DataSource = ret.GetUserProjects(accountTokenUnEncrypted, out rtn);
+        DALUserProject dalUserProject = new DALUserProject();
+        ReturnCodes returnCode = ReturnCodes._UNDEFINED_VALUE;
+        this.userProjects.DataSource = dalUserProject.GetUserProjects(accountTokenUnEncrypted, out returnCode);
         this.userProjects.DataBind();
     }
 
@@ -87,7 +87,7 @@ public class ViewProjects : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LogEvents.EXECUTION_EVENT, 0);
             }
             catch
             {
