@@ -139,10 +139,10 @@ namespace Server
 			try
 			{
                 //FYI : string token returned by this check is encrypted
-                String acccountToken = Request.Params["token"] ?? Request["tokenData"];
+                String accountToken = Request.Params["token"] ?? Request["tokenData"];
                 // The installation ID comes from server configuration, not from the request. The
                 // last argument is true here and false in the client-facing pages.
-                if (TokenHelper.CheckToken(acccountToken,
+                if (TokenHelper.CheckToken(accountToken,
                     Guid.Parse(VellevanX.Core.Utility.Pilot.Access["vellevanInstallationID"]), out accountTokenUnEncrypted, out resultXML,true) != ReturnCodes.OK)
                 {
                     return false;

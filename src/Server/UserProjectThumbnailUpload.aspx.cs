@@ -75,13 +75,13 @@ namespace Server
 				// Either a clientID was passed in from the SC upload or there was an accountToken (Editor)
 				// We need to find a real ownerID (SC client other wise the tempAccountID is passed in that
 				// needs to be deleted on merge; a numeric project must be that owner's too.
-				DALUserProject dALUserProject = new DALUserProject();
+				DALUserProject dalUserProject = new DALUserProject();
 				_ownerID = (_ownerID == string.Empty) ? accountTokenUnEncrypted.token.accountID : _ownerID;
 
 				if (_projectID > 0)
 				{
 					String projectGUID = String.Empty;
-					if (!dALUserProject.GetUserProjectOwner(_projectID, _ownerID, ref _ownerID, ref projectGUID))
+					if (!dalUserProject.GetUserProjectOwner(_projectID, _ownerID, ref _ownerID, ref projectGUID))
 					{
 						this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnCodeUnknown);
 						return;
@@ -151,7 +151,7 @@ namespace Server
 					// Check MD5 hashes
 					if (cHash == this._fileHash)
 					{
-						dALUserProject.UpdateUserProjectThumbnail(this._projectID, Pilot.Access["publicImagesBucket"] + "/" + fileName, this._isSC);
+						dalUserProject.UpdateUserProjectThumbnail(this._projectID, Pilot.Access["publicImagesBucket"] + "/" + fileName, this._isSC);
 
 						// Monitoring..
 						mc.ProjectThumbnailUploadSuccessCall();

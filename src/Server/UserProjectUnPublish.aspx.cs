@@ -161,9 +161,9 @@ namespace Server
                     _installationID = new Guid(Request.Params["installationID"]).ToString("N");
 
                 ///FYI : string token returned by this check is encrypted 
-                String acccountToken = Request.Params["token"] ?? Request["tokenData"];
+                String accountToken = Request.Params["token"] ?? Request["tokenData"];
                 // The "N" string is parsed back into a Guid for the token check.
-                if (TokenHelper.CheckToken(acccountToken, new Guid(_installationID), out accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.OK)
+                if (TokenHelper.CheckToken(accountToken, new Guid(_installationID), out accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.OK)
                     return false;
 
                 requestParam = Request.Params["clientID"];

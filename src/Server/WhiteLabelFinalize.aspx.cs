@@ -129,8 +129,8 @@ namespace Server
             try
             {
                 //FYI : string token returned by this check is encrypted
-                String acccountToken = Request.Params["token"] ?? Request["tokenData"];
-                if (TokenHelper.CheckToken(acccountToken,
+                String accountToken = Request.Params["token"] ?? Request["tokenData"];
+                if (TokenHelper.CheckToken(accountToken,
                     Guid.Parse(VellevanX.Core.Utility.Pilot.Access["vellevanInstallationID"]), out accountTokenUnEncrypted, out resultXML, true) != ReturnCodes.OK)
                 {
                     return false;

@@ -50,10 +50,10 @@ namespace ServerImport
 			}
 
 			RendererJob job;
-			DALRendererJob rendererJOB = new DALRendererJob();			
+			DALRendererJob dalRendererJob = new DALRendererJob();			
 			try
 			{
-				job = rendererJOB.GetNextJobXML(server, projectXMLVersionNumber, processID);
+				job = dalRendererJob.GetNextJobXML(server, projectXMLVersionNumber, processID);
 			}
 			catch (Exception exc)
 			{

@@ -17,10 +17,10 @@ namespace Server.Services
             {
                 string lang = Request["lang"];
                 string response = "";
-                DALLayout dalLayut = new DALLayout();
+                DALLayout dalLayout = new DALLayout();
                 if (!string.IsNullOrEmpty(lang))
                 {
-                    if (dalLayut.ConvertMDSLayouts(lang))
+                    if (dalLayout.ConvertMDSLayouts(lang))
                         response = "<Result>Success</Result>";
                     else
                         response = "<Result>Fail</Result>";

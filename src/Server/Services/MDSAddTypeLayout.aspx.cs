@@ -39,10 +39,10 @@ namespace Server.Services
 
                 if (uploadFile != null)
                 {
-                    byte[] lyoutdata = new byte[uploadFile.ContentLength];
-                    uploadFile.InputStream.Read(lyoutdata, 0, lyoutdata.Length);
+                    byte[] layoutData = new byte[uploadFile.ContentLength];
+                    uploadFile.InputStream.Read(layoutData, 0, layoutData.Length);
                     UTF8Encoding encoding = new UTF8Encoding();
-                    layout = Request.Headers["Content-Encoding"] == "gzip" ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(lyoutdata)) : encoding.GetString(lyoutdata);
+                    layout = Request.Headers["Content-Encoding"] == "gzip" ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(layoutData)) : encoding.GetString(layoutData);
                     layout = layout.TrimStart('\"').TrimEnd('\"');
                 }
                 try

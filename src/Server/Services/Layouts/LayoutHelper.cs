@@ -81,12 +81,12 @@ namespace Server.Services.Layouts
 
                 try
                 {
-                    string Layoutresult = getFormattedLayoutJSON("http://" + bucket + "/" + newFileName);
+                    string layoutJson = getFormattedLayoutJSON("http://" + bucket + "/" + newFileName);
 
                     var jsonMS = new MemoryStream();
                     using (var jsoncompressStream = new GZipStream(jsonMS, CompressionMode.Compress, true))
                     {
-                        var jsonbytes = encoder.GetBytes(Layoutresult);
+                        var jsonbytes = encoder.GetBytes(layoutJson);
                         jsoncompressStream.Write(jsonbytes, 0, jsonbytes.Length);
                         jsoncompressStream.Flush();
                     }
