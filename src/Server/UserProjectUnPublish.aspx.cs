@@ -34,7 +34,7 @@ namespace Server
         /// <summary>
         /// Holds the clientID request value normalized to "N" GUID format, not a numeric key.
         /// </summary>
-        private String projectID;
+        private String clientID;
         private String resultXML = string.Empty;
         /// <summary>
         /// The reply for responseFormat=json, set beside resultXML with the same code.
@@ -80,7 +80,7 @@ namespace Server
                 DALUserProject dalUserProject = new DALUserProject();
 
                 //Purge cached project - WebCache
-                if (!dalUserProject.PurgeCachedProject(accountTokenUnEncrypted.token.accountID, projectID))
+                if (!dalUserProject.PurgeCachedProject(accountTokenUnEncrypted.token.accountID, clientID))
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Failed);
                     resultJSON = ReturnCodesHelper.BuildResultJSON(ReturnCodes.Failed);
@@ -88,7 +88,7 @@ namespace Server
                 }
 
                 // Unpublish the project
-                dalUserProject.UnPublishUserProject(accountTokenUnEncrypted.token.accountID, projectID, _installationID, out returnCodes);
+                dalUserProject.UnPublishUserProject(accountTokenUnEncrypted.token.accountID, clientID, _installationID, out returnCodes);
                 if (returnCodes != ReturnCodes.OK)
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(returnCodes);
@@ -171,7 +171,7 @@ namespace Server
                     return false;
                 else
                     /// Convert the string representation of the clientID (passed byt the client) to a Uuid <see cref="Guid"/>
-                    projectID = new Guid(requestParam).ToString("N");
+                    clientID = new Guid(requestParam).ToString("N");
                 return true;
             }
             catch (Exception exc)
