@@ -60,8 +60,8 @@ namespace Server
                 // Starts a stop watch
                 QueryPerformanceCounter(ref queryPerfCounter1);
 
-                MonitoringClass mCounterLogin = new MonitoringClass();
-                mCounterLogin.ProjectShareCall();
+                MonitoringClass monitoringCounter = new MonitoringClass();
+                monitoringCounter.ProjectShareCall();
 
                 #region[comments]
 
@@ -96,13 +96,13 @@ namespace Server
                     return;
                 }
 
-                mCounterLogin.ProjectShareSuccessCall();
+                monitoringCounter.ProjectShareSuccessCall();
 
                 // Stop the stop watch
                 QueryPerformanceCounter(ref queryPerfCounter2);
                 // The difference is in raw performance-counter ticks, not milliseconds; the
                 // monitoring side must convert it.
-                mCounterLogin.ProjectShareResponseTime(queryPerfCounter2 - queryPerfCounter1);
+                monitoringCounter.ProjectShareResponseTime(queryPerfCounter2 - queryPerfCounter1);
                 
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OK);
             }

@@ -70,8 +70,8 @@ namespace Server
                 // Starts a stop watch
                 QueryPerformanceCounter(ref queryPerfCounter1);
 
-                MonitoringClass mCounterLogin = new MonitoringClass();
-                mCounterLogin.ProjectGetPublishedUserProjectCall();
+                MonitoringClass monitoringCounter = new MonitoringClass();
+                monitoringCounter.ProjectGetPublishedUserProjectCall();
                 if (!IsValidPostFormat())
                 {
                     try
@@ -156,11 +156,11 @@ namespace Server
                     returnCodes = ReturnCodes.OK;
                 }
 
-                mCounterLogin.ProjectGetPublishedUserProjectSuccessCall();
+                monitoringCounter.ProjectGetPublishedUserProjectSuccessCall();
 
                 // Stop the stop watch
                 QueryPerformanceCounter(ref queryPerfCounter2);
-                mCounterLogin.ProjectGetPublishedUserProjectResponseTime(queryPerfCounter2 - queryPerfCounter1);
+                monitoringCounter.ProjectGetPublishedUserProjectResponseTime(queryPerfCounter2 - queryPerfCounter1);
 
                 // The same call builds the reply whether a project was found or not; returnCodes
                 // tells them apart.

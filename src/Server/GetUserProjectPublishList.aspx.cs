@@ -54,8 +54,8 @@ namespace Server
                 // Starts a stop watch
                 QueryPerformanceCounter(ref queryPerfCounter1);
 
-                MonitoringClass mCounterLogin = new MonitoringClass();
-                mCounterLogin.ProjectPublishListCall();
+                MonitoringClass monitoringCounter = new MonitoringClass();
+                monitoringCounter.ProjectPublishListCall();
 
                 #region [comment]
                 // Replaces any resultXML from CheckToken with InvalidFileUpload.
@@ -82,12 +82,12 @@ namespace Server
                     return;
                 }
 
-                mCounterLogin.ProjectPublishListSuccessCall();
+                monitoringCounter.ProjectPublishListSuccessCall();
 
                 // Stop the stop watch
                 QueryPerformanceCounter(ref queryPerfCounter2);
                 // Measured in raw performance-counter ticks, and only on success.
-                mCounterLogin.ProjectPublishListResponseTime(queryPerfCounter2 - queryPerfCounter1);
+                monitoringCounter.ProjectPublishListResponseTime(queryPerfCounter2 - queryPerfCounter1);
 
                 resultXML = ReturnCodesHelper.BuildResultXML(returnCodes, projectList);
             }

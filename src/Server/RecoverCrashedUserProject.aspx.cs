@@ -52,8 +52,8 @@ namespace Server
                 // Starts a stop watch
                 QueryPerformanceCounter(ref queryPerfCounter1);
 
-                MonitoringClass mCounterLogin = new MonitoringClass();
-                mCounterLogin.ProjectRecoverCall();
+                MonitoringClass monitoringCounter = new MonitoringClass();
+                monitoringCounter.ProjectRecoverCall();
 
 
                 #region [Comments]
@@ -96,11 +96,11 @@ namespace Server
                 // InvalidFileUpload result.
                 resultXML = RecoverUserProject(xmlContent);
 
-                mCounterLogin.ProjectRecoverSuccessCall();
+                monitoringCounter.ProjectRecoverSuccessCall();
 
                 // Stop the stop watch
                 QueryPerformanceCounter(ref queryPerfCounter2);
-                mCounterLogin.ProjectRecoverResponseTime((queryPerfCounter2 - queryPerfCounter1));
+                monitoringCounter.ProjectRecoverResponseTime((queryPerfCounter2 - queryPerfCounter1));
 
                 #endregion
             }

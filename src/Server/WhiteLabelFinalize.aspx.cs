@@ -58,8 +58,8 @@ namespace Server
                 // Starts a stop watch
                 QueryPerformanceCounter(ref queryPerfCounter1);
 
-                MonitoringClass mCounterLogin = new MonitoringClass();
-                mCounterLogin.ProjectShareCall();
+                MonitoringClass monitoringCounter = new MonitoringClass();
+                monitoringCounter.ProjectShareCall();
 
                 // A failed check replaces any resultXML set by CheckToken with InvalidFileUpload.
                 if (!IsValidPostFormat())
@@ -87,13 +87,13 @@ namespace Server
                     return;
                 }
 
-                mCounterLogin.ProjectShareSuccessCall();
+                monitoringCounter.ProjectShareSuccessCall();
 
                 // Stop the stop watch
                 QueryPerformanceCounter(ref queryPerfCounter2);
                 // The value is in raw QueryPerformanceCounter ticks, so the meaning depends on the
                 // machine's counter frequency.
-                mCounterLogin.ProjectShareResponseTime(queryPerfCounter2 - queryPerfCounter1);
+                monitoringCounter.ProjectShareResponseTime(queryPerfCounter2 - queryPerfCounter1);
 
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OK);
             }
