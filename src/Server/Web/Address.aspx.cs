@@ -303,13 +303,13 @@ namespace Server.Web
                 {
                     _labelID = -1;
                 }
-				_installationID = new Guid((string)Request.Params["installationID"]);
-                _mode = int.Parse((string)Request.Params["mode"]);
+				_installationID = new Guid(Request.Params["installationID"]);
+                _mode = int.Parse(Request.Params["mode"]);
                 if(!string.IsNullOrEmpty(Request.Params["isFirst"]))
-                    _first = int.Parse((string)Request.Params["isFirst"]);
+                    _first = int.Parse(Request.Params["isFirst"]);
                 else _first = 0;
 
-                accountTokenUnEncrypted = VellevanX.Core.Objects.Account.GetDecryptedToken((string)Request.Params["token"]);
+                accountTokenUnEncrypted = VellevanX.Core.Objects.Account.GetDecryptedToken(Request.Params["token"]);
                 if (accountTokenUnEncrypted == null)
                     return false;
                 if (accountTokenUnEncrypted.token.installationID != _installationID.ToString("N"))

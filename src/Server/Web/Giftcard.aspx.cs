@@ -54,9 +54,9 @@ namespace Server.Web
         {
             try
             {
-                _installationID = new Guid((string)Request.Params["installationID"]);
+                _installationID = new Guid(Request.Params["installationID"]);
 
-                accountTokenUnEncrypted = VellevanX.Core.Objects.Account.GetDecryptedToken((string)Request.Params["token"]);
+                accountTokenUnEncrypted = VellevanX.Core.Objects.Account.GetDecryptedToken(Request.Params["token"]);
                 if (accountTokenUnEncrypted == null)
                     return false;
                 if (accountTokenUnEncrypted.token.installationID != _installationID.ToString("N"))

@@ -122,7 +122,7 @@ namespace Server.Web
         {
             
 			UserImage page = LoadFirstPage(project);
-            return page == null ? String.Empty : ((object)Core.Helpers.ServerDataCache.Instance.AppValues["uploadImagePrefix"])?.ToString() + page.FilePath;
+            return page == null ? String.Empty : Core.Helpers.ServerDataCache.Instance.AppValues["uploadImagePrefix"]?.ToString() + page.FilePath;
         }
 
         private void FillRecipients()
@@ -222,9 +222,9 @@ namespace Server.Web
 		{
 			try
 			{
-				_projectID = new Guid((string)Request.Params["projectID"]);
-				_installationID = new Guid((string)Request.Params["installationID"]);
-				accountTokenUnEncrypted = VellevanX.Core.Objects.Account.GetDecryptedToken((string)Request.Params["token"]);
+				_projectID = new Guid(Request.Params["projectID"]);
+				_installationID = new Guid(Request.Params["installationID"]);
+				accountTokenUnEncrypted = VellevanX.Core.Objects.Account.GetDecryptedToken(Request.Params["token"]);
 				if (accountTokenUnEncrypted == null)
 				{
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ErrorLogin);
