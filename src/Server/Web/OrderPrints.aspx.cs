@@ -87,8 +87,8 @@ namespace Server.Web
                         this.Server.Transfer("ErrorPage.aspx?msg=Couldn't find project.");
                     }
 
-                    DALAccount DALAccount = new DALAccount();
-                    double balance = DALAccount.GetAccountPriberoBalance(this.accountTokenUnEncrypted.token.accountID);
+                    DALAccount dalAccount = new DALAccount();
+                    double balance = dalAccount.GetAccountPriberoBalance(this.accountTokenUnEncrypted.token.accountID);
                     this.priberoBalance.Text = "var priberoBalance = " + balance.ToString("0.00") + ";";
 
 
@@ -135,7 +135,7 @@ namespace Server.Web
 
         private void FillDefaultProductOptions(VellevanX.Core.Schemas.UserProject.Project project)
         {
-            DALOrder DALOrder = new DALOrder();
+            DALOrder dalOrder = new DALOrder();
             string xml = string.Empty;
             string mdsUrl = string.Empty;
             if (bool.Parse(Pilot.Access["useS3"]))
@@ -144,7 +144,7 @@ namespace Server.Web
             }
 
             //Build the Product Options XML
-            DALOrder.GetOrderOptions(project.type, project.style, mdsUrl, ref xml, 0);
+            dalOrder.GetOrderOptions(project.type, project.style, mdsUrl, ref xml, 0);
             if (xml == string.Empty) throw new Exception("Order options for project <" + project.id + "> are empty");
 
             this.orderOptions.Text = "var orderOptionsXML = \"" + xml.Replace("\"", "\\\"") + "\";";
@@ -165,17 +165,17 @@ namespace Server.Web
         {
             try
             {
-                DALUserProject DALUserProject = new DALUserProject();
+                DALUserProject dalUserProject = new DALUserProject();
                 ReturnCodes result = ReturnCodes.UNDEFINED_ERROR;
                 VellevanX.Core.Schemas.UserProject.Project project = null;
 
                 if (this._version < 0)
                 {
-                    project = DALUserProject.GetUserProjectXML(accountTokenUnEncrypted, this._projectID.ToString("N"), ref result);
+                    project = dalUserProject.GetUserProjectXML(accountTokenUnEncrypted, this._projectID.ToString("N"), ref result);
                 }
                 else
                 {
-                    project = DALUserProject.GetUserProjectSharedXML(this._version, this._projectID.ToString("N"), ref result);
+                    project = dalUserProject.GetUserProjectSharedXML(this._version, this._projectID.ToString("N"), ref result);
                 }
 
                 if (result != ReturnCodes.SUCCESS)
