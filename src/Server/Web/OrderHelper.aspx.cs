@@ -39,7 +39,7 @@ namespace Server.Web
                 AccountToken accountToken = null;
                 string installationID = null;
 
-                string repairTag = string.Empty;
+                string responseXML = string.Empty;
 
                 switch(requestType)
                 {
@@ -74,7 +74,7 @@ namespace Server.Web
 
                             if(accountToken == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
                             }
                             else
                             {
@@ -123,7 +123,7 @@ namespace Server.Web
 
                                 int editingMode = int.Parse(Request.Params["editingMode"]);
 
-                                if(AddUpdateAccountAddress(accountToken, address, isNewAddress, editingMode, ref repairTag))
+                                if(AddUpdateAccountAddress(accountToken, address, isNewAddress, editingMode, ref responseXML))
                                 {
                                     string accountNumber = Request.Params["card"];
 
@@ -139,7 +139,7 @@ namespace Server.Web
                                         paymentOption.IsDefault = bool.Parse(Request.Params["defaultPayment"]);
 
                                         bool bCreate = bool.Parse(Request.Params["newPaymentOption"]);
-                                        AddUpdatePaymentOption(accountToken, paymentOption, bCreate, ref repairTag);
+                                        AddUpdatePaymentOption(accountToken, paymentOption, bCreate, ref responseXML);
                                     }
                                 }
                             }
@@ -147,11 +147,11 @@ namespace Server.Web
                         catch (Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();                        
                         #endregion
                         break;
@@ -164,7 +164,7 @@ namespace Server.Web
 
                             if (accountToken == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
                             }
                             else
                             {
@@ -174,11 +174,11 @@ namespace Server.Web
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();
                         #endregion
                         break;
@@ -200,17 +200,17 @@ namespace Server.Web
                             if((country != null) && (country != string.Empty) && (state != null) && (state != string.Empty))
                             {
                                 DALShipping dalShipping = new DALShipping();
-                                repairTag = dalShipping.GetAvailableShippingOptionsXML(productType, productSubType, country, state);
+                                responseXML = dalShipping.GetAvailableShippingOptionsXML(productType, productSubType, country, state);
                             } 
                         }
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();
                         #endregion
                         break;
@@ -223,22 +223,22 @@ namespace Server.Web
 
                             if(accountToken == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
                             }
                             else
                             {
                                 DALAccount dalAccount = new DALAccount();
-                                dalAccount.AccountGetPaymentOptions(accountToken.token.accountID, ref repairTag);
+                                dalAccount.AccountGetPaymentOptions(accountToken.token.accountID, ref responseXML);
                             }
                         }
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();
                         #endregion
                         break;
@@ -251,7 +251,7 @@ namespace Server.Web
 
                             if(accountToken == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
                             }
                             else
                             {
@@ -278,17 +278,17 @@ namespace Server.Web
 
                                 bool bCreate = bool.Parse(Request.Params["newPaymentOption"]);
 
-                                AddUpdatePaymentOption(accountToken, paymentOption, bCreate, ref repairTag);
+                                AddUpdatePaymentOption(accountToken, paymentOption, bCreate, ref responseXML);
                             }
                         }
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();                        
                         #endregion
                         break;
@@ -301,22 +301,22 @@ namespace Server.Web
 
                             if(accountToken == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
                             }
                             else
                             {
                                 AccountAddress address = new AccountAddress();
-                                repairTag = address.GetAllShippingAddressesXML(accountToken.token.accountID);
+                                responseXML = address.GetAllShippingAddressesXML(accountToken.token.accountID);
                             }
                         }
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();
                         #endregion
                         break;
@@ -331,7 +331,7 @@ namespace Server.Web
 
                             if(accountToken == null || installationID == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
                             }
                             else
                             {
@@ -339,22 +339,22 @@ namespace Server.Web
 
                                 if(accountPayment.RemoveAccountPayment(accountToken.token.accountID, paymentID))
                                 {
-                                    repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.SUCCESS);
+                                    responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.SUCCESS);
                                 }
                                 else
                                 {
-                                    repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                                    responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                                 }
                             }
                         }
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();
                         #endregion
                         break;
@@ -367,21 +367,21 @@ namespace Server.Web
 
                             if(accountToken == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
                             }
                             else
                             {
-                                ProcessOrder(accountToken, ref repairTag);
+                                ProcessOrder(accountToken, ref responseXML);
                             }
                         }
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();
                         #endregion
                         break;
@@ -395,23 +395,23 @@ namespace Server.Web
 
                             if(accountToken == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
                             }
                             else
                             {
                                 string code = Request.Params["code"];
                                 DALGiftCard giftCardDAL = new DALGiftCard();
-                                giftCardDAL.GetGiftCard(code, ref repairTag);
+                                giftCardDAL.GetGiftCard(code, ref responseXML);
                             }
                         }
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();
                         #endregion
                         break;
@@ -424,7 +424,7 @@ namespace Server.Web
 
                             if (accountToken == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
                             }
                             else
                             {
@@ -433,17 +433,17 @@ namespace Server.Web
                                 int subProductType = int.Parse(Request.Params["productSubType"]);
 
                                 DALCoupon couponDAL = new DALCoupon();
-                                couponDAL.GetCouponXML(code, accountToken.token.accountID, productType, subProductType, ref repairTag);
+                                couponDAL.GetCouponXML(code, accountToken.token.accountID, productType, subProductType, ref responseXML);
                             }
                         }
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();
                         #endregion
                         break;
@@ -456,7 +456,7 @@ namespace Server.Web
 
                             if (accountToken == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_TOKEN);
                             }
                             else
                             {
@@ -464,22 +464,22 @@ namespace Server.Web
 
                                 if (!address.RemoveAccountAddressByID(accountToken.token.accountID, long.Parse(Request.Params["labelID"]), int.Parse(Request.Params["mode"])))
                                 {
-                                    repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR, "<ErrorDescription>Error Deleting Record</ErrorDescription>");
+                                    responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR, "<ErrorDescription>Error Deleting Record</ErrorDescription>");
                                 }
                                 else
                                 {
-                                    repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.SUCCESS);
+                                    responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.SUCCESS);
                                 }
                             }
                         }
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();
                         #endregion
                         break;
@@ -493,21 +493,21 @@ namespace Server.Web
 
                             if (orderNumber == null)
                             {
-                                repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_ORDER_NUMBER);
+                                responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INVALID_ORDER_NUMBER);
                             }
                             else
                             {
-                                ProcessPaypalPayment(orderNumber, bPostprocess, ref repairTag);
+                                ProcessPaypalPayment(orderNumber, bPostprocess, ref responseXML);
                             }
                         }
                         catch(Exception ex)
                         {
                             Logger.Logger.SystemEventLog.WriteException(EventLogSource, new System.Diagnostics.StackFrame().GetMethod().Name, ex, OrderEventID, MainTaskCategory);
-                            repairTag = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
+                            responseXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.INTERNAL_SERVER_ERROR);
                         }
                         Response.Clear();
                         Response.ContentType = "text/xml";
-                        Response.Write(repairTag);
+                        Response.Write(responseXML);
                         Response.End();
                         #endregion
                         break;
