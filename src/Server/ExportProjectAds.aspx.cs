@@ -72,7 +72,7 @@ namespace Server
                     try
                     {
                         VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
-                            "ExportProjectAds.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 4097);
+                            "ExportProjectAds.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT);
                         // The reply is built inside the inner try, so a logging failure leaves
                         // resultXML as whatever CheckToken set.
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
@@ -112,7 +112,7 @@ namespace Server
                 {
                     // The empty catch keeps a logging failure from escaping before the finally
                     // block writes the reply.
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                 }
                 catch { }
@@ -156,7 +156,7 @@ namespace Server
 			{
 				try
 				{
-					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
 				}
 				catch{}
 				return false;

@@ -77,7 +77,7 @@ namespace Server
                     try
                     {
                         VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
-                            "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 4097);
+                            "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT);
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                     }
                     catch { }
@@ -170,7 +170,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                 }
                 catch { }
@@ -248,7 +248,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                 }
                 catch { }
                 return false;

@@ -95,7 +95,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                 }
                 catch { }
@@ -144,7 +144,7 @@ namespace Server
 			{
 				try
 				{
-					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
 				}
 				catch{}
 				return false;

@@ -65,7 +65,7 @@ namespace Server
                     try
                     {
                         VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
-                            "RecoverUserProject.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 4097);
+                            "RecoverUserProject.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT);
                     }
                     catch { }
                     return;
@@ -108,7 +108,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                 }
                 catch { }
@@ -194,7 +194,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, exc, (int)LogEvents.EXECUTION_EVENT);
                 }
                 catch { }
                 return false;

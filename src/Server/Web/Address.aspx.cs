@@ -77,7 +77,7 @@ namespace Server.Web
                 // Get params values from query string
 				if (!IsValidPostFormat())
 				{
-					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Address: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Address: invalid post format", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
 					this.Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
 				}
 
@@ -94,7 +94,7 @@ namespace Server.Web
 			}
 			catch(Exception error)
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
 				throw;
 			}
 		}
@@ -107,7 +107,7 @@ namespace Server.Web
 			string msg = error.Message;
 			try
 			{
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
 				this.Server.Transfer("ErrorPage.aspx?msg=" + Server.UrlEncode(msg));
 			}
 			catch (System.Threading.ThreadAbortException)
@@ -267,7 +267,7 @@ namespace Server.Web
             }
             catch (Exception error)
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
                 throw;
             }
 		}
@@ -321,7 +321,7 @@ namespace Server.Web
 			{
                 try
                 {
-                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
                 }
                 catch { }
 				return false;

@@ -38,7 +38,7 @@ namespace Server.Web
 				{
 					if(_errorMessage != "")
 					{
-						Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", _errorMessage, System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+						Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", _errorMessage, System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
 					}
 				}
 				catch(Exception)

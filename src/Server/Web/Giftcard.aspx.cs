@@ -36,7 +36,7 @@ namespace Server.Web
                 // Get params values from query string
                 if (!IsValidPostFormat())
                 {
-                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Address: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Address: invalid post format", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     this.Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
                 }
 
@@ -46,7 +46,7 @@ namespace Server.Web
 			}
 			catch(Exception error)
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
 			}
 		}
 
@@ -68,7 +68,7 @@ namespace Server.Web
             {
                 try
                 {
-                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
                 }
                 catch { }
                 return false;

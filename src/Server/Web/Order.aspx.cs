@@ -77,7 +77,7 @@ namespace Server.Web
                     // Get params values from query string
                     if (!IsValidPostFormat())
                     {
-                        Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                        Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: invalid post format", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                         this.Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
                     }
 
@@ -110,7 +110,7 @@ namespace Server.Web
 			{
                 try
                 {
-				    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+				    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ErrorInternal);
                 }
                 catch { }
@@ -156,7 +156,7 @@ namespace Server.Web
                 string pageID = DALUserProject.GetProjectThumbnailPageID(project);
                 if (pageID == String.Empty)
                 {
-                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: Can't load first page for project <" + _projectID.ToString("N") + "> since it has only " + project.pages.page.Length + " pages.", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: Can't load first page for project <" + _projectID.ToString("N") + "> since it has only " + project.pages.page.Length + " pages.", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     return null;
                 }
 
@@ -173,7 +173,7 @@ namespace Server.Web
                 }
 				if (code != ReturnCodes.OK)
 				{
-					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: load project <" + _projectID.ToString("N") + "> returned " + code, System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: load project <" + _projectID.ToString("N") + "> returned " + code, System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
 					return null;
 				}
 
@@ -181,7 +181,7 @@ namespace Server.Web
 			}
 			catch(Exception error)
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
 				return null;
 			}
 		}
@@ -203,14 +203,14 @@ namespace Server.Web
                 }
                 if (code != ReturnCodes.OK)
                 {
-                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: load project <" + _projectID.ToString("N") + "> returned " + code, System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: load project <" + _projectID.ToString("N") + "> returned " + code, System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     return null;
                 }
                 return project;
 			}
 			catch(Exception error)
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
 				return null;
 			}
 		}
@@ -245,7 +245,7 @@ namespace Server.Web
 			{
                 try
                 {
-                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
                 }
                 catch { }
 				return false;

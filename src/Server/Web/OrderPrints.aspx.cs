@@ -76,7 +76,7 @@ namespace Server.Web
                     if (!this.IsValidPostFormat())
                     {
                         VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
-                            "Order: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                            "Order: invalid post format", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                         this.Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
                     }
 
@@ -112,7 +112,7 @@ namespace Server.Web
                 try  // wrap the logging because this is a small page and if it fails the user gets to see a big ugly message
                 {
                     VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, x,
-                        4097, 0);
+                        (int)LogEvents.EXECUTION_EVENT, 0);
 
                     // build the result XML
                     resultXML = VellevanX.Core.ReturnCodesHelper.BuildResultXML(
@@ -182,7 +182,7 @@ namespace Server.Web
                 {
                     // couldn't find the requested project
                     VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", 
-                        "Order: load project <" + this._projectID.ToString("N") + "> returned " + result, EventLogEntryType.Warning, 4097, 0);
+                        "Order: load project <" + this._projectID.ToString("N") + "> returned " + result, EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     return null;
                 }
 
@@ -192,7 +192,7 @@ namespace Server.Web
             catch (Exception e)
             {
                 VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name,
-                    e, 4097, 0);
+                    e, (int)LogEvents.EXECUTION_EVENT, 0);
                 return null;
             }
         }
@@ -235,7 +235,7 @@ namespace Server.Web
                 try
                 {
                     VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name,
-                        e, 4097, 0);
+                        e, (int)LogEvents.EXECUTION_EVENT, 0);
                 }
                 catch
                 {

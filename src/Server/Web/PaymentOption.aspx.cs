@@ -46,7 +46,7 @@ namespace Server.Web
                 // unpack the token 
                 if (!this.IsValidPostFormat())
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Address: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Address: invalid post format", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     this.Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
                 }
 
@@ -61,7 +61,7 @@ namespace Server.Web
             catch (Exception x)
             {
                 VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name,
-                    x, 4097, 0);
+                    x, (int)LogEvents.EXECUTION_EVENT, 0);
             }
 		}
 
@@ -118,7 +118,7 @@ namespace Server.Web
             catch (Exception e)
             {
                 VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name,
-                    e, 4097, 0);
+                    e, (int)LogEvents.EXECUTION_EVENT, 0);
                 throw;
             }
 
@@ -171,7 +171,7 @@ namespace Server.Web
                 try
                 {
                     VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name,
-                        e, 4097, 0);
+                        e, (int)LogEvents.EXECUTION_EVENT, 0);
                 }
                 catch
                 {
