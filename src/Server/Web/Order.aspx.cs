@@ -134,18 +134,18 @@ namespace Server.Web
         private void FillDefaultProductOptions(Project project)
         {
             DALOrder dataOrder = new DALOrder();
-            String pagePrice = String.Empty;
+            String orderOptionsXML = String.Empty;
             String s3URL = string.Empty;
             if (bool.Parse(Pilot.Access["useS3"]))
             {
                 s3URL = Pilot.Access["S3MDSURL"];
             }
-            dataOrder.GetOrderOptions(project.type, project.style, s3URL, ref pagePrice, DALUserProject.GetSpineTextFlag(project));
-            if (pagePrice == String.Empty)
+            dataOrder.GetOrderOptions(project.type, project.style, s3URL, ref orderOptionsXML, DALUserProject.GetSpineTextFlag(project));
+            if (orderOptionsXML == String.Empty)
             {
                 throw new Exception("Order options for project <" + project.id + "> are empty");
             }
-            this.orderOptions.Text = "var orderOptionsXML = \"" + pagePrice.Replace("\"", "\\\"") + "\";";
+            this.orderOptions.Text = "var orderOptionsXML = \"" + orderOptionsXML.Replace("\"", "\\\"") + "\";";
             this.projectPages.Text = "var projectPages = " + DALUserProject.GetProjectPageCount(project) + ";";
         }
 
