@@ -33,7 +33,7 @@ namespace Server.Services.Layouts
                 string type = Request["type"];
                 string clientTypeId = Request["clientTypeId"];
                 string authorId = Request["authorId"];
-                string layoutX = "";
+                string layoutXml = "";
                 int categoryPk = string.IsNullOrEmpty(Request["category"]) ? -1 : Convert.ToInt32(Request["category"]);
                 int subCategoryPk = string.IsNullOrEmpty(Request["subcategory"]) ? -1 : Convert.ToInt32(Request["subcategory"]);
                 string newSubcategory = string.IsNullOrEmpty(Request["newSubcategory"]) ? null : Request["newSubcategory"];
@@ -47,7 +47,7 @@ namespace Server.Services.Layouts
                     f.InputStream.Read(fileData, 0, fileData.Length);
 
                     UTF8Encoding enc = new UTF8Encoding();
-                    layoutX = layoutX + ((Request.Headers["Content-Encoding"] == "gzip") ?
+                    layoutXml = layoutXml + ((Request.Headers["Content-Encoding"] == "gzip") ?
                         enc.GetString(fileData.GZipDecompress())
                         : enc.GetString(fileData));
                 }
@@ -60,7 +60,7 @@ namespace Server.Services.Layouts
                         throw new ArgumentException("A required argument is missing.", "type");
                     if (string.IsNullOrEmpty(clientTypeId))
                         throw new ArgumentException("A required argument is missing.", "clientTypeId");
-                    if (string.IsNullOrEmpty(layoutX))
+                    if (string.IsNullOrEmpty(layoutXml))
                         throw new ArgumentException("A required argument is missing.", "layout");
                     if (string.IsNullOrEmpty(authorId))
                         throw new ArgumentException("A required argument is missing.", "authorId");
@@ -77,7 +77,7 @@ namespace Server.Services.Layouts
 
                     DALLayout dalLayout = new DALLayout();
 
-                    dalLayout.UpdateMDSTypeLayout(id,type, clientTypeId, layoutX, authorId, categoryPk, subCategoryPk, newSubcategory, layoutName, makecategorydefault);
+                    dalLayout.UpdateMDSTypeLayout(id,type, clientTypeId, layoutXml, authorId, categoryPk, subCategoryPk, newSubcategory, layoutName, makecategorydefault);
 
                     rootElement.Add(new XElement("Result", "0"));
                 }

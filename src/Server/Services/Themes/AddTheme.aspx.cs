@@ -41,7 +41,7 @@ namespace Server.Services.Themes
 
                 try
                 {
-                    string layoutX = "";
+                    string themeXml = "";
                     if (Request.Files["xml"] != null)
                     {
                         var f = Request.Files["xml"];
@@ -49,14 +49,14 @@ namespace Server.Services.Themes
                         f.InputStream.Read(fileData, 0, fileData.Length);
 
                         UTF8Encoding enc = new UTF8Encoding();
-                        layoutX = layoutX + ((Request.Headers["Content-Encoding"] == "gzip") ?
+                        themeXml = themeXml + ((Request.Headers["Content-Encoding"] == "gzip") ?
                             enc.GetString(fileData.GZipDecompress())
                             : enc.GetString(fileData)); 
                     }   
 
                     if (string.IsNullOrEmpty(tokenString))
                         throw new ArgumentException("A required argument is missing.", "token");
-                    if (string.IsNullOrEmpty(layoutX))
+                    if (string.IsNullOrEmpty(themeXml))
                         throw new ArgumentException("A required argument is missing.", "xml");
                     if (string.IsNullOrEmpty(productTypeId))
                         throw new ArgumentException("A required argument is missing.", "productTypeId");
@@ -77,7 +77,7 @@ namespace Server.Services.Themes
                     // categories are read before the theme is stored, so a bad list stores nothing
                     int[] categoryPKs = string.IsNullOrEmpty(categories) ? null : Array.ConvertAll(categories.Split(','), int.Parse);
 
-                    var kvp = dalThemes.InsertTheme(layoutX, int.Parse(productTypeId), int.Parse(productSubTypeId), designerName,
+                    var kvp = dalThemes.InsertTheme(themeXml, int.Parse(productTypeId), int.Parse(productSubTypeId), designerName,
                         editorName,
                         tags,
                         lowresThumbnail,

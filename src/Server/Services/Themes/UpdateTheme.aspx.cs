@@ -35,7 +35,7 @@ namespace Server.Services.Themes
                 string tags = Request["tags"];
                 string lowresThumbnail = Request["lowresThumbnail"];
                 string highresThumbnail = Request["highresThumbnail"];
-                string layoutX = "";
+                string themeXml = "";
 
                 if (Request.Files["xml"] != null)
                 {
@@ -44,7 +44,7 @@ namespace Server.Services.Themes
                     f.InputStream.Read(fileData, 0, fileData.Length);
 
                     UTF8Encoding enc = new UTF8Encoding();
-                    layoutX = layoutX + ((Request.Headers["Content-Encoding"] == "gzip") ?
+                    themeXml = themeXml + ((Request.Headers["Content-Encoding"] == "gzip") ?
                         enc.GetString(fileData.GZipDecompress())
                         : enc.GetString(fileData));
                 }
@@ -53,7 +53,7 @@ namespace Server.Services.Themes
                 {
                     if (string.IsNullOrEmpty(tokenString))
                         throw new ArgumentException("A required argument is missing.", "token");
-                    if (string.IsNullOrEmpty(layoutX))
+                    if (string.IsNullOrEmpty(themeXml))
                         throw new ArgumentException("A required argument is missing.", "xml");
                     if (string.IsNullOrEmpty(productTypeId))
                         throw new ArgumentException("A required argument is missing.", "productTypeId");
@@ -72,7 +72,7 @@ namespace Server.Services.Themes
 
                     DALThemes dalThemes = new DALThemes();
 
-                    var kvp = dalThemes.UpdateTheme(layoutX, int.Parse(productTypeId), int.Parse(productSubTypeId), designerName,
+                    var kvp = dalThemes.UpdateTheme(themeXml, int.Parse(productTypeId), int.Parse(productSubTypeId), designerName,
                         editorName,
                         tags,
                         lowresThumbnail,
