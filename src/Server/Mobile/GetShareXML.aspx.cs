@@ -27,15 +27,15 @@ namespace Server.Mobile
         public static extern void QueryPerformanceCounter(ref Int64 ticks);
         protected void Page_Load(object sender, EventArgs e)
         {
-            long elapsedTicks = 0;
+            long startTicks = 0;
 
             Response.ContentType = "text/xml";
 
             try
             {
-                // The counter is read at the start but elapsedTicks is not used again in this
+                // The counter is read at the start but startTicks is not used again in this
                 // method.
-                QueryPerformanceCounter(ref elapsedTicks);
+                QueryPerformanceCounter(ref startTicks);
 
                 MonitoringClass monitorClass = new MonitoringClass();
                 monitorClass.ProjectViewCall();
