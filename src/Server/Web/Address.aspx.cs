@@ -81,7 +81,7 @@ namespace Server.Web
 					this.Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
 				}
 
-                this.Error += new EventHandler(AlbumPrintOrderForm_Error);
+                this.Error += new EventHandler(Address_Error);
 				this.ErrorPage = (string)Core.Helpers.ServerDataCache.Instance.AppValues["ErrorPageURL"];
 
                 setFields();
@@ -99,7 +99,7 @@ namespace Server.Web
 			}
 		}
 
-		private void AlbumPrintOrderForm_Error(object sender, EventArgs e)
+		private void Address_Error(object sender, EventArgs e)
 		{
 			Exception error = Server.GetLastError();
 			Context.ClearError();
