@@ -84,7 +84,6 @@ namespace Server
                 projectXMLFile.InputStream.Read(projectXmlBuffer, 0, projectXmlBuffer.Length);
 
                 System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-                string headerEncoding = Request.Headers["Content-Encoding"];
 
                 // Checks the request's Content-Encoding header: gzip bodies are decompressed as
                 // UTF-8, anything else is decoded as plain UTF-8.
