@@ -29,11 +29,11 @@ namespace Server.Services
                 string clientTypeId = Request["clientTypeId"];
                 string authorId = Request["authorId"];
                 string layout = "";
-                int category = String.IsNullOrEmpty(Request["category"]) ? -1 : Convert.ToInt32(Request["category"]); ;
-                int subcategory = String.IsNullOrEmpty(Request["subcategory"]) ? -1 : Convert.ToInt32(Request["subcategory"]); ;
-                string newSubcategory = String.IsNullOrEmpty(Request["newSubcategory"]) ? null : Request["newSubcategory"]; ;
+                int category = String.IsNullOrEmpty(Request["category"]) ? -1 : Convert.ToInt32(Request["category"]);
+                int subcategory = String.IsNullOrEmpty(Request["subcategory"]) ? -1 : Convert.ToInt32(Request["subcategory"]);
+                string newSubcategory = String.IsNullOrEmpty(Request["newSubcategory"]) ? null : Request["newSubcategory"];
                 string name = Request["name"];
-                int makecategorydefault = String.IsNullOrEmpty(Request["makecategorydefault"]) ? 0 : Convert.ToInt32(Request["makecategorydefault"]); ;
+                int makecategorydefault = String.IsNullOrEmpty(Request["makecategorydefault"]) ? 0 : Convert.ToInt32(Request["makecategorydefault"]);
 
                 HttpPostedFile uploadFile = Request.Files["layout"];
 
