@@ -13,7 +13,7 @@ namespace Server.Services.Layouts
 {
     public class LayoutHelper
     {
-        internal static String getFormattedLayoutJSON(string path)
+        internal static String GetFormattedLayoutJSON(string path)
         {
             try
             {
@@ -81,7 +81,7 @@ namespace Server.Services.Layouts
 
                 try
                 {
-                    string layoutJson = getFormattedLayoutJSON("http://" + bucket + "/" + newFileName);
+                    string layoutJson = GetFormattedLayoutJSON("http://" + bucket + "/" + newFileName);
 
                     var jsonMS = new MemoryStream();
                     using (var jsoncompressStream = new GZipStream(jsonMS, CompressionMode.Compress, true))
