@@ -127,8 +127,8 @@ namespace Server.Web
 
         private void FillRecipients()
         {
-            AccountAddress add = new AccountAddress();
-            recipients.Text = "var recipientsXML = \"" + HttpUtility.JavaScriptStringEncode(add.GetAllShippingAddressesXML(accountTokenUnEncrypted.token.accountID)) + "\";";
+            AccountAddress accountAddress = new AccountAddress();
+            recipients.Text = "var recipientsXML = \"" + HttpUtility.JavaScriptStringEncode(accountAddress.GetAllShippingAddressesXML(accountTokenUnEncrypted.token.accountID)) + "\";";
         }
 
         private void FillDefaultProductOptions(Project project)
