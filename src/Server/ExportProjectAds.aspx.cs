@@ -60,8 +60,8 @@ namespace Server
                 // Starts a stop watch
                 QueryPerformanceCounter(ref queryPerfCounter1);
 
-                MonitoringClass mCounterLogin = new MonitoringClass();
-                mCounterLogin.ProjectShareCall();
+                MonitoringClass monitoringCounter = new MonitoringClass();
+                monitoringCounter.ProjectShareCall();
 
                 #region[comments]
 
@@ -72,7 +72,7 @@ namespace Server
                     try
                     {
                         VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
-                            "ExportProjectAds.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 4097);
+                            "ExportProjectAds.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT);
                         // The reply is built inside the inner try, so a logging failure leaves
                         // resultXML as whatever CheckToken set.
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
@@ -96,13 +96,13 @@ namespace Server
                     return;
                 }
 
-                mCounterLogin.ProjectShareSuccessCall();
+                monitoringCounter.ProjectShareSuccessCall();
 
                 // Stop the stop watch
                 QueryPerformanceCounter(ref queryPerfCounter2);
                 // The difference is in raw performance-counter ticks, not milliseconds; the
                 // monitoring side must convert it.
-                mCounterLogin.ProjectShareResponseTime(queryPerfCounter2 - queryPerfCounter1);
+                monitoringCounter.ProjectShareResponseTime(queryPerfCounter2 - queryPerfCounter1);
                 
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OK);
             }
@@ -112,7 +112,7 @@ namespace Server
                 {
                     // The empty catch keeps a logging failure from escaping before the finally
                     // block writes the reply.
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                 }
                 catch { }
@@ -139,10 +139,10 @@ namespace Server
 			try
 			{
                 //FYI : string token returned by this check is encrypted
-                String acccountToken = Request.Params["token"] ?? Request["tokenData"];
+                String accountToken = Request.Params["token"] ?? Request["tokenData"];
                 // The installation ID comes from server configuration, not from the request. The
                 // last argument is true here and false in the client-facing pages.
-                if (TokenHelper.CheckToken(acccountToken,
+                if (TokenHelper.CheckToken(accountToken,
                     Guid.Parse(VellevanX.Core.Utility.Pilot.Access["vellevanInstallationID"]), out accountTokenUnEncrypted, out resultXML,true) != ReturnCodes.OK)
                 {
                     return false;
@@ -156,7 +156,7 @@ namespace Server
 			{
 				try
 				{
-					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
 				}
 				catch{}
 				return false;

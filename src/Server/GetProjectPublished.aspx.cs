@@ -70,14 +70,14 @@ namespace Server
                 // Starts a stop watch
                 QueryPerformanceCounter(ref queryPerfCounter1);
 
-                MonitoringClass mCounterLogin = new MonitoringClass();
-                mCounterLogin.ProjectGetPublishedUserProjectCall();
+                MonitoringClass monitoringCounter = new MonitoringClass();
+                monitoringCounter.ProjectGetPublishedUserProjectCall();
                 if (!IsValidPostFormat())
                 {
                     try
                     {
                         VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
-                            "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 4097);
+                            "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT);
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                     }
                     catch { }
@@ -156,11 +156,11 @@ namespace Server
                     returnCodes = ReturnCodes.OK;
                 }
 
-                mCounterLogin.ProjectGetPublishedUserProjectSuccessCall();
+                monitoringCounter.ProjectGetPublishedUserProjectSuccessCall();
 
                 // Stop the stop watch
                 QueryPerformanceCounter(ref queryPerfCounter2);
-                mCounterLogin.ProjectGetPublishedUserProjectResponseTime(queryPerfCounter2 - queryPerfCounter1);
+                monitoringCounter.ProjectGetPublishedUserProjectResponseTime(queryPerfCounter2 - queryPerfCounter1);
 
                 // The same call builds the reply whether a project was found or not; returnCodes
                 // tells them apart.
@@ -170,7 +170,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                 }
                 catch { }
@@ -248,7 +248,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                 }
                 catch { }
                 return false;

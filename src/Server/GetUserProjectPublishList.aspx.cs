@@ -54,8 +54,8 @@ namespace Server
                 // Starts a stop watch
                 QueryPerformanceCounter(ref queryPerfCounter1);
 
-                MonitoringClass mCounterLogin = new MonitoringClass();
-                mCounterLogin.ProjectPublishListCall();
+                MonitoringClass monitoringCounter = new MonitoringClass();
+                monitoringCounter.ProjectPublishListCall();
 
                 #region [comment]
                 // Replaces any resultXML from CheckToken with InvalidFileUpload.
@@ -82,12 +82,12 @@ namespace Server
                     return;
                 }
 
-                mCounterLogin.ProjectPublishListSuccessCall();
+                monitoringCounter.ProjectPublishListSuccessCall();
 
                 // Stop the stop watch
                 QueryPerformanceCounter(ref queryPerfCounter2);
                 // Measured in raw performance-counter ticks, and only on success.
-                mCounterLogin.ProjectPublishListResponseTime(queryPerfCounter2 - queryPerfCounter1);
+                monitoringCounter.ProjectPublishListResponseTime(queryPerfCounter2 - queryPerfCounter1);
 
                 resultXML = ReturnCodesHelper.BuildResultXML(returnCodes, projectList);
             }
@@ -95,7 +95,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                 }
                 catch { }
@@ -144,7 +144,7 @@ namespace Server
 			{
 				try
 				{
-					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+					VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
 				}
 				catch{}
 				return false;

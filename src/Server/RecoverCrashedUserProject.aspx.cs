@@ -52,8 +52,8 @@ namespace Server
                 // Starts a stop watch
                 QueryPerformanceCounter(ref queryPerfCounter1);
 
-                MonitoringClass mCounterLogin = new MonitoringClass();
-                mCounterLogin.ProjectRecoverCall();
+                MonitoringClass monitoringCounter = new MonitoringClass();
+                monitoringCounter.ProjectRecoverCall();
 
 
                 #region [Comments]
@@ -65,7 +65,7 @@ namespace Server
                     try
                     {
                         VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
-                            "RecoverUserProject.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 4097);
+                            "RecoverUserProject.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT);
                     }
                     catch { }
                     return;
@@ -84,7 +84,6 @@ namespace Server
                 projectXMLFile.InputStream.Read(projectXmlBuffer, 0, projectXmlBuffer.Length);
 
                 System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-                string headerEncoding = Request.Headers["Content-Encoding"];
 
                 // Checks the request's Content-Encoding header: gzip bodies are decompressed as
                 // UTF-8, anything else is decoded as plain UTF-8.
@@ -96,11 +95,11 @@ namespace Server
                 // InvalidFileUpload result.
                 resultXML = RecoverUserProject(xmlContent);
 
-                mCounterLogin.ProjectRecoverSuccessCall();
+                monitoringCounter.ProjectRecoverSuccessCall();
 
                 // Stop the stop watch
                 QueryPerformanceCounter(ref queryPerfCounter2);
-                mCounterLogin.ProjectRecoverResponseTime((queryPerfCounter2 - queryPerfCounter1));
+                monitoringCounter.ProjectRecoverResponseTime((queryPerfCounter2 - queryPerfCounter1));
 
                 #endregion
             }
@@ -108,7 +107,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                 }
                 catch { }
@@ -194,7 +193,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, exc, (int)LogEvents.EXECUTION_EVENT);
                 }
                 catch { }
                 return false;

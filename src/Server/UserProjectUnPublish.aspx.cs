@@ -34,7 +34,7 @@ namespace Server
         /// <summary>
         /// Holds the clientID request value normalized to "N" GUID format, not a numeric key.
         /// </summary>
-        private String projectID;
+        private String clientID;
         private String resultXML = string.Empty;
         /// <summary>
         /// The reply for responseFormat=json, set beside resultXML with the same code.
@@ -68,7 +68,7 @@ namespace Server
                 {
                     try
                     {
-                        VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 4097);
+                        VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT);
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                         resultJSON = ReturnCodesHelper.BuildResultJSON(ReturnCodes.InvalidFileUpload);
                     }
@@ -80,7 +80,7 @@ namespace Server
                 DALUserProject dalUserProject = new DALUserProject();
 
                 //Purge cached project - WebCache
-                if (!dalUserProject.PurgeCachedProject(accountTokenUnEncrypted.token.accountID, projectID))
+                if (!dalUserProject.PurgeCachedProject(accountTokenUnEncrypted.token.accountID, clientID))
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Failed);
                     resultJSON = ReturnCodesHelper.BuildResultJSON(ReturnCodes.Failed);
@@ -88,7 +88,7 @@ namespace Server
                 }
 
                 // Unpublish the project
-                dalUserProject.UnPublishUserProject(accountTokenUnEncrypted.token.accountID, projectID, _installationID, out returnCodes);
+                dalUserProject.UnPublishUserProject(accountTokenUnEncrypted.token.accountID, clientID, _installationID, out returnCodes);
                 if (returnCodes != ReturnCodes.OK)
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(returnCodes);
@@ -111,7 +111,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                     // JSON is built after XML, so an exception in the XML build leaves the JSON
                     // reply empty.
@@ -161,9 +161,9 @@ namespace Server
                     _installationID = new Guid(Request.Params["installationID"]).ToString("N");
 
                 ///FYI : string token returned by this check is encrypted 
-                String acccountToken = Request.Params["token"] ?? Request["tokenData"];
+                String accountToken = Request.Params["token"] ?? Request["tokenData"];
                 // The "N" string is parsed back into a Guid for the token check.
-                if (TokenHelper.CheckToken(acccountToken, new Guid(_installationID), out accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.OK)
+                if (TokenHelper.CheckToken(accountToken, new Guid(_installationID), out accountTokenUnEncrypted, out resultXML, false) != ReturnCodes.OK)
                     return false;
 
                 requestParam = Request.Params["clientID"];
@@ -171,14 +171,14 @@ namespace Server
                     return false;
                 else
                     /// Convert the string representation of the clientID (passed byt the client) to a Uuid <see cref="Guid"/>
-                    projectID = new Guid(requestParam).ToString("N");
+                    clientID = new Guid(requestParam).ToString("N");
                 return true;
             }
             catch (Exception exc)
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                 }
                 catch { }
                 return false;

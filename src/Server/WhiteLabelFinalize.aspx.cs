@@ -58,8 +58,8 @@ namespace Server
                 // Starts a stop watch
                 QueryPerformanceCounter(ref queryPerfCounter1);
 
-                MonitoringClass mCounterLogin = new MonitoringClass();
-                mCounterLogin.ProjectShareCall();
+                MonitoringClass monitoringCounter = new MonitoringClass();
+                monitoringCounter.ProjectShareCall();
 
                 // A failed check replaces any resultXML set by CheckToken with InvalidFileUpload.
                 if (!IsValidPostFormat())
@@ -67,7 +67,7 @@ namespace Server
                     try
                     {
                         VellevanX.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
-                            "WhiteLabelFinalize.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 4097);
+                            "WhiteLabelFinalize.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT);
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                     }
                     catch { }
@@ -87,13 +87,13 @@ namespace Server
                     return;
                 }
 
-                mCounterLogin.ProjectShareSuccessCall();
+                monitoringCounter.ProjectShareSuccessCall();
 
                 // Stop the stop watch
                 QueryPerformanceCounter(ref queryPerfCounter2);
                 // The value is in raw QueryPerformanceCounter ticks, so the meaning depends on the
                 // machine's counter frequency.
-                mCounterLogin.ProjectShareResponseTime(queryPerfCounter2 - queryPerfCounter1);
+                monitoringCounter.ProjectShareResponseTime(queryPerfCounter2 - queryPerfCounter1);
 
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OK);
             }
@@ -103,7 +103,7 @@ namespace Server
                 {
                     // The nested try keeps a logging error from escaping so a reply is still
                     // written.
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidFileUpload);
                 }
                 catch { }
@@ -129,8 +129,8 @@ namespace Server
             try
             {
                 //FYI : string token returned by this check is encrypted
-                String acccountToken = Request.Params["token"] ?? Request["tokenData"];
-                if (TokenHelper.CheckToken(acccountToken,
+                String accountToken = Request.Params["token"] ?? Request["tokenData"];
+                if (TokenHelper.CheckToken(accountToken,
                     Guid.Parse(VellevanX.Core.Utility.Pilot.Access["vellevanInstallationID"]), out accountTokenUnEncrypted, out resultXML, true) != ReturnCodes.OK)
                 {
                     return false;
@@ -144,7 +144,7 @@ namespace Server
             {
                 try
                 {
-                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, 4097);
+                    VellevanX.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exc, (int)LogEvents.EXECUTION_EVENT);
                 }
                 catch { }
                 return false;

@@ -29,20 +29,20 @@ namespace Server.Services
                 string clientTypeId = Request["clientTypeId"];
                 string authorId = Request["authorId"];
                 string layout = "";
-                int category = String.IsNullOrEmpty(Request["category"]) ? -1 : Convert.ToInt32(Request["category"]); ;
-                int subcategory = String.IsNullOrEmpty(Request["subcategory"]) ? -1 : Convert.ToInt32(Request["subcategory"]); ;
-                string newSubcategory = String.IsNullOrEmpty(Request["newSubcategory"]) ? null : Request["newSubcategory"]; ;
+                int category = String.IsNullOrEmpty(Request["category"]) ? -1 : Convert.ToInt32(Request["category"]);
+                int subcategory = String.IsNullOrEmpty(Request["subcategory"]) ? -1 : Convert.ToInt32(Request["subcategory"]);
+                string newSubcategory = String.IsNullOrEmpty(Request["newSubcategory"]) ? null : Request["newSubcategory"];
                 string name = Request["name"];
-                int makecategorydefault = String.IsNullOrEmpty(Request["makecategorydefault"]) ? 0 : Convert.ToInt32(Request["makecategorydefault"]); ;
+                int makecategorydefault = String.IsNullOrEmpty(Request["makecategorydefault"]) ? 0 : Convert.ToInt32(Request["makecategorydefault"]);
 
                 HttpPostedFile uploadFile = Request.Files["layout"];
 
                 if (uploadFile != null)
                 {
-                    byte[] lyoutdata = new byte[uploadFile.ContentLength];
-                    uploadFile.InputStream.Read(lyoutdata, 0, lyoutdata.Length);
+                    byte[] layoutData = new byte[uploadFile.ContentLength];
+                    uploadFile.InputStream.Read(layoutData, 0, layoutData.Length);
                     UTF8Encoding encoding = new UTF8Encoding();
-                    layout = Request.Headers["Content-Encoding"] == "gzip" ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(lyoutdata)) : encoding.GetString(lyoutdata);
+                    layout = Request.Headers["Content-Encoding"] == "gzip" ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(layoutData)) : encoding.GetString(layoutData);
                     layout = layout.TrimStart('\"').TrimEnd('\"');
                 }
                 try

@@ -77,11 +77,11 @@ namespace Server.Web
                 // Get params values from query string
 				if (!IsValidPostFormat())
 				{
-					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Address: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Address: invalid post format", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
 					this.Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
 				}
 
-                this.Error += new EventHandler(AlbumPrintOrderForm_Error);
+                this.Error += new EventHandler(Address_Error);
 				this.ErrorPage = (string)Core.Helpers.ServerDataCache.Instance.AppValues["ErrorPageURL"];
 
                 setFields();
@@ -94,12 +94,12 @@ namespace Server.Web
 			}
 			catch(Exception error)
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
 				throw;
 			}
 		}
 
-		private void AlbumPrintOrderForm_Error(object sender, EventArgs e)
+		private void Address_Error(object sender, EventArgs e)
 		{
 			Exception error = Server.GetLastError();
 			Context.ClearError();
@@ -107,7 +107,7 @@ namespace Server.Web
 			string msg = error.Message;
 			try
 			{
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
 				this.Server.Transfer("ErrorPage.aspx?msg=" + Server.UrlEncode(msg));
 			}
 			catch (System.Threading.ThreadAbortException)
@@ -267,7 +267,7 @@ namespace Server.Web
             }
             catch (Exception error)
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
                 throw;
             }
 		}
@@ -303,13 +303,13 @@ namespace Server.Web
                 {
                     _labelID = -1;
                 }
-				_installationID = new Guid((string)Request.Params["installationID"]);
-                _mode = int.Parse((string)Request.Params["mode"]);
+				_installationID = new Guid(Request.Params["installationID"]);
+                _mode = int.Parse(Request.Params["mode"]);
                 if(!string.IsNullOrEmpty(Request.Params["isFirst"]))
-                    _first = int.Parse((string)Request.Params["isFirst"]);
+                    _first = int.Parse(Request.Params["isFirst"]);
                 else _first = 0;
 
-                accountTokenUnEncrypted = VellevanX.Core.Objects.Account.GetDecryptedToken((string)Request.Params["token"]);
+                accountTokenUnEncrypted = VellevanX.Core.Objects.Account.GetDecryptedToken(Request.Params["token"]);
                 if (accountTokenUnEncrypted == null)
                     return false;
                 if (accountTokenUnEncrypted.token.installationID != _installationID.ToString("N"))
@@ -321,7 +321,7 @@ namespace Server.Web
 			{
                 try
                 {
-                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
                 }
                 catch { }
 				return false;

@@ -77,7 +77,7 @@ namespace Server.Web
                     // Get params values from query string
                     if (!IsValidPostFormat())
                     {
-                        Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                        Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: invalid post format", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                         this.Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
                     }
 
@@ -110,7 +110,7 @@ namespace Server.Web
 			{
                 try
                 {
-				    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+				    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ErrorInternal);
                 }
                 catch { }
@@ -122,30 +122,30 @@ namespace Server.Web
         {
             
 			UserImage page = LoadFirstPage(project);
-            return page == null ? String.Empty : ((object)Core.Helpers.ServerDataCache.Instance.AppValues["uploadImagePrefix"])?.ToString() + page.FilePath;
+            return page == null ? String.Empty : Core.Helpers.ServerDataCache.Instance.AppValues["uploadImagePrefix"]?.ToString() + page.FilePath;
         }
 
         private void FillRecipients()
         {
-            AccountAddress add = new AccountAddress();
-            recipients.Text = "var recipientsXML = \"" + HttpUtility.JavaScriptStringEncode(add.GetAllShippingAddressesXML(accountTokenUnEncrypted.token.accountID)) + "\";";
+            AccountAddress accountAddress = new AccountAddress();
+            recipients.Text = "var recipientsXML = \"" + HttpUtility.JavaScriptStringEncode(accountAddress.GetAllShippingAddressesXML(accountTokenUnEncrypted.token.accountID)) + "\";";
         }
 
         private void FillDefaultProductOptions(Project project)
         {
             DALOrder dataOrder = new DALOrder();
-            String pagePrice = String.Empty;
+            String orderOptionsXML = String.Empty;
             String s3URL = string.Empty;
             if (bool.Parse(Pilot.Access["useS3"]))
             {
                 s3URL = Pilot.Access["S3MDSURL"];
             }
-            dataOrder.GetOrderOptions(project.type, project.style, s3URL, ref pagePrice, DALUserProject.GetSpineTextFlag(project));
-            if (pagePrice == String.Empty)
+            dataOrder.GetOrderOptions(project.type, project.style, s3URL, ref orderOptionsXML, DALUserProject.GetSpineTextFlag(project));
+            if (orderOptionsXML == String.Empty)
             {
                 throw new Exception("Order options for project <" + project.id + "> are empty");
             }
-            this.orderOptions.Text = "var orderOptionsXML = \"" + pagePrice.Replace("\"", "\\\"") + "\";";
+            this.orderOptions.Text = "var orderOptionsXML = \"" + orderOptionsXML.Replace("\"", "\\\"") + "\";";
             this.projectPages.Text = "var projectPages = " + DALUserProject.GetProjectPageCount(project) + ";";
         }
 
@@ -156,7 +156,7 @@ namespace Server.Web
                 string pageID = DALUserProject.GetProjectThumbnailPageID(project);
                 if (pageID == String.Empty)
                 {
-                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: Can't load first page for project <" + _projectID.ToString("N") + "> since it has only " + project.pages.page.Length + " pages.", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: Can't load first page for project <" + _projectID.ToString("N") + "> since it has only " + project.pages.page.Length + " pages.", System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     return null;
                 }
 
@@ -173,7 +173,7 @@ namespace Server.Web
                 }
 				if (code != ReturnCodes.OK)
 				{
-					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: load project <" + _projectID.ToString("N") + "> returned " + code, System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: load project <" + _projectID.ToString("N") + "> returned " + code, System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
 					return null;
 				}
 
@@ -181,7 +181,7 @@ namespace Server.Web
 			}
 			catch(Exception error)
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
 				return null;
 			}
 		}
@@ -203,14 +203,14 @@ namespace Server.Web
                 }
                 if (code != ReturnCodes.OK)
                 {
-                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: load project <" + _projectID.ToString("N") + "> returned " + code, System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: load project <" + _projectID.ToString("N") + "> returned " + code, System.Diagnostics.EventLogEntryType.Warning, (int)LogEvents.EXECUTION_EVENT, 0);
                     return null;
                 }
                 return project;
 			}
 			catch(Exception error)
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
 				return null;
 			}
 		}
@@ -222,9 +222,9 @@ namespace Server.Web
 		{
 			try
 			{
-				_projectID = new Guid((string)Request.Params["projectID"]);
-				_installationID = new Guid((string)Request.Params["installationID"]);
-				accountTokenUnEncrypted = VellevanX.Core.Objects.Account.GetDecryptedToken((string)Request.Params["token"]);
+				_projectID = new Guid(Request.Params["projectID"]);
+				_installationID = new Guid(Request.Params["installationID"]);
+				accountTokenUnEncrypted = VellevanX.Core.Objects.Account.GetDecryptedToken(Request.Params["token"]);
 				if (accountTokenUnEncrypted == null)
 				{
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ErrorLogin);
@@ -245,7 +245,7 @@ namespace Server.Web
 			{
                 try
                 {
-                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, 4097, 0);
+                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, error, (int)LogEvents.EXECUTION_EVENT, 0);
                 }
                 catch { }
 				return false;
