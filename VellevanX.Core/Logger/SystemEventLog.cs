@@ -6,7 +6,7 @@ namespace VellevanX.Core.Logger
     /// <summary>Writes the services' messages and exceptions to the system event log.</summary>
     public class SystemEventLog
     {
-        public const int DefaultEventID = 4097;
+        public const int DefaultEventID = (int)LogEvents.EXECUTION_EVENT;
 
         protected SystemEventLog()
         {
